@@ -1,5 +1,4 @@
 using System;
-using garlenix.common;
 using OpenTK;
 using balls.obj;
 
@@ -173,7 +172,7 @@ namespace balls
                         if (world.isserver)
                         {
                             this.kill(true);
-                            pl.hit(0.2f, diff, Toy.Hit.slap, bag);
+                            pl.hit(0.2f, diff, Hit.slap, bag);
                         }
                         
                         // Pushing lastpump 5 seconds ahead stops a client, which does not kill,

@@ -2,7 +2,7 @@ using System.Windows.Forms;
 namespace balls
 	{
 	/// <summary>
-	/// LAST stays final, so its value (5) equals the number of real buttons and can size per-button
+	/// LAST stays final, so its value (6) equals the number of real buttons and can size per-button
 	/// arrays.
 	/// </summary>
 	public enum Buttons
@@ -12,6 +12,7 @@ namespace balls
 		mouse1,
 		mouse2,
 		mouseup,
+		jump,
 		LAST		
 		}
 	}

@@ -453,7 +453,7 @@ namespace balls {
 		vel.Normalize ();
 		var turns = e.d-1;
 		var m = Matrix4.CreateRotationY ((float)(turns * Math.PI / 2));
-		vel = Vector3.Transform (vel, m);
+		vel = Vector3.TransformVector (vel, m);
 		var f = (float)Math.Sqrt (Math.Pow (e.cx, 2) + Math.Pow (e.cy, 2));
 		var magic = new Vector3 (vel * f / 12);
 		var item = e.contents_get (0);
@@ -885,7 +885,7 @@ namespace balls {
 		}
 		for (var i = 0; i < 4; i++)
 			norm [i] = new Vec3 (0, 1, 0);
-		parent.set_block_force (x, y, z, new Extra (blockid, hary, norm, dir, height, isdecorating:false), false);
+		parent.set_block_force (x, y, z, new Extra (blockid, hary, norm, dir, height, false), false);
 	}
 
 	bool isstable_water = false;

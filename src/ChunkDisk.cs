@@ -88,7 +88,7 @@ namespace balls
 							Int16 bid = bfin [i++];
 							var y1 = bfin [i++];
 							var y2 = bfin [i++];
-							entry.list.Add (new Rentry (y1, y2, (Blockid)bid));
+							entry.list.Add (new Rentry (y1, y2, (Blockid)bid, 0));
 						}
 						this.run [x * maxz + z] = entry;
 					}
@@ -106,7 +106,7 @@ namespace balls
 							int realbid = bid1+(bid2<<8);
 							var y1 = bfin2 [i++];
 							var y2 = bfin2 [i++];
-							entry.list.Add (new Rentry (y1, y2, (Blockid)realbid));
+							entry.list.Add (new Rentry (y1, y2, (Blockid)realbid, 0));
 						}
 						this.run [x * maxz + z] = entry;
 					}
@@ -318,7 +318,7 @@ namespace balls
 				}
 			}
 			Loger.log ("Look for normal block at {0}", at);
-			return new Extra (get_bid (at));
+			return new Extra (get_bid (at), 0);
 		}
 
 		/// <summary>

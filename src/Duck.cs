@@ -1,5 +1,4 @@
 using System;
-using garlenix.common;
 using OpenTK;
 
 namespace balls

@@ -32,7 +32,9 @@ namespace balls
 		Flower2d=1024,
 		Seed=2048,
 		Branch=4096,
-		Transparent=8192
+		Transparent=8192,
+		NoSmooth=16384,
+		Builtin=32768
 		}
 
 	public enum EventID
@@ -84,7 +86,9 @@ namespace balls
 		Upgrade,
 		JetJump,
 		Explosion,
-		Reload
+		Reload,
+		PLAYSOUND,
+		none
 		}
 
 	public enum InputType
@@ -330,7 +334,11 @@ namespace balls
 		/// <summary>
 		/// Last is a fixed 999, not a member count, so it cannot size an array indexed by id.
 		/// </summary>
-		Last=999
+		Last=999,
+		/// <summary>
+		/// What Blockdb.findname gives for a name it does not know: the same value as Air.
+		/// </summary>
+		Unknown=Air
 		}
 
 
@@ -404,7 +412,7 @@ namespace balls
 		}
 
 	/// <summary>
-	/// LAST works out to 13 and equals the number of real events, provided it stays final.
+	/// LAST works out to 14 and equals the number of real events, provided it stays final.
 	/// </summary>
 	public  enum PlayerEvent
 		{
@@ -421,6 +429,7 @@ namespace balls
 		look,
 		mouseup,
 		eat,
+		timer,
 		LAST,	
 
 		}

@@ -1071,7 +1071,7 @@ namespace balls
 			motion.do_adjust();
 			
 					
-			move_xz (motion, elap);
+			move_xz (motion, elap, 0F);
 			motion.gravity  = 0;
 			move_gravity (elap);
 

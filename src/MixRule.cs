@@ -1,4 +1,4 @@
-using FenneRo;
+using JalranoLib;
 using System;
 using System.Collections.Generic;
 

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
-using BlockLoading;
 using OpenTK;
 using System.Drawing.Imaging;
 using System.Speech.Synthesis;
 using System.Speech.Recognition;
-using fNbt;
 
 namespace balls
     {

@@ -7,7 +7,7 @@ using System;
 using System.Linq;
 using System.Web;
 
-using FenneRo;
+using JalranoLib;
 
 namespace balls
 {

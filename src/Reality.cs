@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OpenTK;
-using Txml;
 using System.Speech.Synthesis;
 using System.Linq;
 using System.Threading;
@@ -15,7 +14,6 @@ using Ionic.Zlib;
 using Ionic.Zip;
 using JalranoLib;
 using balls.world;
-using BlockWorld;
 using Shared;
 using balls.server;
 

@@ -1,7 +1,6 @@
 using System;
 using JalranoLib;
 using OpenTK;
-using OpenTK.Math;
 using balls;
 
 namespace balls

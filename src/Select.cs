@@ -1,5 +1,4 @@
 using OpenTK;
-using OpenTK.Math;
 using JalranoLib;
 using OpenTK.Input;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using Jalrano;
 
 using OpenTK;
 using balls;
@@ -6,7 +5,6 @@ using btale;
 using System.IO;
 using Ionic.Zip;
 using OpenTK.Input;
-using Jalrano.lib;
 using JalranoLib;
 using Newtonsoft.Json;
 

@@ -139,10 +139,10 @@ namespace balls {
 			// Yaw rotates the forward vector (0,0,-1) about Y; pitch then rotates about the yawed
 			// right axis so that tilt is relative to the current heading.
 			Matrix4 m0 = Matrix4.CreateFromAxisAngle(new Vector3(0,1,0), facing);
-			Vector3 v = Vector3.Transform(new Vector3(0,0,-1), m0);
-			Vector3 axis = Vector3.Transform(new Vector3(1,0,0), m0);
+			Vector3 v = Vector3.TransformVector(new Vector3(0,0,-1), m0);
+			Vector3 axis = Vector3.TransformVector(new Vector3(1,0,0), m0);
 			Matrix4 m1 = Matrix4.CreateFromAxisAngle(axis, pitch);
-			v = Vector3.Transform(v, m1);
+			v = Vector3.TransformVector(v, m1);
 			v.Normalize();
 			me.motion.look = v;
 			Reality.event_fire(PlayerEvent.look);
@@ -292,7 +292,7 @@ namespace balls {
 			Vector3 up = new Vector3(0,200,0);
 
 			// The light direction follows the sun's rotation of a vertical vector of length 200.
-			Reality.vall.vlight.light.direction = Vector3.Transform(up, m);
+			Reality.vall.vlight.light.direction = Vector3.TransformVector(up, m);
 		}
 
 		// runs on GUI thread

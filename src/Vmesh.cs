@@ -432,7 +432,7 @@ namespace balls
 
 			Matrix4 mat = mmat;
 			mat *= (addmat);
-			vec = Vector3.Transform(vec, mat);
+			vec = Vector3.TransformPosition(vec, mat);
 			
 			if(logit) Loger.log("add vector {0}", vec);
 			
@@ -463,7 +463,7 @@ namespace balls
 		{
 			// Only mmat is applied, not addmat, and no index is added; the caller supplies
 			// indices. Z of texcoord3 must be 0..99.
-			vec = Vector3.Transform(vec, mmat);
+			vec = Vector3.TransformPosition(vec, mmat);
 			
 			tused[ (int) texcoord3.Z] = true;
 			listv.Add(vec);

@@ -1,4 +1,4 @@
-using FenneRo;
+using JalranoLib;
 using OpenTK;
 using System;
 using System.IO;

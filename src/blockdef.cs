@@ -185,7 +185,7 @@ namespace balls
 					foreach (string s in textures) {
 						// Extra texture names get the blocks/ prefix and a .png ending. Entries
 						// containing .gif are used as the path exactly as given.
-						string s2 = String.Format("blocks/{0}.png", FenneRo.clib.trim_ext(s,".png"));
+						string s2 = String.Format("blocks/{0}.png", JalranoLib.clib.trim_ext(s,".png"));
 						if (s.Contains(".gif")) {
 							s2 = s;
 						}

@@ -1,5 +1,4 @@
 using System;
-using Jalrano;
 
 using OpenTK;
 using balls;
@@ -7,7 +6,6 @@ using btale;
 using System.IO;
 using Ionic.Zip;
 using OpenTK.Input;
-using Jalrano.lib;
 using JalranoLib;
 using Newtonsoft.Json;
 using balls.server;
@@ -278,7 +276,7 @@ namespace balls
 	public class TParticle : Toy
 	{
 		public TParticle(Motion m,bool invisible, balls.server.World world) : 
-		base("tparticle",m,invisible,world)
+		base("tparticle",m,invisible,world,null)
 		{
 			body.add_flower(0.1f,new DayLight(1,1),Mtexture.findadd ("blocks/magicdust.png"));
 			this.hradius=this.radius = 0.1f;
@@ -299,7 +297,7 @@ namespace balls
 	public class TFlash : Toy
 	{
 		public TFlash(Motion m,bool invisible, balls.server.World world) : 
-		base("tflash",m,invisible,world)
+		base("tflash",m,invisible,world,null)
 		{
 			body.add_flower(1.6f,new DayLight(1,1),Mtexture.findadd ("blocks/flash.png"));
 			this.hradius=this.radius = 0.8f;
@@ -346,7 +344,7 @@ namespace balls
 	public class TDead : Toy
 	{
 		public TDead(string modelfile,string texture,Motion m,balls.server.World world,float scale) : 
-		base("tparticle",m,false,world)
+		base("tparticle",m,false,world,null)
 		{
 			body.axis2 = new Vector3(1, 0, 0);
 			this.hradius=this.radius = 0.1f;

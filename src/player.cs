@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
 using OpenTK;
-using FenneRo;
+using JalranoLib;
 using Newtonsoft.Json;
 using balls;
 using balls.server;
@@ -264,7 +264,7 @@ public void rightclick(Blockid bid, Vector3 at) {
 		}
 		if (parts[0]=="realm") {
 			intransport = true;
-			this.set_realm(FenneRo.clib.atoi(parts[1]));
+			this.set_realm(JalranoLib.clib.atoi(parts[1]));
 			return;
 		}
 		if (parts[0] == "move") {
@@ -1125,7 +1125,7 @@ private bool wouldhit_one(Vector3 blockat ,float addx,float addz ) {
 				if(inventory[i] == null) continue;
 				if(inventory[i].n <=0)continue;
 				if(inventory[i].blockid == Blockid.Air)continue;
-				if(Blockdb.name(inventory[i].blockid).WildcardMatch(bname)) {
+				if(Blockdb.name(inventory[i].blockid).WildcardMatch(bname, false)) {
 					Loger.log("Match wild worked {0} {1}",Blockdb.name(inventory[i].blockid),bname);
 					return true;
 				}

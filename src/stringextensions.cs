@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Jalrano;
 using System.Linq;
-using Jalrano.Interface;
 using JalranoLib;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -98,6 +96,55 @@ namespace balls
 				Regex reg = new Regex (regex_pattern, RegexOptions.IgnoreCase);
 				return reg.IsMatch (s);
 			}
+		}
+		/// <summary>
+		/// The whole number at the start of the text, after any spaces and an optional sign;
+		/// 0 when there is none.
+		/// </summary>
+		public static int atoi(this string stuff)
+		{
+			if (stuff == null)
+				return 0;
+			Match m = Regex.Match (stuff, @"^\s*[-+]?\d+");
+			int n = 0;
+			if (m.Success)
+				int.TryParse (m.Value, out n);
+			return n;
+		}
+		public static string file_only(this string bog)
+		{
+			return Path.GetFileName (bog);
+		}
+		public static string path_add(this string bog, string add)
+		{
+			return Path.Combine (bog, add);
+		}
+		public static long file_size(this string bog)
+		{
+			return new FileInfo (bog).Length;
+		}
+		public static void create_path_if(this string bog)
+		{
+			if (!Directory.Exists (bog))
+				Directory.CreateDirectory (bog);
+		}
+		/// <summary>
+		/// How many spaces the text starts with.
+		/// </summary>
+		public static int spacecount(this string bog)
+		{
+			int n = 0;
+			while (n < bog.Length && bog [n] == ' ')
+				n++;
+			return n;
+		}
+		public static string[] string_words(this string bog)
+		{
+			return bog.Split (" \t".ToCharArray (), StringSplitOptions.RemoveEmptyEntries);
+		}
+		public static string trim_trailing(this string bog, string chars)
+		{
+			return bog.TrimEnd (chars.ToCharArray ());
 		}
 	}
 }

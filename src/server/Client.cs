@@ -5,7 +5,7 @@ using System.Net.Sockets;
 using System.Threading;
 
 using OpenTK;
-using FenneRo;
+using JalranoLib;
 
 namespace balls.server
 {
@@ -996,7 +996,7 @@ void process_bag(ProCmd pin)
 		return;
 		}
 	Bag was=Reality.world.bag_findadd(ev);
-	float spd=was.motion.speed;
+	float spd=was.motion.speed.Length;
 	was.apply(ev);
 	
 		Toy to=was.toy;
@@ -1164,7 +1164,7 @@ void process_eventbag(ProCmd pin)
 		Player p=Reality.world.player_find(uid);
 		if (p!=null)
 			{
-			p.setmouse(ev.iscreative);
+			p.setmouse(ev.iscreative, false);
 			}
 		return;
 		}

@@ -1,6 +1,4 @@
-using balls.net;
-using balls.story;
-using FenneRo;
+using JalranoLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,6 @@ namespace balls.server
 	using System.Threading;
 	using System.IO;
 	using balls.ui;
-	using balls.WorldSetup;
 
 	public class Tclient
 	{

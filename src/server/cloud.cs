@@ -13,7 +13,6 @@ using System.Web;
 
 namespace balls.server
 {
-	using Azure=Gonlinelib;
 	
 	/// <summary>
 	/// Talks to cloud storage and the web service. These calls usually run on a different thread

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
-using FenneRo;
+using JalranoLib;
 using OpenTK;
 using balls;
 

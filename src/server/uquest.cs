@@ -125,8 +125,8 @@ namespace balls.server
                 // Drops drop_n blocks of the drop type in front of the player's eyes.
                 if (q.drop_n > 0)
                 {
-                    Item i = new Item(Blockdb.findname(q.drop),"", 100, 100);
-                    w.create_floating(p.motion.eyepnt(), p.motion.look * 2,new Vector3(0,0,0), "block_" + q.drop, q.drop_n, i);
+                    Item i_item = new Item(Blockdb.findname(q.drop),"", 100, 100);
+                    w.create_floating(p.motion.eyepnt(), p.motion.look * 2,new Vector3(0,0,0), "block_" + q.drop, q.drop_n, i_item);
                 }
                 // Remove and mark completed before starting the next quest, so run() does not pick
                 // this one up again.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
-using FenneRo;
+using JalranoLib;
 using OpenTK;
 
 namespace balls.server
@@ -484,11 +484,11 @@ namespace balls.server
             {
                 Item it = player.current_action();
                 if(it.blockid == Blockid.Blackberry_fruit)
-                    player.inventory_add_local(Blockid.Blackberry_seeds, 1);
+                    player.inventory_add_local(Blockid.Blackberry_seeds, 1, null);
                 if (it.blockid == Blockid.Oranges)
-                    player.inventory_add_local(Blockid.Orange_seeds,1);
+                    player.inventory_add_local(Blockid.Orange_seeds,1, null);
                 player.magic_add(it);
-                player.current_useup();
+                player.current_useup(1);
                 world.send_player_tome(player);
                 world.send_inventory_touser(player);
             }
@@ -520,7 +520,7 @@ namespace balls.server
             else if (pc.id == EventID.ThrowBlock)
             {
                 Stack stk = new Stack(pc.blockid, 1);
-                if (player.current_useup())
+                if (player.current_useup(1))
                     do_throw(stk);
             }
             else if (pc.id == EventID.Reload)

@@ -2,15 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using FenneRo;
+using JalranoLib;
 using balls.world;
 using Shared;
 using System.Threading;
 using System.Diagnostics;
-using balls.net;
 using System.Text;
 using OpenTK;
-using balls.render;
 using balls.server;
 
 namespace balls.ui
