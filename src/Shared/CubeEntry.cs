@@ -1,13 +1,8 @@
-using System;
-using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
-
 namespace Shared
 {
+    /// <summary>
+    /// One saved cuboid in a search result: who made it, its name and its description.
+    /// </summary>
     public class CubeEntry
     {
         public string owner;

@@ -1,16 +1,18 @@
-using System;
 using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
+using Newtonsoft.Json;
 
 namespace Shared
 {
+    /// <summary>
+    /// JSON list of CubeEntry records (cuboid search results from the web service).
+    /// </summary>
     public class CubeList
     {
-        public List<CubeEntry> list;
-        public static CubeList FromString(string s) { throw new NotImplementedException(); }
+        public List<CubeEntry> list = new List<CubeEntry>();
+
+        public static CubeList FromString(string s)
+        {
+            return JsonConvert.DeserializeObject<CubeList>(s);
+        }
     }
 }

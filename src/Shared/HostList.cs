@@ -1,17 +1,27 @@
-using System;
 using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
+using Newtonsoft.Json;
 
 namespace Shared
 {
+    /// <summary>
+    /// JSON list of HostEntry records, as the web service sends it.
+    /// </summary>
     public class HostList
     {
-        public HostList() { throw new NotImplementedException(); }
-        public List<HostEntry> list;
-        public static HostList FromString(string s) { throw new NotImplementedException(); }
+        public List<HostEntry> list = new List<HostEntry>();
+
+        public HostList()
+        {
+        }
+
+        public override string ToString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+
+        public static HostList FromString(string s)
+        {
+            return JsonConvert.DeserializeObject<HostList>(s);
+        }
     }
 }

@@ -1,17 +1,27 @@
-using System;
 using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
+using Newtonsoft.Json;
 
 namespace Shared
 {
+    /// <summary>
+    /// JSON list of WorldEntry records, as the web service sends it.
+    /// </summary>
     public class WorldList
     {
-        public WorldList() { throw new NotImplementedException(); }
-        public List<WorldEntry> list;
-        public static WorldList FromString(string s) { throw new NotImplementedException(); }
+        public List<WorldEntry> list = new List<WorldEntry>();
+
+        public WorldList()
+        {
+        }
+
+        public override string ToString()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+
+        public static WorldList FromString(string s)
+        {
+            return JsonConvert.DeserializeObject<WorldList>(s);
+        }
     }
 }

@@ -1,19 +1,47 @@
-using System;
 using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
+using Newtonsoft.Json;
 
 namespace balls.server
 {
+    /// <summary>
+    /// The list of a world's stories the client shows in its story menus. The server builds it from
+    /// Stories and sends it as JSON in the "stories" line; the client reads it back with fromjson.
+    /// </summary>
     public class Details
     {
-        public Details() { throw new NotImplementedException(); }
-        public static Details fromjson(string json) { throw new NotImplementedException(); }
-        public void add(Story s) { throw new NotImplementedException(); }
-        public void clear() { throw new NotImplementedException(); }
-        public List<Detail> get_list() { throw new NotImplementedException(); }
+        public List<Detail> list = new List<Detail>();
+
+        public Details()
+        {
+        }
+
+        public static Details fromjson(string json)
+        {
+            return JsonConvert.DeserializeObject<Details>(json);
+        }
+
+        public string tojson()
+        {
+            lock (list)
+                return JsonConvert.SerializeObject(this);
+        }
+
+        public void add(Story s)
+        {
+            lock (list)
+                list.Add(new Detail(s));
+        }
+
+        public void clear()
+        {
+            lock (list)
+                list.Clear();
+        }
+
+        public List<Detail> get_list()
+        {
+            lock (list)
+                return new List<Detail>(list);
+        }
     }
 }

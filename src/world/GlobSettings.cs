@@ -1,17 +1,62 @@
 using System;
 using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
+using System.IO;
+using Newtonsoft.Json;
 
 namespace balls.world
 {
+    /// <summary>
+    /// The client's settings file (settings.dat), a JSON table of strings saved on every change.
+    /// </summary>
     public class GlobSettings
     {
-        public static GlobSettings load(string fname) { throw new NotImplementedException(); }
-        public string settings_get(string key) { throw new NotImplementedException(); }
-        public void settings_set(string key, string value) { throw new NotImplementedException(); }
+        public Dictionary<string, string> settings = new Dictionary<string, string>();
+        [JsonIgnore]
+        string fname;
+
+        public static GlobSettings load(string fname)
+        {
+            GlobSettings g = null;
+            if (File.Exists(fname))
+            {
+                try
+                {
+                    g = JsonConvert.DeserializeObject<GlobSettings>(File.ReadAllText(fname));
+                }
+                catch (Exception e)
+                {
+                    Loger.log("settings: cannot read {0} {1}", fname, e.Message);
+                }
+            }
+            if (g == null)
+                g = new GlobSettings();
+            if (g.settings == null)
+                g.settings = new Dictionary<string, string>();
+            g.fname = fname;
+            return g;
+        }
+
+        /// <summary>
+        /// null when the key was never set.
+        /// </summary>
+        public string settings_get(string key)
+        {
+            string v;
+            lock (settings)
+                if (settings.TryGetValue(key, out v))
+                    return v;
+            return null;
+        }
+
+        public void settings_set(string key, string value)
+        {
+            string js;
+            lock (settings)
+            {
+                settings[key] = value;
+                js = JsonConvert.SerializeObject(this);
+            }
+            File.WriteAllText(fname, js);
+        }
     }
 }

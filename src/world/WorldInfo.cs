@@ -1,13 +1,9 @@
-using System;
-using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
-
 namespace balls.world
 {
+    /// <summary>
+    /// One entry of the start menu's world list: a local world folder, a server address, a LAN
+    /// server or a shared (virtual) cloud world given by owner and slot.
+    /// </summary>
     public class WorldInfo
     {
         public string worldname;
@@ -17,6 +13,14 @@ namespace balls.world
         public bool islocal;
         public bool isvirtual;
         public bool islan;
-        public string uid() { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// The key the menus hand around as a form value and give back to Worlds.find.
+        /// </summary>
+        public string uid()
+        {
+            string kind = islocal ? "local" : (isvirtual ? "shared" : (islan ? "lan" : "host"));
+            return string.Format("{0}:{1}:{2}:{3}:{4}", kind, worldname, user, ipaddress, slot);
+        }
     }
 }
