@@ -1,11 +1,5 @@
-using System;
-using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
-
+// Stand-in for the Touchless SDK's camera (a webcam device library): a camera whose pictures are
+// the image files of one folder, taken in name order.
 namespace Touchless.Vision.Camera
 {
     public class Camera
@@ -13,5 +7,11 @@ namespace Touchless.Vision.Camera
         public int CaptureWidth;
         public int CaptureHeight;
         public int Fps;
+        internal string folder;
+
+        internal Camera(string folder)
+        {
+            this.folder = folder;
+        }
     }
 }

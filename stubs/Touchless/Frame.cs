@@ -1,15 +1,13 @@
-using System;
-using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
-
+// Stand-in for the Touchless SDK's frame (a webcam device library): one captured picture.
 namespace Touchless.Vision.Contracts
 {
     public class Frame
     {
-        public System.Drawing.Bitmap Image { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+        public System.Drawing.Bitmap Image { get; set; }
+
+        public Frame(System.Drawing.Bitmap image)
+        {
+            Image = image;
+        }
     }
 }

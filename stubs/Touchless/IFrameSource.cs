@@ -1,15 +1,7 @@
-using System;
-using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
-
+// Stand-in for the Touchless SDK's frame source contract (a webcam device library).
 namespace Touchless.Vision.Contracts
 {
     public interface IFrameSource
     {
-
     }
 }
