@@ -153,6 +153,8 @@ namespace balls
 		static int load(string sound)
 		{
 			int buffer;
+			if (sound == null)
+				return 0;
 			if (buffers.TryGetValue(sound, out buffer))
 				return buffer;
 			buffer = 0;

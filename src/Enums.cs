@@ -87,8 +87,9 @@ namespace balls
 		JetJump,
 		Explosion,
 		Reload,
-		PLAYSOUND,
-		none
+		none,
+		// The server sends Sound; the client's check reads it under this name.
+		PLAYSOUND = Sound
 		}
 
 	public enum InputType
