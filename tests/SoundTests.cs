@@ -114,7 +114,7 @@ public class SoundTests
 	}
 
 	[Fact]
-	public void AudioPlaysWavAndOggAndSkipsMissingFiles()
+	public void AudioPlaysWavAndOggStopsAndSkipsMissingFiles()
 	{
 		// OpenAL Soft's null driver stands in for a sound device.
 		string dir = tempdir();
@@ -137,8 +137,13 @@ public class SoundTests
 			// A short sound ends by itself.
 			Assert.True(wait_for(() => !sound.isplaying()));
 			Assert.True(music.isplaying());
-			music.stop("music");
-			Assert.False(music.isplaying());
+			// stopnice fades the music out over the next idle calls.
+			music.stopnice();
+			Assert.True(music.isplaying());
+			Assert.True(wait_for(() => { music.idle(); return !music.isplaying(); }));
+			sound.play("sounds/click.wav", new Vector3(3, 0, 0));
+			sound.stop("click");
+			Assert.False(sound.isplaying());
 			Audio missing = new Audio();
 			missing.play("sounds/none.wav", new Vector3(0, 0, 0));
 			Assert.False(missing.isplaying());
