@@ -8,6 +8,12 @@ using balls.obj;
 
 namespace balls
 {
+    /// <summary>
+    /// World geometry. A chunk is Csize x Maxy x Csize blocks and is cut into Nslices render slices
+    /// of Slicesz layers, so Nslices * Slicesz = Maxy (SliceList keeps 16 slices; ChunkDisk and
+    /// Chunk.frombytes store y as a byte, 0..255). Chunk edges are tested as 0 and 15, and
+    /// ExpandedBig bounds y by Csize, so Slicesz = Csize = 16. Blockdb gives ids up to 999 a slot.
+    /// </summary>
     public static class Con
     {
         public const int Csize = 16;

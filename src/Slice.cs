@@ -8,6 +8,11 @@ using balls.obj;
 
 namespace balls
 {
+    /// <summary>
+    /// The meshes of one vertical slice of a chunk (layers h*Slicesz up to the next slice). The
+    /// meshes are made on the update thread and swapped into the *2 copies on upload, so a new
+    /// slice has none yet and is dirty until its first build.
+    /// </summary>
     public class Slice
     {
         public bool dirty;
@@ -24,6 +29,9 @@ namespace balls
         public Vthing etranslucent2;
         public List<Breeze> vbreeze;
         public List<Breeze> vbreeze2;
-        public Slice(int h, Chunk c) { throw new NotImplementedException(); }
+        public Slice(int h, Chunk c)
+        {
+            dirty = true;
+        }
     }
 }
