@@ -65,7 +65,6 @@ namespace balls.server
         Thread thread;
         List<Bag> bags = new List<Bag>();
         List<UserQue> users = new List<UserQue>();
-        List<Chunk> active = new List<Chunk>();
         Dictionary<string, Wifi> wifis = new Dictionary<string, Wifi>();
         Vthing vbags;
         Vthing vlate;
@@ -375,9 +374,7 @@ namespace balls.server
         {
             if (!isserver)
                 return;
-            lock (active)
-                foreach (Chunk c in active)
-                    c.todisk();
+            chunks.todisk();
             if (realm != 0)
                 return;
             new WorldDisk(this).save_disk(this);
@@ -395,8 +392,6 @@ namespace balls.server
                 bags.Clear();
             lock (lclplayers)
                 lclplayers.Clear();
-            lock (active)
-                active.Clear();
             blackholes.Clear();
         }
 
@@ -555,7 +550,6 @@ namespace balls.server
             if (tick_200 >= 0.2f)
             {
                 tick_200 = 0;
-                find_active();
                 foreach (Chunk c in active_list())
                     c.tick_200ms();
             }
@@ -571,44 +565,31 @@ namespace balls.server
             }
         }
 
+        /// <summary>
+        /// The loaded chunks within view of a player: the ones the simulation runs on.
+        /// </summary>
         List<Chunk> active_list()
         {
-            lock (active)
-                return new List<Chunk>(active);
+            List<Chunk> near = new List<Chunk>();
+            List<Player> pl = players_list();
+            foreach (Chunk c in chunks.getlist())
+            {
+                if (!c.isbuilt)
+                    continue;
+                foreach (Player p in pl)
+                    if (p.distance(c.basex + Con.Csize / 2, c.basez + Con.Csize / 2) < viewdistance)
+                    {
+                        near.Add(c);
+                        break;
+                    }
+            }
+            return near;
         }
 
         List<Bag> bags_list()
         {
             lock (bags)
                 return new List<Bag>(bags);
-        }
-
-        /// <summary>
-        /// The chunks the tick runs on are the loaded ones within view of a player; every chunk seen
-        /// here stays in the list so world_save writes it.
-        /// </summary>
-        void find_active()
-        {
-            foreach (Player p in players_list())
-            {
-                int cx = (int)p.motion.at.X;
-                int cz = (int)p.motion.at.Z;
-                for (int x = cx - viewdistance; x < cx + viewdistance; x += Con.Csize)
-                    for (int z = cz - viewdistance; z < cz + viewdistance; z += Con.Csize)
-                        note_chunk(x, z);
-            }
-        }
-
-        void note_chunk(int x, int z)
-        {
-            if (!chunks.chunk_isloaded(x, z))
-                return;
-            Chunk c = chunks.get_chunk(x, z, "world");
-            if (c == null)
-                return;
-            lock (active)
-                if (!active.Contains(c))
-                    active.Add(c);
         }
 
         void bags_tick(float elap)
@@ -1281,7 +1262,6 @@ namespace balls.server
         public void set_block(Vector3i at, Blockid bid, int dir)
         {
             chunks.set_block(at, new Extra(bid, null, null, dir, 0, false), false);
-            note_chunk(at.X, at.Z);
         }
 
         /// <summary>
@@ -1295,14 +1275,11 @@ namespace balls.server
             e.cx = (byte)bs.catx;
             e.cy = (byte)bs.caty;
             chunks.set_block(bs.at, e, fromserver);
-            if (isserver)
-                note_chunk(bs.at.X, bs.at.Z);
         }
 
         public void set_block_far(Vector3i at, Blockid bid, int dir)
         {
             chunks.set_block_far(at, bid, dir);
-            note_chunk(at.X, at.Z);
         }
 
         /// <summary>
@@ -1401,24 +1378,28 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Blocks of one kind in the loaded chunks, within radius (2d) of the first player when radius
-        /// is given.
+        /// Blocks of one kind in the loaded chunks; with a radius, only those within it (2d) of a
+        /// player.
         /// </summary>
         public List<Vector3i> find_blocks(Blockid bid, int radius = 0)
         {
             List<Vector3i> found = new List<Vector3i>();
-            Player p = players_list().FirstOrDefault();
-            foreach (Chunk c in active_list())
+            List<Player> pl = players_list();
+            foreach (Chunk c in chunks.getlist())
+            {
+                if (!c.isbuilt)
+                    continue;
                 for (int x = 0; x < Con.Csize; x++)
                     for (int z = 0; z < Con.Csize; z++)
                     {
                         int ax = c.basex + x, az = c.basez + z;
-                        if (radius > 0 && p != null && p.distance(ax, az) > radius)
+                        if (radius > 0 && !pl.Exists(p => p.distance(ax, az) <= radius))
                             continue;
                         for (int y = 0; y < Con.Maxy; y++)
                             if (c.abs_blockid(ax, y, az) == bid)
                                 found.Add(new Vector3i(ax, y, az));
                     }
+            }
             return found;
         }
 
@@ -1541,9 +1522,6 @@ namespace balls.server
             }
             c.decorated = true;
             c.decorating = false;
-            lock (active)
-                if (!active.Contains(c))
-                    active.Add(c);
         }
 
         public void create_tree(Vector3i at, Blockid bid, string treetype)
@@ -1687,7 +1665,6 @@ namespace balls.server
             Extra e = new Extra(Blockid.Transporter, null, null, 0, 0, false);
             e.sign_set_text(name);
             chunks.set_block(v, e, false);
-            note_chunk(v.X, v.Z);
         }
 
         #endregion
