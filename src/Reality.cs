@@ -354,6 +354,8 @@ namespace balls
         public static void set_config(string configfile)
         {
             Reality.ini.load(configfile);
+            if (!string.IsNullOrEmpty(Reality.ini.get("hubs")))
+                Reality.hubs = Reality.ini.get("hubs");
         }
 
 
@@ -615,12 +617,15 @@ namespace balls
         {
             Tclient[] array = new Tclient[n];
             Testwindow testwindow = new Testwindow();
+            string host = Reality.ini.get("tclient_host");
+            if (string.IsNullOrEmpty(host))
+                host = "m1.buildhub.example:2000";
             for (int i = 0; i < n; i++)
             {
                 array[i] = new Tclient(i);
-                // Every test client connects to the same fixed hub. Application.Run blocks until
-                // the test window closes.
-                array[i].Start("m1.buildhub.example:2000", "hub");
+                // Every test client connects to the same hub, tclient_host in the config file.
+                // Application.Run blocks until the test window closes.
+                array[i].Start(host, "hub");
             }
             Application.Run(testwindow);
         }

@@ -852,7 +852,8 @@ private bool load_disk() {
    }
    
 	public void send_tohub() {
-		var destination = "m1.hub.example:2000";
+		var destination = Reality.ini.get("hub_host");
+		if (string.IsNullOrEmpty(destination)) destination = "m1.hub.example:2000";
 		world.send_event(new EventBag(EventID.Transport,destination));
 	}
 	

@@ -1,17 +1,41 @@
 using System;
 using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
 
 namespace Mylib
 {
+    /// <summary>
+    /// Bytes read from a socket are added here and taken out again one line at a time. A line ends
+    /// in LF; a CR just before the LF is dropped too. Bytes after the last LF stay until more arrive.
+    /// </summary>
     public class MyBuffer
     {
-        public MyBuffer() { throw new NotImplementedException(); }
-        public void add(byte[] data, int n) { throw new NotImplementedException(); }
-        public byte[] getline() { throw new NotImplementedException(); }
+        List<byte> data;
+
+        public MyBuffer()
+        {
+            data = new List<byte>();
+        }
+
+        public void add(byte[] data, int n)
+        {
+            for (int i = 0; i < n; i++)
+                this.data.Add(data[i]);
+        }
+
+        /// <summary>
+        /// The next whole line without its line end, or null while no whole line is buffered.
+        /// </summary>
+        public byte[] getline()
+        {
+            int at = data.IndexOf((byte)'\n');
+            if (at < 0)
+                return null;
+            int len = at;
+            if (len > 0 && data[len - 1] == (byte)'\r')
+                len--;
+            byte[] line = data.GetRange(0, len).ToArray();
+            data.RemoveRange(0, at + 1);
+            return line;
+        }
     }
 }

@@ -1,15 +1,16 @@
 using System;
-using System.Collections.Generic;
-using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
+using System.Net;
 
 namespace TcpLib
 {
     public static class Tcp
     {
-        public static string get_hostname() { throw new NotImplementedException(); }
+        /// <summary>
+        /// This machine's host name, as servers name themselves in announcements and reports.
+        /// </summary>
+        public static string get_hostname()
+        {
+            return Dns.GetHostName();
+        }
     }
 }
