@@ -119,10 +119,11 @@ namespace TcpLib
             {
                 p.OnDropConnection(state);
             }
-            finally
+            catch (Exception e)
             {
-                state.sock.Close();
+                Loger.log("tcp: OnDropConnection failed {0}", e.Message);
             }
+            state.sock.Close();
         }
     }
 }
