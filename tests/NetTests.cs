@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using balls;
 using balls.server;
 using Mylib;
 using TcpLib;
@@ -189,6 +190,8 @@ public class NetTests
 		Assert.True((DateTime.UtcNow - st).TotalMilliseconds < 1000);
 		peer.Send(Encoding.UTF8.GetBytes(" a line\r\nnext caf\u00e9\n"));
 		Assert.Equal("half a line", wait_line(g));
+		// The second line came in the same read: canread must still offer it.
+		Assert.True(g.canread());
 		Assert.Equal("next caf\u00e9", wait_line(g));
 		peer.Close();
 		Assert.True(wait_for(() => g.canread()));
@@ -210,6 +213,58 @@ public class NetTests
 		Assert.False(g.readline(out line, "test", 0, out wouldblock, out last));
 		Assert.False(wouldblock);
 		g.send("nothing\r\n");
+	}
+
+	static int listen_userservice()
+	{
+		int port = free_port();
+		int was = Reality.port;
+		Reality.set_port(port);
+		try
+		{
+			new Server().listen();
+		}
+		finally
+		{
+			Reality.set_port(was);
+		}
+		return port;
+	}
+
+	[Fact]
+	public void UserServiceWelcomesEachConnection()
+	{
+		int port = listen_userservice();
+		Glink g = new Glink();
+		string ip;
+		Assert.True(g.open("127.0.0.1", port, out ip));
+		Assert.Equal("connected:{\"rest\":{\"version\":\"" + Reality.version + "\",\"slots\":\"24\",\"online\":\"0\"}}", wait_line(g));
+		// A line that is not cmd:data is refused by UserCmd, through the connection's own UserService.
+		g.netprintf("nonsense\r\n");
+		Assert.Equal("Invalid Command", wait_line(g));
+		g.netclose("test");
+	}
+
+	[Fact]
+	public void UserServiceBouncesConnectionsDuringAnUpload()
+	{
+		int port = listen_userservice();
+		Reality.bounce_connections = true;
+		try
+		{
+			Link g = new Link();
+			string ip, line, last;
+			bool wouldblock;
+			Assert.True(g.open("127.0.0.1", port, out ip));
+			Assert.Equal("bounce:uploading", wait_line(g));
+			Assert.False(g.readline(out line, "test", 2000, out wouldblock, out last));
+			Assert.False(wouldblock);
+			g.netclose("test");
+		}
+		finally
+		{
+			Reality.bounce_connections = false;
+		}
 	}
 
 	[Fact]

@@ -19,6 +19,7 @@ namespace Mylib
 
         Socket sock;
         MyBuffer bf = new MyBuffer();
+        byte[] pending;
         bool peerclosed;
         string lastgood = "";
 
@@ -64,6 +65,7 @@ namespace Mylib
                 }
                 sock = s;
                 bf = new MyBuffer();
+                pending = null;
                 peerclosed = false;
                 hostip = ip.ToString();
                 Loger.log("link: connected to {0}:{1}", hostip, port);
@@ -116,7 +118,9 @@ namespace Mylib
         {
             if (sock == null)
                 return false;
-            if (peerclosed)
+            if (pending == null)
+                pending = bf.getline();
+            if (pending != null || peerclosed)
                 return true;
             try
             {
@@ -140,7 +144,8 @@ namespace Mylib
             lastline = lastgood;
             if (sock == null)
                 return false;
-            byte[] got = bf.getline();
+            byte[] got = pending ?? bf.getline();
+            pending = null;
             DateTime start = DateTime.UtcNow;
             while (got == null && !peerclosed)
             {
