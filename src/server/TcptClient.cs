@@ -373,7 +373,7 @@ namespace balls.server
 
             wasopen = false;
 
-            while (isexit == false)
+            while (isexit == false && !JalranoLib.clib.is_exit())
 			{
 				autoevent.WaitOne (50);
 
