@@ -1,15 +1,10 @@
 using System;
-using System.Collections.Generic;
 using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
 
 namespace balls
 {
     public static class MyColors
     {
-        public static Vector4 Black;
+        public static Vector4 Black = new Vector4(0f, 0f, 0f, 1f);
     }
 }

@@ -2,16 +2,30 @@ using System;
 using System.Collections.Generic;
 using OpenTK;
 using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
 
 namespace balls
 {
+    /// <summary>
+    /// Free-standing jointed parts (Bpart) drawn every frame, rebuilt each update through Bparts.
+    /// </summary>
     public class Sprites
     {
-        public Sprites() { throw new NotImplementedException(); }
-        public void onupdate(double elap) { throw new NotImplementedException(); }
-        public void onrender() { throw new NotImplementedException(); }
+        public Bparts parts = new Bparts();
+        bool updated;
+
+        public Sprites()
+        {
+        }
+
+        public void onupdate(double elap)
+        {
+            parts.onupdate(elap);
+            updated = true;
+        }
+
+        public void onrender()
+        {
+            if (updated) parts.onrender();
+        }
     }
 }

@@ -1,15 +1,26 @@
 using System;
-using System.Collections.Generic;
 using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
 
 namespace balls.obj
 {
+    /// <summary>
+    /// An RGBA colour of an .mtl material (Ka, Kd, Ks, Ke lines, alpha from d).
+    /// </summary>
     public class Color
     {
-        public Vector4 tovec4() { throw new NotImplementedException(); }
+        public float r, g, b, a = 1f;
+
+        public Color(float r, float g, float b, float a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public Vector4 tovec4()
+        {
+            return new Vector4(r, g, b, a);
+        }
     }
 }

@@ -1,19 +1,19 @@
 using System;
-using System.Collections.Generic;
 using OpenTK;
-using balls;
-using balls.server;
-using balls.world;
-using balls.obj;
 
 namespace balls.obj
 {
+    /// <summary>
+    /// One newmtl entry of an .mtl file.
+    /// </summary>
     public class Material
     {
-        public Color ambient;
-        public Color baseColor;
-        public Color emission;
-        public Color specular;
-        public float shine;
+        public string name;
+        public Color ambient = new Color(1f, 1f, 1f, 1f);
+        public Color baseColor = new Color(0.6f, 0.6f, 0.6f, 1f);
+        public Color emission = new Color(0f, 0f, 0f, 1f);
+        public Color specular = new Color(0.3f, 0.3f, 0.3f, 1f);
+        public float shine = 110f;
+        public string texture;
     }
 }
