@@ -134,7 +134,8 @@ namespace balls
                 GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Nearest);
                 GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapS, (int)TextureWrapMode.Repeat);
                 GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureWrapT, (int)TextureWrapMode.Repeat);
-                Glib.TexImage2D(bitmap, frame);
+                if (nframes > 1) Glib.TexImage2D(bitmap, frame);
+                else Glib.TexImage2D(bitmap);
                 // The bind went around Glib's cache, so the next cached bind must really bind.
                 GL.BindTexture(TextureTarget.Texture2D, 0);
                 Glib.BindTexture2d(TextureUnit.Texture0, 0);

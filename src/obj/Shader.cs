@@ -93,6 +93,10 @@ namespace balls.obj
             GL.DeleteShader(vs);
             GL.DeleteShader(fs);
             g_shader = prog;
+            // the plain and the array sampler must sit on different units, as Atexture uses them
+            GL.UseProgram(prog);
+            GL.Uniform1(GL.GetUniformLocation(prog, "u_texture"), 0);
+            GL.Uniform1(GL.GetUniformLocation(prog, "u_tarray"), 2);
             Loger.log("shader: {0} compiled as program {1}", name, prog);
             Glib.error_check("shader: compile");
         }
