@@ -208,30 +208,45 @@ namespace balls
         }
 
         /// <summary>
-        /// Clears the light of the column above x,y,z (Chunk.zero_light); grow_light fills it again.
+        /// How far round a changed block the light is cleared and flooded again: FLOODR columns
+        /// each way, from FLOODDOWN below it (light falls by one a step from 15, so a roof can
+        /// leave stale light up to 15 below; Chunk.zero_light goes 32 up). Further off cells keep
+        /// what they had.
+        /// </summary>
+        const int FLOODR = 8;
+        const int FLOODDOWN = 15;
+
+        /// <summary>
+        /// Clears the light round a changed block: each column within FLOODR, from FLOODDOWN below
+        /// the block up to its open sky, which is set to full (Chunk.zero_light). grow_light then
+        /// floods it again.
         /// </summary>
         public void zero_light(int x, int y, int z)
         {
-            var c = reach(x, z, "zero_light");
-            if (c == null)
-                return;
-            c.zero_light(x, y, z);
+            for (var dx = -FLOODR; dx <= FLOODR; dx++) {
+                for (var dz = -FLOODR; dz <= FLOODR; dz++) {
+                    var c = reach(x + dx, z + dz, "zero_light");
+                    if (c == null)
+                        continue;
+                    c.zero_light(x + dx, y - FLOODDOWN, z + dz);
+                }
+            }
         }
         /// <summary>
-        /// Floods light back into the column zero_light cleared (y-1 up to y+33): from the column
-        /// itself, where the open sky starts, and from all of the eight columns around it, whose
-        /// light still stands.
+        /// Floods light back into what zero_light cleared: from the ring of columns round it,
+        /// whose light still stands, and inside it from the open sky and the cells just below.
         /// </summary>
         public void grow_light(int x, int y, int z)
         {
-            for (var dx = -1; dx <= 1; dx++) {
-                for (var dz = -1; dz <= 1; dz++) {
+            var r = FLOODR + 1;
+            for (var dx = -r; dx <= r; dx++) {
+                for (var dz = -r; dz <= r; dz++) {
                     var c = reach(x + dx, z + dz, "grow_light");
                     if (c == null)
                         continue;
-                    var isedge = dx != 0 || dz != 0;
-                    c.flood_fill(x + dx, y - 1, y + 33, z + dz, isedge);
-                    c.flood_fill_fixed(x + dx, y - 1, y + 33, z + dz, isedge);
+                    var isedge = Math.Abs(dx) == r || Math.Abs(dz) == r;
+                    c.flood_fill(x + dx, y - FLOODDOWN - 1, y - FLOODDOWN + 32, z + dz, isedge);
+                    c.flood_fill_fixed(x + dx, y - FLOODDOWN - 1, y - FLOODDOWN + 32, z + dz, isedge);
                 }
             }
         }
@@ -252,11 +267,14 @@ namespace balls
             c.touch_block(x, y, z, why);
         }
         /// <summary>
-        /// Queues a light flood at a world position (each position once); the update thread takes
-        /// them nearest first (Chunk.onupdate_flood).
+        /// Queues a light flood at a world position (each position once); a client's update thread
+        /// takes them nearest the player first (BlockView, Chunk.onupdate_flood). A server runs no
+        /// such thread and keeps only the column sunlight (Chunk.fix_sunlight), so it queues none.
         /// </summary>
         public void add_flood(int x, int y, int z, string reason)
         {
+            if (isserver)
+                return;
             var at = new Vector3i(x, y, z);
             lock (flood_list) {
                 if (!flood_list.Contains(at))

@@ -141,22 +141,55 @@ public class ChunksTests
 		}
 	}
 
-	[Fact]
-	public void ChunkDiskBytesGiveBackTheRuns()
+	// A client's chunks, all air, as nine empty chunks from the server would make them.
+	static Chunks client_chunks()
 	{
 		var chunks = new Chunks();
 		chunks.world = new World();
-		var empty = new ChunkDisk();
-		empty.basex = 32;
-		empty.basez = 16;
-		empty.buffer2 = new byte[Con.Csize * Con.Csize];
-		chunks.apply(empty);
+		for (var x = -1; x <= 1; x++) {
+			for (var z = -1; z <= 1; z++) {
+				var cd = new ChunkDisk();
+				cd.basex = x * Con.Csize;
+				cd.basez = z * Con.Csize;
+				cd.buffer2 = new byte[Con.Csize * Con.Csize];
+				chunks.apply(cd);
+			}
+		}
+		return chunks;
+	}
+
+	[Fact]
+	public void ARoofDarkensWhatIsUnderItOnceItsFloodsRun()
+	{
+		var chunks = client_chunks();
+		Assert.Equal(15, chunks.get_sunlight(2, 99, 2));
+		for (var x = 0; x <= 4; x++)
+			for (var z = 0; z <= 4; z++)
+				chunks.set_block(x, 100, z, Blockid.Rock);
+		Assert.Equal(25, chunks.flood_list.Count);
+		// as the update thread does them (Chunk.onupdate_flood)
+		foreach (var at in chunks.flood_list.ToArray()) {
+			chunks.zero_light(at.X, at.Y, at.Z);
+			chunks.grow_light(at.X, at.Y, at.Z);
+		}
+		// light comes in under the edge, one less a step, and the sky above stays full
+		Assert.Equal(14, chunks.get_sunlight(0, 99, 2));
+		Assert.Equal(12, chunks.get_sunlight(2, 99, 2));
+		Assert.Equal(12, chunks.get_sunlight(2, 90, 2));
+		Assert.Equal(15, chunks.get_sunlight(2, 101, 2));
+		Assert.Equal(15, chunks.get_sunlight(-1, 99, 2));
+	}
+
+	[Fact]
+	public void ChunkDiskBytesGiveBackTheRuns()
+	{
+		var chunks = client_chunks();
 		// ids above 255 take both bytes; runs end at the top of the world
-		chunks.set_block(33, 0, 17, Blockid.Dirt);
-		chunks.set_block(33, 1, 17, (Blockid)300);
-		chunks.set_block(33, 2, 17, (Blockid)300);
-		chunks.set_block(33, 255, 17, Blockid.Rock);
-		var cd = new ChunkDisk(chunks.get_chunk(33, 17, "test"));
+		chunks.set_block(1, 0, 17, Blockid.Dirt);
+		chunks.set_block(1, 1, 17, (Blockid)300);
+		chunks.set_block(1, 2, 17, (Blockid)300);
+		chunks.set_block(1, 255, 17, Blockid.Rock);
+		var cd = new ChunkDisk(chunks.get_chunk(1, 17, "test"));
 		// as a chunk file or a chunk sent to a client is read: json, then the runs from the bytes
 		var back = ChunkDisk.FromString(cd.ToString());
 		back.apply_start();
