@@ -29,19 +29,24 @@ public class ChunksTests
 		return dir;
 	}
 
-	// A server world's chunk store as the program sets it up: the World owns it and the chunk
-	// files go under diskpath.
+	// A world's chunks as a server holds them: the World made for it makes its Chunks, and a
+	// server's chunk files go under diskpath (World's constructor sets both from isserver). The
+	// world is not opened (World.open would start its tick thread and use the global root).
 	static Chunks server_chunks(string dir)
 	{
-		var w = new World();
+		var ws = new WorldSettings();
+		ws.name = "chunkstest";
+		var w = World.world_open_server(ws, "chunkstest", false);
 		w.isserver = true;
-		w.wset = new WorldSettings();
-		var chunks = new Chunks();
-		chunks.world = w;
-		chunks.isserver = true;
-		chunks.diskpath = dir;
-		w.chunks = chunks;
-		return chunks;
+		w.chunks.isserver = true;
+		w.chunks.diskpath = dir;
+		return w.chunks;
+	}
+
+	// A client's copy of a world: it holds only the chunks the server sends.
+	static Chunks open_client()
+	{
+		return World.world_open_server(new WorldSettings(), "", false).chunks;
 	}
 
 	[Fact]
@@ -73,6 +78,7 @@ public class ChunksTests
 			// the changes wait for the clients
 			Assert.Contains(new Vector3i(1001, 121, -300), chunks.changes);
 
+			// World.world_save starts with this
 			chunks.todisk();
 			var again = server_chunks(dir);
 			Assert.Equal(Blockid.Brick, again.get_blockid(3, 120, 4));
@@ -126,8 +132,7 @@ public class ChunksTests
 			c.decorated = true;
 			server.set_block(-20, 100, 40, Blockid.Brick);
 
-			var client = new Chunks();
-			client.world = new World();
+			var client = open_client();
 			Assert.Equal(Blockid.NotLoaded, client.get_blockid(-20, 100, 40));
 			Assert.False(client.chunk_isloaded(-20, 40));
 			// the chunk goes over the wire as ChunkDisk json (usercmd.send_chunk, Client.process_chunk)
@@ -144,8 +149,7 @@ public class ChunksTests
 	// A client's chunks, all air, as nine empty chunks from the server would make them.
 	static Chunks client_chunks()
 	{
-		var chunks = new Chunks();
-		chunks.world = new World();
+		var chunks = open_client();
 		for (var x = -1; x <= 1; x++) {
 			for (var z = -1; z <= 1; z++) {
 				var cd = new ChunkDisk();
