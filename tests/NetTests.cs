@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -265,6 +267,145 @@ public class NetTests
 		{
 			Reality.bounce_connections = false;
 		}
+	}
+
+	static readonly object blocks_loaded = load_blocks();
+
+	// The built-in blocks, which making chunks needs; no block files in the common path given here.
+	static object load_blocks()
+	{
+		string was = Util.getcommon();
+		Util.setcommon(Path.GetTempPath());
+		try
+		{
+			Blockdb.load();
+		}
+		finally
+		{
+			Util.setcommon(was);
+		}
+		return true;
+	}
+
+	static List<string> lines_until(Link g, string last)
+	{
+		List<string> got = new List<string>();
+		string line;
+		do
+		{
+			line = wait_line(g);
+			got.Add(line);
+		} while (!line.StartsWith(last));
+		return got;
+	}
+
+	static List<EventBag> events_in(List<string> lines)
+	{
+		List<EventBag> events = new List<EventBag>();
+		foreach (string l in lines)
+		{
+			ProCmd pc = ProCmd.FromString(l);
+			if (pc.cmd == "eventbag")
+				events.Add(EventBag.FromString(pc.data));
+		}
+		return events;
+	}
+
+	// A UserService server on a ready server world (without its tick thread, as the chunks tests
+	// make one), with alice as the owner; what the test sets is put back after it.
+	static void with_world(Action<int, World> body)
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "nettest" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		string wasroot = Reality.root;
+		string wasurl = Reality.ROOTURL;
+		string wasuser = Reality.uinfo.user;
+		World wasworld = World.world_server;
+		World w = World.world_open_server("nettest", "", false, "", "", 0);
+		w.isserver = true;
+		w.chunks.isserver = true;
+		w.chunks.diskpath = dir;
+		Reality.set_root(dir);
+		// Nothing listens here, so the token check fails at once: a login from 127.0.0.1 is kept.
+		Reality.ROOTURL = "http://127.0.0.1:" + free_port() + "/";
+		Reality.uinfo.user = "alice";
+		World.world_server = w;
+		try
+		{
+			body(listen_userservice(), w);
+		}
+		finally
+		{
+			World.world_server = wasworld;
+			Reality.uinfo.user = wasuser;
+			Reality.ROOTURL = wasurl;
+			Reality.set_root(wasroot);
+		}
+	}
+
+	// The client's side of the handshake: welcome, isready, login, join; the lines join brought.
+	static List<string> join(Glink g, int port, string user)
+	{
+		string ip;
+		Assert.True(g.open("127.0.0.1", port, out ip));
+		Assert.StartsWith("connected:", wait_line(g));
+		g.netprintf("isready:{0}\r\n", new ProMisc());
+		Assert.Equal("isready:{\"rest\":{}}", wait_line(g));
+		g.netprintf("login:{{\"rest\":{{\"user\":\"{0}\",\"token\":\"x\"}}}}\r\n", user);
+		Assert.Equal(EventID.Login_failed, EventBag.FromString(ProCmd.FromString(wait_line(g)).data).id);
+		g.netprintf("join:{{\"rest\":{{\"worldname\":\"*\"}}}}\r\n");
+		return lines_until(g, "stories:");
+	}
+
+	[Fact]
+	public void UserServiceHandshakeJoinsAndCloseRemovesThePlayer()
+	{
+		with_world((port, w) =>
+		{
+			Glink g = new Glink();
+			List<string> got = join(g, port, "bob");
+			List<EventID> ids = events_in(got).ConvertAll(e => e.id);
+			Assert.Contains(EventID.Joining, ids);
+			Assert.Contains(EventID.Access, ids);
+			List<string> cmds = got.ConvertAll(l => ProCmd.FromString(l).cmd);
+			foreach (string c in new[] { "player", "move", "time", "inventory" })
+				Assert.Contains(c, cmds);
+			Assert.Single(w.players_list());
+			g.netprintf("close:x\r\n");
+			string line, last;
+			bool wouldblock;
+			Assert.True(wait_for(() => g.canread() && !g.readline(out line, "test", 0, out wouldblock, out last) && !wouldblock));
+			Assert.True(wait_for(() => w.players_list().Count == 0));
+			g.netclose("test");
+		});
+	}
+
+	[Fact]
+	public void AGuestCannotPlaceButTheOwnersBlockReachesTheGuest()
+	{
+		with_world((port, w) =>
+		{
+			Glink alice = new Glink();
+			Glink bob = new Glink();
+			join(alice, port, "alice");
+			join(bob, port, "bob");
+			Vector3i at = new Vector3i(3, 100, 3);
+			EventBag place = new EventBag(EventID.PlaceBlock, at, Blockid.Stone, new OpenTK.Vector3(1, 0, 0));
+			bob.netprintf("eventbag:{0}\r\n", place);
+			while (!events_in(lines_until(bob, "eventbag:")).Exists(e => e.data == "Block Ignored - no access"))
+				;
+			Assert.Equal(Blockid.Air, w.chunks.get_blockid(at));
+			// A chunk takes blocks once decorated, which the server does when it first sends it.
+			alice.netprintf("request:{0}\r\n", at.tojson());
+			lines_until(alice, "chunk:");
+			alice.netprintf("eventbag:{0}\r\n", place);
+			Blocksend bs = Blocksend.FromString(ProCmd.FromString(lines_until(bob, "block:").Last()).data);
+			Assert.Equal(3, bs.at.X);
+			Assert.Equal(100, bs.at.Y);
+			Assert.Equal((short)Blockid.Stone, bs.bid);
+			alice.netclose("test");
+			bob.netclose("test");
+		});
 	}
 
 	[Fact]
