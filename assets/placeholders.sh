@@ -14,7 +14,13 @@ plain Sand '#d8c98a'; plain SandSm '#d8c98a'; plain SandSm_top '#d8c98a'
 plain Snow '#f4f4f8'; plain SnowSm '#f4f4f8'; plain Clay '#a06a50'; plain Ice '#a8d0f0a0'
 plain Water '#2a5ad0a0'; plain Water2 '#2a5ad0a0'; plain Lava '#e05010'; plain Lava2 '#e05010'
 plain Iron_ore '#b08870'; plain Diamond_ore '#70d0d0'; plain Tree '#6a4a28'; plain Oak_leaves '#2f7a20'
-for f in Small_Flower Daisy Rose Weed Shrub Small_bush; do
+# the lower-case names are what the block texture lists of Dirt and the smooth grass ask for
+plain grasssm '#6b5a2a'; plain grasssm_top '#4c9a2a'; plain lushsm_top '#3f8a22'
+plain Brick '#a04030'; plain Glass '#d0f0ff60'; plain Oak_wood '#6a4a28'; plain Concrete_block '#b0b0b0'
+plain Copper_ore '#b07040'; plain Fluorite '#9060c0'; plain Lime '#d8d8c0'; plain Marble '#e8e8e0'
+# players and creatures
+plain face '#e0b090'; plain skin '#3060a0'
+for f in Small_Flower Daisy Daisy2 Rose Weed Shrub Small_bush Bush White_flower; do
 	convert -size 16x16 xc:none -fill '#3a8a2a' -draw 'rectangle 7,6 8,15' -fill '#e0d040' -draw 'rectangle 5,2 10,6' -strip "PNG32:$B/$f.png"
 done
 
