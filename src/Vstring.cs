@@ -16,7 +16,6 @@ namespace balls
         public Vector3 at;
         public Vector3 right;
         public Vector3 up;
-        public int nquads;
 
         public Vstring(Vthing v, Bfont font, string text, Vector3 at, Vector3 right, Vector3 up, float scale = 1f)
         {
@@ -44,7 +43,6 @@ namespace balls
                     m.bchar = font.get(c);
                     Vshape.quad(Vshape.put(m), p4 + this.up, p3 + this.up, p3, p4, norm, new DayLight(1, 1),
                         new Vector2[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) });
-                    nquads++;
                 }
                 col++;
             }
