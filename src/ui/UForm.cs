@@ -108,6 +108,7 @@ namespace balls.ui
 			if (selected < 0 || selected >= fields.Count || fields[selected].type == InputType.Label)
 				return;
 			this.selected = selected;
+			take_keys();
 			if (!clicked)
 				return;
 			Ufield f = fields[selected];
@@ -166,6 +167,7 @@ namespace balls.ui
 				if (fields[n].type == InputType.Text || fields[n].type == InputType.Bool)
 				{
 					selected = n;
+					take_keys();
 					return;
 				}
 			}
@@ -184,6 +186,17 @@ namespace balls.ui
 					return;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Typed keys reach the form only in text mode, and Ui's typing buffer starts over from
+		/// the selected text field's value, so that backspace takes off its last character.
+		/// </summary>
+		void take_keys()
+		{
+			Ufield f = fields[selected];
+			last_text = f.type == InputType.Text ? f.value : "";
+			View.ui.text_start(last_text);
 		}
 
 		void press(Ufield f)
