@@ -354,6 +354,10 @@ namespace balls
         public static void set_config(string configfile)
         {
             Reality.ini.load(configfile);
+            // The web service address is a setting; the literal ROOTURL stays the default.
+            string rooturl = Reality.ini.get("rooturl");
+            if (!string.IsNullOrEmpty(rooturl))
+                Reality.ROOTURL = rooturl;
         }
 
 
