@@ -432,9 +432,11 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(404 if kind == "missing" else 400, (what + "\n").encode(), "text/plain")
 
     def reply(self, code, body, ctype):
+        # HTTP/1.0 with the end of the body marked by closing the connection: mono hands the
+        # connection back at that end even when the caller never closes the response (the game's
+        # calls do not), where with a Content-Length it keeps it and the third call waits.
         self.send_response(code)
         self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
         self.end_headers()
         self.wfile.write(body)
 
