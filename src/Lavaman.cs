@@ -8,8 +8,17 @@ using balls.obj;
 
 namespace balls
 {
-    public class Lavaman : Creature
+    /// <summary>
+    /// A burning humanoid from the deep (spawned below y 50): it is a fire, so its flames always
+    /// show, and it hunts the nearest player like a lurker.
+    /// </summary>
+    public class Lavaman : Person
     {
-        public Lavaman(float size, Motion m, bool invisible, Bag bag) : base(m, invisible, bag) { throw new NotImplementedException(); }
+        public Lavaman(float size, Motion m, bool invisible, Bag bag)
+            : base(size, m, invisible, bag, Tname.face_lavaman, Tname.lavaman_skin, Tname.lavaman_skin)
+        {
+            isfire = true;
+            if (onfire != null) onfire.invisible = false;
+        }
     }
 }

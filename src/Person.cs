@@ -8,8 +8,117 @@ using balls.obj;
 
 namespace balls
 {
+    /// <summary>
+    /// A walking humanoid: head with a face, a dressed body, two arms and two legs. As "lurker"
+    /// it hunts the nearest player and hits them; as an NPC ("person") it walks to the target its
+    /// behaviour sets and wears the bag's face and skin; as a player's toy it only moves its arms
+    /// and legs. The other humanoid monsters are Persons with their own skin and face.
+    /// </summary>
     public class Person : Creature
     {
-        public Person(float size, Motion m, bool invisible, Bag bag) : base(m, invisible, bag) { throw new NotImplementedException(); }
+        protected Tname face_t = Tname.face;
+        protected Tname skin_t = Tname.skin;
+        protected Tname dress_t = Tname.dress;
+        protected Bpart onfire_part;
+
+        public Person(float size, Motion m, bool invisible, Bag bag)
+            : this(size, m, invisible, bag, Tname.face, Tname.skin, bag.vname == "lurker" ? Tname.lurker_dress : Tname.dress)
+        {
+        }
+
+        protected Person(float size, Motion m, bool invisible, Bag bag, Tname face, Tname skin, Tname dress)
+            : base(m, invisible, bag)
+        {
+            toyname = bag.vname;
+            this.size = size;
+            face_t = face;
+            skin_t = skin;
+            dress_t = dress;
+            iscreature = true;
+            if (invisible) return;
+
+            drawit();
+        }
+
+        protected void drawit()
+        {
+            if (invisible) return;
+            body.clear();
+            body.cleanup();
+            body.add_scale = size;
+            body.light = drawnlight;
+
+            Mtexture face = bag.face != null ? bag.face : Tlist.get(face_t);
+            Mtexture skin = bag.skin != null ? bag.skin : Tlist.get(skin_t);
+            Mtexture dress = bag.skin != null ? bag.skin : Tlist.get(dress_t);
+
+            // body, from the hips to the shoulders
+            Bpart p1 = body.add();
+            p1.offset = new Vector3(-0.3f, 0.75f, -0.15f) * size;
+            p1.add_box(0.6f * size, 0.7f * size, 0.3f * size, dress, drawnlight);
+            bodyonly = p1;
+
+            // head, turning on the neck
+            p1 = body.add();
+            p1.offset = new Vector3(0, 1.7f, 0) * size;
+            p1.add_head(0.25f, 0.3f, 9, drawnlight, face, skin, Matrix4.Identity);
+            head = p1;
+
+            for (int i = 0; i < 2; i++)
+            {
+                float dd = (i == 0) ? 1 : -1;
+
+                // arms hang from the shoulders and swing about the X axis
+                p1 = body.add();
+                p1.offset = new Vector3(dd * 0.38f, 1.4f, 0) * size;
+                p1.axis = new Vector3(1, 0, 0);
+                p1.add_hexagon(0.08f, 0.65f, skin);
+                arms[i] = p1;
+
+                // legs hang from the hips
+                p1 = body.add();
+                p1.offset = new Vector3(dd * 0.15f, 0.75f, 0) * size;
+                p1.axis = new Vector3(1, 0, 0);
+                p1.add_hexagon(0.1f, 0.75f, dress);
+                legs[i] = p1;
+            }
+
+            // what the right hand holds
+            tool = arms[0].add();
+            tool.offset = new Vector3(0, 0.65f, 0) * size;
+            if (holding.blockid != Blockid.Air)
+                tool.add_tool(holding, drawnlight);
+
+            // flames, bubbles or ice, shown by base_motion while burning, in water or frozen
+            onfire_part = body.add();
+            onfire_part.offset = new Vector3(-0.5f, 0.2f, -0.5f) * size;
+            Tname ft = Tname.flames;
+            if (bag.isfrozen) ft = Tname.ice;
+            else if (isinwater) ft = Tname.bubbles;
+            onfire_part.add_flower(size, drawnlight, Tlist.get(ft));
+            onfire_part.invisible = !(bag.isonfire || isfire || isinwater || bag.isfrozen);
+            onfire = onfire_part;
+        }
+
+        public override void domotion(float elap, string whence)
+        {
+            if (bag.isplayer)
+            {
+                // a player moves itself; its toy only animates
+                humanoid_leg_motion(elap);
+                if (!invisible)
+                    player_move_arms(elap);
+                return;
+            }
+            if (bag.isnpc)
+                humanoid_domotion(elap);
+            else
+                toward_player_motion(elap);
+        }
+
+        public override void redraw()
+        {
+            drawit();
+        }
     }
 }

@@ -8,8 +8,32 @@ using balls.obj;
 
 namespace balls
 {
-    public class Shadowman : Creature
+    /// <summary>
+    /// A humanoid of the deep dark: it flickers in and out of sight, darkens the fog and light
+    /// around the local player as it comes near (Toy.do_darker), and hunts like a lurker.
+    /// </summary>
+    public class Shadowman : Person
     {
-        public Shadowman(float size, Motion m, bool invisible, Bag bag) : base(m, invisible, bag) { throw new NotImplementedException(); }
+        public Shadowman(float size, Motion m, bool invisible, Bag bag)
+            : base(size, m, invisible, bag, Tname.face_shadowman, Tname.shadow_skin, Tname.shadow_skin)
+        {
+            isdark = true;
+            isflicker = true;
+        }
+
+        public override void domotion(float elap, string whence)
+        {
+            toward_player_motion(elap);
+            if (invisible)
+                return;
+            do_flicker(elap);
+            do_darker(elap);
+        }
+
+        public override void redraw()
+        {
+            drawit();
+            body.make_invisible(isflickered);
+        }
     }
 }

@@ -8,12 +8,17 @@ using balls.obj;
 
 namespace balls.server
 {
-    public class Game
+    /// <summary>
+    /// A game mode run by a game world (game/Thrones.cs is one): the world starts it with
+    /// onstart, calls second_tick once a second and passes on players joining, dying and
+    /// leaving. Each mode decides all of these itself.
+    /// </summary>
+    public abstract class Game
     {
-        public virtual void second_tick() { throw new NotImplementedException(); }
-        public virtual void onjoin(Player p) { throw new NotImplementedException(); }
-        public virtual void ondisconnect(Player p) { throw new NotImplementedException(); }
-        public virtual void ondead(Player p) { throw new NotImplementedException(); }
-        public virtual void onstart() { throw new NotImplementedException(); }
+        public abstract void second_tick();
+        public abstract void onjoin(Player p);
+        public abstract void ondisconnect(Player p);
+        public abstract void ondead(Player p);
+        public abstract void onstart();
     }
 }
