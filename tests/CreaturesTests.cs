@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.Serialization;
+using balls;
+using balls.server;
+using Xunit;
+
+public class CreaturesTests
+{
+	const string NEEDS_REALITY = "Reality's static fields (read by Chunk and Toy) still throw here: Speak needs the sound branch, WorldList/HostList the web one. Passes with them merged.";
+
+	static Spell drawn(params int[] moves)
+	{
+		// moves are pairs of window-pixel mouse movements, made in steps of 5 pixels
+		var s = new Spell();
+		s.setmouse(true);
+		for (int i = 0; i < moves.Length; i += 2)
+		{
+			int dx = moves[i], dy = moves[i + 1];
+			int n = Math.Max(Math.Abs(dx), Math.Abs(dy)) / 5;
+			for (int k = 0; k < n; k++)
+				s.mousemove(dx / n, dy / n);
+		}
+		s.setmouse(false);
+		return s;
+	}
+
+	// the built-in blocks only (no blocks.txt under an empty common folder)
+	static void load_blocks()
+	{
+		string was = Util.getcommon();
+		Util.setcommon(System.IO.Path.GetTempPath());
+		try
+		{
+			Blockdb.load();
+		}
+		finally
+		{
+			Util.setcommon(was);
+		}
+		Spell.init();
+		Spell.sort();
+	}
+
+	static Player holding(Blockid bid, int n)
+	{
+		var p = new Player();
+		if (bid != Blockid.Air)
+			p.inventory[0] = new Stack(bid, n);
+		return p;
+	}
+
+	[Fact]
+	public void DrawnGestureCastsItsSpellOnlyWithTheIngredients()
+	{
+		load_blocks();
+		string hint;
+
+		// right then up (window y is down) is the wooden sword
+		var sword = drawn(90, 0, 0, -90);
+		Aspell a = sword.spell_find(holding(Blockid.Oak_wood, 2), out hint);
+		Assert.NotNull(a);
+		Assert.Equal("block_Wooden_Sword", a.result, true);
+		Assert.True(a.istool);
+
+		// the same shape without wood: no spell, and the hint names it
+		a = drawn(90, 0, 0, -90).spell_find(holding(Blockid.Air, 0), out hint);
+		Assert.Null(a);
+		Assert.Contains("Wooden_Sword", hint);
+		Assert.Contains("Oak_wood", hint);
+
+		// a shape no spell has
+		a = drawn(-90, 0, -90, 0).spell_find(holding(Blockid.Oak_wood, 2), out hint);
+		Assert.Null(a);
+		Assert.Equal("No spell has that shape", hint);
+	}
+
+	[Fact]
+	public void ShortWobbleDoesNotBreakAStroke()
+	{
+		load_blocks();
+		// right, a 10 pixel slip down, more right, then up: still two strokes
+		var s = drawn(60, 0, 0, 10, 60, 0, 0, -90);
+		string hint;
+		Aspell a = s.spell_find(holding(Blockid.Oak_wood, 2), out hint);
+		Assert.NotNull(a);
+		Assert.Equal("block_Wooden_Sword", a.result, true);
+	}
+
+	// one chunk (0..15 on x and z) with a stone floor at y 10, walked on at y 11
+	static World small_world()
+	{
+		load_blocks();
+		var world = (World)FormatterServices.GetUninitializedObject(typeof(World));
+		world.chunks = new Chunks();
+		world.chunks.world = world;
+		Chunk c = world.chunks.load_chunk(0, 0, "test");
+		c.isbuilt = true;
+		for (int x = 0; x < 16; x++)
+			for (int z = 0; z < 16; z++)
+				c.set_block_raw(x, 10, z, Blockid.Stone);
+		return world;
+	}
+
+	static void wall(World w, int x0, int z0, int x1, int z1)
+	{
+		Chunk c = w.chunks.get_chunk(0, 0, "test");
+		for (int x = x0; x <= x1; x++)
+			for (int z = z0; z <= z1; z++)
+				for (int y = 11; y < 14; y++)
+					c.set_block_raw(x, y, z, Blockid.Stone);
+	}
+
+	[Fact(Skip = NEEDS_REALITY)]
+	public void RouteGoesRoundAWall()
+	{
+		var w = small_world();
+		wall(w, 7, 0, 7, 12);
+		var path = new Route(w, 30).doit(new Vector3i(2, 11, 4), new Vector3i(12, 11, 4));
+		Assert.NotNull(path);
+		var last = new Vector3i(2, 11, 4);
+		foreach (var p in path)
+		{
+			// one block to the side each step, never into the wall
+			Assert.Equal(1, Math.Abs(p.X - last.X) + Math.Abs(p.Z - last.Z));
+			Assert.False(p.X == 7 && p.Z <= 12);
+			last = p;
+		}
+		Assert.Equal(12, last.X);
+		Assert.Equal(4, last.Z);
+		Assert.Equal(11, last.Y);
+		// the way round is 10 across and 2 x 9 along the wall
+		Assert.Equal(28, path.Count);
+		// too far for a shorter limit
+		Assert.Null(new Route(w, 20).doit(new Vector3i(2, 11, 4), new Vector3i(12, 11, 4)));
+	}
+
+	[Fact(Skip = NEEDS_REALITY)]
+	public void RouteClimbsOneBlockButNotTwo()
+	{
+		var w = small_world();
+		Chunk c = w.chunks.get_chunk(0, 0, "test");
+		c.set_block_raw(5, 11, 5, Blockid.Stone);
+		var path = new Route(w, 10).doit(new Vector3i(4, 11, 5), new Vector3i(5, 12, 5));
+		Assert.NotNull(path);
+		Assert.Single(path);
+		c.set_block_raw(6, 11, 5, Blockid.Stone);
+		c.set_block_raw(6, 12, 5, Blockid.Stone);
+		// the top of a two high step is stood on only from the one high step beside it
+		path = new Route(w, 10).doit(new Vector3i(4, 11, 5), new Vector3i(6, 13, 5));
+		Assert.NotNull(path);
+		Assert.Equal(2, path.Count);
+		Assert.Equal(12, path[0].Y);
+		c.set_block_raw(5, 11, 5, Blockid.Air);
+		Assert.Null(new Route(w, 10).doit(new Vector3i(4, 11, 5), new Vector3i(6, 13, 5)));
+	}
+
+	[Fact(Skip = NEEDS_REALITY)]
+	public void RouteReportsNoneToAWalledInTarget()
+	{
+		var w = small_world();
+		wall(w, 9, 2, 13, 2);
+		wall(w, 9, 6, 13, 6);
+		wall(w, 9, 3, 9, 5);
+		wall(w, 13, 3, 13, 5);
+		Assert.Null(new Route(w, 30).doit(new Vector3i(2, 11, 4), new Vector3i(11, 11, 4)));
+	}
+
+	[Fact(Skip = NEEDS_REALITY)]
+	public void EachMonsterNameMakesItsCreature()
+	{
+		// as on the server: an invisible toy made by Bag.visual from the bag's name
+		var world = (World)FormatterServices.GetUninitializedObject(typeof(World));
+		var visual = typeof(Bag).GetMethod("visual", BindingFlags.NonPublic | BindingFlags.Static);
+		var want = new Dictionary<string, Type> {
+			{ "wolf", typeof(Wolf) }, { "person", typeof(Person) }, { "lurker", typeof(Person) },
+			{ "lavaman", typeof(Lavaman) }, { "gateman", typeof(Gateman) }, { "icequeen", typeof(Icequeen) },
+			{ "screamer", typeof(Screamer) }, { "shadowman", typeof(Shadowman) }, { "throwman", typeof(Throwman) },
+		};
+		foreach (var kv in want)
+		{
+			var bag = (Bag)FormatterServices.GetUninitializedObject(typeof(Bag));
+			bag.vname = kv.Key;
+			bag.world = world;
+			var toy = (Toy)visual.Invoke(null, new object[] { kv.Key, 1, new Motion(), true, bag });
+			Assert.IsType(kv.Value, toy);
+			Assert.True(toy.iscreature);
+			Assert.True(bag.ishostile);
+		}
+	}
+}
