@@ -33,7 +33,8 @@ namespace balls
         public override void redraw()
         {
             drawit();
-            body.make_invisible(isflickered);
+            if (isflickered)
+                body.make_invisible(true);
         }
     }
 }

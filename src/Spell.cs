@@ -19,7 +19,8 @@ namespace balls
     public class Spell
     {
         static List<Aspell> spells = new List<Aspell>();
-        static bool need_builtin = false;
+        static bool builtin_wanted = false;
+        static bool builtin_added = false;
 
         // result, ingredients, strokes, type
         static readonly string[,] builtin = {
@@ -77,7 +78,7 @@ namespace balls
         {
             lock (spells)
             {
-                need_builtin = true;
+                builtin_wanted = true;
             }
         }
 
@@ -85,9 +86,9 @@ namespace balls
         {
             lock (spells)
             {
-                if (!need_builtin || Blockdb.blocks[(int)Blockid.Stone] == null)
+                if (!builtin_wanted || builtin_added || Blockdb.blocks[(int)Blockid.Stone] == null)
                     return;
-                need_builtin = false;
+                builtin_added = true;
                 for (int i = 0; i < builtin.GetLength(0); i++)
                     spells.Add(new Aspell(builtin[i, 0], builtin[i, 1], builtin[i, 2], builtin[i, 3]));
                 Loger.log("Spell: {0} built-in spells, {1} in the book", builtin.GetLength(0), spells.Count);

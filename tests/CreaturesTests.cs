@@ -77,6 +77,40 @@ public class CreaturesTests
 	}
 
 	[Fact]
+	public void BlocksFileSpellsGoInTheBook()
+	{
+		string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "creatures_blocks_" + Guid.NewGuid().ToString("N"));
+		System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "base", "blocks"));
+		System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "base", "blocks", "blocks.txt"),
+			"name: Spelltestblock\nclass: block\nspell: 4:long,0:long,4:short\nspell_uses: stone:2\nspell_creates: 4\n\nname: Plaintestblock\n");
+		string was = Util.getcommon();
+		Util.setcommon(dir);
+		try
+		{
+			Blockdb.load();
+		}
+		finally
+		{
+			Util.setcommon(was);
+			System.IO.Directory.Delete(dir, true);
+		}
+		Spell.init();
+		Spell.sort();
+		var list = Spell.spell_list();
+		Aspell a = list.Find(x => x.name() == "Spelltestblock");
+		Assert.NotNull(a);
+		Assert.Equal(4, a.nresult);
+		Assert.Equal("block", a.type);
+		Assert.Equal(Blockid.Stone, a.used[0].blockid);
+		Assert.False(a.visible);
+		Assert.Null(list.Find(x => x.name() == "Plaintestblock"));
+		// the built-in ones are in too, and a quest shows one by name
+		Spell.set_visible("stone_sword");
+		Assert.True(Spell.spell_list().Find(x => x.name().Equals("stone_sword", StringComparison.OrdinalIgnoreCase)).visible);
+		Assert.Equal("tool", list.Find(x => x.name().Equals("wooden_disrupter", StringComparison.OrdinalIgnoreCase)).type);
+	}
+
+	[Fact]
 	public void ShortWobbleDoesNotBreakAStroke()
 	{
 		load_blocks();
