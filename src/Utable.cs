@@ -9,7 +9,7 @@ using balls.obj;
 namespace balls
 {
     /// <summary>
-    /// A page of cuboid rows, each with its thumbnail, and Page Up, Page Down and Close buttons.
+    /// A page of cuboid rows, each with its thumbnail, under Page Up, Page Down and Close buttons.
     /// A click on a row calls back with "selected" and the row's name (its first two columns
     /// joined by "/", as owner/name, or the only column) and closes the table; the buttons call
     /// back with "pageup", "pagedown" and "quit". The caller makes the next page.
@@ -71,6 +71,9 @@ namespace balls
             return System.IO.File.Exists(png) ? png : null;
         }
 
+        /// <summary>
+        /// Draws the table: the buttons along the top, the rows under them.
+        /// </summary>
         public void update(btale.UserInterface gui)
         {
             int rowh = 40;
@@ -79,22 +82,22 @@ namespace balls
             int top = Ui.height - 40;
             Mtexture border = Mtexture.findadd(btale.UserInterface.BORDER);
             int n = rows.Count;
-            gui.icon_add(border, x - 10, top - (n + 1) * rowh - 20, tw + 20, (n + 1) * rowh + 30, null, null).nohover = true;
+            gui.icon_add(border, x - 10, top - (n + 1) * rowh - 10, tw + 20, (n + 1) * rowh + 20, null, null).nohover = true;
+            int by = top - rowh;
+            int bw = tw / 3 - 8;
+            gui.icon_add(border, x, by, bw, rowh - 4, click_button, "pageup").text = "Page Up";
+            gui.icon_add(border, x + tw / 3, by, bw, rowh - 4, click_button, "pagedown").text = "Page Down";
+            gui.icon_add(border, x + 2 * tw / 3, by, bw, rowh - 4, click_button, "quit").text = "Close";
             for (int i = 0; i < n; i++)
             {
                 string[] row = rows[i];
-                int y = top - (i + 1) * rowh;
+                int y = top - (i + 2) * rowh;
                 Icon b = gui.icon_add(border, x, y, tw, rowh - 4, click_row, rowname(row));
                 b.text = rowtext(row);
                 string img = rowimage(row);
                 if (img != null)
                     gui.icon_add(Mtexture.findadd(img), x + tw - 52, y + 1, 48, rowh - 6, click_row, rowname(row)).nohover = true;
             }
-            int by = top - (n + 1) * rowh - 10;
-            int bw = tw / 3 - 8;
-            gui.icon_add(border, x, by, bw, rowh - 4, click_button, "pageup").text = "Page Up";
-            gui.icon_add(border, x + tw / 3, by, bw, rowh - 4, click_button, "pagedown").text = "Page Down";
-            gui.icon_add(border, x + 2 * tw / 3, by, bw, rowh - 4, click_button, "quit").text = "Close";
         }
 
         bool click_row(Icon b, int x, int y, int flags)

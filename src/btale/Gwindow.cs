@@ -105,7 +105,9 @@ namespace btale
             int tw = (int)(longest * charw()) + 2 * buffer;
             if (tw > w)
             {
-                x -= (tw - w) / 2;
+                // a window given a width keeps its middle; one given none grows to the right
+                if (w > 0)
+                    x -= (tw - w) / 2;
                 w = tw;
             }
             if (h <= 0)

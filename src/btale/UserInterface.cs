@@ -32,7 +32,11 @@ namespace btale
         Icon hovered;
         int width = 1040;
         int height = 780;
+        // three layers drawn in turn, so that see-through frames and text blend over what lies
+        // under them: pictures, then frames (border.png), then text
         Vthing vt;
+        Vthing vtb;
+        Vthing vtt;
         volatile bool dirty = true;
         float z;
         static Dictionary<Blockid, Mtexture> blocktex = new Dictionary<Blockid, Mtexture>();
@@ -72,12 +76,18 @@ namespace btale
             // the overlay is drawn over whatever the 3D scene left in the depth buffer
             GL.Clear(ClearBufferMask.DepthBufferBit);
             vt.render();
+            vtb.render();
+            vtt.render();
         }
 
         public void touch_textures()
         {
             if (vt != null)
+            {
                 vt.touch_textures();
+                vtb.touch_textures();
+                vtt.touch_textures();
+            }
         }
 
         /// <summary>
@@ -241,7 +251,7 @@ namespace btale
         /// </summary>
         public void swin_start(int x, int y, float f)
         {
-            swin = new Gwindow(x, y, 0, 0, (int)(f * 0.3f), 0, null);
+            swin = new Gwindow(x, y, 0, 0, (int)(f * 0.3f), 4, Vtexture.findadd(BORDER));
             swin.lineh = f;
             swin_top = y;
         }
@@ -480,10 +490,20 @@ namespace btale
         void build()
         {
             if (vt == null)
+            {
                 vt = new Vthing(true);
+                vtb = new Vthing(true);
+                vtt = new Vthing(true);
+            }
             else
+            {
                 vt.init();
+                vtb.init();
+                vtt.init();
+            }
             z = 0;
+            if (swin != null && swin.lines.Count > 0)
+                swin.draw(this, false);
             List<Icon> order = ordered();
             List<Icon> top = new List<Icon>();
             foreach (Icon i in order)
@@ -493,8 +513,6 @@ namespace btale
                 else
                     draw_icon(i);
             }
-            if (swin != null && swin.lines.Count > 0)
-                swin.draw(this, false);
             if (gwin != null && gwin.lines.Count + gwin.buttons.Count > 0)
                 gwin.draw(this, true);
             if (mwin != null)
@@ -508,6 +526,8 @@ namespace btale
             foreach (Icon i in top)
                 draw_icon(i);
             vt.upload();
+            vtb.upload();
+            vtt.upload();
         }
 
         /// <summary>
@@ -548,7 +568,7 @@ namespace btale
                 if (i.issel)
                     quad(BORDER, x - 4, y - 4, w + 8, h + 8, 4f);
                 if (i.backgnd || i.issel)
-                    quad(BORDER, x, y, w, h, 1f);
+                    quad(BORDER, x + 2, y + 2, w - 4, h - 4, 1f);
                 up();
                 Mtexture t = i.bid == Blockid.Air ? null : block_texture(i.bid);
                 if (t != null)
@@ -559,7 +579,7 @@ namespace btale
                 float light = i == hovered && i.text != null ? 2.5f : 1f;
                 float fill = i.texture.value;
                 // a gauge shows the bottom part of its picture, as full as its value
-                quad(vt.findadd(i.texture), x, y, w, h * fill, light, 0, 1 - fill, 1, 1, i.angle);
+                quad((i.texture.path == BORDER ? vtb : vt).findadd(i.texture), x, y, w, h * fill, light, 0, 1 - fill, 1, 1, i.angle);
             }
             up();
             if (i.text != null)
@@ -569,19 +589,19 @@ namespace btale
             }
             if (i.vnum != null)
             {
-                new Vstring(vt, Reality.bfont, i.vnum.text, new Vector3(i.x + i.vnum.at.X, i.y + i.vnum.at.Y, z), i.vnum.right, i.vnum.up);
+                new Vstring(vtt, Reality.bfont, i.vnum.text, new Vector3(i.x + i.vnum.at.X, i.y + i.vnum.at.Y, z), i.vnum.right, i.vnum.up);
             }
             up();
         }
 
         public void quad(string texture, float x, float y, float w, float h, float light)
         {
-            quad(vt.findadd(Mtexture.findadd(texture)), x, y, w, h, light, 0, 0, 1, 1, 0);
+            quad((texture == BORDER ? vtb : vt).findadd(Mtexture.findadd(texture)), x, y, w, h, light, 0, 0, 1, 1, 0);
         }
 
         public void quad(Vtexture texture, float x, float y, float w, float h, float light)
         {
-            quad(vt.findadd(texture), x, y, w, h, light, 0, 0, 1, 1, 0);
+            quad(texture.fname, x, y, w, h, light);
         }
 
         /// <summary>
@@ -609,7 +629,7 @@ namespace btale
         /// </summary>
         public void text(string s, float x, float y, float ch)
         {
-            new Vstring(vt, Reality.bfont, s, new Vector3(x, y, z), new Vector3(ch * 0.6f, 0, 0), new Vector3(0, ch, 0));
+            new Vstring(vtt, Reality.bfont, s, new Vector3(x, y, z), new Vector3(ch * 0.6f, 0, 0), new Vector3(0, ch, 0));
         }
 
         /// <summary>
