@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using balls;
+using balls.ui;
+using btale;
+using Xunit;
+
+/// <summary>
+/// The 2-D interface without GL: forms of Menus.cs opened through View.ui and typed into as the
+/// window does (Ui.keypress), tables and text pages clicked through UserInterface.
+/// </summary>
+public class UiTests
+{
+	static string tempdir()
+	{
+		string dir = Path.Combine(Path.GetTempPath(), "uitest_" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(dir);
+		return dir;
+	}
+
+	static void type(string keys)
+	{
+		foreach (char c in keys)
+			View.ui.keypress(c);
+	}
+
+	/// <summary>
+	/// Runs a test with the game's folders in a fresh directory, and takes the form down after.
+	/// </summary>
+	static void with_root(Action test)
+	{
+		string oldcommon = Util.getcommon();
+		string oldroot = Reality.root;
+		string dir = tempdir();
+		try
+		{
+			Util.setroot(dir);
+			Reality.set_root(dir);
+			test();
+		}
+		finally
+		{
+			View.ui.close_uform();
+			Reality.intextmode = false;
+			Reality.set_root(oldroot);
+			if (oldcommon != null)
+				Util.setroot(oldcommon);
+		}
+	}
+
+	[Fact]
+	public void FormTakesTypedKeysAndCallsBack()
+	{
+		with_root(() =>
+		{
+			string got = null;
+			Menus.simple_input("Name? ", s => got = s);
+			// the next refresh opens the queued form, and the form takes the keyboard
+			View.ui.open_inventory();
+			Assert.True(Reality.intextmode);
+			type("cat\b\t");
+			Assert.Null(got);
+			type("\r");
+			Assert.Equal("ca", got);
+		});
+	}
+
+	[Fact]
+	public void CreateWorldRefusesAnEmptyName()
+	{
+		with_root(() =>
+		{
+			Reality.load_settings();
+			Reality.load_worlds();
+			while (Reality.scroll_next() != null) { }
+			Menus.start_menu();
+			View.ui.open_inventory();
+			// enter on the start menu presses its first button, "Create Local World"
+			type("\r");
+			// as the next render and refresh do: the old form goes, the create form opens
+			View.ui.close_uform();
+			View.ui.refresh();
+			type("\t\t\r");
+			List<string> lines = new List<string>();
+			for (string s = Reality.scroll_next(); s != null; s = Reality.scroll_next())
+				lines.Add(s);
+			Assert.Contains("World name required!", lines);
+			Assert.Empty(Reality.worlds.list);
+		});
+	}
+
+	[Fact]
+	public void TableRowClickAndPaging()
+	{
+		with_root(() =>
+		{
+			List<string> calls = new List<string>();
+			object info = new PageInfo(0);
+			Utable table = new Utable();
+			table.add("ann", "house", "a small house");
+			table.add("bob", "tower", "a tall tower");
+			table.set_callback((o, action, name) => { Assert.Same(info, o); calls.Add(action + ":" + name); }, info);
+			UserInterface gui = new UserInterface();
+			table.update(gui);
+			Icon down = gui.icons.First(i => i.text == "Page Down");
+			gui.click(down.x + 5, down.y + 5, false, false);
+			Assert.False(table.close_now);
+			Icon row = gui.icons.First(i => i.text != null && i.text.StartsWith("bob"));
+			gui.click(row.x + 5, row.y + 5, false, false);
+			Assert.True(table.close_now);
+			// a closed table takes no more clicks or escapes
+			table.escape();
+			Assert.Equal(new[] { "pagedown:", "selected:bob/tower" }, calls);
+		});
+	}
+
+	[Fact]
+	public void TextPagePagesAndGivesTheClickedLinesTag()
+	{
+		with_root(() =>
+		{
+			UserInterface gui = new UserInterface();
+			gui.text_clear();
+			for (int i = 0; i < 40; i++)
+				gui.text_add("spell " + i, i);
+			gui.gwin.add_icon(0.5f, 0, 0.25f, 0.25f, "blocks/button_pageup.png", gui.gwin.page_up);
+			gui.gwin.add_icon(0.75f, 0, 0.25f, 0.25f, "blocks/button_pagedown.png", gui.gwin.page_down);
+			object picked = null;
+			gui.gwin.text_cb = o => picked = o;
+			Gwindow w = gui.gwin;
+			int n = w.visible();
+			Assert.InRange(n, 2, 39);
+			// the page down button, then the first line shown
+			gui.click(w.x + w.w * 7 / 8, w.y + 5, false, false);
+			Assert.Equal(n, w.page);
+			gui.click(w.x + 20, w.y + w.h - w.buffer - 2, false, false);
+			Assert.Equal(n, picked);
+			gui.click(w.x + w.w * 5 / 8, w.y + 5, false, false);
+			Assert.Equal(0, w.page);
+			gui.click(w.x + w.w * 5 / 8, w.y + 5, false, false);
+			Assert.Equal(0, w.page);
+		});
+	}
+}
