@@ -32,9 +32,9 @@ namespace balls.server
 
         public Chunks chunks;
         public WorldSettings wset;
-        public WorldAcl acl;
-        public Details details;
-        public Stories stories;
+        public WorldAcl acl = new WorldAcl();
+        public Details details = new Details();
+        public Stories stories = new Stories();
         public bool isserver;
         public bool safemode;
         public int realm;
@@ -72,15 +72,19 @@ namespace balls.server
 
         static string[] monsters = { "lurker", "throwman", "lavaman", "icequeen", "screamer", "shadowman", "gateman" };
 
+        /// <summary>
+        /// A bare world; its owner fills in chunks and wset.
+        /// </summary>
+        public World()
+        {
+        }
+
         World(WorldSettings wset, string slot, bool isserver, int realm)
         {
             this.wset = wset;
             this.slot = slot;
             this.isserver = isserver;
             this.realm = realm;
-            acl = new WorldAcl();
-            details = new Details();
-            stories = new Stories();
             chunks = new Chunks();
             chunks.world = this;
             chunks.isserver = isserver;
@@ -503,7 +507,7 @@ namespace balls.server
             DateTime last = DateTime.UtcNow;
             try
             {
-                while (!exit && !View.isexit)
+                while (!exit && !clib.is_exit())
                 {
                     Thread.Sleep(50);
                     DateTime now = DateTime.UtcNow;

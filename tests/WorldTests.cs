@@ -1,0 +1,249 @@
+using System;
+using System.IO;
+using System.Threading;
+using balls;
+using balls.server;
+using balls.world;
+using Newtonsoft.Json.Linq;
+using OpenTK;
+using Xunit;
+
+// Server worlds on a temporary root, as -server -root DIR and the local-world menus use them.
+// World keeps its open worlds in statics, so every test closes them again.
+public class WorldTests
+{
+	static readonly object blocks_loaded = load_blocks();
+
+	static object load_blocks()
+	{
+		var was = Util.getcommon();
+		Util.setcommon(Path.GetTempPath());
+		try {
+			Blockdb.load();
+		} finally {
+			Util.setcommon(was);
+		}
+		return true;
+	}
+
+	// Runs body with the root on a new folder, closing the worlds and removing the folder after.
+	static void on_root(Action<string> body)
+	{
+		var root = Path.Combine(Path.GetTempPath(), "worldtest" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(root);
+		var was = Reality.root;
+		var wascommon = Util.getcommon();
+		// as -root DIR sets them (Reality.set_root, clib_setup)
+		Reality.set_root(root);
+		Util.setroot(root);
+		try {
+			body(root);
+		} finally {
+			World.close_all();
+			Reality.set_root(was);
+			Util.setroot(wascommon);
+			Directory.Delete(root, true);
+		}
+	}
+
+	static WorldSettings settings(string name, bool flat)
+	{
+		var ws = new WorldSettings();
+		ws.name = name;
+		ws.isflat = flat;
+		ws.seed = "42";
+		return ws;
+	}
+
+	// A chunk a player could stand in: loaded and decorated, so it takes block changes.
+	static void ready_chunk(World w, int x, int z)
+	{
+		var c = w.chunks.load_get_chunk(x, z, "test");
+		w.decorate(c);
+	}
+
+	static WorldInfo local(string name)
+	{
+		Reality.load_worlds();
+		return Reality.worlds.findname(name);
+	}
+
+	[Fact]
+	public void ServerWorldKeepsItsBlocksAcrossCloseAndReopen()
+	{
+		on_root(root => {
+			// 2.5: the create menu opens the world with its settings; it is written out at once
+			var w = World.world_open_server(settings("t1", true), "t1", true);
+			Assert.True(World.isready());
+			Assert.Same(w, World.world_server);
+			Assert.Equal(Path.Combine(root, "worlds", "t1"), w.path());
+			var wd = JObject.Parse(File.ReadAllText(Path.Combine(root, "worlds", "t1", "world.dat")));
+			Assert.Equal("true", (string)wd["wset"]["misc"]["isflat"]);
+			Assert.Equal("t1", (string)wd["wset"]["misc"]["name"]);
+
+			ready_chunk(w, 5, 5);
+			w.set_block(new Vector3i(5, 120, 5), Blockid.Brick, 0);
+			w.world_time = 333;
+			World.close_all();
+			Assert.False(World.isready());
+			Assert.True(File.Exists(Path.Combine(root, "worlds", "t1", "0", "0", "0_0.dat")));
+
+			// 1.2/2.6: opened again by name (the slot comes from the name), the block is there
+			var again = World.world_open_server("t1", "", true, "", "", 0);
+			Assert.NotSame(w, again);
+			Assert.Equal(Blockid.Brick, again.chunks.get_blockid(5, 120, 5));
+			Assert.True(again.wset.isflat);
+			Assert.InRange(again.world_time, 333, 340);
+		});
+	}
+
+	[Fact]
+	public void TheServerTickMovesWaterNearAPlayer()
+	{
+		on_root(root => {
+			var w = World.world_open_server(settings("wet", false), "wet", true);
+			var p = w.player_findadd("alice");
+			Assert.Same(p, w.player_findadd("alice"));
+			ready_chunk(w, 5, 5);
+			w.set_block(new Vector3i(5, 150, 5), Blockid.Water, 0);
+			Assert.Equal(Blockid.Air, w.chunks.get_blockid(5, 149, 5));
+			// the world's own tick thread runs the chunk ticks: the water falls into the air below
+			var until = DateTime.UtcNow.AddSeconds(10);
+			while (w.chunks.get_blockid(5, 149, 5) == Blockid.Air && DateTime.UtcNow < until)
+				Thread.Sleep(50);
+			Assert.Equal(Blockid.Water2, w.chunks.get_blockid(5, 149, 5));
+			Assert.True(w.world_time > 0);
+		});
+	}
+
+	[Fact]
+	public void APlayerComesBackWhereTheyLeft()
+	{
+		on_root(root => {
+			var w = World.world_open_server(settings("pf", false), "pf", true);
+			var p = w.player_findadd("bob");
+			p.motion.at = new Vector3(20, 90, 20);
+			p.inventory_add(Blockid.Dirt, 5, null);
+			w.player_remove(p);
+			Assert.Empty(w.players_list());
+			Assert.True(File.Exists(Path.Combine(root, "worlds", "pf", "players", "bob.dat")));
+			World.close_all();
+
+			var again = World.world_open_server("pf", "pf", true, "", "", 0);
+			var q = again.player_findadd("bob");
+			Assert.NotSame(p, q);
+			Assert.Equal(new Vector3(20, 90, 20), q.motion.at);
+			Assert.Equal(5, q.inventory[q.inventory_find(Blockid.Dirt)].n);
+		});
+	}
+
+	[Fact]
+	public void EventsGoToTheirUserAndBlockChangesToAll()
+	{
+		on_root(root => {
+			var w = World.world_open_server(settings("net", false), "net", true);
+			var ua = new UserQue(null);
+			ua.player = w.player_findadd("a");
+			var ub = new UserQue(null);
+			ub.player = w.player_findadd("b");
+			w.add_user(ua);
+			w.add_user(ub);
+			ua.sendque.Clear();
+			ub.sendque.Clear();
+
+			w.send_event(new EventBag(EventID.ScrollText, "just a"), ua.player);
+			Assert.Single(ua.sendque);
+			Assert.Empty(ub.sendque);
+			Assert.Equal("just a", EventBag.FromString(ua.sendque[0].data).data);
+
+			ready_chunk(w, 1, 1);
+			w.set_block(new Vector3i(1, 130, 1), Blockid.Brick, 0);
+			w.send_tousers();
+			foreach (var uq in new[] { ua, ub }) {
+				var last = uq.sendque[uq.sendque.Count - 1];
+				Assert.Equal("block", last.cmd);
+				var bs = Blocksend.FromString(last.data);
+				Assert.Equal((short)Blockid.Brick, bs.bid);
+				Assert.Equal(130, bs.at.Y);
+			}
+			// a second login of a drops the first link
+			w.logoff("a");
+			ub.sendque.Clear();
+			ua.sendque.Clear();
+			w.send_time();
+			Assert.Empty(ua.sendque);
+			Assert.Single(ub.sendque);
+		});
+	}
+
+	[Fact]
+	public void LocalWorldsAreFoundRenamedAndDeleted()
+	{
+		on_root(root => {
+			World.world_open_server(settings("t1", false), "t1", true);
+			World.world_open_server(settings("t2", false), "t2", true);
+			World.close_all();
+			// a server entry is kept in worlds.dat; local worlds come from their folders
+			Reality.load_worlds();
+			Reality.worlds.add("10.1.2.3", "", "10.1.2.3", false, false, "", false);
+			var wi = local("t1");
+			Assert.True(wi.islocal);
+			Assert.Equal("t1", wi.slot);
+			Assert.Same(wi, Reality.worlds.find(wi.uid()));
+			Assert.Equal("10.1.2.3", local("10.1.2.3").ipaddress);
+
+			// 2.9: a name that exists is refused and nothing moves
+			string reason;
+			Assert.False(World.rename("t1", "t2", out reason));
+			Assert.Contains("exists", reason);
+			Assert.True(Directory.Exists(World.pathslot("t1")));
+			Assert.True(World.rename("t1", "t3", out reason));
+			Assert.Null(local("t1"));
+			Assert.Equal("t3", local("t3").slot);
+			Assert.Equal("t3", WorldDisk.load_disk(World.pathslot("t3")).wset.name);
+
+			// 2.10
+			World.delete("t3");
+			Assert.False(Directory.Exists(World.pathslot("t3")));
+			Assert.Null(local("t3"));
+			Assert.NotNull(local("t2"));
+		});
+	}
+
+	[Fact]
+	public void PlayKeepsBackupsThatRestoreTheWorld()
+	{
+		on_root(root => {
+			Action<Blockid> play = bid => {
+				var w = World.world_open_server("b", "b", true, "", "", 0);
+				ready_chunk(w, 2, 2);
+				w.set_block(new Vector3i(2, 140, 2), bid, 0);
+				World.close_all();
+			};
+			Func<Blockid> block = () => {
+				var w = World.world_open_server("b", "b", true, "", "", 0);
+				var bid = w.chunks.get_blockid(2, 140, 2);
+				World.close_all();
+				return bid;
+			};
+			play(Blockid.Brick);
+			var wi = local("b");
+			// 2.6: each play backs up first; .0 is the world as it was the first time
+			World.auto_backup(wi);
+			play(Blockid.Stone);
+			World.auto_backup(wi);
+			play(Blockid.Gold);
+			Assert.Equal(1, Backupinfo.fromjson(File.ReadAllText(Path.Combine(World.backupslot("b.1"), "backup.dat"))).n);
+			Assert.Equal(2, Backupinfo.fromjson(File.ReadAllText(Path.Combine(World.backupslot("b.2"), "backup.dat"))).n);
+
+			// 2.11
+			World.auto_restore(wi, 1);
+			Assert.Equal(Blockid.Stone, block());
+			Assert.False(File.Exists(Path.Combine(World.pathslot("b"), "backup.dat")));
+			World.auto_restore(wi, 2);
+			Assert.Equal(Blockid.Brick, block());
+			World.auto_restore(wi, 0);
+			Assert.Equal(Blockid.Brick, block());
+		});
+	}
+}
