@@ -10,7 +10,7 @@ namespace balls
 {
     /// <summary>
     /// A humanoid whose hit freezes the player (Creature.creature_hit_aperson). After a freeze it
-    /// is Scared and runs off until its safe_till time has passed; Bag.idle then turns it back to
+    /// is Scared and runs straight off towards a far place until its safe_till time has passed; Bag.idle then turns it back to
     /// Fight and it hunts again.
     /// </summary>
     public class Icequeen : Person
@@ -24,9 +24,17 @@ namespace balls
         {
             if (bag.toymode == ToyMode.Scared)
             {
+                bag.tpassed += elap;
+                ttotal += elap;
                 runaway_motion(elap);
                 bag.idle();
-                humanoid_domotion(elap);
+                // straight for the far-off place, as a scared duck does
+                if (bag.target != null)
+                    simple_head_towards(bag.target.vector3());
+                humanoid_leg_motion(elap);
+                simple_motion(elap);
+                if (!invisible)
+                    wave_body_parts(elap);
                 return;
             }
             toward_player_motion(elap);
