@@ -4,6 +4,8 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using balls;
 using balls.server;
+using balls.game;
+using OpenTK;
 using Xunit;
 
 public class CreaturesTests
@@ -199,6 +201,89 @@ public class CreaturesTests
 		wall(w, 9, 3, 9, 5);
 		wall(w, 13, 3, 13, 5);
 		Assert.Null(new Route(w, 30).doit(new Vector3i(2, 11, 4), new Vector3i(11, 11, 4)));
+	}
+
+	// a world as World.world_open_server gives a client, with one chunk of stone floor at y 10
+	static World arena()
+	{
+		load_blocks();
+		var ws = new WorldSettings();
+		ws.name = "arena";
+		var w = World.world_open_server(ws, "arena", false);
+		Chunk c = w.chunks.load_chunk(0, 0, "test");
+		c.isbuilt = true;
+		for (int x = 0; x < 16; x++)
+			for (int z = 0; z < 16; z++)
+				c.set_block_raw(x, 10, z, Blockid.Stone);
+		c.set_block_raw(2, 11, 2, Blockid.Podium);
+		c.set_block_raw(12, 11, 12, Blockid.Podium);
+		c.set_block_raw(7, 11, 7, Blockid.Chest);
+		c.set_block_raw(8, 11, 3, Blockid.Chest);
+		return w;
+	}
+
+	[Fact(Skip = NEEDS_REALITY)]
+	public void ChestsAreEmptiedAndFilledWithArenaThings()
+	{
+		var w = arena();
+		w.chunks.get_eblock(new Vector3i(7, 11, 7)).contents_add(new Stack(Blockid.Stone, 9));
+		Gamelib.do_chests(w);
+		foreach (var at in new[] { new Vector3i(7, 11, 7), new Vector3i(8, 11, 3) })
+		{
+			var l = w.chunks.get_eblock(at).contents_list().FindAll(k => k != null && k.n > 0);
+			Assert.InRange(l.Count, 1, 5);
+			foreach (var k in l)
+			{
+				Assert.NotEqual(Blockid.Stone, k.blockid);
+				if (Blockdb.isitem(k.blockid))
+					Assert.Equal(1, k.n);
+			}
+		}
+	}
+
+	[Fact(Skip = NEEDS_REALITY)]
+	public void ThronesGameGoesFromLobbyToPodiumsToPlay()
+	{
+		var w = arena();
+		var players = new List<Player>();
+		foreach (var name in new[] { "alice", "bob" })
+		{
+			var p = new Player();
+			p.world = w;
+			p.username = name;
+			p.motion.at = new Vector3(6.5f, 11, 6.5f);
+			lock (w.lclplayers)
+				w.lclplayers.Add(p);
+			players.Add(p);
+		}
+		Game g = new Thrones(w);
+		g.onstart();
+		for (int s = 0; s < 13; s++)
+			g.second_tick();
+		// off the lobby onto the podiums, locked there
+		Assert.Equal(2.5f, players[0].motion.at.X);
+		Assert.Equal(12.5f, players[1].motion.at.X);
+		Assert.True(players[0].get_flag(Player.Pflags.locked));
+		for (int s = 0; s < 15; s++)
+			g.second_tick();
+		Assert.False(players[1].get_flag(Player.Pflags.locked));
+		Assert.Equal("ingame", Reality.server_state);
+		Assert.NotEmpty(w.chunks.get_eblock(new Vector3i(7, 11, 7)).contents_list().FindAll(k => k != null && k.n > 0));
+		// one of two dies: the killer takes the points (the score report goes to a closed local port)
+		string url = Reality.ROOTURL;
+		Reality.ROOTURL = "http://127.0.0.1:9/";
+		try
+		{
+			players[1].whokilledme = "alice";
+			players[1].dead = true;
+			g.ondead(players[1]);
+		}
+		finally
+		{
+			Reality.ROOTURL = url;
+			Reality.server_state = "idle";
+		}
+		Assert.Equal(10, players[0].score);
 	}
 
 	[Fact(Skip = NEEDS_REALITY)]
