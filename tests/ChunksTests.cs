@@ -129,7 +129,7 @@ public class ChunksTests
 		try {
 			var server = server_chunks(dir);
 			var c = server.load_chunk(-20, 40, "test");
-			c.decorated = true;
+			server.world.decorate(c);
 			server.set_block(-20, 100, 40, Blockid.Brick);
 
 			var client = open_client();
