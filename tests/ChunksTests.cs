@@ -29,19 +29,24 @@ public class ChunksTests
 		return dir;
 	}
 
-	// A server world's chunk store as the program sets it up: the World owns it and the chunk
-	// files go under diskpath.
+	// A world's chunks as a server holds them: the World made for it makes its Chunks, and a
+	// server's chunk files go under diskpath (World's constructor sets both from isserver). The
+	// world is not opened (World.open would start its tick thread and use the global root).
 	static Chunks server_chunks(string dir)
 	{
-		var w = new World();
+		var ws = new WorldSettings();
+		ws.name = "chunkstest";
+		var w = World.world_open_server(ws, "chunkstest", false);
 		w.isserver = true;
-		w.wset = new WorldSettings();
-		var chunks = new Chunks();
-		chunks.world = w;
-		chunks.isserver = true;
-		chunks.diskpath = dir;
-		w.chunks = chunks;
-		return chunks;
+		w.chunks.isserver = true;
+		w.chunks.diskpath = dir;
+		return w.chunks;
+	}
+
+	// A client's copy of a world: it holds only the chunks the server sends.
+	static Chunks open_client()
+	{
+		return World.world_open_server(new WorldSettings(), "", false).chunks;
 	}
 
 	[Fact]
@@ -73,6 +78,7 @@ public class ChunksTests
 			// the changes wait for the clients
 			Assert.Contains(new Vector3i(1001, 121, -300), chunks.changes);
 
+			// World.world_save starts with this
 			chunks.todisk();
 			var again = server_chunks(dir);
 			Assert.Equal(Blockid.Brick, again.get_blockid(3, 120, 4));
@@ -123,11 +129,10 @@ public class ChunksTests
 		try {
 			var server = server_chunks(dir);
 			var c = server.load_chunk(-20, 40, "test");
-			c.decorated = true;
+			server.world.decorate(c);
 			server.set_block(-20, 100, 40, Blockid.Brick);
 
-			var client = new Chunks();
-			client.world = new World();
+			var client = open_client();
 			Assert.Equal(Blockid.NotLoaded, client.get_blockid(-20, 100, 40));
 			Assert.False(client.chunk_isloaded(-20, 40));
 			// the chunk goes over the wire as ChunkDisk json (usercmd.send_chunk, Client.process_chunk)
@@ -141,22 +146,54 @@ public class ChunksTests
 		}
 	}
 
+	// A client's chunks, all air, as nine empty chunks from the server would make them.
+	static Chunks client_chunks()
+	{
+		var chunks = open_client();
+		for (var x = -1; x <= 1; x++) {
+			for (var z = -1; z <= 1; z++) {
+				var cd = new ChunkDisk();
+				cd.basex = x * Con.Csize;
+				cd.basez = z * Con.Csize;
+				cd.buffer2 = new byte[Con.Csize * Con.Csize];
+				chunks.apply(cd);
+			}
+		}
+		return chunks;
+	}
+
+	[Fact]
+	public void ARoofDarkensWhatIsUnderItOnceItsFloodsRun()
+	{
+		var chunks = client_chunks();
+		Assert.Equal(15, chunks.get_sunlight(2, 99, 2));
+		for (var x = 0; x <= 4; x++)
+			for (var z = 0; z <= 4; z++)
+				chunks.set_block(x, 100, z, Blockid.Rock);
+		Assert.Equal(25, chunks.flood_list.Count);
+		// as the update thread does them (Chunk.onupdate_flood)
+		foreach (var at in chunks.flood_list.ToArray()) {
+			chunks.zero_light(at.X, at.Y, at.Z);
+			chunks.grow_light(at.X, at.Y, at.Z);
+		}
+		// light comes in under the edge, one less a step, and the sky above stays full
+		Assert.Equal(14, chunks.get_sunlight(0, 99, 2));
+		Assert.Equal(12, chunks.get_sunlight(2, 99, 2));
+		Assert.Equal(12, chunks.get_sunlight(2, 90, 2));
+		Assert.Equal(15, chunks.get_sunlight(2, 101, 2));
+		Assert.Equal(15, chunks.get_sunlight(-1, 99, 2));
+	}
+
 	[Fact]
 	public void ChunkDiskBytesGiveBackTheRuns()
 	{
-		var chunks = new Chunks();
-		chunks.world = new World();
-		var empty = new ChunkDisk();
-		empty.basex = 32;
-		empty.basez = 16;
-		empty.buffer2 = new byte[Con.Csize * Con.Csize];
-		chunks.apply(empty);
+		var chunks = client_chunks();
 		// ids above 255 take both bytes; runs end at the top of the world
-		chunks.set_block(33, 0, 17, Blockid.Dirt);
-		chunks.set_block(33, 1, 17, (Blockid)300);
-		chunks.set_block(33, 2, 17, (Blockid)300);
-		chunks.set_block(33, 255, 17, Blockid.Rock);
-		var cd = new ChunkDisk(chunks.get_chunk(33, 17, "test"));
+		chunks.set_block(1, 0, 17, Blockid.Dirt);
+		chunks.set_block(1, 1, 17, (Blockid)300);
+		chunks.set_block(1, 2, 17, (Blockid)300);
+		chunks.set_block(1, 255, 17, Blockid.Rock);
+		var cd = new ChunkDisk(chunks.get_chunk(1, 17, "test"));
 		// as a chunk file or a chunk sent to a client is read: json, then the runs from the bytes
 		var back = ChunkDisk.FromString(cd.ToString());
 		back.apply_start();
