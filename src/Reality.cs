@@ -356,6 +356,10 @@ namespace balls
             Reality.ini.load(configfile);
             if (!string.IsNullOrEmpty(Reality.ini.get("hubs")))
                 Reality.hubs = Reality.ini.get("hubs");
+            // The web service address is a setting; the literal ROOTURL stays the default.
+            string rooturl = Reality.ini.get("rooturl");
+            if (!string.IsNullOrEmpty(rooturl))
+                Reality.ROOTURL = rooturl;
         }
 
 
