@@ -13,8 +13,8 @@ namespace btale
     /// The 2-D overlay (Ui's gui): icons, the side menu (mwin), the text page (gwin), the hover
     /// popup (gpop), the chat scroll and the open form. Ui rebuilds it on every refresh through
     /// icon_add and the *_start/add/upload calls, which only record what to show; render() makes
-    /// the geometry on the render thread when something changed, into one 2-D Vthing (y up, 0 at
-    /// the bottom), each thing a little nearer than the one before so later ones cover earlier ones.
+    /// the geometry on the render thread when something changed, into 2-D Vthings (y up, 0 at the
+    /// bottom), each thing a little nearer than the one before so later ones cover earlier ones.
     /// </summary>
     public class UserInterface
     {
