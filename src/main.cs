@@ -62,6 +62,13 @@ namespace balls
 			view.exit();
 			}
 
+		// The window's input thread would keep the process alive after the window is gone.
+		public override void Dispose()
+			{
+			base.Dispose();
+			Environment.Exit(0);
+			}
+
 		// While the cursor is hidden the mouse looks around, and is kept in the window's middle.
 		void mouse_move(object sender, MouseMoveEventArgs e)
 			{
