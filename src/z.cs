@@ -75,7 +75,7 @@ namespace balls
 	/// </summary>
 	public class Gtime : IComparable<Gtime>
 	{
-		static List<Gtime> all;
+		static List<Gtime> all = new List<Gtime>();
 		string name;
 		DateTime begin;
 		public float totms; // ms
