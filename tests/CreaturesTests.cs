@@ -10,8 +10,6 @@ using Xunit;
 
 public class CreaturesTests
 {
-	const string NEEDS_REALITY = "Reality's static fields (read by Chunk and Toy) still throw here: Speak needs the sound branch, WorldList/HostList the web one. Passes with them merged.";
-
 	static Spell drawn(params int[] moves)
 	{
 		// moves are pairs of window-pixel mouse movements, made in steps of 5 pixels
@@ -148,7 +146,7 @@ public class CreaturesTests
 					c.set_block_raw(x, y, z, Blockid.Stone);
 	}
 
-	[Fact(Skip = NEEDS_REALITY)]
+	[Fact]
 	public void RouteGoesRoundAWall()
 	{
 		var w = small_world();
@@ -172,7 +170,7 @@ public class CreaturesTests
 		Assert.Null(new Route(w, 20).doit(new Vector3i(2, 11, 4), new Vector3i(12, 11, 4)));
 	}
 
-	[Fact(Skip = NEEDS_REALITY)]
+	[Fact]
 	public void RouteClimbsOneBlockButNotTwo()
 	{
 		var w = small_world();
@@ -192,7 +190,7 @@ public class CreaturesTests
 		Assert.Null(new Route(w, 10).doit(new Vector3i(4, 11, 5), new Vector3i(6, 13, 5)));
 	}
 
-	[Fact(Skip = NEEDS_REALITY)]
+	[Fact]
 	public void RouteReportsNoneToAWalledInTarget()
 	{
 		var w = small_world();
@@ -222,7 +220,7 @@ public class CreaturesTests
 		return w;
 	}
 
-	[Fact(Skip = NEEDS_REALITY)]
+	[Fact]
 	public void ChestsAreEmptiedAndFilledWithArenaThings()
 	{
 		var w = arena();
@@ -241,7 +239,7 @@ public class CreaturesTests
 		}
 	}
 
-	[Fact(Skip = NEEDS_REALITY)]
+	[Fact]
 	public void ThronesGameGoesFromLobbyToPodiumsToPlay()
 	{
 		var w = arena();
@@ -286,7 +284,7 @@ public class CreaturesTests
 		Assert.Equal(10, players[0].score);
 	}
 
-	[Fact(Skip = NEEDS_REALITY)]
+	[Fact]
 	public void EachMonsterNameMakesItsCreature()
 	{
 		// as on the server: an invisible toy made by Bag.visual from the bag's name
