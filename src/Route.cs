@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using OpenTK;
 using balls;
 using balls.server;
@@ -59,9 +60,30 @@ namespace balls
             return new Vector3i(at.X, at.Y, at.Z);
         }
 
-        static string key(int x, int y, int z)
+        static long key(int x, int y, int z)
         {
-            return x + "," + y + "," + z;
+            return ((long)(x & 0xffffff) << 32) | ((long)(z & 0xffffff) << 8) | (long)(y & 0xff);
+        }
+
+        static void push(SortedDictionary<int, List<Node>> open, Node n)
+        {
+            List<Node> l;
+            if (!open.TryGetValue(n.cost, out l))
+            {
+                l = new List<Node>();
+                open[n.cost] = l;
+            }
+            l.Add(n);
+        }
+
+        static Node pop(SortedDictionary<int, List<Node>> open)
+        {
+            var first = open.First();
+            Node n = first.Value[first.Value.Count - 1];
+            first.Value.RemoveAt(first.Value.Count - 1);
+            if (first.Value.Count == 0)
+                open.Remove(first.Key);
+            return n;
         }
 
         static int guess(Vector3i a, Vector3i b)
@@ -81,22 +103,15 @@ namespace balls
             int[] dx = { 1, -1, 0, 0 };
             int[] dz = { 0, 0, 1, -1 };
 
-            var open = new List<Node>();
-            var seen = new Dictionary<string, int>();
-            open.Add(new Node { at = start, steps = 0, cost = guess(start, end) });
+            // open nodes by steps + guess, the lowest taken first
+            var open = new SortedDictionary<int, List<Node>>();
+            var seen = new Dictionary<long, int>();
+            push(open, new Node { at = start, steps = 0, cost = guess(start, end) });
             seen[key(start.X, start.Y, start.Z)] = 0;
 
             while (open.Count > 0)
             {
-                // take the open node with the lowest steps + guess
-                int best = 0;
-                for (int i = 1; i < open.Count; i++)
-                {
-                    if (open[i].cost < open[best].cost)
-                        best = i;
-                }
-                Node n = open[best];
-                open.RemoveAt(best);
+                Node n = pop(open);
 
                 if (isend(n.at, end))
                 {
@@ -129,14 +144,14 @@ namespace balls
                         }
                         if (!clear)
                             break;
-                        string k = key(x, y, z);
+                        long k = key(x, y, z);
                         int steps = n.steps + 1;
                         int was;
                         if (seen.TryGetValue(k, out was) && was <= steps)
                             break;
                         seen[k] = steps;
                         var next = new Vector3i(x, y, z);
-                        open.Add(new Node { at = next, from = n, steps = steps, cost = steps + guess(next, end) });
+                        push(open, new Node { at = next, from = n, steps = steps, cost = steps + guess(next, end) });
                         break;
                     }
                 }
