@@ -19,7 +19,6 @@ namespace balls
         protected Tname face_t = Tname.face;
         protected Tname skin_t = Tname.skin;
         protected Tname dress_t = Tname.dress;
-        protected Bpart onfire_part;
 
         public Person(float size, Motion m, bool invisible, Bag bag)
             : this(size, m, invisible, bag, Tname.face, Tname.skin, bag.vname == "lurker" ? Tname.lurker_dress : Tname.dress)
@@ -90,14 +89,13 @@ namespace balls
                 tool.add_tool(holding, drawnlight);
 
             // flames, bubbles or ice, shown by base_motion while burning, in water or frozen
-            onfire_part = body.add();
-            onfire_part.offset = new Vector3(-0.5f, 0.2f, -0.5f) * size;
+            onfire = body.add();
+            onfire.offset = new Vector3(-0.5f, 0.2f, -0.5f) * size;
             Tname ft = Tname.flames;
             if (bag.isfrozen) ft = Tname.ice;
             else if (isinwater) ft = Tname.bubbles;
-            onfire_part.add_flower(size, drawnlight, Tlist.get(ft));
-            onfire_part.invisible = !(bag.isonfire || isfire || isinwater || bag.isfrozen);
-            onfire = onfire_part;
+            onfire.add_flower(size, drawnlight, Tlist.get(ft));
+            onfire.invisible = !(bag.isonfire || isfire || isinwater || bag.isfrozen);
         }
 
         public override void domotion(float elap, string whence)
