@@ -9,24 +9,26 @@ public class ChunksTests
 {
 	static readonly object blocks_loaded = load_blocks();
 
-	// The built-in blocks; there are no block files in the common path given here.
-	static object load_blocks()
-	{
-		var was = Util.getcommon();
-		Util.setcommon(Path.GetTempPath());
-		try {
-			Blockdb.load();
-		} finally {
-			Util.setcommon(was);
-		}
-		return true;
-	}
-
 	static string tempdir()
 	{
 		var dir = Path.Combine(Path.GetTempPath(), "chunkstest" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
 		return dir;
+	}
+
+	// The built-in blocks: the common path given here is empty, so no block files are read.
+	static object load_blocks()
+	{
+		var was = Util.getcommon();
+		var dir = tempdir();
+		Util.setcommon(dir);
+		try {
+			Blockdb.load();
+		} finally {
+			Util.setcommon(was);
+			Directory.Delete(dir, true);
+		}
+		return true;
 	}
 
 	// A world's chunks as a server holds them: the World made for it makes its Chunks, and a
