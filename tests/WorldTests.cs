@@ -246,4 +246,29 @@ public class WorldTests
 			Assert.Equal(Blockid.Brick, block());
 		});
 	}
+
+	[Fact]
+	public void ARealmIsAnotherWorldInTheSameSlot()
+	{
+		on_root(root => {
+			var w = World.world_open_server(settings("r", false), "r", true);
+			// 7.16: setrealm moves a player to World.witch(n)
+			var space = World.witch(1);
+			Assert.NotSame(w, space);
+			Assert.Same(space, World.witch(1));
+			Assert.Same(w, World.witch(0));
+			Assert.True(space.inspace());
+			Assert.False(w.inspace());
+			var p = w.player_findadd("c");
+			w.player_remove_realm(p, false);
+			Assert.NotSame(p, space.player_findadd("c"));
+			Assert.Empty(w.players_list());
+			Assert.Equal(1, World.players_total());
+			ready_chunk(space, 3, 3);
+			space.set_block(new Vector3i(3, 90, 3), Blockid.Brick, 0);
+			World.close_all();
+			Assert.True(File.Exists(Path.Combine(root, "worlds", "r", "realm1", "0", "0", "0_0.dat")));
+			Assert.True(File.Exists(Path.Combine(root, "worlds", "r", "players", "c.dat")));
+		});
+	}
 }

@@ -1071,28 +1071,36 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A right click that the client could not handle: a creature item in hand is placed as that
-        /// creature in front of the player.
+        /// A right click the client leaves to the server: the invisibility item hides the player, a
+        /// creature item is placed as that creature in front of them, a projectile is fired.
         /// </summary>
         public void serverclick(Player p)
         {
             Item it = p.current_action();
             if (it == null)
                 return;
-            string name = Blockdb.name(it.blockid).ToLower();
-            Motion m = new Motion();
-            m.at = p.motion.eyepnt() + p.motion.look * 2;
-            try
+            if (it.blockid == Blockid.Invisibility)
             {
-                create_thing_send(m, name, false, false);
-            }
-            catch (Exception e)
-            {
-                log("serverclick: nothing to place for {0} {1}", name, e.Message);
+                p.set_flag(Player.Pflags.invisible, true);
+                send_player(p, true, "invisible");
                 return;
             }
-            p.current_useup(1);
-            send_inventory_touser(p);
+            string name = Blockdb.name(it.blockid);
+            if (Blockdb.isprojectile(it.blockid))
+            {
+                create_floating(p.motion.eyepnt(), p.motion.look * 2, p.motion.look * 14, name, 1, null);
+                return;
+            }
+            if (!Blockdb.iscreature(it.blockid))
+                return;
+            Motion m = new Motion();
+            m.at = p.motion.eyepnt() + p.motion.look * 2;
+            create_thing_send(m, name, false, false);
+            if (!p.iscreative)
+            {
+                p.current_useup(1);
+                send_inventory_touser(p);
+            }
         }
 
         public void story_action(Player p, string data)
@@ -1288,15 +1296,14 @@ namespace balls.server
 
         /// <summary>
         /// A user placed a block: it is set, and the bags and stories waiting for placements hear of it.
+        /// The client reports the used item itself (EventID.Used).
         /// </summary>
         public void place_block(Player p, Vector3i at, Blockid bid, int dir)
         {
             set_block(at, bid, dir);
-            p.current_useup(1);
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
-            send_inventory_touser(p);
         }
 
         public void destroy_block(Vec3 at, Blockid bid, Player p)
@@ -1305,28 +1312,25 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Digs the block out; what it was goes to the player's inventory, or falls as an item when
-        /// no player dug it.
+        /// Digs the block out; what it drops (Blockdb.seed, else the block itself) floats there to
+        /// be picked up. Liquids drop nothing.
         /// </summary>
         public void destroy_block(Vector3i at, Blockid bid, Player p)
         {
             Blockid was = chunks.get_blockid(at);
-            if (was == Blockid.Air)
+            if (was == Blockid.Air || was == Blockid.NotLoaded)
                 return;
             set_block(at, Blockid.Air, 0);
-            string name = "block_" + Blockdb.name(Blockdb.unsmooth(was));
-            if (p != null)
+            if (Blockdb.iswater(was) || Blockdb.islava(was))
+                return;
+            int n;
+            Blockid drop = Blockdb.seed(was, out n);
+            if (drop == Blockid.Air)
             {
-                if (p.inventory_add(Blockdb.unsmooth(was), 1, null))
-                    send_inventory_touser(p);
+                drop = Blockdb.unsmooth(was);
+                n = 1;
             }
-            else if (Blockdb.isitem(Blockdb.unsmooth(was)))
-            {
-                Motion m = new Motion();
-                m.at = at.tovec3() + new Vector3(0.5f, 0.5f, 0.5f);
-                create_thing_send(m, name, false, false);
-            }
-            send_sound(at.tovec3(), Blockdb.place_sound(was));
+            create_floating(at.tovec3() + new Vector3(0.5f, 0.5f, 0.5f), new Vector3(0, 0, 0), new Vector3(0, 1, 0), "block_" + Blockdb.name(drop), n, null);
         }
 
         /// <summary>
