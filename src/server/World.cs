@@ -8,7 +8,6 @@ using JalranoLib;
 using balls;
 using balls.server;
 using balls.world;
-using balls.obj;
 
 namespace balls.server
 {
@@ -109,11 +108,7 @@ namespace balls.server
             WorldSettings ws = new WorldSettings();
             ws.name = name;
             if (!isserver)
-            {
-                World w = new World(ws, slot, false, realm);
-                w.ready = true;
-                return w;
-            }
+                return new World(ws, slot, false, realm);
             return open(ws, slot, realm);
         }
 
@@ -270,7 +265,7 @@ namespace balls.server
         /// </summary>
         public static void auto_backup(WorldInfo wi)
         {
-            string src = pathslot(wi.slot);
+            string src = pathslot(slot_of(wi));
             if (!Directory.Exists(src))
                 return;
             string b0 = backupslot(wi.worldname + ".0");
@@ -287,6 +282,16 @@ namespace balls.server
             }
             backup_copy(src, b1, 1);
             Loger.log("world: backup of {0} written to {1}", wi.worldname, b1);
+        }
+
+        /// <summary>
+        /// A local world's folder; entries made by the menus may leave the slot empty.
+        /// </summary>
+        static string slot_of(WorldInfo wi)
+        {
+            if (wi.slot == null || wi.slot.Length == 0)
+                return wi.worldname;
+            return wi.slot;
         }
 
         static void backup_copy(string src, string dest, int n)
@@ -312,7 +317,7 @@ namespace balls.server
                 Loger.log("world: no backup {0}", src);
                 return;
             }
-            string dest = pathslot(wi.slot);
+            string dest = pathslot(slot_of(wi));
             if (Directory.Exists(dest))
                 Directory.Delete(dest, true);
             Util.CopyDirectory(src, dest);
@@ -466,14 +471,13 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Sunlight strength, 1 at noon down to 0.1 at night.
+        /// Sunlight strength: 1 at noon, 0.55 at dawn and dusk, 0.1 at midnight.
         /// </summary>
         public float light_level()
         {
             if (inspace())
                 return 1;
-            float s = (float)Math.Sin(timeofday() * Math.PI * 2);
-            return Math.Max(0.1f, s);
+            return 0.55f + 0.45f * (float)Math.Sin(timeofday() * Math.PI * 2);
         }
 
         public void set_time(double t)
@@ -528,6 +532,7 @@ namespace balls.server
         float tick_1000;
         float tick_log;
         float tick_bags;
+        int recent_seconds;
 
         public void onupdateframe(double elap)
         {
@@ -640,8 +645,11 @@ namespace balls.server
             fishbot_total = ft;
             duckbot_total = dt;
             blackholes = holes;
-            if (time_secondsi() % 60 == 0)
+            if (++recent_seconds >= 60)
+            {
+                recent_seconds = 0;
                 monster_recent = 0;
+            }
             foreach (Player p in players_list())
             {
                 p.player_tick();
@@ -783,7 +791,6 @@ namespace balls.server
                 b.isnpc = true;
                 b.life_left = 0;
                 b.expires = 0;
-                b.uid = npcname ?? b.uid;
                 b.npcname = npcname ?? "";
             }
             bag_insert(b, true);
@@ -958,7 +965,6 @@ namespace balls.server
                         return q;
             }
             Player p = new Player(this, user);
-            p.realm = realm;
             lock (lclplayers)
                 lclplayers.Add(p);
             log("player {0} added at {1}", user, p.motion.at);
@@ -1128,13 +1134,22 @@ namespace balls.server
         {
             Vector3 a = at.vector3();
             Vector3 d = dir.vector3();
+            bool hit = false;
             foreach (Bag b in bags_list())
                 if ((b.motion.at - a).Length < 2.5f)
+                {
                     b.hit(0.25f, d, Hit.sword, p);
+                    hit = true;
+                }
             foreach (Player o in players_list())
                 if (o != p && (o.motion.at - a).Length < 2.5f)
+                {
                     o.hit(0.25f, d, Hit.sword, p);
-            send_event(new EventBag(EventID.Swing, p.uid));
+                    hit = true;
+                }
+            // a hit sends the swing itself (Bag.hit)
+            if (!hit)
+                send_event(new EventBag(EventID.Swing, p.uid));
         }
 
         /// <summary>
