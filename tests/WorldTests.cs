@@ -33,6 +33,8 @@ public class WorldTests
 		Directory.CreateDirectory(root);
 		var was = Reality.root;
 		var wascommon = Util.getcommon();
+		var wasworlds = Reality.worlds;
+		var wassettings = Reality.gsettings;
 		// as -root DIR sets them (Reality.set_root, clib_setup)
 		Reality.set_root(root);
 		Util.setroot(root);
@@ -42,6 +44,8 @@ public class WorldTests
 			World.close_all();
 			Reality.set_root(was);
 			Util.setroot(wascommon);
+			Reality.worlds = wasworlds;
+			Reality.gsettings = wassettings;
 			Directory.Delete(root, true);
 		}
 	}
@@ -269,6 +273,19 @@ public class WorldTests
 			World.close_all();
 			Assert.True(File.Exists(Path.Combine(root, "worlds", "r", "realm1", "0", "0", "0_0.dat")));
 			Assert.True(File.Exists(Path.Combine(root, "worlds", "r", "players", "c.dat")));
+		});
+	}
+
+	[Fact]
+	public void SettingsComeBackAndUnsetOnesAreNull()
+	{
+		on_root(root => {
+			// the start menu offers "Resume" only when lastworld was ever set
+			Reality.load_settings();
+			Assert.Null(Reality.settings_get("lastworld"));
+			Reality.settings_set("lastworld", "t1");
+			Reality.load_settings();
+			Assert.Equal("t1", Reality.settings_get("lastworld"));
 		});
 	}
 }

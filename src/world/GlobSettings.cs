@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
@@ -16,22 +15,9 @@ namespace balls.world
 
         public static GlobSettings load(string fname)
         {
-            GlobSettings g = null;
+            GlobSettings g = new GlobSettings();
             if (File.Exists(fname))
-            {
-                try
-                {
-                    g = JsonConvert.DeserializeObject<GlobSettings>(File.ReadAllText(fname));
-                }
-                catch (Exception e)
-                {
-                    Loger.log("settings: cannot read {0} {1}", fname, e.Message);
-                }
-            }
-            if (g == null)
-                g = new GlobSettings();
-            if (g.settings == null)
-                g.settings = new Dictionary<string, string>();
+                g = JsonConvert.DeserializeObject<GlobSettings>(File.ReadAllText(fname));
             g.fname = fname;
             return g;
         }

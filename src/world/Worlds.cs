@@ -7,9 +7,10 @@ using balls.server;
 namespace balls.world
 {
     /// <summary>
-    /// The client's list of worlds (worlds.dat). Servers, LAN servers and shared worlds are kept in
-    /// the file; local worlds are not stored there but found again by scan() from the world
-    /// folders, so a deleted or renamed folder drops out of the list on the next load.
+    /// The client's list of worlds (worlds.dat). Added servers and saved shared worlds are kept in
+    /// the file. Local worlds are not stored there but found again by scan() from the world
+    /// folders, so a deleted or renamed folder drops out of the list on the next load; LAN servers
+    /// are found again by their broadcasts.
     /// </summary>
     public class Worlds
     {
@@ -19,23 +20,9 @@ namespace balls.world
 
         public static Worlds load(string fname)
         {
-            Worlds w = null;
+            Worlds w = new Worlds();
             if (File.Exists(fname))
-            {
-                try
-                {
-                    w = JsonConvert.DeserializeObject<Worlds>(File.ReadAllText(fname));
-                }
-                catch (Exception e)
-                {
-                    Loger.log("worlds: cannot read {0} {1}", fname, e.Message);
-                }
-            }
-            if (w == null)
-                w = new Worlds();
-            if (w.list == null)
-                w.list = new List<WorldInfo>();
-            w.list.RemoveAll(x => x.islocal);
+                w = JsonConvert.DeserializeObject<Worlds>(File.ReadAllText(fname));
             w.fname = fname;
             return w;
         }
@@ -46,7 +33,7 @@ namespace balls.world
                 return;
             Worlds keep = new Worlds();
             lock (list)
-                keep.list = list.FindAll(x => !x.islocal);
+                keep.list = list.FindAll(x => !x.islocal && !x.islan);
             File.WriteAllText(fname, JsonConvert.SerializeObject(keep));
         }
 
@@ -62,7 +49,7 @@ namespace balls.world
             wi.islan = islan;
             lock (list)
                 list.Add(wi);
-            if (!islocal)
+            if (!islocal && !islan)
                 save();
         }
 
