@@ -8,7 +8,6 @@ using JalranoLib;
 using balls;
 using balls.server;
 using balls.world;
-using balls.obj;
 
 namespace balls.server
 {
@@ -109,11 +108,7 @@ namespace balls.server
             WorldSettings ws = new WorldSettings();
             ws.name = name;
             if (!isserver)
-            {
-                World w = new World(ws, slot, false, realm);
-                w.ready = true;
-                return w;
-            }
+                return new World(ws, slot, false, realm);
             return open(ws, slot, realm);
         }
 
@@ -270,7 +265,7 @@ namespace balls.server
         /// </summary>
         public static void auto_backup(WorldInfo wi)
         {
-            string src = pathslot(wi.slot);
+            string src = pathslot(slot_of(wi));
             if (!Directory.Exists(src))
                 return;
             string b0 = backupslot(wi.worldname + ".0");
@@ -287,6 +282,16 @@ namespace balls.server
             }
             backup_copy(src, b1, 1);
             Loger.log("world: backup of {0} written to {1}", wi.worldname, b1);
+        }
+
+        /// <summary>
+        /// A local world's folder; entries made by the menus may leave the slot empty.
+        /// </summary>
+        static string slot_of(WorldInfo wi)
+        {
+            if (wi.slot == null || wi.slot.Length == 0)
+                return wi.worldname;
+            return wi.slot;
         }
 
         static void backup_copy(string src, string dest, int n)
@@ -312,7 +317,7 @@ namespace balls.server
                 Loger.log("world: no backup {0}", src);
                 return;
             }
-            string dest = pathslot(wi.slot);
+            string dest = pathslot(slot_of(wi));
             if (Directory.Exists(dest))
                 Directory.Delete(dest, true);
             Util.CopyDirectory(src, dest);
@@ -466,14 +471,13 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Sunlight strength, 1 at noon down to 0.1 at night.
+        /// Sunlight strength: 1 at noon, 0.55 at dawn and dusk, 0.1 at midnight.
         /// </summary>
         public float light_level()
         {
             if (inspace())
                 return 1;
-            float s = (float)Math.Sin(timeofday() * Math.PI * 2);
-            return Math.Max(0.1f, s);
+            return 0.55f + 0.45f * (float)Math.Sin(timeofday() * Math.PI * 2);
         }
 
         public void set_time(double t)
@@ -528,6 +532,7 @@ namespace balls.server
         float tick_1000;
         float tick_log;
         float tick_bags;
+        int recent_seconds;
 
         public void onupdateframe(double elap)
         {
@@ -640,8 +645,11 @@ namespace balls.server
             fishbot_total = ft;
             duckbot_total = dt;
             blackholes = holes;
-            if (time_secondsi() % 60 == 0)
+            if (++recent_seconds >= 60)
+            {
+                recent_seconds = 0;
                 monster_recent = 0;
+            }
             foreach (Player p in players_list())
             {
                 p.player_tick();
@@ -783,7 +791,6 @@ namespace balls.server
                 b.isnpc = true;
                 b.life_left = 0;
                 b.expires = 0;
-                b.uid = npcname ?? b.uid;
                 b.npcname = npcname ?? "";
             }
             bag_insert(b, true);
@@ -958,7 +965,6 @@ namespace balls.server
                         return q;
             }
             Player p = new Player(this, user);
-            p.realm = realm;
             lock (lclplayers)
                 lclplayers.Add(p);
             log("player {0} added at {1}", user, p.motion.at);
@@ -1071,28 +1077,36 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A right click that the client could not handle: a creature item in hand is placed as that
-        /// creature in front of the player.
+        /// A right click the client leaves to the server: the invisibility item hides the player, a
+        /// creature item is placed as that creature in front of them, a projectile is fired.
         /// </summary>
         public void serverclick(Player p)
         {
             Item it = p.current_action();
             if (it == null)
                 return;
-            string name = Blockdb.name(it.blockid).ToLower();
-            Motion m = new Motion();
-            m.at = p.motion.eyepnt() + p.motion.look * 2;
-            try
+            if (it.blockid == Blockid.Invisibility)
             {
-                create_thing_send(m, name, false, false);
-            }
-            catch (Exception e)
-            {
-                log("serverclick: nothing to place for {0} {1}", name, e.Message);
+                p.set_flag(Player.Pflags.invisible, true);
+                send_player(p, true, "invisible");
                 return;
             }
-            p.current_useup(1);
-            send_inventory_touser(p);
+            string name = Blockdb.name(it.blockid);
+            if (Blockdb.isprojectile(it.blockid))
+            {
+                create_floating(p.motion.eyepnt(), p.motion.look * 2, p.motion.look * 14, name, 1, null);
+                return;
+            }
+            if (!Blockdb.iscreature(it.blockid))
+                return;
+            Motion m = new Motion();
+            m.at = p.motion.eyepnt() + p.motion.look * 2;
+            create_thing_send(m, name, false, false);
+            if (!p.iscreative)
+            {
+                p.current_useup(1);
+                send_inventory_touser(p);
+            }
         }
 
         public void story_action(Player p, string data)
@@ -1120,13 +1134,22 @@ namespace balls.server
         {
             Vector3 a = at.vector3();
             Vector3 d = dir.vector3();
+            bool hit = false;
             foreach (Bag b in bags_list())
                 if ((b.motion.at - a).Length < 2.5f)
+                {
                     b.hit(0.25f, d, Hit.sword, p);
+                    hit = true;
+                }
             foreach (Player o in players_list())
                 if (o != p && (o.motion.at - a).Length < 2.5f)
+                {
                     o.hit(0.25f, d, Hit.sword, p);
-            send_event(new EventBag(EventID.Swing, p.uid));
+                    hit = true;
+                }
+            // a hit sends the swing itself (Bag.hit)
+            if (!hit)
+                send_event(new EventBag(EventID.Swing, p.uid));
         }
 
         /// <summary>
@@ -1288,15 +1311,14 @@ namespace balls.server
 
         /// <summary>
         /// A user placed a block: it is set, and the bags and stories waiting for placements hear of it.
+        /// The client reports the used item itself (EventID.Used).
         /// </summary>
         public void place_block(Player p, Vector3i at, Blockid bid, int dir)
         {
             set_block(at, bid, dir);
-            p.current_useup(1);
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
-            send_inventory_touser(p);
         }
 
         public void destroy_block(Vec3 at, Blockid bid, Player p)
@@ -1305,28 +1327,25 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Digs the block out; what it was goes to the player's inventory, or falls as an item when
-        /// no player dug it.
+        /// Digs the block out; what it drops (Blockdb.seed, else the block itself) floats there to
+        /// be picked up. Liquids drop nothing.
         /// </summary>
         public void destroy_block(Vector3i at, Blockid bid, Player p)
         {
             Blockid was = chunks.get_blockid(at);
-            if (was == Blockid.Air)
+            if (was == Blockid.Air || was == Blockid.NotLoaded)
                 return;
             set_block(at, Blockid.Air, 0);
-            string name = "block_" + Blockdb.name(Blockdb.unsmooth(was));
-            if (p != null)
+            if (Blockdb.iswater(was) || Blockdb.islava(was))
+                return;
+            int n;
+            Blockid drop = Blockdb.seed(was, out n);
+            if (drop == Blockid.Air)
             {
-                if (p.inventory_add(Blockdb.unsmooth(was), 1, null))
-                    send_inventory_touser(p);
+                drop = Blockdb.unsmooth(was);
+                n = 1;
             }
-            else if (Blockdb.isitem(Blockdb.unsmooth(was)))
-            {
-                Motion m = new Motion();
-                m.at = at.tovec3() + new Vector3(0.5f, 0.5f, 0.5f);
-                create_thing_send(m, name, false, false);
-            }
-            send_sound(at.tovec3(), Blockdb.place_sound(was));
+            create_floating(at.tovec3() + new Vector3(0.5f, 0.5f, 0.5f), new Vector3(0, 0, 0), new Vector3(0, 1, 0), "block_" + Blockdb.name(drop), n, null);
         }
 
         /// <summary>
