@@ -311,35 +311,34 @@ public class NetTests
 		return events;
 	}
 
-	// A UserService server on a ready server world (without its tick thread, as the chunks tests
-	// make one), with alice as the owner; what the test sets is put back after it.
+	// A UserService server on a server world opened on a new root, with alice as the owner; what
+	// the test sets is put back after it and the world closed.
 	static void with_world(Action<int, World> body)
 	{
 		string dir = Path.Combine(Path.GetTempPath(), "nettest" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
 		string wasroot = Reality.root;
+		string wascommon = Util.getcommon();
 		string wasurl = Reality.ROOTURL;
 		string wasuser = Reality.uinfo.user;
-		World wasworld = World.world_server;
-		World w = World.world_open_server("nettest", "", false, "", "", 0);
-		w.isserver = true;
-		w.chunks.isserver = true;
-		w.chunks.diskpath = dir;
 		Reality.set_root(dir);
+		Util.setroot(dir);
 		// Nothing listens here, so the token check fails at once: a login from 127.0.0.1 is kept.
 		Reality.ROOTURL = "http://127.0.0.1:" + free_port() + "/";
 		Reality.uinfo.user = "alice";
-		World.world_server = w;
 		try
 		{
+			World w = World.world_open_server("nettest", "s0", true, "", "", 0);
 			body(listen_userservice(), w);
 		}
 		finally
 		{
-			World.world_server = wasworld;
+			World.close_all();
 			Reality.uinfo.user = wasuser;
 			Reality.ROOTURL = wasurl;
+			Util.setroot(wascommon);
 			Reality.set_root(wasroot);
+			Directory.Delete(dir, true);
 		}
 	}
 
@@ -405,6 +404,7 @@ public class NetTests
 			Assert.Equal((short)Blockid.Stone, bs.bid);
 			alice.netclose("test");
 			bob.netclose("test");
+			Assert.True(wait_for(() => w.players_list().Count == 0));
 		});
 	}
 
