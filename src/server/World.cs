@@ -1654,14 +1654,17 @@ namespace balls.server
                     continue;
                 Vector3i at = new Vector3i((gx - USEDSZ / 2) * USEDCELL, 0, (gz - USEDSZ / 2) * USEDCELL);
                 at.Y = (int)ground_height(at);
-                random_used(at, true);
+                random_used(at, near);
                 log("random_place for {0} at {1}", name, at);
                 return at;
             }
             return new Vector3i(0, (int)ground_height(new Vector3i(0, 0, 0)), 0);
         }
 
-        public void random_used(Vector3i at, bool used)
+        /// <summary>
+        /// Marks the usedplaces cell holding at, so random_place does not hand it out again.
+        /// </summary>
+        public void random_used(Vector3i at, bool near)
         {
             int gx = at.X / USEDCELL + USEDSZ / 2;
             int gz = at.Z / USEDCELL + USEDSZ / 2;
