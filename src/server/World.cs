@@ -59,7 +59,6 @@ namespace balls.server
         public int monster_total;
 
         string slot;
-        bool ready;
         bool exit;
         Thread thread;
         List<Bag> bags = new List<Bag>();
@@ -166,7 +165,6 @@ namespace balls.server
             thread = new Thread(run);
             thread.IsBackground = true;
             thread.Start();
-            ready = true;
             Loger.log("world: {0} realm {1} is ready", wset.name, realm);
         }
 
@@ -225,10 +223,12 @@ namespace balls.server
             }
         }
 
+        /// <summary>
+        /// world_server is set once the world is loaded (open).
+        /// </summary>
         public static bool isready()
         {
-            World w = world_server;
-            return w != null && w.ready;
+            return world_server != null;
         }
 
         public static int players_total()
