@@ -69,6 +69,11 @@ namespace balls.world
             {
                 Loger.log("MultipartPost: {0} failed {1}", url, ex.Message);
                 result = ex.Message;
+                WebException wex = ex as WebException;
+                if (wex != null && wex.Response != null)
+                {
+                    wex.Response.Close();
+                }
                 return false;
             }
         }
@@ -109,6 +114,11 @@ namespace balls.world
             {
                 Loger.log("get_file: {0} failed {1}", url.Split('?')[0], ex.Message);
                 reason = ex.Message;
+                WebException wex = ex as WebException;
+                if (wex != null && wex.Response != null)
+                {
+                    wex.Response.Close();
+                }
                 if (File.Exists(fname))
                 {
                     File.Delete(fname);

@@ -424,7 +424,7 @@ class Handler(BaseHTTPRequestHandler):
                 r = ("bad", "Bad request %s" % e)
             save()
         if isinstance(r, dict):
-            return self.reply(200, (json.dumps(r) + "\n").encode(), "application/json")
+            return self.reply(200, json.dumps(r).encode(), "application/json")
         kind, what = r
         if kind == "file":
             with open(what, "rb") as f:
@@ -432,9 +432,10 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(404 if kind == "missing" else 400, (what + "\n").encode(), "text/plain")
 
     def reply(self, code, body, ctype):
-        # HTTP/1.0 with the end of the body marked by closing the connection: mono hands the
-        # connection back at that end even when the caller never closes the response (the game's
-        # calls do not), where with a Content-Length it keeps it and the third call waits.
+        # HTTP/1.0, the end of the body marked by closing the connection, and a JSON reply with no
+        # line end: the game reads one line and never closes the response, and mono hands the
+        # connection back only when a read has met the end of the body. With a Content-Length or
+        # a line end, mono keeps each connection and the third call to the service times out.
         self.send_response(code)
         self.send_header("Content-Type", ctype)
         self.end_headers()
