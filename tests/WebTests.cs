@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using balls;
 using balls.server;
 using balls.ui;
@@ -119,14 +122,46 @@ public class WebTests : IClassFixture<WebService>
 		Assert.Equal("ok", reason);
 	}
 
-	[Fact]
-	public void ServerTokenCheckRefusesAMadeUpToken()
+	/// <summary>
+	/// Sends a login with the token to a server-side UserCmd whose peer connects from the given
+	/// address; returns whether it closes the link, and what it sent back.
+	/// </summary>
+	bool server_login(string from, string user, string token, out string reply)
 	{
-		as_user("ben", "pw", () => { });
-		string reason;
-		int score;
-		Assert.False(WebUtil.token_check("ben", "0123456789abcdef", out reason, out score));
-		Assert.Contains("Invalid token", reason);
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		using (var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+		{
+			client.Bind(new IPEndPoint(IPAddress.Parse(from), 0));
+			client.Connect((IPEndPoint)listener.LocalEndpoint);
+			var peer = listener.AcceptSocket();
+			listener.Stop();
+			var us = new UserService();
+			us.chan = new TcpLib.ConnectionState(peer);
+			var uc = new UserCmd(us);
+			var m = new ProMisc();
+			m.rest.Add("user", user);
+			m.rest.Add("token", token);
+			uc.do_cmd(new ProCmd("login", m.ToString()).ToString());
+			var buf = new byte[4096];
+			client.ReceiveTimeout = 5000;
+			reply = Encoding.UTF8.GetString(buf, 0, client.Receive(buf));
+			peer.Close();
+			return uc.closing;
+		}
+	}
+
+	[Fact]
+	public void TheServerClosesOnAMadeUpTokenUnlessThePeerIsLocal()
+	{
+		string token = null;
+		as_user("fay", "pw", () => { token = Reality.login_token; });
+		string reply;
+		Assert.True(server_login("127.0.0.2", "fay", "0123456789abcdef", out reply));
+		Assert.Contains("Invalid token", reply);
+		Assert.False(server_login("127.0.0.1", "fay", "0123456789abcdef", out reply));
+		Assert.False(server_login("127.0.0.2", "fay", token, out reply));
+		Assert.Contains("Account Verified", reply);
 	}
 
 	[Fact]
