@@ -102,7 +102,9 @@ namespace balls
         {
             if (bag.isplayer)
             {
-                // a player moves itself; its toy only animates
+                // the local player's toy walks it; other players are moved by the server
+                if (bag == Reality.me)
+                    player_walk(elap);
                 humanoid_leg_motion(elap);
                 if (!invisible)
                     player_move_arms(elap);
@@ -112,6 +114,30 @@ namespace balls
                 humanoid_domotion(elap);
             else
                 toward_player_motion(elap);
+        }
+
+        // Keys set uspeed: Z forward along the look, X to the right, Y up or down while flying;
+        // 4 units a second, twice that running. Walls stop the player, steps up to 0.4 are climbed.
+        void player_walk(float elap)
+        {
+            Vector3 fwd = new Vector3(motion.look.X, 0, motion.look.Z);
+            if (fwd.LengthSquared > 0)
+                fwd.Normalize();
+            float sp = motion.isrun ? 8 : 4;
+            motion.speed_x = (fwd.X * motion.uspeed.Z - fwd.Z * motion.uspeed.X) * sp;
+            motion.speed_z = (fwd.Z * motion.uspeed.Z + fwd.X * motion.uspeed.X) * sp;
+            motion.do_adjust();
+            if (motion.mode != MMode.Flying)
+                move_gravity(elap);
+            else
+            {
+                float depth;
+                Vector3 up = new Vector3(0, motion.uspeed.Y * sp * elap, 0);
+                motion.speed_y = 0;
+                if (!player_wall_collision(motion.at, up, out depth, 0))
+                    motion.at += up;
+            }
+            move_xz(motion, elap, 0);
         }
 
         public override void redraw()

@@ -62,11 +62,17 @@ namespace balls
 			view.exit();
 			}
 
-		// The window's input thread would keep the process alive after the window is gone.
+		// The window's input thread would keep the process alive after the window is gone:
+		// disposing the toolkit stops it (and disposes this window again, hence the flag).
+		// A crash out of Run is left to Program's catch (Util.crash).
+		bool disposed;
 		public override void Dispose()
 			{
+			if (disposed)
+				return;
+			disposed = true;
 			base.Dispose();
-			Environment.Exit(0);
+			Toolkit.Init().Dispose();
 			}
 
 		// While the cursor is hidden the mouse looks around, and is kept in the window's middle.
