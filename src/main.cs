@@ -78,18 +78,23 @@ namespace balls
 			Toolkit.Init().Dispose();
 			}
 
-		// While the cursor is hidden the mouse looks around, and is kept in the window's middle.
+		// While the cursor is hidden the mouse looks around, and is kept in the window's middle;
+		// the first move after the cursor was shown only brings it back to the middle.
+		bool looking;
 		void mouse_move(object sender, MouseMoveEventArgs e)
 			{
 			if (Reality.showing_mouse)
 				{
+				looking = false;
 				view.mousemove(e.X, e.Y);
 				return;
 				}
 			int cx = Width / 2, cy = Height / 2;
 			if (e.X == cx && e.Y == cy)
 				return;
-			view.mouseshift(e.X - cx, e.Y - cy);
+			if (looking)
+				view.mouseshift(e.X - cx, e.Y - cy);
+			looking = true;
 			if (Focused)
 				{
 				Point p = PointToScreen(new Point(cx, cy));
