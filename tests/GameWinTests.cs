@@ -111,9 +111,12 @@ public class GameWinTests
 	static void walk()
 	{
 		string dir = Environment.CurrentDirectory, cfg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+		string drivers = Environment.GetEnvironmentVariable("ALSOFT_DRIVERS");
 		string home = Path.Combine(Path.GetTempPath(), "gamewintest_" + Guid.NewGuid().ToString("N"));
 		Environment.CurrentDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin", "Debug", "net48");
 		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+		// OpenAL reads its drivers once for the process: the null one, as the sound tests use
+		Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
 		try
 		{
 			Player p;
@@ -128,6 +131,7 @@ public class GameWinTests
 		{
 			Environment.CurrentDirectory = dir;
 			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg);
+			Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", drivers);
 		}
 	}
 
