@@ -59,7 +59,6 @@ namespace balls.server
         public int monster_total;
 
         string slot;
-        bool ready;
         bool exit;
         Thread thread;
         List<Bag> bags = new List<Bag>();
@@ -166,7 +165,6 @@ namespace balls.server
             thread = new Thread(run);
             thread.IsBackground = true;
             thread.Start();
-            ready = true;
             Loger.log("world: {0} realm {1} is ready", wset.name, realm);
         }
 
@@ -225,10 +223,12 @@ namespace balls.server
             }
         }
 
+        /// <summary>
+        /// world_server is set once the world is loaded (open).
+        /// </summary>
         public static bool isready()
         {
-            World w = world_server;
-            return w != null && w.ready;
+            return world_server != null;
         }
 
         public static int players_total()
@@ -1654,14 +1654,17 @@ namespace balls.server
                     continue;
                 Vector3i at = new Vector3i((gx - USEDSZ / 2) * USEDCELL, 0, (gz - USEDSZ / 2) * USEDCELL);
                 at.Y = (int)ground_height(at);
-                random_used(at, true);
+                random_used(at, near);
                 log("random_place for {0} at {1}", name, at);
                 return at;
             }
             return new Vector3i(0, (int)ground_height(new Vector3i(0, 0, 0)), 0);
         }
 
-        public void random_used(Vector3i at, bool used)
+        /// <summary>
+        /// Marks the usedplaces cell holding at, so random_place does not hand it out again.
+        /// </summary>
+        public void random_used(Vector3i at, bool near)
         {
             int gx = at.X / USEDCELL + USEDSZ / 2;
             int gz = at.Z / USEDCELL + USEDSZ / 2;
