@@ -49,7 +49,7 @@ namespace balls.server
 
                 CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
 
-                CloudBlobContainer container = blobClient.GetContainerReference(user);
+                CloudBlobContainer container = blobClient.GetContainerReference(user.ToLower());
                 CloudBlockBlob blob = container.GetBlockBlobReference(slot);
                 // Getting a reference does not contact storage, so a missing blob only shows up as
                 // an exception from DownloadToStream.
@@ -96,7 +96,7 @@ namespace balls.server
 
                 CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
                 // Retrieve a reference to a container.
-                CloudBlobContainer container = blobClient.GetContainerReference(user);
+                CloudBlobContainer container = blobClient.GetContainerReference(user.ToLower());
                 
                 // The upload path creates the user's container on first save; the download path
                 // does not.
