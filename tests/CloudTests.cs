@@ -13,14 +13,14 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>
-/// Starts Azurite's blob service (installed by .ci/run into .azurite/, see README) and the web service
-/// stand-in on free 127.0.0.1 ports, and points StorageConnectionString and rooturl at them as a
-/// -config file does. Without Azurite the fixture throws, so every cloud test fails.
+/// Starts Azurite's blob service (installed by .ci/run into .azurite/, see README) on a free 127.0.0.1
+/// port and writes a -config file whose StorageConnectionString points at it. Without Azurite the
+/// fixture throws, so every cloud test fails.
 /// </summary>
 public class CloudStore : IDisposable
 {
-	public WebService ws;
 	public string dir;
+	public string cfg;
 	Process azurite;
 
 	public CloudStore()
@@ -52,10 +52,8 @@ public class CloudStore : IDisposable
 				Thread.Sleep(100);
 			}
 		}
-		ws = new WebService();
-		string cfg = Path.Combine(dir, "Reality.ini");
+		cfg = Path.Combine(dir, "Reality.ini");
 		File.WriteAllText(cfg, "StorageConnectionString = " + connection(port) + "\n");
-		Reality.ini.load(cfg);
 	}
 
 	public int port;
@@ -68,16 +66,20 @@ public class CloudStore : IDisposable
 
 	public void Dispose()
 	{
-		ws.Dispose();
 		azurite.Kill();
 		azurite.WaitForExit();
 		Directory.Delete(dir, true);
 	}
 }
 
-public class CloudTests : IClassFixture<CloudStore>
+/// <summary>
+/// Each test has a web service stand-in of its own (the stand-in hands a world to any idle server it
+/// knows), with rooturl and StorageConnectionString read from -config files.
+/// </summary>
+public class CloudTests : IClassFixture<CloudStore>, IDisposable
 {
 	CloudStore cs;
+	WebService ws;
 	static int nextport = 2700;
 	static readonly object blocks_loaded = load_blocks();
 
@@ -96,6 +98,13 @@ public class CloudTests : IClassFixture<CloudStore>
 	public CloudTests(CloudStore cs)
 	{
 		this.cs = cs;
+		ws = new WebService();
+		Reality.ini.load(cs.cfg);
+	}
+
+	public void Dispose()
+	{
+		ws.Dispose();
 	}
 
 	/// <summary>
@@ -149,12 +158,12 @@ public class CloudTests : IClassFixture<CloudStore>
 	// The web service as the user's client drives it: login, a new shared world, a server asked for it.
 	string user_world(string user, string name)
 	{
-		var jr = Jresponse.FromString(Menus.url_response(cs.ws.url + "user/check.ashx?user=" + user + "&pass=pw", out string reason));
-		var sr = Menus.url_sresponse(cs.ws.url + "worlds/create.ashx?user=" + user + "&token=" + jr.token + "&name=" + name + "&settings=" + Uri.EscapeDataString(settings(name).tojson()));
+		var jr = Jresponse.FromString(Menus.url_response(ws.url + "user/check.ashx?user=" + user + "&pass=pw", out string reason));
+		var sr = Menus.url_sresponse(ws.url + "worlds/create.ashx?user=" + user + "&token=" + jr.token + "&name=" + name + "&settings=" + Uri.EscapeDataString(settings(name).tojson()));
 		return user + "/" + sr.data;
 	}
 
-	static Sresponse ask_server(WebService ws, string ownerslot)
+	Sresponse ask_server(string ownerslot)
 	{
 		string[] p = ownerslot.Split('/');
 		return Menus.url_sresponse(ws.url + "servers/getidle.ashx?user=" + p[0] + "&pass=pw&worlduser=" + p[0] + "&slot=" + p[1] + "&region=us");
@@ -162,7 +171,7 @@ public class CloudTests : IClassFixture<CloudStore>
 
 	JObject stand_in_world(string ownerslot)
 	{
-		var st = JObject.Parse(File.ReadAllText(Path.Combine(cs.ws.dir, "service", "state.json")));
+		var st = JObject.Parse(File.ReadAllText(Path.Combine(ws.dir, "service", "state.json")));
 		string[] p = ownerslot.Split('/');
 		return (JObject)st["worlds"].First(w => (string)w["owner"] == p[0] && (string)w["slot"] == p[1]);
 	}
@@ -206,7 +215,7 @@ public class CloudTests : IClassFixture<CloudStore>
 		string ownerslot = user_world("frank", "frankworld");
 		as_server(root => {
 			call("report_state");
-			Assert.Equal("assigning", ask_server(cs.ws, ownerslot).info);
+			Assert.Equal("assigning", ask_server(ownerslot).info);
 			call("report_state");
 			Assert.Equal("userloaded", Reality.server_state);
 			Assert.True(Reality.have_users_world);
@@ -224,7 +233,7 @@ public class CloudTests : IClassFixture<CloudStore>
 			Reality.server_state = "idle";
 			Reality.have_users_world = false;
 			call("report_state");
-			ask_server(cs.ws, ownerslot);
+			ask_server(ownerslot);
 			call("report_state");
 			Assert.Equal("userloaded", Reality.server_state);
 			Assert.True(File.Exists(Path.Combine(root, "downloading.zip")));
@@ -238,10 +247,10 @@ public class CloudTests : IClassFixture<CloudStore>
 		string ownerslot = user_world("gina", "lost");
 		string[] p = ownerslot.Split('/');
 		// the service holds data for the world that blob storage does not have
-		Menus.url_sresponse(cs.ws.url + "worlds/status.ashx?owner=gina&slot=" + p[1] + "&status=uploaded&pass=&size=1");
+		Menus.url_sresponse(ws.url + "worlds/status.ashx?owner=gina&slot=" + p[1] + "&status=uploaded&pass=&size=1");
 		as_server(root => {
 			call("report_state");
-			ask_server(cs.ws, ownerslot);
+			ask_server(ownerslot);
 			call("report_state");
 			Assert.Equal("assignfailed", Reality.server_state);
 			Assert.False(Reality.have_users_world);
@@ -256,7 +265,7 @@ public class CloudTests : IClassFixture<CloudStore>
 		string ownerslot = user_world("hank", "second");
 		as_server(root => {
 			call("report_state");
-			ask_server(cs.ws, ownerslot);
+			ask_server(ownerslot);
 			Reality.have_users_world = true;
 			call("report_state");
 			Assert.Equal("alreadyhave", Reality.server_state);
@@ -316,5 +325,87 @@ public class CloudTests : IClassFixture<CloudStore>
 			Assert.False(File.Exists(Path.Combine(root, "ownerslot.dat")));
 			Assert.Equal("restarting", (string)stand_in_world(ownerslot)["status"]);
 		});
+	}
+
+	[Fact]
+	public void a_game_world_is_hosted_without_a_slot_claim_and_never_uploaded()
+	{
+		var game = settings("thrones");
+		game.story = "thrones";
+		var jr = Jresponse.FromString(Menus.url_response(ws.url + "user/check.ashx?user=lena&pass=pw", out string why));
+		string slot = Menus.url_sresponse(ws.url + "worlds/create.ashx?user=lena&token=" + jr.token + "&name=thrones&settings=" + Uri.EscapeDataString(game.tojson())).data;
+		as_server(root => {
+			call("report_state");
+			ask_server("lena/" + slot);
+			call("report_state");
+			Assert.Equal("userloaded", Reality.server_state);
+			Assert.False(File.Exists(Path.Combine(root, "ownerslot.dat")));
+			Cloud.save_ownerslot("lena/" + slot);
+			typeof(Reality).GetMethod("do_upload", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 1 });
+			Assert.False(File.Exists(Path.Combine(root, "uploading.zip")));
+			Assert.False(Azure.get_blob("lena/" + slot, Path.Combine(root, "check.zip"), out string reason));
+		});
+	}
+
+	[Fact]
+	public void a_hub_reports_hub_and_lists_the_loaded_public_worlds()
+	{
+		string ownerslot = user_world("mike", "mikeworld");
+		var oldlist = Reality.hostlist.list.ToList();
+		as_server(root => {
+			call("report_state");
+			ask_server(ownerslot);
+			call("report_state");
+			call("report_state");
+		});
+		as_server(root => {
+			Reality.ishub = true;
+			try {
+				call("find_random");
+				call("report_state");
+			} finally {
+				Reality.ishub = false;
+			}
+			var mine = Reality.hostlist.list.Single(h => h.user == "mike");
+			Assert.Equal(ownerslot, mine.user + "/" + mine.slot);
+			Assert.Equal("world", mine.type);
+			var st = JObject.Parse(File.ReadAllText(Path.Combine(ws.dir, "service", "state.json")));
+			Assert.Equal("hub", (string)st["servers"][TcpLib.Tcp.get_hostname() + ":" + Reality.port]["state"]);
+			Assert.Null(World.world_server);
+		});
+		Reality.hostlist.list.Clear();
+		Reality.hostlist.list.AddRange(oldlist);
+	}
+
+	[Fact]
+	public void spawned_servers_are_cloud_servers_given_the_config_and_end_on_shutdown_txt()
+	{
+		var home = Path.Combine(cs.dir, "farm" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(home);
+		string cfg = Path.Combine(home, "Reality.ini");
+		File.WriteAllText(cfg, "rooturl = " + ws.url + "\nStorageConnectionString = " + CloudStore.connection(cs.port) + "\n");
+		var wascommon = Util.getcommon();
+		int wasport = Reality.port;
+		Util.setroot(home);
+		Reality.port = Interlocked.Increment(ref nextport);
+		string host = TcpLib.Tcp.get_hostname() + ":" + Reality.port;
+		var spawner = new Thread(() => Spawn.spawn_servers(1, cfg));
+		try {
+			spawner.Start();
+			string state = null;
+			for (int i = 0; i < 150 && state == null; i++) {
+				Thread.Sleep(100);
+				string path = Path.Combine(ws.dir, "service", "state.json");
+				if (File.Exists(path))
+					state = (string)JObject.Parse(File.ReadAllText(path))["servers"][host]?["state"];
+			}
+			Assert.Equal("idle", state);
+			Assert.True(File.Exists(Path.Combine(home, Reality.port.ToString(), "server.log")));
+		} finally {
+			File.WriteAllText(Path.Combine(home, "shutdown.txt"), "");
+			Assert.True(spawner.Join(20000));
+			Util.setroot(wascommon);
+			Reality.port = wasport;
+		}
 	}
 }
