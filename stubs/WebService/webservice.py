@@ -8,8 +8,10 @@
 #
 #   python3 stubs/WebService/webservice.py --port 8080 --data /tmp/webservice [--cloud-password X]
 #
-# Then put "rooturl=http://127.0.0.1:8080/" in the config file given to the game with -config.
-# With --port 0 a free port is chosen; the first line printed is "listening on 127.0.0.1:<port>".
+# Then put "rooturl = http://127.0.0.1:8080/" (with the closing "/") in the config file given to
+# the game with -config; cloud servers send that file's cloud_password, which must equal
+# --cloud-password (default empty). With --port 0 a free port is chosen; the first line printed is
+# "listening on 127.0.0.1:<port>".
 import argparse
 import email.parser
 import email.policy
