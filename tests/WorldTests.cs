@@ -288,4 +288,26 @@ public class WorldTests
 			Assert.Equal("t1", Reality.settings_get("lastworld"));
 		});
 	}
+
+	[Fact]
+	public void TheLookFindsTheBlockAndTheCellInFrontOfIt()
+	{
+		on_root(root => {
+			// 3.5/3.6: what the crosshair digs, and where a placed block goes
+			var w = World.world_open_server(settings("look", false), "look", true);
+			ready_chunk(w, 5, 5);
+			w.set_block(new Vector3i(8, 120, 5), Blockid.Brick, 0);
+			var p = w.player_findadd("d");
+			p.motion.at = new Vector3(5.5f, 120.5f - p.motion.eyes, 5.5f);
+			p.motion.look = new Vector3(1, 0, 0);
+			Assert.Equal(new Vector3(8, 120, 5), w.find_block_looking_at2(p, false, 5).p1);
+			Vector3 pos;
+			Assert.Equal(new Vector3(7, 120, 5), w.intersect_block(p, new Vector3(8, 120, 5), new Vector3(1, 1, 1), out pos, 8));
+			Assert.InRange(pos.X, 8, 8.1f);
+			// out of reach, or looking away: nothing
+			Assert.Equal(new Vector3(0, 0, 0), w.find_block_looking_at2(p, false, 2).p1);
+			p.motion.look = new Vector3(-1, 0, 0);
+			Assert.Equal(0, w.intersect_block(p, new Vector3(8, 120, 5), new Vector3(1, 1, 1), out pos, 8).Y);
+		});
+	}
 }
