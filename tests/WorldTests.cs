@@ -310,4 +310,25 @@ public class WorldTests
 			Assert.Equal(0, w.intersect_block(p, new Vector3(8, 120, 5), new Vector3(1, 1, 1), out pos, 8).Y);
 		});
 	}
+
+	[Fact]
+	public void AGrownSaplingBecomesATree()
+	{
+		on_root(root => {
+			// 7.7: the second tick grows plants; a sapling past GROWTREE is replaced by a tree
+			var w = World.world_open_server(settings("tree", true), "tree", true);
+			w.player_findadd("e");
+			ready_chunk(w, 6, 6);
+			int y = (int)w.chunks.find_ground(new Vector3(6, 255, 6));
+			var at = new Vector3i(6, y, 6);
+			w.set_block(at, Blockid.Oak_sapling, 0);
+			w.chunks.get_eblock(at).st = (short)Reality.GROWTREE;
+			var above = new Vector3i(6, y + 3, 6);
+			var until = DateTime.UtcNow.AddSeconds(10);
+			while (w.chunks.get_blockid(above) == Blockid.Air && DateTime.UtcNow < until)
+				Thread.Sleep(100);
+			Assert.NotEqual(Blockid.Air, w.chunks.get_blockid(above));
+			Assert.NotEqual(Blockid.Oak_sapling, w.chunks.get_blockid(at));
+		});
+	}
 }
