@@ -288,4 +288,47 @@ public class WorldTests
 			Assert.Equal("t1", Reality.settings_get("lastworld"));
 		});
 	}
+
+	[Fact]
+	public void TheLookFindsTheBlockAndTheCellInFrontOfIt()
+	{
+		on_root(root => {
+			// 3.5/3.6: what the crosshair digs, and where a placed block goes
+			var w = World.world_open_server(settings("look", false), "look", true);
+			ready_chunk(w, 5, 5);
+			w.set_block(new Vector3i(8, 120, 5), Blockid.Brick, 0);
+			var p = w.player_findadd("d");
+			p.motion.at = new Vector3(5.5f, 120.5f - p.motion.eyes, 5.5f);
+			p.motion.look = new Vector3(1, 0, 0);
+			Assert.Equal(new Vector3(8, 120, 5), w.find_block_looking_at2(p, false, 5).p1);
+			Vector3 pos;
+			Assert.Equal(new Vector3(7, 120, 5), w.intersect_block(p, new Vector3(8, 120, 5), new Vector3(1, 1, 1), out pos, 8));
+			Assert.InRange(pos.X, 8, 8.1f);
+			// out of reach, or looking away: nothing
+			Assert.Equal(new Vector3(0, 0, 0), w.find_block_looking_at2(p, false, 2).p1);
+			p.motion.look = new Vector3(-1, 0, 0);
+			Assert.Equal(0, w.intersect_block(p, new Vector3(8, 120, 5), new Vector3(1, 1, 1), out pos, 8).Y);
+		});
+	}
+
+	[Fact]
+	public void AGrownSaplingBecomesATree()
+	{
+		on_root(root => {
+			// 7.7: the second tick grows plants; a sapling past GROWTREE is replaced by a tree
+			var w = World.world_open_server(settings("tree", true), "tree", true);
+			w.player_findadd("e");
+			ready_chunk(w, 6, 6);
+			int y = (int)w.chunks.find_ground(new Vector3(6, 255, 6));
+			var at = new Vector3i(6, y, 6);
+			w.set_block(at, Blockid.Oak_sapling, 0);
+			w.chunks.get_eblock(at).st = (short)Reality.GROWTREE;
+			var above = new Vector3i(6, y + 3, 6);
+			var until = DateTime.UtcNow.AddSeconds(10);
+			while (w.chunks.get_blockid(above) == Blockid.Air && DateTime.UtcNow < until)
+				Thread.Sleep(100);
+			Assert.NotEqual(Blockid.Air, w.chunks.get_blockid(above));
+			Assert.NotEqual(Blockid.Oak_sapling, w.chunks.get_blockid(at));
+		});
+	}
 }
