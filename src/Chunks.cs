@@ -554,7 +554,17 @@ namespace balls
             return c.find_height(at.X, at.Y, at.Z);
         }
 
-        public List<Bag> bags_radius(Vector3 at, int radius) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The world's bags no further than radius from at.
+        /// </summary>
+        public List<Bag> bags_radius(Vector3 at, int radius)
+        {
+            List<Bag> near = new List<Bag>();
+            foreach (Bag b in world.bags_list())
+                if (b.motion != null && (b.motion.at - at).Length <= radius)
+                    near.Add(b);
+            return near;
+        }
 
         /// <summary>
         /// A player's right click that reached the server, handled by the chunk with the block

@@ -543,6 +543,7 @@ namespace balls.server
                 client_update(e);
                 return;
             }
+            chunks.frame++;
             tick_100 += e;
             tick_200 += e;
             tick_1000 += e;
@@ -595,7 +596,7 @@ namespace balls.server
             return near;
         }
 
-        List<Bag> bags_list()
+        internal List<Bag> bags_list()
         {
             lock (bags)
                 return new List<Bag>(bags);
@@ -664,8 +665,21 @@ namespace balls.server
                         w.ison = false;
         }
 
+        float tick_later;
+
         void client_update(float elap)
         {
+            // Chunks put off until they could be smoothed go back to the update queue each second.
+            tick_later += elap;
+            if (tick_later >= 1)
+            {
+                tick_later = 0;
+                foreach (Chunk c in chunks.updates_later.getlist())
+                {
+                    chunks.updates_later.remove(c);
+                    chunks.updates.addup(c, "later");
+                }
+            }
             if (vbags == null)
             {
                 vbags = new Vthing("bags");
