@@ -103,4 +103,53 @@ public class ToolsTests : IDisposable
 		Assert.Contains("f1.jpeg", e.Message);
 		Assert.False(File.Exists(name + ".png"));
 	}
+
+	[Fact]
+	public void StartRunsEachServerOnItsOwnPortAndRootUntilShutdown()
+	{
+		var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		string cfg = Path.Combine(dir, "cfg.ini");
+		File.WriteAllText(cfg, "rooturl = http://127.0.0.1:" + port + "/\n");
+		string wasroot = Util.getcommon();
+		int wasport = Reality.port;
+		Util.setroot(dir);
+		Reality.set_port(port);
+		try
+		{
+			var spawner = new System.Threading.Thread(() => Spawn.spawn_servers(2, cfg));
+			spawner.Start();
+			for (int i = 0; i < 2; i++)
+				Assert.StartsWith("connected:", welcome(port + i));
+			File.WriteAllText(Path.Combine(dir, "shutdown.txt"), "");
+			Assert.True(spawner.Join(60000));
+			for (int i = 0; i < 2; i++)
+				Assert.True(File.Exists(Path.Combine(dir, (port + i).ToString(), "server.log")));
+		}
+		finally
+		{
+			Reality.set_port(wasport);
+			Util.setroot(wasroot);
+		}
+	}
+
+	// The first line a server sends, waiting up to a minute for it to listen.
+	static string welcome(int port)
+	{
+		for (int t = 0; t < 120; t++)
+		{
+			try
+			{
+				using (var c = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+					return new StreamReader(c.GetStream()).ReadLine();
+			}
+			catch (System.Net.Sockets.SocketException)
+			{
+				System.Threading.Thread.Sleep(500);
+			}
+		}
+		return "";
+	}
 }
