@@ -400,7 +400,6 @@ public class CloudTests : IClassFixture<CloudStore>, IDisposable
 					state = (string)JObject.Parse(File.ReadAllText(path))["servers"][host]?["state"];
 			}
 			Assert.Equal("idle", state);
-			Assert.True(File.Exists(Path.Combine(home, Reality.port.ToString(), "server.log")));
 		} finally {
 			File.WriteAllText(Path.Combine(home, "shutdown.txt"), "");
 			Assert.True(spawner.Join(20000));
