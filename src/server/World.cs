@@ -1319,6 +1319,7 @@ namespace balls.server
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
+            p.uquest.run_event(p, this, "place", Blockdb.name(bid));
         }
 
         public void destroy_block(Vec3 at, Blockid bid, Player p)

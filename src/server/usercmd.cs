@@ -819,6 +819,7 @@ namespace balls.server
                     
                     //this is also killing letters
                     world.remove_bag_server(bg, "pickup");
+                    player.uquest.run_event(player, world, "pickup", fntname);
                 }
             }
             else if (fntname == "guidewraith")
