@@ -287,6 +287,11 @@ public class StoriesTests
 			Assert.True(s.isguide);
 			Assert.Equal(10, (int)w.stories.guide(far).X);
 			Assert.Equal(80, (int)w.stories.guide(far).Y);
+			// a fired guidewraith flies to that point
+			w.create_floating(far, new Vector3(1, 0, 0), new Vector3(14, 0, 0), "guidewraith", 1, null);
+			var gw = w.find_nearest_creature(null, far, "guidewraith");
+			Assert.Equal(10, (int)gw.target.X);
+			Assert.Equal(10, (int)gw.target.Z);
 		});
 	}
 

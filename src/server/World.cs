@@ -818,6 +818,8 @@ namespace balls.server
             b.nstack = n;
             b.motion.at = at + look;
             b.motion.speed = force;
+            if (vname == "guidewraith")
+                b.target = stories.guide(b.motion.at);
             if (duration > 0)
                 b.life_left = duration;
             bag_insert(b, true);
@@ -1310,7 +1312,7 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A user placed a block: it is set, and the bags and stories waiting for placements hear of it.
+        /// A user placed a block: it is set, and the bags, stories and quests waiting for placements hear of it.
         /// The client reports the used item itself (EventID.Used).
         /// </summary>
         public void place_block(Player p, Vector3i at, Blockid bid, int dir)
