@@ -275,6 +275,30 @@ public class StoriesTests
 	}
 
 	[Fact]
+	public void AScriptBlockNearAPlayerRunsOnceWhenItHasText()
+	{
+		// 8.5: the chunk tick calls script_auto for script blocks; a newly placed block is empty
+		on_world(false, null, null, w => {
+			var at = new Vector3i(5, 120, 5);
+			w.decorate(w.chunks.load_get_chunk(5, 5, "test"));
+			var e = new Extra(Blockid.Script, null, null, 0, 0, false);
+			w.chunks.set_block(at, e, false);
+			w.script_auto(at.tovec3());
+			Assert.Null(w.stories.find("at_5_120_5"));
+			e.sign_set_text("fn onload\nrun other\nfn other\n");
+			w.chunks.set_block(at, e, false);
+			w.script_auto(at.tovec3());
+			Story s = w.stories.find("at_5_120_5");
+			Assert.NotNull(s);
+			Assert.True(w.stories.isdone("at_5_120_5"));
+			w.script_stop(at.tovec3());
+			Assert.True(wait(() => w.stories.find("at_5_120_5") == null, 5));
+			w.script_auto(at.tovec3());
+			Assert.Null(w.stories.find("at_5_120_5"));
+		});
+	}
+
+	[Fact]
 	public void TheGuideStoryGivesTheGuidePoint()
 	{
 		// 8.6: EventID.Guide{sid} -> set_guide; guide() gives that story's point, else the nearest npc

@@ -1711,7 +1711,7 @@ namespace balls.server
         public void script_run(Vector3 at)
         {
             string s = script_at(at);
-            if (s != null)
+            if (!string.IsNullOrEmpty(s))
                 stories.run(new Vector3i(at, true), s, this);
         }
 
@@ -1721,12 +1721,13 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A wire turned a script block on: its script runs once per world.
+        /// A script block near a player (Chunk.do_wires): its script runs once per world; a block with
+        /// no text yet waits until its text comes.
         /// </summary>
         public void script_auto(Vector3 at)
         {
             string s = script_at(at);
-            if (s != null)
+            if (!string.IsNullOrEmpty(s))
                 stories.run_once(new Vector3i(at, true), s, this);
         }
 
