@@ -26,11 +26,12 @@ public class StoriesTests
 		return true;
 	}
 
-	// Runs body on a new server world (flat, on its own root); a story file may be put in the
-	// root's stories folder first, as a package unzipped there by Stories.loadstories.
+	// Runs body on a new server world (flat, on its own root, a name with capitals as the
+	// window's BTale folder has); a story package <story>.zip holding story.txt may be put in
+	// the root's stories folder first, where Stories.loadstories finds and unzips it.
 	static void on_world(bool tutorial, string story, string storytext, Action<World> body)
 	{
-		var root = Path.Combine(Path.GetTempPath(), "storiestest" + Guid.NewGuid().ToString("N"));
+		var root = Path.Combine(Path.GetTempPath(), "StoriesTest" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(root);
 		var was = Reality.root;
 		var wascommon = Util.getcommon();
@@ -38,8 +39,11 @@ public class StoriesTests
 		Util.setroot(root);
 		try {
 			if (story != null) {
-				Directory.CreateDirectory(Path.Combine(root, "stories", story));
-				File.WriteAllText(Path.Combine(root, "stories", story, "story.txt"), storytext);
+				Directory.CreateDirectory(Path.Combine(root, "stories"));
+				using (var zip = new Ionic.Zip.ZipFile()) {
+					zip.AddEntry("story.txt", storytext);
+					zip.Save(Path.Combine(root, "stories", story + ".zip"));
+				}
 			}
 			var ws = new WorldSettings();
 			ws.name = "st";

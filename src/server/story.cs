@@ -98,7 +98,7 @@ namespace balls.server
                         string n = name.Substring(0, pos);
                         n = n.file_only();
                         snames.Add(n);
-                        string sname = name;
+                        string sname = ent;
                         string sdest = Story.story_path(n, "");
                         Loger.log("story:  Stories: Loading {0} dest={1} nameonly={2}", sname, sdest, n);
                         if (!Directory.Exists(sdest))
