@@ -244,6 +244,23 @@ public class StoriesTests
 	}
 
 	[Fact]
+	public void AfterTheWorldIsOpenedAgainItsStoryCharacterIsInTheWorld()
+	{
+		// 8.3: stories.dat is saved with the world; on load the story finds or remakes its npcs
+		on_world(false, "demo", demo, w => {
+			Story s = null;
+			Assert.True(wait(() => (s = w.stories.find("demo")) != null && s.characters[0].bag != null && s.characters[0].bag.npcmenu.count() > 0, 5));
+			World.close_all();
+			var again = World.world_open_server(w.wset, "st", true);
+			Assert.True(wait(() => {
+				var s2 = again.stories.find("demo");
+				return s2 != null && s2.characters.Count == 1 && s2.characters[0].bag != null
+					&& again.bag_find(s2.characters[0].bag.uid) == s2.characters[0].bag;
+			}, 8));
+		});
+	}
+
+	[Fact]
 	public void ChoosingAnNpcOptionRunsItsFunctionInItsStory()
 	{
 		// 8.4: Menupick{action} -> world.story_action -> "sid:fn" runs in that story

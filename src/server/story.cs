@@ -379,6 +379,7 @@ namespace balls.server
             loadnames("stories");
             loadnames(Util.commonpath("stories"));
             load_disk(world);
+            reloaded();
 
             startsome(world);
 
