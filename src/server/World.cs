@@ -832,6 +832,8 @@ namespace balls.server
             b.nstack = n;
             b.motion.at = at + look;
             b.motion.speed = force;
+            if (vname == "guidewraith")
+                b.target = stories.guide(b.motion.at);
             if (duration > 0)
                 b.life_left = duration;
             bag_insert(b, true);
@@ -1324,7 +1326,7 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A user placed a block: it is set, and the bags and stories waiting for placements hear of it.
+        /// A user placed a block: it is set, and the bags, stories and quests waiting for placements hear of it.
         /// The client reports the used item itself (EventID.Used).
         /// </summary>
         public void place_block(Player p, Vector3i at, Blockid bid, int dir)
@@ -1333,6 +1335,7 @@ namespace balls.server
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
+            p.uquest.run_event(p, this, "place", Blockdb.name(bid));
         }
 
         public void destroy_block(Vec3 at, Blockid bid, Player p)
@@ -1722,7 +1725,7 @@ namespace balls.server
         public void script_run(Vector3 at)
         {
             string s = script_at(at);
-            if (s != null)
+            if (!string.IsNullOrEmpty(s))
                 stories.run(new Vector3i(at, true), s, this);
         }
 
@@ -1732,12 +1735,13 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A wire turned a script block on: its script runs once per world.
+        /// A script block near a player (Chunk.do_wires): its script runs once per world; a block with
+        /// no text yet waits until its text comes.
         /// </summary>
         public void script_auto(Vector3 at)
         {
             string s = script_at(at);
-            if (s != null)
+            if (!string.IsNullOrEmpty(s))
                 stories.run_once(new Vector3i(at, true), s, this);
         }
 
