@@ -162,16 +162,16 @@ namespace balls
         }
 
         /// <summary>
-        /// Mouse movement while the wand is held: x and y are the movement in window pixels (y
-        /// down). Every STEP pixels the direction so far is rounded to an eighth of a turn; the
-        /// same direction makes the stroke longer, a new one starts a new stroke.
+        /// Mouse movement while the wand is held: x and y are the movement in pixels, y up as
+        /// View.mouseshift takes it. Every STEP pixels the direction so far is rounded to an eighth
+        /// of a turn; the same direction makes the stroke longer, a new one starts a new stroke.
         /// </summary>
         public void mousemove(int x, int y)
         {
             if (!isdown)
                 return;
             px += x;
-            py -= y;
+            py += y;
             double dx = px - cx;
             double dy = py - cy;
             double len = Math.Sqrt(dx * dx + dy * dy);

@@ -92,8 +92,9 @@ namespace balls
 			int cx = Width / 2, cy = Height / 2;
 			if (e.X == cx && e.Y == cy)
 				return;
+			// View takes y growing upwards, as the 2-D interface does: moving the mouse up looks up.
 			if (looking)
-				view.mouseshift(e.X - cx, e.Y - cy);
+				view.mouseshift(e.X - cx, cy - e.Y);
 			looking = true;
 			if (Focused)
 				{

@@ -12,7 +12,7 @@ public class CreaturesTests
 {
 	static Spell drawn(params int[] moves)
 	{
-		// moves are pairs of window-pixel mouse movements, made in steps of 5 pixels
+		// moves are pairs of mouse movements (y up), made in steps of 5 pixels
 		var s = new Spell();
 		s.setmouse(true);
 		for (int i = 0; i < moves.Length; i += 2)
@@ -58,14 +58,14 @@ public class CreaturesTests
 		string hint;
 
 		// right then up (window y is down) is the wooden sword
-		var sword = drawn(90, 0, 0, -90);
+		var sword = drawn(90, 0, 0, 90);
 		Aspell a = sword.spell_find(holding(Blockid.Oak_wood, 2), out hint);
 		Assert.NotNull(a);
 		Assert.Equal("block_Wooden_Sword", a.result, true);
 		Assert.True(a.istool);
 
 		// the same shape without wood: no spell, and the hint names it
-		a = drawn(90, 0, 0, -90).spell_find(holding(Blockid.Air, 0), out hint);
+		a = drawn(90, 0, 0, 90).spell_find(holding(Blockid.Air, 0), out hint);
 		Assert.Null(a);
 		Assert.Contains("Wooden_Sword", hint);
 		Assert.Contains("Oak_wood", hint);
@@ -115,7 +115,7 @@ public class CreaturesTests
 	{
 		load_blocks();
 		// right, a 10 pixel slip down, more right, then up: still two strokes
-		var s = drawn(60, 0, 0, 10, 60, 0, 0, -90);
+		var s = drawn(60, 0, 0, -10, 60, 0, 0, 90);
 		string hint;
 		Aspell a = s.spell_find(holding(Blockid.Oak_wood, 2), out hint);
 		Assert.NotNull(a);
