@@ -22,7 +22,7 @@ namespace balls {
         public void toggle_text() {
             if (!donehelp) {
                 donehelp = true;
-                Process.Start("http://game.example/docs/gameguide.htm");
+                Process.Start("xdg-open", "http://game.example/docs/gameguide.htm");
             }
             text_always = !text_always;
             refresh();

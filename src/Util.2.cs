@@ -90,7 +90,7 @@ namespace balls
 
 			// On a server the report is not opened in the default viewer.
 			if (!Reality.isserver)
-				System.Diagnostics.Process.Start(crashdone);
+				System.Diagnostics.Process.Start("xdg-open", crashdone);
 			Reality.fast_exit ();
 		}
 
@@ -98,7 +98,7 @@ namespace balls
 		{
 			var notepadtemp = Path.Combine (app_path, "notepadmsg.txt");
 			File.WriteAllText (notepadtemp, msg);
-			System.Diagnostics.Process.Start(notepadtemp);
+			System.Diagnostics.Process.Start("xdg-open", notepadtemp);
 
 		}
 

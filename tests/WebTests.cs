@@ -122,6 +122,21 @@ public class WebTests : IClassFixture<WebService>
 		Assert.Equal("ok", reason);
 	}
 
+	[Fact]
+	public void ALoginWithAnotherPasswordIsRefusedWithTheServicesReason()
+	{
+		as_user("ben", "first", () => Assert.NotNull(Reality.login_token));
+		while (Reality.scroll_next() != null) { }
+		var said = new List<string>();
+		as_user("ben", "second", () =>
+		{
+			Assert.Null(Reality.login_token);
+			for (string l = Reality.scroll_next(); l != null; l = Reality.scroll_next())
+				said.Add(l);
+		});
+		Assert.Contains("Wrong password for ben", said);
+	}
+
 	/// <summary>
 	/// Sends a login with the token to a server-side UserCmd whose peer connects from the given
 	/// address; returns whether it closes the link, and what it sent back.

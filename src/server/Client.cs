@@ -876,7 +876,7 @@ void process_connected(ProCmd pin)
 	if (((int)va)!=((int)vb)&& va<vb)
 		{
 		Reality.scroll_add("Sorry you MUST upgrade before continuing!");
-		System.Diagnostics.Process.Start("http://downloads.example/download.aspx");
+		System.Diagnostics.Process.Start("xdg-open", "http://downloads.example/download.aspx");
 		}
 	}
 	

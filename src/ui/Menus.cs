@@ -1504,7 +1504,7 @@ namespace balls.ui
 
             if (u.get_field("feedback") == "true")
             {
-                Process.Start("http://buildgame.example/user/feedback.aspx?user=" + Reality.uinfo.user);
+                Process.Start("xdg-open", "http://buildgame.example/user/feedback.aspx?user=" + Reality.uinfo.user);
                 start_menu();
                 return;
             }
@@ -2049,7 +2049,7 @@ namespace balls.ui
                 {
                     Reality.scroll_add_silent(j.info);
                     Reality.scroll_add_silent("Register on buildgame.example");
-                    Process.Start("http://buildgame.example/user/register.aspx");
+                    Process.Start("xdg-open", "http://buildgame.example/user/register.aspx");
                     login_form(j.info);
                     return;
                 }
