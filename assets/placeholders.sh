@@ -20,6 +20,11 @@ plain Brick '#a04030'; plain Glass '#d0f0ff60'; plain Oak_wood '#6a4a28'; plain 
 plain Copper_ore '#b07040'; plain Fluorite '#9060c0'; plain Lime '#d8d8c0'; plain Marble '#e8e8e0'
 # players and creatures
 plain face '#e0b090'; plain skin '#3060a0'
+# the creatures' bodies, faces and effects (Tlist's names, Wolf's fur)
+plain dress '#404870'; plain lurker_dress '#303030'; plain lavaman_skin '#c04010'; plain shadow_skin '#202028'
+plain screamer_skin '#80a040'; plain gateman_skin '#707080'; plain icequeen_skin '#c0e0f0'; plain wolf '#707070'
+for f in lavaman shadowman screamer throwman gateman icequeen; do plain face_$f '#e0b090'; done
+plain flames '#f08020c0'; plain bubbles '#c0e0ff80'; plain ice '#a8d0f0a0'
 for f in Small_Flower Daisy Daisy2 Rose Weed Shrub Small_bush Bush White_flower; do
 	convert -size 16x16 xc:none -fill '#3a8a2a' -draw 'rectangle 7,6 8,15' -fill '#e0d040' -draw 'rectangle 5,2 10,6' -strip "PNG32:$B/$f.png"
 done
