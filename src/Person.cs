@@ -65,7 +65,8 @@ namespace balls
 
             for (int i = 0; i < 2; i++)
             {
-                float dd = (i == 0) ? 1 : -1;
+                // arm 0 is the right one: facing +Z, the right is -X
+                float dd = (i == 0) ? -1 : 1;
 
                 // arms hang from the shoulders and swing about the X axis
                 p1 = body.add();
@@ -107,7 +108,11 @@ namespace balls
                     player_walk(elap);
                 humanoid_leg_motion(elap);
                 if (!invisible)
+                {
                     player_move_arms(elap);
+                    // the local player is seen from inside its head: only the right arm and what it holds
+                    bodyonly.invisible = head.invisible = legs[0].invisible = legs[1].invisible = arms[1].invisible = isme;
+                }
                 return;
             }
             if (bag.isnpc)
