@@ -32,6 +32,8 @@ namespace balls
 
         public static void prune()
         {
+            // what the world and the overlay draw now is marked used first, so it stays
+            Reality.touch_textures();
             int n = 0;
             foreach (Mtexture t in Mtexture.list())
             {
