@@ -2,8 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
 using balls;
 using balls.ui;
+using balls.server;
 using btale;
 using Xunit;
 
@@ -72,22 +77,81 @@ public class UiTests
 	{
 		with_root(() =>
 		{
-			Reality.load_settings();
-			Reality.load_worlds();
-			while (Reality.scroll_next() != null) { }
-			Menus.start_menu();
-			View.ui.open_inventory();
-			// enter on the start menu presses its first button, "Create Local World"
-			type("\r");
-			// as the next render and refresh do: the old form goes, the create form opens
-			View.ui.close_uform();
-			View.ui.refresh();
+			open_create_form();
 			type("\t\t\r");
 			List<string> lines = new List<string>();
 			for (string s = Reality.scroll_next(); s != null; s = Reality.scroll_next())
 				lines.Add(s);
 			Assert.Contains("World name required!", lines);
 			Assert.Empty(Reality.worlds.list);
+		});
+	}
+
+	static int free_port()
+	{
+		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+		l.Start();
+		int port = ((IPEndPoint)l.LocalEndpoint).Port;
+		l.Stop();
+		return port;
+	}
+
+	static void open_create_form()
+	{
+		Reality.load_settings();
+		Reality.load_worlds();
+		while (Reality.scroll_next() != null) { }
+		Menus.start_menu();
+		View.ui.open_inventory();
+		// enter on the start menu presses its first button, "Create Local World"
+		type("\r");
+		// as the next render and refresh do: the old form goes, the create form opens
+		View.ui.close_uform();
+		View.ui.refresh();
+	}
+
+	[Fact]
+	public void CreateWorldFromTheFormMakesItOnDisk()
+	{
+		with_root(() =>
+		{
+			int wasport = Reality.port;
+			string wasurl = Reality.ROOTURL, wasuser = Reality.uinfo.user;
+			// the local server listens on a free port; no web service answers the login token check
+			Reality.port = free_port();
+			Reality.ROOTURL = "http://127.0.0.1:" + free_port() + "/";
+			Reality.uinfo.user = "alice";
+			bool closed = false;
+			try
+			{
+				open_create_form();
+				type("Riverton\t\t\r");
+				Assert.NotNull(Reality.worlds.findname("Riverton"));
+				Assert.True(File.Exists(Path.Combine(World.pathslot("Riverton"), "world.dat")));
+				Assert.Equal("Riverton", World.world_server.wset.name);
+				Assert.Equal("Riverton", Reality.settings_get("lastworld"));
+			}
+			finally
+			{
+				// the client thread that start_user began ends on exit and clears the client world
+				for (int i = 0; i < 200 && !closed; i++)
+				{
+					View.client.exit();
+					Thread.Sleep(50);
+					for (string l = Reality.scroll_next(); l != null; l = Reality.scroll_next())
+						closed |= l == "client_thread_closed";
+				}
+				World.close_all();
+				// the local server listens once a process: its socket is closed and it may listen again
+				FieldInfo server = typeof(Reality).GetField("server", BindingFlags.NonPublic | BindingFlags.Static);
+				object tcp = server.FieldType.GetField("tcp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.GetValue(null));
+				((Socket)typeof(TcpLib.TcpServer).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tcp)).Close();
+				typeof(Reality).GetField("done_listen", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+				Reality.port = wasport;
+				Reality.ROOTURL = wasurl;
+				Reality.uinfo.user = wasuser;
+			}
+			Assert.True(closed);
 		});
 	}
 
