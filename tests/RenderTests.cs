@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -117,6 +119,87 @@ public class RenderTests
 			Vector3 c = i < 36 ? new Vector3(0.5f, 1f, 1.5f) : new Vector3(5f, 0.3f, 0.02f);
 			Vector3 n = Vector3.Cross(p.p[i + 1] - p.p[i], p.p[i + 2] - p.p[i]);
 			Assert.True(Vector3.Dot(n, (p.p[i] + p.p[i + 1] + p.p[i + 2]) / 3 - c) > 0);
+		}
+	}
+
+	// The game window in a domain of its own under an X server (the one in DISPLAY, else an Xvfb
+	// started here), run from the exe's folder with a fresh game folder, as GameWinTests run it.
+	static object in_window(CrossAppDomainDelegate body)
+	{
+		Process x = null;
+		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+		{
+			int n = 300 + new Random().Next(200);
+			x = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardError = true });
+			for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n) && !x.HasExited; i++)
+				Thread.Sleep(50);
+			Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
+		}
+		AppDomain d = AppDomain.CreateDomain("balls.Tests.dll", null, AppDomain.CurrentDomain.SetupInformation);
+		try
+		{
+			d.DoCallBack(body);
+			return d.GetData("result");
+		}
+		finally
+		{
+			AppDomain.Unload(d);
+			if (x != null)
+			{
+				Environment.SetEnvironmentVariable("DISPLAY", null);
+				x.Kill();
+				x.WaitForExit();
+			}
+		}
+	}
+
+	// On its fifth frame, with the login form and the help icon drawn, every texture is made old
+	// and pruned as Reality.do_prune does.
+	class PruneWin : GameWin
+	{
+		int frames;
+
+		public PruneWin() : base(320, 240, false, false) { }
+
+		protected override void OnUpdateFrame(FrameEventArgs e)
+		{
+			base.OnUpdateFrame(e);
+			if (++frames < 5)
+				return;
+			Mtexture help = Mtexture.findadd("blocks/help.png");
+			bool was = help.vtexture.isloaded();
+			Mtexture.frame += 2 * Multi.PRUNE_AGE;
+			Reality.inworld = true;
+			Multi.prune();
+			Reality.inworld = false;
+			AppDomain.CurrentDomain.SetData("result", new bool[] { was, help.vtexture.isloaded() });
+			Exit();
+		}
+	}
+
+	static void prune()
+	{
+		Environment.CurrentDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "bin", "Debug", "net48");
+		Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "prunetest_" + Guid.NewGuid().ToString("N")));
+		Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
+		using (var win = new PruneWin())
+			win.Run(30, 30);
+	}
+
+	[Fact]
+	public void PruneKeepsTheTexturesThatAreDrawn()
+	{
+		string dir = Environment.CurrentDirectory, cfg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+		string drivers = Environment.GetEnvironmentVariable("ALSOFT_DRIVERS");
+		try
+		{
+			Assert.Equal(new[] { true, true }, (bool[])in_window(prune));
+		}
+		finally
+		{
+			Environment.CurrentDirectory = dir;
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg);
+			Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", drivers);
 		}
 	}
 }
