@@ -130,6 +130,8 @@ public class RenderTests
 		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
 		{
 			int n = 300 + new Random().Next(200);
+			while (File.Exists("/tmp/.X11-unix/X" + n))
+				n++;
 			x = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardError = true });
 			for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n) && !x.HasExited; i++)
 				Thread.Sleep(50);
@@ -147,7 +149,8 @@ public class RenderTests
 			if (x != null)
 			{
 				Environment.SetEnvironmentVariable("DISPLAY", null);
-				x.Kill();
+				if (!x.HasExited)
+					x.Kill();
 				x.WaitForExit();
 			}
 		}

@@ -117,6 +117,7 @@ public class UiTests
 		{
 			int wasport = Reality.port;
 			string wasurl = Reality.ROOTURL, wasuser = Reality.uinfo.user;
+			bool wasstop = Reality.stop_server;
 			// the local server listens on a free port; no web service answers the login token check
 			Reality.port = free_port();
 			Reality.ROOTURL = "http://127.0.0.1:" + free_port() + "/";
@@ -145,11 +146,15 @@ public class UiTests
 				// the local server listens once a process: its socket is closed and it may listen again
 				FieldInfo server = typeof(Reality).GetField("server", BindingFlags.NonPublic | BindingFlags.Static);
 				object tcp = server.FieldType.GetField("tcp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.GetValue(null));
-				((Socket)typeof(TcpLib.TcpServer).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tcp)).Close();
-				typeof(Reality).GetField("done_listen", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+				if (tcp != null)
+				{
+					((Socket)typeof(TcpLib.TcpServer).GetField("listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tcp)).Close();
+					typeof(Reality).GetField("done_listen", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+				}
 				Reality.port = wasport;
 				Reality.ROOTURL = wasurl;
 				Reality.uinfo.user = wasuser;
+				Reality.stop_server = wasstop;
 			}
 			Assert.True(closed);
 		});
