@@ -87,15 +87,6 @@ public class UiTests
 		});
 	}
 
-	static int free_port()
-	{
-		TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-		l.Start();
-		int port = ((IPEndPoint)l.LocalEndpoint).Port;
-		l.Stop();
-		return port;
-	}
-
 	static void open_create_form()
 	{
 		Reality.load_settings();
@@ -116,12 +107,12 @@ public class UiTests
 		with_root(() =>
 		{
 			int wasport = Reality.port;
-			string wasurl = Reality.ROOTURL, wasuser = Reality.uinfo.user;
 			bool wasstop = Reality.stop_server;
-			// the local server listens on a free port; no web service answers the login token check
-			Reality.port = free_port();
-			Reality.ROOTURL = "http://127.0.0.1:" + free_port() + "/";
-			Reality.uinfo.user = "alice";
+			// the test holds the game port: the local server cannot listen there, so the client that
+			// start_user starts connects to the test, which answers nothing
+			TcpListener held = new TcpListener(IPAddress.Any, 0);
+			held.Start();
+			Reality.port = ((IPEndPoint)held.LocalEndpoint).Port;
 			bool closed = false;
 			try
 			{
@@ -131,10 +122,18 @@ public class UiTests
 				Assert.True(File.Exists(Path.Combine(World.pathslot("Riverton"), "world.dat")));
 				Assert.Equal("Riverton", World.world_server.wset.name);
 				Assert.Equal("Riverton", Reality.settings_get("lastworld"));
+				// start_user goes on to play it on the local server: the client asks if it is ready
+				var accept = held.AcceptTcpClientAsync();
+				Assert.True(accept.Wait(10000));
+				using (TcpClient c = accept.Result)
+				{
+					c.ReceiveTimeout = 10000;
+					Assert.StartsWith("isready:", new StreamReader(c.GetStream()).ReadLine());
+				}
 			}
 			finally
 			{
-				// the client thread that start_user began ends on exit and clears the client world
+				// the client thread ends on exit and clears the client world
 				for (int i = 0; i < 200 && !closed; i++)
 				{
 					View.client.exit();
@@ -143,7 +142,8 @@ public class UiTests
 						closed |= l == "client_thread_closed";
 				}
 				World.close_all();
-				// the local server listens once a process: its socket is closed and it may listen again
+				held.Stop();
+				// the local server tries to listen once a process: its socket goes and it may try again
 				FieldInfo server = typeof(Reality).GetField("server", BindingFlags.NonPublic | BindingFlags.Static);
 				object tcp = server.FieldType.GetField("tcp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server.GetValue(null));
 				if (tcp != null)
@@ -152,8 +152,6 @@ public class UiTests
 					typeof(Reality).GetField("done_listen", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
 				}
 				Reality.port = wasport;
-				Reality.ROOTURL = wasurl;
-				Reality.uinfo.user = wasuser;
 				Reality.stop_server = wasstop;
 			}
 			Assert.True(closed);
