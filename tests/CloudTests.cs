@@ -98,7 +98,7 @@ public class CloudTests : IClassFixture<CloudStore>, IDisposable
 	public CloudTests(CloudStore cs)
 	{
 		this.cs = cs;
-		ws = new WebService();
+		ws = new WebService("--storage \"" + CloudStore.connection(cs.port) + "\"");
 		Reality.ini.load(cs.cfg);
 	}
 
@@ -238,6 +238,28 @@ public class CloudTests : IClassFixture<CloudStore>, IDisposable
 			Assert.Equal("userloaded", Reality.server_state);
 			Assert.True(File.Exists(Path.Combine(root, "downloading.zip")));
 			Assert.Equal("frankworld", World.world_server.wset.name);
+		});
+	}
+
+	[Fact]
+	public void a_world_a_user_uploads_is_put_in_blob_storage_for_the_server_assigned_it()
+	{
+		var jr = Jresponse.FromString(Menus.url_response(ws.url + "user/check.ashx?user=Nora&pass=pw", out string why));
+		as_server(root => {
+			World.makeonly(settings("noras"), "networld", true);
+			World.flush();
+			World.close_all();
+			string zip = Path.Combine(cs.dir, "nora.zip");
+			Assert.True(Util.zip_folder(zip, World.pathslot("networld"), "networld", out string reason), reason);
+			Directory.Delete(World.pathslot(""), true);
+
+			Assert.True(Cloud.upload_asuser(zip, "Nora", jr.token, "noras", settings("noras").tojson(), out reason), reason);
+			string slot = (string)JObject.Parse(File.ReadAllText(Path.Combine(ws.dir, "service", "state.json")))["worlds"].Single(w => (string)w["owner"] == "Nora")["slot"];
+			call("report_state");
+			Assert.Equal("assigning", ask_server("Nora/" + slot).info);
+			call("report_state");
+			Assert.Equal("userloaded", Reality.server_state);
+			Assert.Equal("noras", World.world_server.wset.name);
 		});
 	}
 

@@ -25,14 +25,19 @@ public class WebService : IDisposable
 	string oldurl = Reality.ROOTURL;
 	Ini oldini = Reality.ini;
 
-	public WebService()
+	public WebService() : this("")
+	{
+	}
+
+	// args: more stand-in options, e.g. --storage for the cloud tests
+	internal WebService(string args)
 	{
 		string top = AppDomain.CurrentDomain.BaseDirectory;
 		while (!File.Exists(Path.Combine(top, "stubs/WebService/webservice.py")))
 			top = Path.GetDirectoryName(top.TrimEnd('/'));
 		dir = Path.Combine(Path.GetTempPath(), "webtests-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(dir);
-		var psi = new ProcessStartInfo("python3", string.Format("stubs/WebService/webservice.py --port 0 --data \"{0}\"", Path.Combine(dir, "service")));
+		var psi = new ProcessStartInfo("python3", string.Format("stubs/WebService/webservice.py --port 0 --data \"{0}\" {1}", Path.Combine(dir, "service"), args));
 		psi.WorkingDirectory = top;
 		psi.UseShellExecute = false;
 		psi.RedirectStandardOutput = true;

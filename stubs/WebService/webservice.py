@@ -5,15 +5,23 @@
 # what it was sent and what it stored. It is not the real service. New accounts are made at their
 # first login and get the unpaid plan "Trial". Everything it keeps is in the --data folder
 # (state.json, uploaded cuboids and world zips; faces are read from faces/<user>.png there).
+# With --storage (an Azure storage connection string, e.g. UseDevelopmentStorage=true for Azurite)
+# a world a user uploads is also put into that blob storage, where cloud servers fetch it:
+# container <owner in lower case>, blob <slot> (Azure Blob REST API, SharedKey auth).
 #
 #   python3 stubs/WebService/webservice.py --port 8080 --data /tmp/webservice [--cloud-password X]
+#       [--storage CONNECTIONSTRING]
 #
 # Then put "rooturl = http://127.0.0.1:8080/" (with the closing "/") in the config file given to
 # the game with -config; cloud servers send that file's cloud_password, which must equal
 # --cloud-password (default empty). With --port 0 a free port is chosen; the first line printed is
 # "listening on 127.0.0.1:<port>".
 import argparse
+import base64
 import email.parser
+import email.utils
+import hashlib
+import hmac
 import email.policy
 import json
 import os
@@ -22,8 +30,10 @@ import secrets
 import sys
 import threading
 import time
+import urllib.error
+import urllib.request
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs
+from urllib.parse import parse_qs, quote, urlsplit
 
 FRESH = 60  # seconds a server's last report counts as current
 
@@ -31,6 +41,7 @@ lock = threading.Lock()
 state = {}
 datadir = "."
 cloud_password = ""
+storage = None  # (account, key, blob endpoint) from --storage
 
 
 def load():
@@ -184,10 +195,58 @@ def user_upload(q, form):
     if "file" not in form:
         return sresponse(False, "No file sent")
     w = add_world(user, q.get("name", ""), q.get("settings", ""), "False", "")
+    if storage is not None:
+        try:
+            put_blob(user, w["slot"], form["file"])
+        except (OSError, urllib.error.URLError) as e:
+            state["worlds"].remove(w)
+            return sresponse(False, "Blob storage refused the world: %s" % e)
     with open(filepath("worlds", w["id"], ".zip"), "wb") as f:
         f.write(form["file"])
     w["hasdata"] = True
     return sresponse(True, "Uploaded %s" % w["name"], data=str(w["slot"]))
+
+
+def parse_storage(conn):
+    """(account, key bytes, blob endpoint) of an Azure storage connection string."""
+    kv = dict(p.split("=", 1) for p in conn.split(";") if "=" in p)
+    if kv.get("UseDevelopmentStorage", "").lower() == "true":
+        kv = {"AccountName": "devstoreaccount1",
+              "AccountKey": "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/"
+                            "K1SZFPTOtr/KBHBeksoGMGw==",
+              "BlobEndpoint": "http://127.0.0.1:10000/devstoreaccount1"}
+    account = kv["AccountName"]
+    endpoint = kv.get("BlobEndpoint") or "%s://%s.blob.%s" % (
+        kv.get("DefaultEndpointsProtocol", "https"), account, kv.get("EndpointSuffix", "core.windows.net"))
+    return account, base64.b64decode(kv["AccountKey"]), endpoint.rstrip("/")
+
+
+def blob_request(path, query, headers, body=b""):
+    """A PUT to the blob service signed with the account's shared key; raises on a refusal."""
+    account, key, endpoint = storage
+    url = endpoint + "/" + quote(path) + ("?" + "&".join("%s=%s" % kv for kv in query) if query else "")
+    headers = dict(headers, **{"x-ms-date": email.utils.formatdate(usegmt=True),
+                               "x-ms-version": "2019-02-02"})
+    canon_headers = "".join("%s:%s\n" % (k, v) for k, v in sorted(headers.items()))
+    resource = "/%s%s" % (account, urlsplit(url).path) + "".join(
+        "\n%s:%s" % kv for kv in sorted(query))
+    ctype = "application/octet-stream"
+    sign = "\n".join(["PUT", "", "", str(len(body)) if body else "", "", ctype, "", "", "", "", "", "",
+                      canon_headers + resource])
+    mac = base64.b64encode(hmac.new(key, sign.encode(), hashlib.sha256).digest()).decode()
+    req = urllib.request.Request(url, data=body, method="PUT", headers=dict(
+        headers, Authorization="SharedKey %s:%s" % (account, mac), **{"Content-Type": ctype}))
+    urllib.request.urlopen(req).close()
+
+
+def put_blob(owner, slot, data):
+    """Puts data as blob <slot> in container <owner> (lower case), making the container if new."""
+    try:
+        blob_request(owner.lower(), [("restype", "container")], {})
+    except urllib.error.HTTPError as e:
+        if e.code != 409:  # 409: the container is there already
+            raise
+    blob_request("%s/%s" % (owner.lower(), slot), [], {"x-ms-blob-type": "BlockBlob"}, data)
 
 
 def user_face(q):
@@ -455,13 +514,16 @@ class Handler(BaseHTTPRequestHandler):
 
 
 def main():
-    global datadir, cloud_password
+    global datadir, cloud_password, storage
     p = argparse.ArgumentParser(description="Stand-in for the game's web service")
     p.add_argument("--port", type=int, default=8080)
     p.add_argument("--data", default="webservice-data")
     p.add_argument("--cloud-password", default="")
+    p.add_argument("--storage", help="storage connection string: uploaded worlds go to its blobs")
     a = p.parse_args()
     datadir, cloud_password = a.data, a.cloud_password
+    if a.storage:
+        storage = parse_storage(a.storage)
     os.makedirs(datadir, exist_ok=True)
     load()
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
