@@ -318,6 +318,10 @@ def worlds_status(q):
     w["size"] = int(q.get("size", "0"))
     if w["status"] == "uploaded":
         w["hasdata"] = True
+        # the world is back in storage: the server that held it no longer runs it
+        for s in state["servers"].values():
+            if s["ownerslot"] == "%s/%s" % (w["owner"], w["slot"]):
+                s["ownerslot"] = ""
     return sresponse(True, "Status %s" % w["status"])
 
 
