@@ -133,12 +133,22 @@ public class WebTests : IClassFixture<WebService>
 		as_user("ben", "first", () => Assert.NotNull(Reality.login_token));
 		while (Reality.scroll_next() != null) { }
 		var said = new List<string>();
-		as_user("ben", "second", () =>
+		// The register page goes to xdg-open: its browser here does nothing.
+		string browser = Environment.GetEnvironmentVariable("BROWSER");
+		Environment.SetEnvironmentVariable("BROWSER", "true");
+		try
 		{
-			Assert.Null(Reality.login_token);
-			for (string l = Reality.scroll_next(); l != null; l = Reality.scroll_next())
-				said.Add(l);
-		});
+			as_user("ben", "second", () =>
+			{
+				Assert.Null(Reality.login_token);
+				for (string l = Reality.scroll_next(); l != null; l = Reality.scroll_next())
+					said.Add(l);
+			});
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("BROWSER", browser);
+		}
 		Assert.Contains("Wrong password for ben", said);
 	}
 

@@ -70,11 +70,14 @@ namespace balls.obj
 
         public void append(Vthing v, Matrix4 m)
         {
-            foreach (Part part in parts)
+            // A toy may be given more geometry by another thread while it is drawn: take what
+            // stands now (l is the last list add fills).
+            foreach (Part part in parts.ToArray())
             {
-                if (part.p.Count == 0) continue;
+                int count = part.l.Count;
+                if (count == 0) continue;
                 Vmesh mesh = v.findadd(part.t);
-                for (int i = 0; i < part.p.Count; i++)
+                for (int i = 0; i < count; i++)
                 {
                     Vector3 n = Vector3.TransformNormal(part.n[i], m);
                     if (n.LengthSquared > 0) n.Normalize();
