@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using System.Reflection;
 using System.Runtime.Serialization;
 using balls;
@@ -304,6 +306,45 @@ public class CreaturesTests
 			Assert.IsType(kv.Value, toy);
 			Assert.True(toy.iscreature);
 			Assert.True(bag.ishostile);
+		}
+	}
+
+	[Fact]
+	public void AThronesWorldRunsItsGameThroughTheWorld()
+	{
+		// a server world whose story is the game, opened on a new root as -server -root DIR does
+		var root = Path.Combine(Path.GetTempPath(), "thronestest" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(root);
+		var was = Reality.root;
+		var wascommon = Util.getcommon();
+		Reality.set_root(root);
+		Util.setroot(root);
+		try
+		{
+			var ws = new WorldSettings();
+			ws.name = "arena";
+			ws.isflat = true;
+			ws.story = "thrones";
+			var w = World.world_open_server(ws, "arena", true);
+			Assert.IsType<Thrones>(w.game);
+			// a joining player is taken into the lobby: held still until the podiums
+			var uq = new UserQue(null);
+			uq.setup("alice", w);
+			w.add_user(uq);
+			Assert.True(uq.player.get_flag(Player.Pflags.locked));
+			// the world's tick runs the game each second
+			var until = DateTime.UtcNow.AddSeconds(5);
+			while (Reality.server_state != "lobby" && DateTime.UtcNow < until)
+				Thread.Sleep(50);
+			Assert.Equal("lobby", Reality.server_state);
+		}
+		finally
+		{
+			World.close_all();
+			Reality.server_state = "idle";
+			Reality.set_root(was);
+			Util.setroot(wascommon);
+			Directory.Delete(root, true);
 		}
 	}
 }

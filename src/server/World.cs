@@ -34,6 +34,7 @@ namespace balls.server
         public WorldAcl acl = new WorldAcl();
         public Details details = new Details();
         public Stories stories = new Stories();
+        public Game game;
         public bool isserver;
         public bool safemode;
         public int realm;
@@ -153,6 +154,12 @@ namespace balls.server
                 w.world_save();
             }
             w.stories.loadstories(w);
+            // A game world (its story names the game) runs the game.
+            if (w.wset.story.ToLower() == "thrones")
+            {
+                w.game = new balls.game.Thrones(w);
+                w.game.onstart();
+            }
             lock (realms)
                 realms.Add(w);
             world_server = w;
@@ -657,6 +664,8 @@ namespace balls.server
                 stories.player_tick(p);
             }
             stories.world_second();
+            if (game != null)
+                game.second_tick();
             foreach (Chunk c in active_list())
                 c.tick_1000ms();
             lock (wifis)
@@ -917,6 +926,8 @@ namespace balls.server
             foreach (Player p in players_list())
                 if (p != userque.player)
                     userque.add_send(new ProCmd("player", p.ToString()));
+            if (game != null)
+                game.onjoin(userque.player);
         }
 
         /// <summary>
@@ -989,6 +1000,8 @@ namespace balls.server
 
         public void player_remove(Player p)
         {
+            if (game != null)
+                game.ondisconnect(p);
             player_remove_realm(p, true);
         }
 
@@ -1085,6 +1098,8 @@ namespace balls.server
         {
             log("player {0} died", p.username);
             send_event(new EventBag(EventID.ScrollText, string.Format("{0} died", p.username)));
+            if (game != null)
+                game.ondead(p);
         }
 
         public void speak_player(string msg, Player p)
