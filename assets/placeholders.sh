@@ -18,6 +18,7 @@ plain Iron_ore '#b08870'; plain Diamond_ore '#70d0d0'; plain Tree '#6a4a28'; pla
 plain grasssm '#6b5a2a'; plain grasssm_top '#4c9a2a'; plain lushsm_top '#3f8a22'
 plain Brick '#a04030'; plain Glass '#d0f0ff60'; plain Oak_wood '#6a4a28'; plain Concrete_block '#b0b0b0'
 plain Copper_ore '#b07040'; plain Fluorite '#9060c0'; plain Lime '#d8d8c0'; plain Marble '#e8e8e0'
+plain Bronze '#b08a3c'
 # players and creatures
 plain face '#e0b090'; plain skin '#3060a0'
 for f in Small_Flower Daisy Daisy2 Rose Weed Shrub Small_bush Bush White_flower; do
