@@ -991,7 +991,8 @@ namespace balls
             if (do_screen)
             {
                 // The thumbnail is copied next to the file and then removed, so every save with a
-                // screen needs a fresh shot.
+                // screen needs a fresh shot. The folder is made first, as save_file does.
+                text.path_only().create_path_if();
                 File.Copy(Reality.path("screen/small.png"), Utable.pngname(text), true);
                 File.Delete(Reality.path("screen/small.png"));
             }

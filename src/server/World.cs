@@ -1357,14 +1357,14 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Sets every block of the box from a to b (either order) to bid; when was is not Air only
-        /// blocks that are was change (replace).
+        /// Sets every block of the box from a to b (either order, the greater corner outside the box
+        /// as in Area and ChunkDisk) to bid; when was is not Air only blocks that are was change (replace).
         /// </summary>
         public void fill_cube(Vector3i a, Vector3i b, Blockid bid, Blockid was)
         {
-            for (int x = Math.Min(a.X, b.X); x <= Math.Max(a.X, b.X); x++)
-                for (int y = Math.Min(a.Y, b.Y); y <= Math.Max(a.Y, b.Y); y++)
-                    for (int z = Math.Min(a.Z, b.Z); z <= Math.Max(a.Z, b.Z); z++)
+            for (int x = Math.Min(a.X, b.X); x < Math.Max(a.X, b.X); x++)
+                for (int y = Math.Min(a.Y, b.Y); y < Math.Max(a.Y, b.Y); y++)
+                    for (int z = Math.Min(a.Z, b.Z); z < Math.Max(a.Z, b.Z); z++)
                     {
                         Vector3i v = new Vector3i(x, y, z);
                         if (was != Blockid.Air && chunks.get_blockid(v) != was)
