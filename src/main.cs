@@ -123,6 +123,7 @@ namespace balls
 				case Key.F: if (Reality.me != null) Reality.me.toggle_fly(); break;
 				case Key.M: if (Reality.me != null) Reality.me.mode_change(); break;
 				case Key.E: view.inventory_toggle(); break;
+				case Key.Z: Reality.paste_undo_cuboid(); break;
 				case Key.Escape: view.escape(); break;
 				default:
 					if (e.Key >= Key.Number1 && e.Key <= Key.Number9)

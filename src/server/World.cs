@@ -1292,16 +1292,15 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A block line: from a user on the server, or from the server on a client.
+        /// A block line: from a user on the server, or from the server on a client. The chunk
+        /// applies it (Chunk.set_block(Blocksend)), which also hands a cauldron the server changed
+        /// to the open cauldron screen (Reality.extra_modified).
         /// </summary>
         public void set_block(Blocksend bs, bool fromserver)
         {
-            Extra e = new Extra((Blockid)bs.bid, bs.hary(), bs.norms(), bs.dir, bs.state, bs.wire_out);
-            e.json = bs.json;
-            e.f = bs.flags;
-            e.cx = (byte)bs.catx;
-            e.cy = (byte)bs.caty;
-            chunks.set_block(bs.at, e, fromserver);
+            Chunk c = isserver ? chunks.load_chunk(bs.at.X, bs.at.Z, "set_block") : chunks.get_chunk(bs.at.X, bs.at.Z, "set_block");
+            if (c != null && (isserver || c.isbuilt))
+                c.set_block(bs, fromserver, false);
         }
 
         public void set_block_far(Vector3i at, Blockid bid, int dir)
