@@ -19,6 +19,12 @@ plain grasssm '#6b5a2a'; plain grasssm_top '#4c9a2a'; plain lushsm_top '#3f8a22'
 plain Brick '#a04030'; plain Glass '#d0f0ff60'; plain Oak_wood '#6a4a28'; plain Concrete_block '#b0b0b0'
 plain Copper_ore '#b07040'; plain Fluorite '#9060c0'; plain Lime '#d8d8c0'; plain Marble '#e8e8e0'
 plain Bronze '#b08a3c'
+# building tools and the cauldron (held tools, pads, the cauldron block, its screen and what it makes)
+plain Select '#e0d040'; plain Paste '#40a0e0'; plain Eraser '#e06080'; plain Big_Eraser '#c03060'
+plain Transporter '#30c0b0'; plain Cauldron '#404040'; plain Cauldron_top '#202020'; plain cauldron_on '#c05020'
+plain Iron '#c8c8d0'; plain Copper '#c87838'
+convert -size 64x64 xc:'#303030' -fill '#181818' -draw 'ellipse 32,38 26,20 0,360' -strip "PNG32:$B/cauldron_ui.png"
+convert -size 64x64 xc:'#303030' -fill '#c05020' -draw 'ellipse 32,38 26,20 0,360' -strip "PNG32:$B/cauldron_ui_on.png"
 # players and creatures
 plain face '#e0b090'; plain skin '#3060a0'
 for f in Small_Flower Daisy Daisy2 Rose Weed Shrub Small_bush Bush White_flower; do
