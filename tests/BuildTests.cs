@@ -299,6 +299,9 @@ public class BuildTests
 			Assert.Equal(Blockid.Transporter, at(w, pa.X, pa.Y, pa.Z));
 			Assert.Equal("move " + new Vector3i(pb.X + 1, pb.Y, pb.Z), w.chunks.get_eblock(pa).sign_get_text());
 			Assert.Equal("move " + new Vector3i(pa.X + 1, pa.Y, pa.Z), w.chunks.get_eblock(pb).sign_get_text());
+			// the PlaceBlock event that follows the upload leaves the linked pad as it is
+			w.place_block(p, pb, Blockid.Transporter, 0);
+			Assert.Equal("move " + new Vector3i(pa.X + 1, pa.Y, pa.Z), w.chunks.get_eblock(pb).sign_get_text());
 		});
 	}
 

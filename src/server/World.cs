@@ -1310,11 +1310,13 @@ namespace balls.server
 
         /// <summary>
         /// A user placed a block: it is set, and the bags and stories waiting for placements hear of it.
-        /// The client reports the used item itself (EventID.Used).
+        /// The client reports the used item itself (EventID.Used). The client uploads the block too, with
+        /// its text (a linked transporter pad), so a block already there is left as it came.
         /// </summary>
         public void place_block(Player p, Vector3i at, Blockid bid, int dir)
         {
-            set_block(at, bid, dir);
+            if (chunks.get_blockid(at) != bid)
+                set_block(at, bid, dir);
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
