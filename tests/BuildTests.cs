@@ -348,6 +348,14 @@ public class BuildTests
 			// the fuel burns out and the cauldron goes cold
 			tick(w, 10);
 			Assert.Equal(0, e.st);
+			// the block line the server sends hands the changed cauldron to the open cauldron screen
+			var was = Reality.extra_modified;
+			try {
+				w.set_block(new Blocksend(e), true);
+				Assert.Equal(1, has(Reality.extra_modified, Blockid.Iron));
+			} finally {
+				Reality.extra_modified = was;
+			}
 		});
 	}
 
