@@ -37,6 +37,9 @@ namespace balls
 			{
 			view.OnLoad(Width, Height);
 			view.do_resize(Width, Height);
+			// -host H: the window plays on that server
+			if (View.get_host() != "")
+				Reality.connect_host_world(View.get_host(), "*");
 			}
 
 		protected override void OnResize(EventArgs e)
@@ -62,25 +65,37 @@ namespace balls
 			view.exit();
 			}
 
-		// The window's input thread would keep the process alive after the window is gone.
+		// The window's input thread would keep the process alive after the window is gone:
+		// disposing the toolkit stops it (and disposes this window again, hence the flag).
+		// A crash out of Run is left to Program's catch (Util.crash).
+		bool disposed;
 		public override void Dispose()
 			{
+			if (disposed)
+				return;
+			disposed = true;
 			base.Dispose();
-			Environment.Exit(0);
+			Toolkit.Init().Dispose();
 			}
 
-		// While the cursor is hidden the mouse looks around, and is kept in the window's middle.
+		// While the cursor is hidden the mouse looks around, and is kept in the window's middle;
+		// the first move after the cursor was shown only brings it back to the middle.
+		bool looking;
 		void mouse_move(object sender, MouseMoveEventArgs e)
 			{
 			if (Reality.showing_mouse)
 				{
+				looking = false;
 				view.mousemove(e.X, e.Y);
 				return;
 				}
 			int cx = Width / 2, cy = Height / 2;
 			if (e.X == cx && e.Y == cy)
 				return;
-			view.mouseshift(e.X - cx, e.Y - cy);
+			// View takes y growing upwards, as the 2-D interface does: moving the mouse up looks up.
+			if (looking)
+				view.mouseshift(e.X - cx, cy - e.Y);
+			looking = true;
 			if (Focused)
 				{
 				Point p = PointToScreen(new Point(cx, cy));

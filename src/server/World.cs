@@ -543,6 +543,7 @@ namespace balls.server
                 client_update(e);
                 return;
             }
+            chunks.frame++;
             tick_100 += e;
             tick_200 += e;
             tick_1000 += e;
@@ -595,7 +596,7 @@ namespace balls.server
             return near;
         }
 
-        List<Bag> bags_list()
+        internal List<Bag> bags_list()
         {
             lock (bags)
                 return new List<Bag>(bags);
@@ -664,8 +665,21 @@ namespace balls.server
                         w.ison = false;
         }
 
+        float tick_later;
+
         void client_update(float elap)
         {
+            // Chunks put off until they could be smoothed go back to the update queue each second.
+            tick_later += elap;
+            if (tick_later >= 1)
+            {
+                tick_later = 0;
+                foreach (Chunk c in chunks.updates_later.getlist())
+                {
+                    chunks.updates_later.remove(c);
+                    chunks.updates.addup(c, "later");
+                }
+            }
             if (vbags == null)
             {
                 vbags = new Vthing("bags");
@@ -818,6 +832,8 @@ namespace balls.server
             b.nstack = n;
             b.motion.at = at + look;
             b.motion.speed = force;
+            if (vname == "guidewraith")
+                b.target = stories.guide(b.motion.at);
             if (duration > 0)
                 b.life_left = duration;
             bag_insert(b, true);
@@ -1309,7 +1325,7 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A user placed a block: it is set, and the bags and stories waiting for placements hear of it.
+        /// A user placed a block: it is set, and the bags, stories and quests waiting for placements hear of it.
         /// The client reports the used item itself (EventID.Used). The client uploads the block too, with
         /// its text (a linked transporter pad), so a block already there is left as it came.
         /// </summary>
@@ -1320,6 +1336,7 @@ namespace balls.server
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
+            p.uquest.run_event(p, this, "place", Blockdb.name(bid));
         }
 
         public void destroy_block(Vec3 at, Blockid bid, Player p)
@@ -1709,7 +1726,7 @@ namespace balls.server
         public void script_run(Vector3 at)
         {
             string s = script_at(at);
-            if (s != null)
+            if (!string.IsNullOrEmpty(s))
                 stories.run(new Vector3i(at, true), s, this);
         }
 
@@ -1719,12 +1736,13 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A wire turned a script block on: its script runs once per world.
+        /// A script block near a player (Chunk.do_wires): its script runs once per world; a block with
+        /// no text yet waits until its text comes.
         /// </summary>
         public void script_auto(Vector3 at)
         {
             string s = script_at(at);
-            if (s != null)
+            if (!string.IsNullOrEmpty(s))
                 stories.run_once(new Vector3i(at, true), s, this);
         }
 
