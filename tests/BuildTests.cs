@@ -38,9 +38,9 @@ public class BuildTests
 		}
 	}
 
-	// A server world on a new root, opened as the server opens it, with bob standing at 20,61,20
-	// on the flat ground (top at y 60) looking along +Z; Reality.world and Reality.me are given
-	// back after.
+	// A server world on a new root, opened as the server opens it, with bob standing on the flat
+	// ground (its top at y 68) looking along +Z; Reality.world, Reality.me and the tools' selection
+	// and cuboids are given back after.
 	static void on_world(Action<World, Player> body)
 	{
 		with_blocks(() => {
@@ -51,6 +51,9 @@ public class BuildTests
 			var wasserver = Reality.isserver;
 			var wasworld = Reality.world;
 			var wasme = Reality.me;
+			var wassel = Reality.current_selection;
+			var wascub = new[] { Reality.current_cuboid, Reality.pasted_cuboid, Reality.undo_cuboid };
+			var wasfill = new[] { Reality.isfill, Reality.isreplace };
 			Reality.set_root(root);
 			Util.setroot(root);
 			Reality.isserver = true;
@@ -65,13 +68,20 @@ public class BuildTests
 						w.decorate(w.chunks.load_get_chunk(x, z, "test"));
 				var p = w.player_findadd("bob");
 				p.toy = new Person(1.0f, p.motion, false, p);
-				p.motion.at = new Vector3(20.5f, 61f, 20.5f);
+				p.motion.at = new Vector3(20.5f, 69f, 20.5f);
 				p.motion.look = new Vector3(0, 0, 1);
 				Reality.world = w;
 				Reality.me = p;
 				body(w, p);
 			} finally {
 				World.close_all();
+				Reality.current_selection = wassel;
+				Reality.current_cuboid = wascub[0];
+				Reality.pasted_cuboid = wascub[1];
+				Reality.undo_cuboid = wascub[2];
+				Reality.isfill = wasfill[0];
+				Reality.isreplace = wasfill[1];
+				set("sel_inuse", false);
 				Reality.world = wasworld;
 				Reality.me = wasme;
 				Reality.isserver = wasserver;
