@@ -1323,16 +1323,15 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A block line: from a user on the server, or from the server on a client.
+        /// A block line: from a user on the server, or from the server on a client. The chunk
+        /// applies it (Chunk.set_block(Blocksend)), which also hands a cauldron the server changed
+        /// to the open cauldron screen (Reality.extra_modified).
         /// </summary>
         public void set_block(Blocksend bs, bool fromserver)
         {
-            Extra e = new Extra((Blockid)bs.bid, bs.hary(), bs.norms(), bs.dir, bs.state, bs.wire_out);
-            e.json = bs.json;
-            e.f = bs.flags;
-            e.cx = (byte)bs.catx;
-            e.cy = (byte)bs.caty;
-            chunks.set_block(bs.at, e, fromserver);
+            Chunk c = isserver ? chunks.load_chunk(bs.at.X, bs.at.Z, "set_block") : chunks.get_chunk(bs.at.X, bs.at.Z, "set_block");
+            if (c != null && (isserver || c.isbuilt))
+                c.set_block(bs, fromserver, false);
         }
 
         public void set_block_far(Vector3i at, Blockid bid, int dir)
@@ -1342,11 +1341,13 @@ namespace balls.server
 
         /// <summary>
         /// A user placed a block: it is set, and the bags, stories and quests waiting for placements hear of it.
-        /// The client reports the used item itself (EventID.Used).
+        /// The client reports the used item itself (EventID.Used). The client uploads the block too, with
+        /// its text (a linked transporter pad), so a block already there is left as it came.
         /// </summary>
         public void place_block(Player p, Vector3i at, Blockid bid, int dir)
         {
-            set_block(at, bid, dir);
+            if (chunks.get_blockid(at) != bid)
+                set_block(at, bid, dir);
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
@@ -1389,14 +1390,14 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Sets every block of the box from a to b (either order) to bid; when was is not Air only
-        /// blocks that are was change (replace).
+        /// Sets every block of the box from a to b (either order, the greater corner outside the box
+        /// as in Area and ChunkDisk) to bid; when was is not Air only blocks that are was change (replace).
         /// </summary>
         public void fill_cube(Vector3i a, Vector3i b, Blockid bid, Blockid was)
         {
-            for (int x = Math.Min(a.X, b.X); x <= Math.Max(a.X, b.X); x++)
-                for (int y = Math.Min(a.Y, b.Y); y <= Math.Max(a.Y, b.Y); y++)
-                    for (int z = Math.Min(a.Z, b.Z); z <= Math.Max(a.Z, b.Z); z++)
+            for (int x = Math.Min(a.X, b.X); x < Math.Max(a.X, b.X); x++)
+                for (int y = Math.Min(a.Y, b.Y); y < Math.Max(a.Y, b.Y); y++)
+                    for (int z = Math.Min(a.Z, b.Z); z < Math.Max(a.Z, b.Z); z++)
                     {
                         Vector3i v = new Vector3i(x, y, z);
                         if (was != Blockid.Air && chunks.get_blockid(v) != was)
