@@ -39,10 +39,14 @@ public class CloudStore : IDisposable
 		l.Stop();
 		var psi = new ProcessStartInfo(exe, string.Format("--blobHost 127.0.0.1 --blobPort {0} --location \"{1}\" --silent", port, Path.Combine(dir, "az")));
 		psi.UseShellExecute = false;
+		// Both outputs are taken, so Azurite holds no pipe of the test run open.
 		psi.RedirectStandardOutput = true;
+		psi.RedirectStandardError = true;
 		azurite = Process.Start(psi);
 		azurite.OutputDataReceived += (s, e) => { };
+		azurite.ErrorDataReceived += (s, e) => { };
 		azurite.BeginOutputReadLine();
+		azurite.BeginErrorReadLine();
 		for (int i = 0; ; i++) {
 			try {
 				new TcpClient("127.0.0.1", port).Close();
