@@ -331,4 +331,31 @@ public class WorldTests
 			Assert.NotEqual(Blockid.Oak_sapling, w.chunks.get_blockid(at));
 		});
 	}
+
+	[Fact]
+	public void TheLookFindsADugBlockLyingInItsHole()
+	{
+		on_root(root => {
+			// 3.2/8.1: a dug block floats in its hole until a right click on it picks it up; the
+			// chunk tick near a player gives the hole's floor its smooth top, flat at the cell's foot
+			var w = World.world_open_server(settings("dig", true), "dig", true);
+			var p = w.player_findadd("f");
+			ready_chunk(w, 9, -1);
+			int top = (int)w.chunks.find_groundf(9.5f, 200, -0.5f) - 1;
+			w.destroy_block(new Vector3i(9, top, -1), Blockid.Air, p);
+			var c = w.chunks.load_get_chunk(9, -1, "test");
+			c.issmoothed = false;
+			w.smooth_grass(c, "test");
+			Bag bag = w.bags_list().Find(b => b.vname == "block_dirt");
+			var until = DateTime.UtcNow.AddSeconds(10);
+			while (bag.toy.motion.at.Y > top - 0.5f && DateTime.UtcNow < until)
+				Thread.Sleep(50);
+			// standing at the hole's edge, looking at the block
+			p.motion.at = new Vector3(9.5f, top + 1, 0.2f);
+			p.motion.look = bag.toy.motion.at - p.motion.eyepnt();
+			Gcube g = w.find_block_looking_at2(p, false, 5);
+			Assert.Same(bag, g.bag);
+			Assert.Equal(Blockid.GrassSm, w.chunks.get_blockid(9, top - 1, -1));
+		});
+	}
 }

@@ -1444,18 +1444,28 @@ namespace balls.server
         }
 
         /// <summary>
-        /// The first block along the player's look within near; p1 is its cell, (0,0,0) when none.
+        /// The first bag or block along the player's look within near; for a bag (a floating block, an
+        /// NPC) p1 is the corner of its box and p2 its size, for a block p1 is its cell, (0,0,0) when none.
         /// </summary>
         public Gcube find_block_looking_at2(Player p, bool b, float near)
         {
             Vector3 look = p.motion.look;
             look.Normalize();
             Vector3 eye = p.motion.eyepnt();
+            List<Bag> near_bags = bags_list();
             for (float d = 0.2f; d < near; d += 0.1f)
             {
                 Vector3 v = eye + look * d;
+                foreach (Bag bag in near_bags)
+                    if (bag.toy != null && bag.toy.contains_box(v, 0))
+                    {
+                        float r = bag.toy.radius;
+                        return new Gcube(bag.toy.motion.at - new Vector3(r, r, r), new Vector3(2 * r, 2 * r, 2 * r), v, d, bag);
+                    }
                 Vector3 cell = new Vector3((float)Math.Floor(v.X), (float)Math.Floor(v.Y), (float)Math.Floor(v.Z));
-                if (chunks.get_blockid(cell) != Blockid.Air)
+                Blockid bid = chunks.get_blockid(cell);
+                // A smooth top is there only below its surface (a dug hole's floor may be flat at its foot).
+                if (bid != Blockid.Air && !(Blockdb.issmooth(bid) && v.Y >= chunks.find_groundf(v)))
                     return new Gcube(cell, v, 1, d);
             }
             return new Gcube(new Vector3(0, 0, 0), eye, 1, 0);
