@@ -356,6 +356,12 @@ public class WorldTests
 			Gcube g = w.find_block_looking_at2(p, false, 5);
 			Assert.Same(bag, g.bag);
 			Assert.Equal(Blockid.GrassSm, w.chunks.get_blockid(9, top - 1, -1));
+			// 8.4: an NPC stands on its feet; looking at its body finds it
+			var m = new Motion();
+			m.at = new Vector3(12.5f, top + 1, 0.5f);
+			Bag npc = w.create_thing_send(m, "person", false, true, "bob");
+			p.motion.look = new Vector3(12.5f, top + 1.7f, 0.5f) - p.motion.eyepnt();
+			Assert.Same(npc, w.find_block_looking_at2(p, false, 5).bag);
 		});
 	}
 }

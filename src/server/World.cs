@@ -1445,7 +1445,7 @@ namespace balls.server
 
         /// <summary>
         /// The first bag or block along the player's look within near; for a bag (a floating block, an
-        /// NPC) p1 is the corner of its box and p2 its size, for a block p1 is its cell, (0,0,0) when none.
+        /// NPC) p1 is its corner and p2 its size (Bag.corner, Toy.tsize), for a block p1 is its cell, (0,0,0) when none.
         /// </summary>
         public Gcube find_block_looking_at2(Player p, bool b, float near)
         {
@@ -1457,11 +1457,13 @@ namespace balls.server
             {
                 Vector3 v = eye + look * d;
                 foreach (Bag bag in near_bags)
-                    if (bag.toy != null && bag.toy.contains_box(v, 0))
-                    {
-                        float r = bag.toy.radius;
-                        return new Gcube(bag.toy.motion.at - new Vector3(r, r, r), new Vector3(2 * r, 2 * r, 2 * r), v, d, bag);
-                    }
+                {
+                    if (bag.toy == null)
+                        continue;
+                    Vector3 c = bag.corner(), s = bag.toy.tsize;
+                    if (v.X >= c.X && v.X < c.X + s.X && v.Y >= c.Y && v.Y < c.Y + s.Y && v.Z >= c.Z && v.Z < c.Z + s.Z)
+                        return new Gcube(c, s, v, d, bag);
+                }
                 Vector3 cell = new Vector3((float)Math.Floor(v.X), (float)Math.Floor(v.Y), (float)Math.Floor(v.Z));
                 Blockid bid = chunks.get_blockid(cell);
                 // A smooth top is there only below its surface (a dug hole's floor may be flat at its foot).
