@@ -55,16 +55,12 @@ namespace balls.obj
         public void add(Vector3 p, Vector3 n, Vector2 uv, DayLight l)
         {
             if (cur == null) draw_mtexture((Mtexture)null);
+            cur.p.Add(Vector3.TransformPosition(p, mat));
             Vector3 tn = Vector3.TransformNormal(n, mat);
             if (tn.LengthSquared > 0) tn.Normalize();
-            // A toy may be redrawn on the network thread while the frame appends it.
-            lock (this)
-            {
-                cur.p.Add(Vector3.TransformPosition(p, mat));
-                cur.n.Add(tn);
-                cur.uv.Add(uv);
-                cur.l.Add(l);
-            }
+            cur.n.Add(tn);
+            cur.uv.Add(uv);
+            cur.l.Add(l);
         }
 
         Vshape.Vput put()
@@ -74,7 +70,6 @@ namespace balls.obj
 
         public void append(Vthing v, Matrix4 m)
         {
-            lock (this)
             foreach (Part part in parts)
             {
                 if (part.p.Count == 0) continue;
@@ -100,8 +95,7 @@ namespace balls.obj
             }
             cur = new Part();
             cur.t = t;
-            lock (this)
-                parts.Add(cur);
+            parts.Add(cur);
         }
 
         public void draw_mtexture(Tname tn)
