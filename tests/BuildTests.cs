@@ -312,6 +312,15 @@ public class BuildTests
 			// the PlaceBlock event that follows the upload leaves the linked pad as it is
 			w.place_block(p, pb, Blockid.Transporter, 0);
 			Assert.Equal("move " + new Vector3i(pa.X + 1, pa.Y, pa.Z), w.chunks.get_eblock(pb).sign_get_text());
+			// 7.16: stepping off the pads, then onto the first, the world's tick moves bob beside the second
+			p.motion.at = new Vector3(25.5f, 69f, 25.5f);
+			var wait = DateTime.UtcNow.AddSeconds(5);
+			while (p.intransport && DateTime.UtcNow < wait)
+				System.Threading.Thread.Sleep(50);
+			p.motion.at = pa.tovec3() + new Vector3(0.5f, 0, 0.5f);
+			while (DateTime.UtcNow < wait && (int)Math.Floor(p.motion.at.X) != pb.X + 1)
+				System.Threading.Thread.Sleep(50);
+			Assert.Equal(new Vector3i(pb.X + 1, pb.Y, pb.Z), new Vector3i(p.motion.at, true));
 		});
 	}
 
