@@ -34,6 +34,7 @@ namespace balls.server
         public WorldAcl acl = new WorldAcl();
         public Details details = new Details();
         public Stories stories = new Stories();
+        public Game game;
         public bool isserver;
         public bool safemode;
         public int realm;
@@ -153,6 +154,12 @@ namespace balls.server
                 w.world_save();
             }
             w.stories.loadstories(w);
+            // A game world (its story names the game) runs the game.
+            if (w.wset.story.ToLower() == "thrones")
+            {
+                w.game = new balls.game.Thrones(w);
+                w.game.onstart();
+            }
             lock (realms)
                 realms.Add(w);
             world_server = w;
@@ -655,8 +662,17 @@ namespace balls.server
             {
                 p.player_tick();
                 stories.player_tick(p);
+                // A player on a transporter pad goes where its text says; off the pads, the next
+                // pad works again.
+                Extra pad = chunks.get_eblock(new Vector3i(p.motion.at, true));
+                if (pad != null && pad.bid == Blockid.Transporter)
+                    p.transport(pad);
+                else
+                    p.intransport = false;
             }
             stories.world_second();
+            if (game != null)
+                game.second_tick();
             foreach (Chunk c in active_list())
                 c.tick_1000ms();
             lock (wifis)
@@ -917,6 +933,8 @@ namespace balls.server
             foreach (Player p in players_list())
                 if (p != userque.player)
                     userque.add_send(new ProCmd("player", p.ToString()));
+            if (game != null)
+                game.onjoin(userque.player);
         }
 
         /// <summary>
@@ -989,6 +1007,8 @@ namespace balls.server
 
         public void player_remove(Player p)
         {
+            if (game != null)
+                game.ondisconnect(p);
             player_remove_realm(p, true);
         }
 
@@ -1085,6 +1105,8 @@ namespace balls.server
         {
             log("player {0} died", p.username);
             send_event(new EventBag(EventID.ScrollText, string.Format("{0} died", p.username)));
+            if (game != null)
+                game.ondead(p);
         }
 
         public void speak_player(string msg, Player p)
@@ -1308,16 +1330,15 @@ namespace balls.server
         }
 
         /// <summary>
-        /// A block line: from a user on the server, or from the server on a client.
+        /// A block line: from a user on the server, or from the server on a client. The chunk
+        /// applies it (Chunk.set_block(Blocksend)), which also hands a cauldron the server changed
+        /// to the open cauldron screen (Reality.extra_modified).
         /// </summary>
         public void set_block(Blocksend bs, bool fromserver)
         {
-            Extra e = new Extra((Blockid)bs.bid, bs.hary(), bs.norms(), bs.dir, bs.state, bs.wire_out);
-            e.json = bs.json;
-            e.f = bs.flags;
-            e.cx = (byte)bs.catx;
-            e.cy = (byte)bs.caty;
-            chunks.set_block(bs.at, e, fromserver);
+            Chunk c = isserver ? chunks.load_chunk(bs.at.X, bs.at.Z, "set_block") : chunks.get_chunk(bs.at.X, bs.at.Z, "set_block");
+            if (c != null && (isserver || c.isbuilt))
+                c.set_block(bs, fromserver, false);
         }
 
         public void set_block_far(Vector3i at, Blockid bid, int dir)
@@ -1327,11 +1348,13 @@ namespace balls.server
 
         /// <summary>
         /// A user placed a block: it is set, and the bags, stories and quests waiting for placements hear of it.
-        /// The client reports the used item itself (EventID.Used).
+        /// The client reports the used item itself (EventID.Used). The client uploads the block too, with
+        /// its text (a linked transporter pad), so a block already there is left as it came.
         /// </summary>
         public void place_block(Player p, Vector3i at, Blockid bid, int dir)
         {
-            set_block(at, bid, dir);
+            if (chunks.get_blockid(at) != bid)
+                set_block(at, bid, dir);
             foreach (Bag b in bags_list())
                 b.place_block(p, at, bid, dir);
             stories.place_block(p, at, bid, dir);
@@ -1374,14 +1397,14 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Sets every block of the box from a to b (either order) to bid; when was is not Air only
-        /// blocks that are was change (replace).
+        /// Sets every block of the box from a to b (either order, the greater corner outside the box
+        /// as in Area and ChunkDisk) to bid; when was is not Air only blocks that are was change (replace).
         /// </summary>
         public void fill_cube(Vector3i a, Vector3i b, Blockid bid, Blockid was)
         {
-            for (int x = Math.Min(a.X, b.X); x <= Math.Max(a.X, b.X); x++)
-                for (int y = Math.Min(a.Y, b.Y); y <= Math.Max(a.Y, b.Y); y++)
-                    for (int z = Math.Min(a.Z, b.Z); z <= Math.Max(a.Z, b.Z); z++)
+            for (int x = Math.Min(a.X, b.X); x < Math.Max(a.X, b.X); x++)
+                for (int y = Math.Min(a.Y, b.Y); y < Math.Max(a.Y, b.Y); y++)
+                    for (int z = Math.Min(a.Z, b.Z); z < Math.Max(a.Z, b.Z); z++)
                     {
                         Vector3i v = new Vector3i(x, y, z);
                         if (was != Blockid.Air && chunks.get_blockid(v) != was)
@@ -1444,18 +1467,30 @@ namespace balls.server
         }
 
         /// <summary>
-        /// The first block along the player's look within near; p1 is its cell, (0,0,0) when none.
+        /// The first bag or block along the player's look within near; for a bag (a floating block, an
+        /// NPC) p1 is its corner and p2 its size (Bag.corner, Toy.tsize), for a block p1 is its cell, (0,0,0) when none.
         /// </summary>
         public Gcube find_block_looking_at2(Player p, bool b, float near)
         {
             Vector3 look = p.motion.look;
             look.Normalize();
             Vector3 eye = p.motion.eyepnt();
+            List<Bag> near_bags = bags_list();
             for (float d = 0.2f; d < near; d += 0.1f)
             {
                 Vector3 v = eye + look * d;
+                foreach (Bag bag in near_bags)
+                {
+                    if (bag.toy == null)
+                        continue;
+                    Vector3 c = bag.corner(), s = bag.toy.tsize;
+                    if (v.X >= c.X && v.X < c.X + s.X && v.Y >= c.Y && v.Y < c.Y + s.Y && v.Z >= c.Z && v.Z < c.Z + s.Z)
+                        return new Gcube(c, s, v, d, bag);
+                }
                 Vector3 cell = new Vector3((float)Math.Floor(v.X), (float)Math.Floor(v.Y), (float)Math.Floor(v.Z));
-                if (chunks.get_blockid(cell) != Blockid.Air)
+                Blockid bid = chunks.get_blockid(cell);
+                // A smooth top is there only below its surface (a dug hole's floor may be flat at its foot).
+                if (bid != Blockid.Air && !(Blockdb.issmooth(bid) && v.Y >= chunks.find_groundf(v)))
                     return new Gcube(cell, v, 1, d);
             }
             return new Gcube(new Vector3(0, 0, 0), eye, 1, 0);
