@@ -317,7 +317,7 @@ public class BuildTests
 			var wait = DateTime.UtcNow.AddSeconds(5);
 			while (p.intransport && DateTime.UtcNow < wait)
 				System.Threading.Thread.Sleep(50);
-			p.motion.at = pa.tovec3() + new Vector3(0.5f, 0, 0.5f);
+			p.motion.at = pa.tovec3() + new Vector3(0.5f, 1, 0.5f);
 			while (DateTime.UtcNow < wait && (int)Math.Floor(p.motion.at.X) != pb.X + 1)
 				System.Threading.Thread.Sleep(50);
 			Assert.Equal(new Vector3i(pb.X + 1, pb.Y, pb.Z), new Vector3i(p.motion.at, true));

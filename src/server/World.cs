@@ -662,9 +662,11 @@ namespace balls.server
             {
                 p.player_tick();
                 stories.player_tick(p);
-                // A player on a transporter pad goes where its text says; off the pads, the next
-                // pad works again.
+                // A player standing on a transporter pad goes where its text says; off the pads,
+                // the next pad works again.
                 Extra pad = chunks.get_eblock(new Vector3i(p.motion.at, true));
+                if (pad == null || pad.bid != Blockid.Transporter)
+                    pad = chunks.get_eblock(new Vector3i(p.motion.at - new Vector3(0, 0.5f, 0), true));
                 if (pad != null && pad.bid == Blockid.Transporter)
                     p.transport(pad);
                 else
