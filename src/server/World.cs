@@ -882,38 +882,12 @@ namespace balls.server
 
         public Bag find_nearest_creature(Bag me, Vector3 at, string vname)
         {
-            Bag best = null;
-            float bd = float.MaxValue;
-            foreach (Bag b in bags_list())
-            {
-                if (b == me || b.vname != vname || b.deleted)
-                    continue;
-                float d = (b.motion.at - at).Length;
-                if (d < bd)
-                {
-                    bd = d;
-                    best = b;
-                }
-            }
-            return best;
+            return nearest(bags_list(), at, b => b != me && b.vname == vname && !b.deleted);
         }
 
         public Bag find_nearest_npc(Vector3 at)
         {
-            Bag best = null;
-            float bd = float.MaxValue;
-            foreach (Bag b in bags_list())
-            {
-                if (!b.isnpc || b.deleted)
-                    continue;
-                float d = (b.motion.at - at).Length;
-                if (d < bd)
-                {
-                    bd = d;
-                    best = b;
-                }
-            }
-            return best;
+            return nearest(bags_list(), at, b => b.isnpc && !b.deleted);
         }
 
         #endregion
@@ -1087,17 +1061,25 @@ namespace balls.server
 
         public Player find_nearest_player(Vector3 at)
         {
-            Player best = null;
+            return nearest(players_list(), at, p => !p.dead);
+        }
+
+        /// <summary>
+        /// The one of list nearest to at among those take accepts; the first of equals; null for none.
+        /// </summary>
+        static T nearest<T>(List<T> list, Vector3 at, Func<T, bool> take) where T : Bag
+        {
+            T best = null;
             float bd = float.MaxValue;
-            foreach (Player p in players_list())
+            foreach (T b in list)
             {
-                if (p.dead)
+                if (!take(b))
                     continue;
-                float d = (p.motion.at - at).Length;
+                float d = (b.motion.at - at).Length;
                 if (d < bd)
                 {
                     bd = d;
-                    best = p;
+                    best = b;
                 }
             }
             return best;
