@@ -7,7 +7,7 @@ using Xunit;
 
 public class ChunksTests
 {
-	static readonly object blocks_loaded = load_blocks();
+	static readonly bool blocks_loaded = BuiltinBlocks.loaded;
 
 	static string tempdir()
 	{
@@ -16,20 +16,6 @@ public class ChunksTests
 		return dir;
 	}
 
-	// The built-in blocks: the common path given here is empty, so no block files are read.
-	static object load_blocks()
-	{
-		var was = Util.getcommon();
-		var dir = tempdir();
-		Util.setcommon(dir);
-		try {
-			Blockdb.load();
-		} finally {
-			Util.setcommon(was);
-			Directory.Delete(dir, true);
-		}
-		return true;
-	}
 
 	// A world's chunks as a server holds them: the World made for it makes its Chunks, and a
 	// server's chunk files go under diskpath (World's constructor sets both from isserver). The

@@ -85,19 +85,7 @@ public class CloudTests : IClassFixture<CloudStore>, IDisposable
 	CloudStore cs;
 	WebService ws;
 	static int nextport = 2700;
-	static readonly object blocks_loaded = load_blocks();
-
-	static object load_blocks()
-	{
-		var was = Util.getcommon();
-		Util.setcommon(Path.GetTempPath());
-		try {
-			Blockdb.load();
-		} finally {
-			Util.setcommon(was);
-		}
-		return true;
-	}
+	static readonly bool blocks_loaded = BuiltinBlocks.loaded;
 
 	public CloudTests(CloudStore cs)
 	{

@@ -269,23 +269,7 @@ public class NetTests
 		}
 	}
 
-	static readonly object blocks_loaded = load_blocks();
-
-	// The built-in blocks, which making chunks needs; no block files in the common path given here.
-	static object load_blocks()
-	{
-		string was = Util.getcommon();
-		Util.setcommon(Path.GetTempPath());
-		try
-		{
-			Blockdb.load();
-		}
-		finally
-		{
-			Util.setcommon(was);
-		}
-		return true;
-	}
+	static readonly bool blocks_loaded = BuiltinBlocks.loaded;
 
 	static List<string> lines_until(Link g, string last)
 	{

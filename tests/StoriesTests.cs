@@ -12,19 +12,7 @@ using Xunit;
 // statics, so every test closes them again.
 public class StoriesTests
 {
-	static readonly object blocks_loaded = load_blocks();
-
-	static object load_blocks()
-	{
-		var was = Util.getcommon();
-		Util.setcommon(Path.GetTempPath());
-		try {
-			Blockdb.load();
-		} finally {
-			Util.setcommon(was);
-		}
-		return true;
-	}
+	static readonly bool blocks_loaded = BuiltinBlocks.loaded;
 
 	// Runs body on a new server world (flat, on its own root, a name with capitals as the
 	// window's BTale folder has); a story package <story>.zip holding story.txt may be put in

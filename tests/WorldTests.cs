@@ -12,19 +12,7 @@ using Xunit;
 // World keeps its open worlds in statics, so every test closes them again.
 public class WorldTests
 {
-	static readonly object blocks_loaded = load_blocks();
-
-	static object load_blocks()
-	{
-		var was = Util.getcommon();
-		Util.setcommon(Path.GetTempPath());
-		try {
-			Blockdb.load();
-		} finally {
-			Util.setcommon(was);
-		}
-		return true;
-	}
+	static readonly bool blocks_loaded = BuiltinBlocks.loaded;
 
 	// Runs body with the root on a new folder, closing the worlds and removing the folder after.
 	static void on_root(Action<string> body)
