@@ -136,7 +136,12 @@ namespace balls
 				case Key.ShiftLeft:
 				case Key.ShiftRight: view.keydown(Buttons.down); break;
 				case Key.F: if (Reality.me != null) Reality.me.toggle_fly(); break;
-				case Key.M: if (Reality.me != null) Reality.me.mode_change(); break;
+				case Key.M:
+					// The trial plan's refusal of creative (Menus.settings_cb) holds for the key too.
+					if (Reality.me == null) break;
+					if (Reality.istrial && !Reality.me.iscreative) Reality.scroll_add("Sorry purchase required for creative mode");
+					else Reality.me.mode_change();
+					break;
 				case Key.E: view.inventory_toggle(); break;
 				case Key.Z: Reality.paste_undo_cuboid(); break;
 				case Key.Escape: view.escape(); break;

@@ -168,14 +168,19 @@ public class GameWinTests
 			key(win, "key_up", Key.W);
 			key(win, "key_down", Key.W);
 			seen.Add(p.motion.uspeed.Z.ToString());
+			// M on the trial plan is refused as the Settings form refuses it
+			Reality.intextmode = false;
+			Reality.istrial = true;
+			key(win, "key_down", Key.M);
+			seen.Add(p.iscreative.ToString());
 		}
 		AppDomain.CurrentDomain.SetData("result", seen.ToArray());
 	}
 
 	[Fact]
-	public void WhileTypingKeysGoOnlyToTheText()
+	public void WhileTypingKeysGoOnlyToTheTextAndMGivesNoCreativeOnTrial()
 	{
 		var r = (string[])in_window_domain(type);
-		Assert.Equal(new[] { "0 False", "False False", "1" }, r);
+		Assert.Equal(new[] { "0 False", "False False", "1", "False" }, r);
 	}
 }
