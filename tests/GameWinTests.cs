@@ -19,6 +19,8 @@ public class GameWinTests
 		if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
 			return null;
 		int n = 70 + new Random().Next(200);
+		while (File.Exists("/tmp/.X11-unix/X" + n))
+			n++;
 		Process x = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1024x768x24")
 			{ UseShellExecute = false, RedirectStandardError = true });
 		string sock = "/tmp/.X11-unix/X" + n;
@@ -30,7 +32,7 @@ public class GameWinTests
 	}
 
 	// Runs body in a new domain under an X server; returns what body left under "result".
-	static object in_window_domain(CrossAppDomainDelegate body)
+	internal static object in_window_domain(CrossAppDomainDelegate body)
 	{
 		Process x = need_display();
 		AppDomain d = AppDomain.CreateDomain("balls.Tests.dll", null, AppDomain.CurrentDomain.SetupInformation);
@@ -45,7 +47,8 @@ public class GameWinTests
 			if (x != null)
 			{
 				Environment.SetEnvironmentVariable("DISPLAY", null);
-				x.Kill();
+				if (!x.HasExited)
+					x.Kill();
 				x.WaitForExit();
 			}
 		}

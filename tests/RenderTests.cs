@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Threading;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -122,40 +120,6 @@ public class RenderTests
 		}
 	}
 
-	// The game window in a domain of its own under an X server (the one in DISPLAY, else an Xvfb
-	// started here), run from the exe's folder with a fresh game folder, as GameWinTests run it.
-	static object in_window(CrossAppDomainDelegate body)
-	{
-		Process x = null;
-		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-		{
-			int n = 300 + new Random().Next(200);
-			while (File.Exists("/tmp/.X11-unix/X" + n))
-				n++;
-			x = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardError = true });
-			for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + n) && !x.HasExited; i++)
-				Thread.Sleep(50);
-			Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
-		}
-		AppDomain d = AppDomain.CreateDomain("balls.Tests.dll", null, AppDomain.CurrentDomain.SetupInformation);
-		try
-		{
-			d.DoCallBack(body);
-			return d.GetData("result");
-		}
-		finally
-		{
-			AppDomain.Unload(d);
-			if (x != null)
-			{
-				Environment.SetEnvironmentVariable("DISPLAY", null);
-				if (!x.HasExited)
-					x.Kill();
-				x.WaitForExit();
-			}
-		}
-	}
-
 	// On its fifth frame, with the login form and the help icon drawn, every texture is made old
 	// and pruned as Reality.do_prune does.
 	class PruneWin : GameWin
@@ -196,7 +160,7 @@ public class RenderTests
 		string drivers = Environment.GetEnvironmentVariable("ALSOFT_DRIVERS");
 		try
 		{
-			Assert.Equal(new[] { true, true }, (bool[])in_window(prune));
+			Assert.Equal(new[] { true, true }, (bool[])GameWinTests.in_window_domain(prune));
 		}
 		finally
 		{
