@@ -211,6 +211,14 @@ namespace balls
             Loger.log("server_add: queueing start_menu uipdate", new object[0]);
         }
 
+        /// <summary>
+        /// Multicasts "<port>|<hostname>|<name>", the announcement find_servers reads.
+        /// </summary>
+        public static void announce(string name)
+        {
+            new TcpLib.UdpSend("239.192.100.42", "5542", "1", "1", string.Format("{0}|{1}|{2}", Reality.port, TcpLib.Tcp.get_hostname(), name));
+        }
+
         public static void find_servers()
         {
             // Multicast listener that polls once a second until View.isexit. OnLoad starts it on a
@@ -2735,6 +2743,12 @@ namespace balls
                         {
                             flag2 = false;
                         }
+                    }
+                    else if (last_report.age().TotalSeconds > 5.0)
+                    {
+                        // Outside the cloud the world is served on the LAN: tell the windows there.
+                        Reality.announce(balls.server.World.world_server.wset.name);
+                        last_report = DateTime.UtcNow;
                     }
                 }
                 // On exit the user world is uploaded once.

@@ -408,4 +408,49 @@ public class NetTests
 		bf.add(Encoding.UTF8.GetBytes("\r\n"), 2);
 		Assert.Empty(bf.getline());
 	}
+
+	// In a domain of its own (the window's statics and log): find_servers listens as the window
+	// does, the server announces itself as its loop does, and the log tells what find_servers made
+	// of it; on one machine the hostnames match, so it is taken for the window's own.
+	static void hear_announcement()
+	{
+		string log = Path.Combine(Path.GetTempPath(), "lantest_" + Guid.NewGuid().ToString("N"), "lan.log");
+		Loger.init(log);
+		Reality.worlds = new balls.world.Worlds();
+		Func<string, string> wait_log = (what) =>
+		{
+			string text = "";
+			for (int i = 0; i < 50 && !text.Contains(what); i++)
+			{
+				Thread.Sleep(100);
+				Loger.flush();
+				text = File.ReadAllText(log);
+			}
+			return text;
+		};
+		Thread t = new Thread(Reality.find_servers);
+		t.Start();
+		wait_log("listening");
+		Reality.port = 2003;
+		Reality.announce("lanworld");
+		string heard = wait_log("Ignoring");
+		View.isexit = true;
+		t.Join();
+		AppDomain.CurrentDomain.SetData("result", heard);
+	}
+
+	[Fact]
+	public void AServersAnnouncementReachesFindServers()
+	{
+		AppDomain d = AppDomain.CreateDomain("lan", null, AppDomain.CurrentDomain.SetupInformation);
+		try
+		{
+			d.DoCallBack(hear_announcement);
+			Assert.Contains("Ignoring udp message from me 2003|" + Tcp.get_hostname() + "|lanworld", (string)d.GetData("result"));
+		}
+		finally
+		{
+			AppDomain.Unload(d);
+		}
+	}
 }
