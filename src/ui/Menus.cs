@@ -1496,6 +1496,7 @@ namespace balls.ui
         {
 
             Loger.log("join_cb feedback is {0} ", u.get_field("feedback"));
+            Reality.in_start_menu = false;
             if (u.isclose())
             {
                 View.start_exit();
