@@ -1807,8 +1807,8 @@ namespace balls
                 return;
             }
             Gcube gcube = Reality.find_block_looking_at2();
-            // With no block targeted, the selection box stays put, blockview is not reloaded and
-            // the rubber band is not updated this frame.
+            // With no player or world, the selection box stays put, blockview is not reloaded and
+            // the rubber band is not updated this frame; with no block targeted the box goes to (0,0,0).
             if (gcube == null)
             {
                 return;
@@ -1948,7 +1948,8 @@ namespace balls
             }
             Reality.me.swing_hand();
             Gcube gcube = Reality.find_block_looking_at2();
-            if (gcube == null)
+            // The world's look gives a cell of (0,0,0) when it reaches nothing.
+            if (gcube == null || gcube.p1 == new Vector3(0f, 0f, 0f))
             {
                 return;
             }
