@@ -132,6 +132,15 @@ public class BuildTests
 		f.enter();
 	}
 
+	// Esc, Cuboids, Load Cuboid: the rows of the table it opens, as the window draws it.
+	static List<Icon> load_cuboid_rows(btale.UserInterface gui)
+	{
+		menu("load");
+		var table = (Utable)typeof(Ui).GetField("utable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(View.ui);
+		table.update(gui);
+		return gui.icons.FindAll(i => i.text != null && i.text.EndsWith(".blk"));
+	}
+
 	// bob looks down ahead at the ground; the block he targets is given back.
 	static Vector3i look_down(Player p, float x, float z)
 	{
@@ -222,6 +231,8 @@ public class BuildTests
 			w.set_block(new Vector3i(31, 69, 30), Blockid.Brick, 0);
 			w.set_block(new Vector3i(30, 70, 30), Blockid.Glass, 0);
 			select(new Vector3(30, 69, 30), new Vector3(31, 70, 30));
+			// in a root where no cuboid was saved yet, Load Cuboid lists none
+			Assert.Empty(load_cuboid_rows(new btale.UserInterface()));
 			// 6.4: Save Cuboid asks "Cuboid Name?", then F2 takes the shot that saves it
 			Reality.new_cuboid_cb("Hut");
 			var file = Reality.path("cuboids/hut.blk");
@@ -251,7 +262,9 @@ public class BuildTests
 			p2.toy = new Person(1.0f, p2.motion, false, p2);
 			Reality.world = w2;
 			Reality.me = p2;
-			Reality.load_cuboid(file);
+			var gui = new btale.UserInterface();
+			var row = load_cuboid_rows(gui).Find(i => i.text == "hut.blk");
+			gui.click(row.x + 5, row.y + 5, false, false);
 			Assert.Equal("hut", Reality.current_cuboid.name);
 			var target = look_down(p2, 20.5f, 20.5f);
 			var lo = new Vector3i(target.X - 3, 69, target.Z - 3);
@@ -266,6 +279,30 @@ public class BuildTests
 					if (at(w2, x, 69, z) == Blockid.Stone)
 						s = new Vector3i(x, 69, z);
 			Assert.Equal(Blockid.Glass, at(w2, s.X, 70, s.Z));
+		});
+	}
+
+	[Fact]
+	public void ARightClickAtTheSkyFarFromTheOriginDoesNothing()
+	{
+		on_world((w, p) => {
+			// a world where only the chunk at (1600,1600) is held, and nothing is within reach
+			var ws = new WorldSettings();
+			ws.name = "far";
+			ws.isflat = true;
+			ws.seed = "7";
+			var w2 = World.world_open_server(ws, "far", true);
+			w2.decorate(w2.chunks.load_get_chunk(1600, 1600, "test"));
+			var p2 = w2.player_findadd(new Player());
+			p2.toy = new Person(1.0f, p2.motion, false, p2);
+			p2.motion.at = new Vector3(1600.5f, 69f, 1600.5f);
+			p2.motion.look = new Vector3(0, 1, 0);
+			p2.inventory[p2.selected] = new Stack(Blockid.Stone, 1);
+			Reality.world = w2;
+			Reality.me = p2;
+			Assert.Null(w2.chunks.get_chunk(0, 0, "test"));
+			Reality.right_click(Blockid.Stone);
+			Assert.Equal(new Vector3(0, 0, 0), Reality.find_block_looking_at());
 		});
 	}
 

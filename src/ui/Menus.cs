@@ -45,6 +45,7 @@ namespace balls.ui
         public static void cuboids_search(string search, int page)
         {
             PageInfo pinfo = new PageInfo(page);
+            Reality.path("cuboids").create_path_if();
             string[] list = System.IO.Directory.GetFiles(Reality.path("cuboids"));
             int pagesize = 12;
 
