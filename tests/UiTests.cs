@@ -158,6 +158,53 @@ public class UiTests
 		});
 	}
 
+	static UserInterface gui()
+	{
+		return (UserInterface)typeof(Ui).GetField("gui", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(View.ui);
+	}
+
+	// The player in a world, as the window is once it has entered one, in a 1024 by 768 window:
+	// the inventory grid's left edge is then at x 287, its rows 50 high from y 6. Run in the
+	// window's domain, under an X server, as the open inventory shows the pointer through it.
+	static Player in_world()
+	{
+		bool blocks = BuiltinBlocks.loaded;
+		string dir = tempdir();
+		Util.setroot(dir);
+		Reality.set_root(dir);
+		Player p = new Player();
+		Reality.me = p;
+		Reality.inworld = true;
+		View.ui.resize(1024, 768);
+		return p;
+	}
+
+	static void chest_and_armour()
+	{
+		Player p = in_world();
+		p.inventory[0] = new Stack(Blockid.Stone, 1);
+		p.inventory[1] = new Stack(Blockid.Wooden_Boots, 1);
+		// E: the boots, then the armour column's first cell, left of the grid
+		View.ui.open_inventory();
+		View.ui.click(287 + 50 + 30, 30, false, false);
+		View.ui.click(287 - 50 + 25, 52 + 25, false, false);
+		// a chest: the stone, then its cell 11 (row 1 of its grid from y 300, column 2)
+		Extra chest = new Extra(1, 2, 3, Blockid.Chest);
+		View.ui.open_inventory(chest);
+		View.ui.click(287 + 30, 30, false, false);
+		View.ui.click(287 + 2 * 50 + 30, 300 + 50 + 30, false, false);
+		Stack st = chest.contents_get(11);
+		AppDomain.CurrentDomain.SetData("result", new[] { p.fashion_get(0).blockid + " " + (p.inventory[1] == null),
+			st == null ? "none" : st.blockid + " " + st.n + " " + (p.inventory[0] == null) });
+	}
+
+	[Fact]
+	public void ChestAndArmourCellsTakeWhatIsClickedIntoThem()
+	{
+		var r = (string[])GameWinTests.in_window_domain(chest_and_armour);
+		Assert.Equal(new[] { "Wooden_Boots True", "Stone 1 True" }, r);
+	}
+
 	[Fact]
 	public void TableRowClickAndPaging()
 	{

@@ -101,9 +101,11 @@ namespace btale
         }
 
         /// <summary>
-        /// The open form, the menu and the text window take a click first, then the icons from the
-        /// top down until a callback answers true. The icon held in hand is tried last, so a click
-        /// on nothing else goes to it (a throw). flags: 1 right button, 2 shift.
+        /// The open form, the menu and the text window take a click first, then the icons under
+        /// the pointer in the order they were added until a callback answers true: a cell's frame
+        /// or grid (armour, chest) is added before the items drawn over it, and the items' callback
+        /// (Ui.clickcb) is the inventory's. The icon held in hand is tried last, so a click on
+        /// nothing else goes to it (a throw). flags: 1 right button, 2 shift.
         /// </summary>
         public void click(int x, int y, bool isright, bool isshift)
         {
@@ -116,7 +118,6 @@ namespace btale
             if (gwin != null && gwin.lines.Count + gwin.buttons.Count > 0 && gwin.click(x, y))
                 return;
             List<Icon> order = ordered();
-            order.Reverse();
             foreach (Icon i in order)
             {
                 if (!i.inhand && i.cb != null && i.contains(x, y) && i.cb(i, x, y, flags))
