@@ -510,7 +510,8 @@ namespace balls {
 			}
 			if (at > 0) {
 				if (at > 0.01) {
-					motion.speed_y -= motion.gravity * elap;
+					// the world's gravity (1, or 0.1 once a player toggles it) scales every fall
+					motion.speed_y -= motion.gravity * world.gravity * elap;
 				}
 			} else {
 				if (vanish_impact) {

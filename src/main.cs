@@ -136,6 +136,8 @@ namespace balls
 				case Key.ShiftLeft:
 				case Key.ShiftRight: view.keydown(Buttons.down); break;
 				case Key.F: if (Reality.me != null) Reality.me.toggle_fly(); break;
+				case Key.G: if (Reality.me != null) Reality.me.toggle_gravity(); break;
+				case Key.F1: Reality.help_toggle(); break;
 				case Key.M:
 					// The trial plan's refusal of creative (Menus.settings_cb) holds for the key too.
 					if (Reality.me == null) break;
