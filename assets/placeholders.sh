@@ -68,6 +68,6 @@ rm -rf $T
 # spellbook (Ui.show_spellbook) and the text page's buttons (Ui.show_spells, show_quests); Gwindow writes
 # each button's name on it
 convert -size 64x64 xc:'#6a3a1a' -fill '#e8d8a8' -draw 'rectangle 8,6 55,57' -fill '#6a3a1a' -draw 'rectangle 30,6 33,57' -strip "PNG32:$B/spellbook.png"
-for f in button_back button_pageup button_pagedown; do
+for f in button_back button_all button_pageup button_pagedown; do
 	convert -size 64x32 xc:'#303848' -fill none -stroke '#8090b0' -draw 'rectangle 1,1 62,30' -strip "PNG32:$B/$f.png"
 done

@@ -1022,6 +1022,7 @@ namespace balls {
             }
             gui.text_add("(Click on spell to see shape)", null);
             gui.gwin.add_icon(0, 0, 0.25f, 0.25f, "blocks/button_back.png", button_back);
+            gui.gwin.add_icon(0.25f, 0, 0.25f, 0.25f, "blocks/button_all.png", button_all);
             gui.gwin.add_icon(0.5f, 0, 0.25f, 0.25f, "blocks/button_pageup.png", gui.gwin.page_up);
             gui.gwin.add_icon(0.75f, 0, 0.25f, 0.25f, "blocks/button_pagedown.png", gui.gwin.page_down);
             gui.gwin.text_cb = line_cb;

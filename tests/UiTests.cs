@@ -205,6 +205,32 @@ public class UiTests
 		Assert.Equal(new[] { "Wooden_Boots True", "Stone 1 True" }, r);
 	}
 
+	static void all_spells()
+	{
+		in_world();
+		// the built-in spells, as the window's load puts them in the book
+		Spell.init();
+		// as choosing Armour in the spellbook's form does, then its 'All Spells' button, second
+		// along the bottom of the page
+		View.ui.open_inventory();
+		View.ui.show_spellpage("armour");
+		Gwindow w = gui().gwin;
+		string before = string.Join("|", w.lines);
+		View.ui.click(w.x + w.w * 3 / 8, w.y + 5, false, false);
+		w = gui().gwin;
+		AppDomain.CurrentDomain.SetData("result", new[] { before, string.Join("|", w.lines),
+			w.tags.Count(t => t is Aspell && ((Aspell)t).type == "armour").ToString() });
+	}
+
+	[Fact]
+	public void AllSpellsListsSpellsNoQuestHasShown()
+	{
+		var r = (string[])GameWinTests.in_window_domain(all_spells);
+		Assert.Contains("Press 'All Spells' to find what you are missing", r[0]);
+		Assert.DoesNotContain("Press 'All Spells'", r[1]);
+		Assert.Equal("12", r[2]);
+	}
+
 	[Fact]
 	public void TableRowClickAndPaging()
 	{
