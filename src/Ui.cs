@@ -891,6 +891,9 @@ namespace balls {
             if (cmd == "quests") {
                 Menus.quests_menu();
             }
+            if (cmd == "stories") {
+                Menus.stories_menu();
+            }
             if (cmd == "cuboidedit") {
                 Menus.cuboid_editmenu();
             }
@@ -950,9 +953,9 @@ namespace balls {
         }
 
         public void show_menu() {
-            // The count must match the menu_add calls below: 4 fixed items, plus 2 in creative
+            // The count must match the menu_add calls below: 5 fixed items, plus 2 in creative
             // mode, plus 1 during cuboid edit.
-            int n = 4;
+            int n = 5;
             if (Reality.me != null && Reality.me.iscreative) {
                 n += 2;
             }
@@ -965,6 +968,7 @@ namespace balls {
             }
             gui.menu_add("Settings", "settings");
             gui.menu_add("Quests", "quests");
+            gui.menu_add("Stories", "stories");
             if (Reality.me != null && Reality.me.iscreative) {
                 gui.menu_add("Cuboids", "cuboids");
             }
