@@ -891,6 +891,9 @@ namespace balls {
             if (cmd == "quests") {
                 Menus.quests_menu();
             }
+            if (cmd == "stories") {
+                Menus.stories_menu();
+            }
             if (cmd == "cuboidedit") {
                 Menus.cuboid_editmenu();
             }
@@ -950,9 +953,9 @@ namespace balls {
         }
 
         public void show_menu() {
-            // The count must match the menu_add calls below: 4 fixed items, plus 2 in creative
+            // The count must match the menu_add calls below: 5 fixed items, plus 2 in creative
             // mode, plus 1 during cuboid edit.
-            int n = 4;
+            int n = 5;
             if (Reality.me != null && Reality.me.iscreative) {
                 n += 2;
             }
@@ -965,6 +968,7 @@ namespace balls {
             }
             gui.menu_add("Settings", "settings");
             gui.menu_add("Quests", "quests");
+            gui.menu_add("Stories", "stories");
             if (Reality.me != null && Reality.me.iscreative) {
                 gui.menu_add("Cuboids", "cuboids");
             }
@@ -1022,6 +1026,7 @@ namespace balls {
             }
             gui.text_add("(Click on spell to see shape)", null);
             gui.gwin.add_icon(0, 0, 0.25f, 0.25f, "blocks/button_back.png", button_back);
+            gui.gwin.add_icon(0.25f, 0, 0.25f, 0.25f, "blocks/button_all.png", button_all);
             gui.gwin.add_icon(0.5f, 0, 0.25f, 0.25f, "blocks/button_pageup.png", gui.gwin.page_up);
             gui.gwin.add_icon(0.75f, 0, 0.25f, 0.25f, "blocks/button_pagedown.png", gui.gwin.page_down);
             gui.gwin.text_cb = line_cb;
