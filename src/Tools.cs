@@ -38,12 +38,15 @@ namespace balls
                     {
                         using (Graphics g = Graphics.FromImage(strip))
                         {
+                            // Whole pixels of a and b only: no interpolation or smoothing, here or in scaling.
+                            g.InterpolationMode = InterpolationMode.NearestNeighbor;
+                            g.PixelOffsetMode = PixelOffsetMode.Half;
                             for (int k = 0; k < nframes; k++)
                             {
                                 int shift = (int)Math.Round(k * w / (double)Math.Max(1, nframes - 1));
                                 g.SetClip(new Rectangle(0, k * w, w, w));
-                                g.DrawImage(ba, 0, k * w + shift, w, w);
-                                g.DrawImage(bb, 0, k * w + shift - w, w, w);
+                                g.DrawImage(ia, 0, k * w + shift, w, w);
+                                g.DrawImage(ib, 0, k * w + shift - w, w, w);
                             }
                         }
                     }

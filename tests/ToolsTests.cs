@@ -19,14 +19,15 @@ public class ToolsTests : IDisposable
 		Directory.Delete(dir, true);
 	}
 
-	// A 16x16 picture whose every pixel differs from the others and from those of other seeds.
-	string picture(string name, int seed)
+	// A square picture (16x16 unless said) whose every pixel differs from the others and from those
+	// of other seeds.
+	string picture(string name, int seed, int size = 16)
 	{
 		string fname = Path.Combine(dir, name);
-		using (Bitmap bm = new Bitmap(16, 16, PixelFormat.Format32bppArgb))
+		using (Bitmap bm = new Bitmap(size, size, PixelFormat.Format32bppArgb))
 		{
-			for (int y = 0; y < 16; y++)
-				for (int x = 0; x < 16; x++)
+			for (int y = 0; y < size; y++)
+				for (int x = 0; x < size; x++)
 					bm.SetPixel(x, y, Color.FromArgb(255, x * 16, y * 16, seed * 40));
 			bm.Save(fname, ImageFormat.Png);
 		}
@@ -76,6 +77,23 @@ public class ToolsTests : IDisposable
 			Assert.True(frame_is(strip, 4, a, 9, 7));
 			Assert.Equal(strip.GetPixel(3, 4 * 16 + 8).ToArgb(), Color.FromArgb(255, 48, 240, 240).ToArgb());
 		}
+	}
+
+	[Fact]
+	public void AnimateDrawsOnlyPixelsOfTheTwoPicturesEvenWhenOneIsScaled()
+	{
+		string a = picture("a.png", 0), b = picture("b.png", 6, 8), c = Path.Combine(dir, "c.png");
+		Tools.image_animate(a, b, c, true, 8);
+		var known = new System.Collections.Generic.HashSet<int>();
+		foreach (string f in new[] { a, b })
+			using (Bitmap pic = new Bitmap(f))
+				for (int y = 0; y < pic.Height; y++)
+					for (int x = 0; x < pic.Width; x++)
+						known.Add(pic.GetPixel(x, y).ToArgb());
+		using (Bitmap strip = new Bitmap(c))
+			for (int y = 0; y < strip.Height; y++)
+				for (int x = 0; x < strip.Width; x++)
+					Assert.Contains(strip.GetPixel(x, y).ToArgb(), known);
 	}
 
 	[Fact]
