@@ -388,7 +388,14 @@ namespace balls {
 			}
 			if (bag.health <= 0) {
 				Loger.log("SOMETHING DIED");
-				kill(true);
+				Player p = bag as Player;
+				if (p == null) {
+					kill(true);
+				} else if (!p.dead) {
+					// A player is not deleted: it dies once and waits to respawn.
+					p.whokilledme = (hitter as Player)?.username;
+					p.die();
+				}
 			}
 		}
 		public virtual void do_drops() {

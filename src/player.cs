@@ -334,6 +334,10 @@ public void rightclick(Blockid bid, Vector3 at) {
 		if(!world.isserver) return;
 		quest_tick();
 		hunger_tick();
+		// the tick runs once a second
+		drowning(1.0f,eyesinwater(out bool isoxygen));
+		if(eyesinlava()) onfire_start();
+		burning();
 		shieldfn();
 		radius_bounce();
 		wall_check();
@@ -910,6 +914,8 @@ private bool load_disk() {
 	public void onupdate(float elap) {
 		if(toy != null && toy.sound !=null) toy.sound.idle();
 		swing_done();
+		// the window's air bar drains as the server's (player_tick) does
+		drowning(elap,eyesinwater(out bool isoxygen));
 		if(iseating) {
 			eat_more();
 		}

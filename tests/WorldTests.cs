@@ -169,6 +169,39 @@ public class WorldTests
 	}
 
 	[Fact]
+	public void SwordHitsKillAPlayerOnceAndRespawnBringsItBackAtSpawn()
+	{
+		on_root(root => {
+			// 3.9/3.18: b's swings (World.swing_sword, as usercmd's Swing) lower a's health until a dies
+			var w = World.world_open_server(settings("hit", true), "hit", true);
+			var ua = new UserQue(null);
+			ua.player = w.player_findadd("a");
+			w.add_user(ua);
+			var a = ua.player;
+			var b = w.player_findadd("b");
+			a.motion.at = new Vector3(20.5f, 70, 20.5f);
+			w.swing_sword(b, new Vec3(a.motion.at), new Vec3(0, 0, 1));
+			Assert.InRange(a.health, 0.7f, 0.8f);
+			for (int i = 0; i < 5; i++)
+				w.swing_sword(b, new Vec3(a.motion.at), new Vec3(0, 0, 1));
+			Assert.True(a.dead);
+			Assert.Equal("b", a.whokilledme);
+			lock (ua.sendque) {
+				// Player.die ran once, and its death went to a's window
+				Assert.Single(ua.sendque, pc => pc.cmd == "eventbag" && EventBag.FromString(pc.data).data == "a died");
+				Assert.Contains(ua.sendque, pc => pc.cmd == "player" && Player.FromString(pc.data).animate_death);
+			}
+			// Esc in a's window: usercmd's respawn, which marks the way back near the spawn
+			ready_chunk(w, 0, 0);
+			a.respawn();
+			Assert.False(a.dead);
+			Assert.Equal(1f, a.health);
+			Assert.Equal(0f, a.motion.at.X);
+			Assert.Equal(0f, a.motion.at.Z);
+		});
+	}
+
+	[Fact]
 	public void LocalWorldsAreFoundRenamedAndDeleted()
 	{
 		on_root(root => {

@@ -975,6 +975,8 @@ namespace balls.server
                         return q;
             }
             Player p = new Player(this, user);
+            // its toy takes its hits (Toy.hit), as the server's bags have
+            p.toy = new Person(1.0f, p.motion, true, p);
             lock (lclplayers)
                 lclplayers.Add(p);
             log("player {0} added at {1}", user, p.motion.at);
