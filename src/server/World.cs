@@ -906,6 +906,8 @@ namespace balls.server
             send_misc();
             foreach (Bag b in bags_list())
                 send_bag_to(userque, b);
+            // the user's own player first: the window takes the first player it gets as its own (Reality.setup_me2)
+            userque.add_send(new ProCmd("player", userque.player.ToString()));
             foreach (Player p in players_list())
                 if (p != userque.player)
                     userque.add_send(new ProCmd("player", p.ToString()));
