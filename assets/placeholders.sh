@@ -44,9 +44,14 @@ for i in 1 2 3 4 5 6 7 8 9; do plain cracking$i "rgba(0,0,0,0.$((i*8/10+1)))"; d
 # 2D overlay: crosshair, HUD gauges, help, death screen, inventory cell, parchment
 convert -size 32x32 xc:none -fill white -draw 'rectangle 15,4 16,27' -draw 'rectangle 4,15 27,16' -strip "PNG32:$B/crosshair.png"
 convert -size 32x32 xc:none -fill '#ffe040' -draw 'rectangle 15,4 16,27' -draw 'rectangle 4,15 27,16' -strip "PNG32:$B/crosshair2.png"
-for f in health2:'#d02020' health3:'#802020' armor_ball:'#a0a0b0' magic1:'#3050e0' magic2:'#203090' air1:'#c0e0ff'; do
+for f in health2:'#d02020' armor_ball:'#a0a0b0' magic1:'#3050e0' air1:'#c0e0ff'; do
 	n=${f%%:*}; c=${f#*:}
 	convert -size 32x32 xc:none -fill "$c" -draw 'circle 15.5,15.5 15.5,1' -strip "PNG32:$B/$n.png"
+done
+# the frames Ui draws over the gauges: rings, so that a gauge's level shows inside
+for f in health3:'#802020' magic2:'#203090'; do
+	n=${f%%:*}; c=${f#*:}
+	convert -size 32x32 xc:none -fill none -stroke "$c" -strokewidth 3 -draw 'circle 15.5,15.5 15.5,2' -strip "PNG32:$B/$n.png"
 done
 plain help '#e0e0e0' 32; plain dead '#600000' 32; plain border '#40404080' 32
 plain parchment '#e8d8a8' 32; plain parchement '#e8d8a8' 32
