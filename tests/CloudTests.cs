@@ -234,6 +234,43 @@ public class CloudTests : IClassFixture<CloudStore>, IDisposable
 	}
 
 	[Fact]
+	public void a_shared_world_played_on_a_cloud_server_downloads_from_blob_storage_to_local()
+	{
+		// 2.15: the stand-in's get_world answers from the blob the cloud server saved, and the
+		// window's download unzips it and names the folder after the world
+		string ownerslot = user_world("olga", "olgaworld");
+		as_server(root => {
+			call("report_state");
+			ask_server(ownerslot);
+			call("report_state");
+			World.flush();
+			Assert.True(Cloud.do_upload(out string reason), reason);
+		});
+		var jr = Jresponse.FromString(Menus.url_response(ws.url + "user/check.ashx?user=olga&pass=pw", out string why));
+		var was = Reality.root;
+		var wasworlds = Reality.worlds;
+		var wasuinfo = Reality.uinfo;
+		var win = Path.Combine(cs.dir, "win" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(win);
+		Reality.set_root(win);
+		try {
+			Reality.load_settings();
+			Reality.worlds = balls.world.Worlds.load(Path.Combine(win, "worlds.dat"));
+			Reality.uinfo = new UserInfo("olga");
+			Reality.login_token = jr.token;
+			typeof(Menus).GetMethod("do_download", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { ownerslot });
+			Assert.Equal("olgaworld", WorldDisk.fromjson(File.ReadAllText(Path.Combine(World.pathslot("olgaworld"), "world.dat"))).wset.name);
+			Assert.NotNull(Reality.worlds.findname("olgaworld"));
+		} finally {
+			View.ui.close_uform();
+			Reality.set_root(was);
+			Reality.worlds = wasworlds;
+			Reality.uinfo = wasuinfo;
+			Reality.login_token = null;
+		}
+	}
+
+	[Fact]
 	public void a_world_a_user_uploads_is_put_in_blob_storage_for_the_server_assigned_it()
 	{
 		var jr = Jresponse.FromString(Menus.url_response(ws.url + "user/check.ashx?user=Nora&pass=pw", out string why));

@@ -1197,7 +1197,7 @@ namespace balls.ui
         {
             Loger.log("world_Rename {0}", dest);
 
-            string mynew = System.IO.Path.Combine(dest, "networld\\world.dat");
+            string mynew = System.IO.Path.Combine(dest, "networld", "world.dat");
             string jsonstr = System.IO.File.ReadAllText(mynew);
             WorldDisk wdisk = WorldDisk.fromjson(jsonstr);
             string wname = wdisk.wset.name;

@@ -7,7 +7,8 @@
 # (state.json, uploaded cuboids and world zips; faces are read from faces/<user>.png there).
 # With --storage (an Azure storage connection string, e.g. UseDevelopmentStorage=true for Azurite)
 # a world a user uploads is also put into that blob storage, where cloud servers fetch it:
-# container <owner in lower case>, blob <slot> (Azure Blob REST API, SharedKey auth).
+# container <owner in lower case>, blob <slot> (Azure Blob REST API, SharedKey auth), and a world a
+# user downloads (get_world) is taken from there, as the cloud server that played it last saved it.
 #
 #   python3 stubs/WebService/webservice.py --port 8080 --data /tmp/webservice [--cloud-password X]
 #       [--storage CONNECTIONSTRING]
@@ -182,6 +183,14 @@ def user_cmd(q):
     if cmd == "get_world":
         w = find_world(user, q.get("slot", ""))
         path = filepath("worlds", w["id"], ".zip") if w else ""
+        if w and storage is not None:
+            # the blob is the world as a cloud server last saved it; without it, the uploaded zip
+            try:
+                data = get_blob(user, w["slot"])
+                with open(path, "wb") as f:
+                    f.write(data)
+            except OSError:
+                pass
         if not w or not os.path.exists(path):
             return ("missing", "No stored world for slot %s" % q.get("slot", ""))
         return ("file", path)
@@ -221,8 +230,9 @@ def parse_storage(conn):
     return account, base64.b64decode(kv["AccountKey"]), endpoint.rstrip("/")
 
 
-def blob_request(path, query, headers, body=b""):
-    """A PUT to the blob service signed with the account's shared key; raises on a refusal."""
+def blob_request(path, query, headers, body=None, method="PUT"):
+    """A request to the blob service signed with the account's shared key, giving the answer's
+    body; raises on a refusal."""
     account, key, endpoint = storage
     url = endpoint + "/" + quote(path) + ("?" + "&".join("%s=%s" % kv for kv in query) if query else "")
     headers = dict(headers, **{"x-ms-date": email.utils.formatdate(usegmt=True),
@@ -231,12 +241,13 @@ def blob_request(path, query, headers, body=b""):
     resource = "/%s%s" % (account, urlsplit(url).path) + "".join(
         "\n%s:%s" % kv for kv in sorted(query))
     ctype = "application/octet-stream"
-    sign = "\n".join(["PUT", "", "", str(len(body)) if body else "", "", ctype, "", "", "", "", "", "",
+    sign = "\n".join([method, "", "", str(len(body)) if body else "", "", ctype, "", "", "", "", "", "",
                       canon_headers + resource])
     mac = base64.b64encode(hmac.new(key, sign.encode(), hashlib.sha256).digest()).decode()
-    req = urllib.request.Request(url, data=body, method="PUT", headers=dict(
+    req = urllib.request.Request(url, data=body, method=method, headers=dict(
         headers, Authorization="SharedKey %s:%s" % (account, mac), **{"Content-Type": ctype}))
-    urllib.request.urlopen(req).close()
+    with urllib.request.urlopen(req) as r:
+        return r.read()
 
 
 def put_blob(owner, slot, data):
@@ -247,6 +258,11 @@ def put_blob(owner, slot, data):
         if e.code != 409:  # 409: the container is there already
             raise
     blob_request("%s/%s" % (owner.lower(), slot), [], {"x-ms-blob-type": "BlockBlob"}, data)
+
+
+def get_blob(owner, slot):
+    """The bytes of blob <slot> in container <owner> (lower case)."""
+    return blob_request("%s/%s" % (owner.lower(), slot), [], {}, method="GET")
 
 
 def user_face(q):
