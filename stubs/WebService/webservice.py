@@ -387,9 +387,9 @@ def servers_getidle(q):
     return sresponse(False, "No idle servers, try again soon")
 
 
-def loaded_worlds(region=None):
+def loaded_worlds(region=None, states=("userloaded",)):
     for s in fresh_servers(region):
-        if s["state"] == "userloaded" and s["ownerslot"]:
+        if s["state"] in states and s["ownerslot"]:
             w = find_world(*s["ownerslot"].split("/", 1))
             if w is not None:
                 yield s, w
@@ -404,7 +404,8 @@ def servers_find(q):
 
 def games_list(q):
     games = {}
-    for s, w in loaded_worlds(q.get("region", "us")):
+    # a game server reports "lobby" while it waits for players, then "ingame"
+    for s, w in loaded_worlds(q.get("region", "us"), ("lobby", "ingame")):
         if not isgame(w):
             continue
         g = games.setdefault(w["name"], {"game": w["name"], "servers": [], "nusers": 0,
