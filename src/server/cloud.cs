@@ -363,7 +363,7 @@ namespace balls.server
 		/// The cuboid file is kept if it was written less than a day ago. Otherwise it is deleted
 		/// and downloaded again with a 10s timeout. Errors are only logged.
 		/// </summary>
-		public static void download_random(string owner,string nameonly) //called from blockbackground
+		public static void download_random(string owner,string nameonly) //called from Story.cuboid_load
 		{
 			string fn=Reality.path("cuboids/"+nameonly+".blk");
 			if(File.Exists(fn)) {

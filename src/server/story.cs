@@ -891,6 +891,7 @@ namespace balls.server
             if (name == "random_download")
                 {
                 fname = Reality.path("cuboids/random_download.blk");
+                Cloud.download_random(Reality.iscloud ? Cloud.get_owner() : Reality.uinfo.user, name);
                 }
 
             Cuboid c = Cuboid.load_file(fname);
