@@ -1056,6 +1056,26 @@ public class Bag
       
       
       
+      /// <summary>
+      /// The face of an NPC or a player, for the server's tick and a client world's update.
+      /// </summary>
+      public void face_step()
+      {
+        // face_got makes each face load happen only once per bag.
+        if(isnpc && ! face_got && fface != null && fface.Length > 0)
+        {
+            face_got = true;
+            face_force();
+        }
+        if(isplayer && ! face_got)
+        {
+            face_got = true;
+            world.mline = 1309;
+            face_download();
+            world.mline = 1310;
+        }
+      }
+
       public void tick(float elap)
       {
         world.mline = 301;
@@ -1071,19 +1091,7 @@ public class Bag
         world.mline = 1303;
         burning();
         world.mline = 1304;
-        // face_got makes each face load happen only once per bag.
-        if(isnpc && ! face_got && fface != null && fface.Length > 0)
-        {
-            face_got = true;
-            face_force();
-        }
-        if(isplayer && ! face_got)
-        {
-            face_got = true;
-            world.mline = 1309;
-            face_download();
-            world.mline = 1310;
-        }
+        face_step();
         world.mline = 1305;
         // Only NPCs run behaviours; every other kind of bag stops after burning and the face
         // checks.

@@ -711,6 +711,7 @@ namespace balls.server
             {
                 if (b.toy == null)
                     continue;
+                b.face_step();
                 b.toy.domotion(elap, "client");
                 b.toy.onupdate(elap, b.toy.istranslucent ? vlate : vbags);
             }
@@ -718,6 +719,7 @@ namespace balls.server
             {
                 if (p.toy == null)
                     continue;
+                p.face_step();
                 p.toy.onupdate(elap, p == Reality.me ? vme : vbags);
             }
             vbags.upload();
