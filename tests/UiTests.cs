@@ -210,4 +210,52 @@ public class UiTests
 			Assert.Equal(0, w.page);
 		});
 	}
+
+	[Fact]
+	public void AScriptEditedInNotepadIsUploadedWithItsNewText()
+	{
+		// 8.5: Edit runs notepad.exe (stubs/notepad, which runs $VISUAL on the file); once it has
+		// exited, menu_idle puts the file's text in the block and sends it to the server
+		with_root(() =>
+		{
+			string top = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(top, "balls.csproj")))
+				top = Path.GetDirectoryName(top.TrimEnd('/'));
+			string edited = Path.Combine(Reality.root, "edited.txt");
+			File.WriteAllText(edited, "fn onload\nbuiltin joke\n");
+			string path = Environment.GetEnvironmentVariable("PATH");
+			World was = Reality.world;
+			Environment.SetEnvironmentVariable("PATH", Path.Combine(top, "stubs/notepad") + ":" + path);
+			Environment.SetEnvironmentVariable("VISUAL", "cp " + edited);
+			try
+			{
+				Assert.True(BuiltinBlocks.loaded);
+				Reality.world = World.world_open_server(new WorldSettings(), "", false);
+				var cd = new ChunkDisk();
+				cd.buffer2 = new byte[Con.Csize * Con.Csize];
+				Reality.world.chunks.apply(cd);
+				var at = new Vector3i(3, 100, 3);
+				Reality.world.chunks.set_block(at, new Extra(Blockid.Script, null, null, 0, 0, false), true);
+				Menus.block_script(Reality.world.chunks.get_eblock(at));
+				View.ui.open_inventory();
+				// a click on the third button, Edit
+				var form = (UForm)typeof(Ui).GetField("uform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(View.ui);
+				form.field_cb(2, true);
+				Reality.world.chunks.changes.Clear();
+				for (int i = 0; i < 200 && Reality.world.chunks.get_eblock(at).sign_get_text() == ""; i++)
+				{
+					Thread.Sleep(50);
+					Menus.menu_idle();
+				}
+				Assert.Equal("fn onload\nbuiltin joke\n", Reality.world.chunks.get_eblock(at).sign_get_text());
+				Assert.Contains(at, Reality.world.chunks.changes);
+			}
+			finally
+			{
+				Reality.world = was;
+				Environment.SetEnvironmentVariable("PATH", path);
+				Environment.SetEnvironmentVariable("VISUAL", null);
+			}
+		});
+	}
 }

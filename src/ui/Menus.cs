@@ -1953,6 +1953,7 @@ namespace balls.ui
                     Extra ex = notepad_ex;
                     ex = Reality.world.chunks.get_eblock(ex.x + ex.basex, (int)ex.y, ex.z + ex.basez);
                     ex.sign_set_text(System.IO.File.ReadAllText(notepad_file));
+                    Reality.world.upload_block(ex);
                     Reality.scroll_add("Script Saved");
                     notepad = null;
 
