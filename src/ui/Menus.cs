@@ -1197,7 +1197,7 @@ namespace balls.ui
         {
             Loger.log("world_Rename {0}", dest);
 
-            string mynew = System.IO.Path.Combine(dest, "networld\\world.dat");
+            string mynew = System.IO.Path.Combine(dest, "networld", "world.dat");
             string jsonstr = System.IO.File.ReadAllText(mynew);
             WorldDisk wdisk = WorldDisk.fromjson(jsonstr);
             string wname = wdisk.wset.name;
@@ -1953,6 +1953,7 @@ namespace balls.ui
                     Extra ex = notepad_ex;
                     ex = Reality.world.chunks.get_eblock(ex.x + ex.basex, (int)ex.y, ex.z + ex.basez);
                     ex.sign_set_text(System.IO.File.ReadAllText(notepad_file));
+                    Reality.world.upload_block(ex);
                     Reality.scroll_add("Script Saved");
                     notepad = null;
 
