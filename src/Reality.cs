@@ -332,9 +332,8 @@ namespace balls
         {
             if (home == null)
             {
-                // A null home falls back to ApplicationData\BTale.
-                home = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                home += @"\" + "BTale";
+                // A null home falls back to ApplicationData/BTale.
+                home = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BTale");
             }
             clib.set_product("BTale");
             // The folder is created before it becomes the work, log and temp root.
