@@ -36,7 +36,7 @@ namespace balls
         /// Positions changed here and not yet sent: a server sends them to its clients, a client
         /// uploads them to the server (send_changes).
         /// </summary>
-        public List<Vector3i> changes = new List<Vector3i>();
+        public HashSet<Vector3i> changes = new HashSet<Vector3i>();
         public List<Vector3i> flood_list = new List<Vector3i>();
         public ChunkList fixlights = new ChunkList();
         public ChunkList updates = new ChunkList();
@@ -462,10 +462,8 @@ namespace balls
         public void send_to_clients(int x, int y, int z)
         {
             var at = new Vector3i(x, y, z);
-            lock (changes) {
-                if (!changes.Contains(at))
-                    changes.Add(at);
-            }
+            lock (changes)
+                changes.Add(at);
         }
 
         /// <summary>

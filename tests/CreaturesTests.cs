@@ -203,7 +203,8 @@ public class CreaturesTests
 		Assert.Null(new Route(w, 30).doit(new Vector3i(2, 11, 4), new Vector3i(11, 11, 4)));
 	}
 
-	// a world as World.world_open_server gives a client, with one chunk of stone floor at y 10
+	// a world as World.world_open_server gives a client, with one chunk of stone floor at y 10,
+	// decorated as a chunk read from disk or sent by the server is
 	static World arena()
 	{
 		load_blocks();
@@ -212,6 +213,7 @@ public class CreaturesTests
 		var w = World.world_open_server(ws, "arena", false);
 		Chunk c = w.chunks.load_chunk(0, 0, "test");
 		c.isbuilt = true;
+		c.decorated = true;
 		for (int x = 0; x < 16; x++)
 			for (int z = 0; z < 16; z++)
 				c.set_block_raw(x, 10, z, Blockid.Stone);

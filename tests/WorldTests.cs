@@ -352,4 +352,24 @@ public class WorldTests
 			Assert.Same(npc, w.find_block_looking_at2(p, false, 5).bag);
 		});
 	}
+
+	[Fact]
+	public void ReplaceTakesOnlyTheDecoratedChunksNearAPlayer()
+	{
+		on_root(root => {
+			// 3.16 /replace: the blocks find_blocks gives near a player are each set; a chunk that was
+			// only read (built, not decorated, as the tick and the creatures read round a player)
+			// takes no blocks yet, so it is left out
+			var w = World.world_open_server(settings("rep", true), "rep", true);
+			w.player_findadd("g");
+			ready_chunk(w, 5, 5);
+			Blockid bid = w.chunks.get_blockid(20, 62, 5);
+			Assert.False(w.chunks.load_get_chunk(20, 5, "test").decorated);
+			var found = w.find_blocks(bid, 60);
+			Assert.Contains(new Vector3i(5, 62, 5), found);
+			foreach (Vector3i v in found)
+				w.set_block(v, Blockid.Stone, 0);
+			Assert.Equal(Blockid.Stone, w.chunks.get_blockid(5, 62, 5));
+		});
+	}
 }

@@ -1425,8 +1425,8 @@ namespace balls.server
         }
 
         /// <summary>
-        /// Blocks of one kind in the loaded chunks; with a radius, only those within it (2d) of a
-        /// player.
+        /// Blocks of one kind in the loaded and decorated chunks (a chunk only read so far takes no
+        /// blocks yet); with a radius, only those within it (2d) of a player.
         /// </summary>
         public List<Vector3i> find_blocks(Blockid bid, int radius = 0)
         {
@@ -1434,7 +1434,7 @@ namespace balls.server
             List<Player> pl = players_list();
             foreach (Chunk c in chunks.getlist())
             {
-                if (!c.isbuilt)
+                if (!c.isbuilt || !c.decorated)
                     continue;
                 for (int x = 0; x < Con.Csize; x++)
                     for (int z = 0; z < Con.Csize; z++)
