@@ -259,7 +259,7 @@ public void rightclick(Blockid bid, Vector3 at) {
 				return;
 			}
 			Loger.log("Transport: game_hostport failed to find address for {0}",parts[1]);
-			world.send_event(new EventBag(EventID.ScrollSilent,"FATAL game_hostport not found"));
+			world.send_event(new EventBag(EventID.ScrollSilent,"FATAL game_hostport not found"),this);
 			return;
 		}
 		if (parts[0]=="realm") {
@@ -784,7 +784,7 @@ private bool load_disk() {
   	if(motion.mode != MMode.Bubble) {
   		Loger.log("RIDE STARTED ********************* server={0}",world.isserver);
   	motion.mode = MMode.Bubble;
-  	world.send_event(new EventBag(EventID.Mode,motion.mode));
+  	world.send_event(new EventBag(EventID.Mode,motion.mode),this);
   	world.send_event(new EventBag(EventID.Sound,motion.at,"sounds/fart.wav"));
   	}
   	else {
@@ -854,7 +854,7 @@ private bool load_disk() {
 	public void send_tohub() {
 		var destination = Reality.ini.get("hub_host");
 		if (string.IsNullOrEmpty(destination)) destination = "m1.hub.example:2000";
-		world.send_event(new EventBag(EventID.Transport,destination));
+		world.send_event(new EventBag(EventID.Transport,destination),this);
 	}
 	
 	public bool setmouse(bool x,bool andsend) {

@@ -393,6 +393,26 @@ public class NetTests
 	}
 
 	[Fact]
+	public void AGuestsJoinAnswersTheGuestOnly()
+	{
+		with_world((port, w) =>
+		{
+			Glink alice = new Glink();
+			Glink bob = new Glink();
+			join(alice, port, "alice");
+			join(bob, port, "bob");
+			// The joined line goes to all after bob's own answers (his access level among them).
+			List<EventBag> seen = new List<EventBag>();
+			while (!seen.Exists(e => e.data == "Player bob score=0 joined"))
+				seen.AddRange(events_in(lines_until(alice, "eventbag:")));
+			Assert.DoesNotContain(seen, e => e.id == EventID.Access);
+			alice.netclose("test");
+			bob.netclose("test");
+			Assert.True(wait_for(() => w.players_list().Count == 0));
+		});
+	}
+
+	[Fact]
 	public void MyBufferGivesWholeLinesOnly()
 	{
 		MyBuffer bf = new MyBuffer();

@@ -335,14 +335,14 @@ namespace balls.server
                 if (!WorldAcl.can_owner(player.acl))
                 {
                     Loger.log("/set ignored, Player acl {0} {1}", player.acl, player.username);
-                    world.send_event(new EventBag(EventID.ScrollSilent, "Not owner"));
+                    world.send_event(new EventBag(EventID.ScrollSilent, "Not owner"), player);
                     return true;
                 }
                 if (!world.wset.myset(word1, word2))
-                    world.send_event(new EventBag(EventID.ScrollSilent, "invalid world setting"));
+                    world.send_event(new EventBag(EventID.ScrollSilent, "invalid world setting"), player);
                 else
                 {
-                    world.send_event(new EventBag(EventID.ScrollSilent, "set ok"));
+                    world.send_event(new EventBag(EventID.ScrollSilent, "set ok"), player);
                     Loger.log("After set the wset is cancheat={0} ", world.wset.cancheat);
                 }
                 if (word1 == "ispeaceful" && word2 == "true")
@@ -355,7 +355,7 @@ namespace balls.server
             else
             {
                 log("Unknown cheat {0}", cmd);
-                world.send_event(new EventBag(EventID.ScrollSilent, "Unknown cheat"));
+                world.send_event(new EventBag(EventID.ScrollSilent, "Unknown cheat"), player);
             }
             return true;
         }
@@ -421,7 +421,7 @@ namespace balls.server
                 if (!WorldAcl.can_destroy_blocks(player.acl))
                 {
                     log("place_block ignored because you are a readonly player");
-                    world.send_event(new EventBag(EventID.ScrollText, "Block Ignored - no access"));
+                    world.send_event(new EventBag(EventID.ScrollText, "Block Ignored - no access"), player);
                     return;
                 }
                 world.place_block(player, new Vector3i(pc.at), pc.blockid, Glib.dir(pc.dir.vector3()));
@@ -475,7 +475,7 @@ namespace balls.server
                 if (!WorldAcl.can_owner(player.acl))
                 {
                     Loger.log("Setacl ignored, Player acl {0} {1}", player.acl, player.username);
-                    world.send_event(new EventBag(EventID.ScrollSilent, "Not owner"));
+                    world.send_event(new EventBag(EventID.ScrollSilent, "Not owner"), player);
                     return;
                 }
                 world.acl.set(pc.data, pc.index);
@@ -501,7 +501,7 @@ namespace balls.server
                 if (!WorldAcl.can_owner(player.acl))
                 {
                     Loger.log("Settings ignored, Player acl {0} {1}", player.acl, player.username);
-                    world.send_event(new EventBag(EventID.ScrollSilent, "Not owner"));
+                    world.send_event(new EventBag(EventID.ScrollSilent, "Not owner"), player);
                     return;
                 }
                 string[] sp = pc.data.Split(" ".ToCharArray());
@@ -550,13 +550,13 @@ namespace balls.server
                     if (!WorldAcl.can_creative(player.acl))
                     {
                         log("sorry creative mode not permitted by acl");
-                        world.send_event(new EventBag(EventID.ScrollText, "creative ignored - no access"));
+                        world.send_event(new EventBag(EventID.ScrollText, "creative ignored - no access"), player);
                         pc.iscreative = false;
                     }
                     if (!world.wset.cancheat)
                     {
                         log("sorry creative mode not permitted by cancheat setting");
-                        world.send_event(new EventBag(EventID.ScrollText, "creative ignored - world was not created in creative mode"));
+                        world.send_event(new EventBag(EventID.ScrollText, "creative ignored - world was not created in creative mode"), player);
                         pc.iscreative = false;
                     }
 
@@ -603,7 +603,7 @@ namespace balls.server
             if (!WorldAcl.can_destroy_blocks(player.acl))
             {
                 log("cmd_block ignored because you are a readonly player");
-                world.send_event(new EventBag(EventID.ScrollText, "Block Ignored - no access2"));
+                world.send_event(new EventBag(EventID.ScrollText, "Block Ignored - no access2"), player);
                 return;
             }
             Blocksend sendv = Blocksend.FromString(p.data);
@@ -1070,7 +1070,7 @@ namespace balls.server
             world.force_player_move(player);
             world.send_time(userque.player);
             world.send_inventory_touser(player);
-            world.send_event(new EventBag(EventID.Access, player.acl));
+            world.send_event(new EventBag(EventID.Access, player.acl), player);
             log("world.send_stories now ");
             world.send_stories(player);
             
