@@ -413,6 +413,43 @@ public class NetTests
 	}
 
 	[Fact]
+	public void AGameServerEndsWithAPlayerStillOnIt()
+	{
+		// -server on a new root whose world is a Thrones game, where a player's disconnect reports a
+		// score to the web service. The game's end (server_restart) and shutdown.txt leave
+		// server_run the same way (View.start_exit, do_exit); the process ends with alice still on.
+		string root = Path.Combine(Path.GetTempPath(), "nettest" + Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(Path.Combine(root, "worlds", "s0"));
+		File.WriteAllText(Path.Combine(root, "worlds", "s0", "world.dat"), "{\"wset\":{\"misc\":{\"name\":\"Default Slot 0\",\"story\":\"thrones\"}}}");
+		string cfg = Path.Combine(root, "srv.ini");
+		File.WriteAllText(cfg, "rooturl = http://127.0.0.1:" + free_port() + "/\n");
+		int port = free_port();
+		var psi = new System.Diagnostics.ProcessStartInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName,
+			string.Format("\"{0}\" -server -root \"{1}\" -config \"{2}\" -port {3} -user alice", typeof(Reality).Assembly.Location, root, cfg, port));
+		psi.UseShellExecute = false;
+		var srv = System.Diagnostics.Process.Start(psi);
+		try
+		{
+			Glink g = new Glink();
+			string ip;
+			// It listens once its world is open.
+			for (int i = 0; i < 300 && !g.open("127.0.0.1", port, out ip); i++)
+				Thread.Sleep(100);
+			join(g, port, "alice");
+			File.WriteAllText(Path.Combine(root, "shutdown.txt"), "");
+			Assert.True(srv.WaitForExit(30000), "the server process is still running");
+			g.netclose("test");
+		}
+		finally
+		{
+			if (!srv.HasExited)
+				srv.Kill();
+			srv.WaitForExit();
+			Directory.Delete(root, true);
+		}
+	}
+
+	[Fact]
 	public void MyBufferGivesWholeLinesOnly()
 	{
 		MyBuffer bf = new MyBuffer();

@@ -102,6 +102,13 @@ namespace TcpLib
                     p.OnReceiveData(state);
                 }
             }
+            catch (ThreadAbortException)
+            {
+                // The process is ending (server_restart, shutdown.txt) and aborts its background
+                // threads; close_all has saved the players. A drop here would run the whole
+                // disconnect (a game's web score report) while the runtime waits for this thread,
+                // and the process would never end.
+            }
             catch (Exception e)
             {
                 // A socket closed by another thread ends up here too; only a live one is dropped.
