@@ -67,12 +67,12 @@ namespace balls {
 
 		/// <summary>
 		/// Walks the box with X changing fastest, then Y, then Z. It returns the current cell and
-		/// then moves the cursor on.
+		/// then moves the cursor on; done says the returned cell lies past the box.
 		/// </summary>
 		public Vector3i get_next(out bool done) {
 			Vector3i r = new Vector3i(dx, dy, dz);
+			done = r.Z > fill_end.Z;
 			dx++;
-			done = false;
 			if (dx > fill_end.X) {
 				dx = fill_start.X;
 				dy++;
@@ -80,9 +80,6 @@ namespace balls {
 			if (dy > fill_end.Y) {
 				dy = fill_start.Y;
 				dz++;
-			}
-			if (dz > fill_end.Z + 1) {
-				done = true;
 			}
 			return r;
 		}
