@@ -11,7 +11,8 @@ namespace balls
     /// <summary>
     /// 2-D gradient noise for the large terrain shapes (ground height, hills, biomes). A shuffled
     /// table of 256 entries picks one of eight unit gradients per lattice corner; the result is
-    /// scaled to about -1..1 (biome_fn looks for values above 0.8).
+    /// spread over -1..1 (biome_fn looks for values above 0.8, ground_fn's seas for values below
+    /// -0.87).
     /// </summary>
     public static class wlib
     {
@@ -37,8 +38,10 @@ namespace balls
             double d = corner(ix + 1, iz + 1, fx - 1, fz - 1);
             double ab = a + (b - a) * u;
             double cd = c + (d - c) * u;
-            // the largest value two unit gradients give is 1/sqrt(2), at the middle of a cell
-            double n = (ab + (cd - ab) * v) * 1.41421356;
+            // Gradient noise gathers near 0 (spread about 0.215). It is scaled to the spread of values
+            // lying evenly over -1..1 (1/sqrt(3)), as biome_fn's thresholds and ground_fn's seas
+            // (below about -0.87) read it; the few beyond are clamped.
+            double n = (ab + (cd - ab) * v) * 2.68;
             if (n > 1)
                 n = 1;
             if (n < -1)
