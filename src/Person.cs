@@ -103,9 +103,12 @@ namespace balls
         {
             if (bag.isplayer)
             {
-                // the local player's toy walks it; other players are moved by the server
+                // the local player's toy walks it; other players glide to where the server last put
+                // them (World.moveuser, Motion.apply_client)
                 if (bag == Reality.me)
                     player_walk(elap);
+                else
+                    motion.do_adjust();
                 humanoid_leg_motion(elap);
                 if (!invisible)
                 {

@@ -90,7 +90,7 @@ public class GameWinTests
 	class TestWin : GameWin
 	{
 		int frames;
-		public Player me;
+		public Player me, other;
 
 		public TestWin() : base(320, 240, false, false) { }
 
@@ -98,12 +98,22 @@ public class GameWinTests
 		{
 			frames++;
 			if (frames == 1)
+			{
 				me = player_on_floor();
+				other = new Player();
+				other.username = "other";
+				other.motion.at = new Vector3(2.5f, 11, 8.5f);
+				other = me.world.player_findadd(other);
+			}
 			if (frames == 3)
 			{
 				// as on entering a world: the login form goes
 				View.close_inventory();
 				key(this, "key_down", Key.W);
+				// the server moves the other player 4 along +Z
+				var m = new Motion();
+				m.at = new Vector3(2.5f, 11, 12.5f);
+				me.world.moveuser("other", m);
 			}
 			base.OnUpdateFrame(e);
 			if (frames == 13)
@@ -122,13 +132,14 @@ public class GameWinTests
 		Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
 		try
 		{
-			Player p;
+			Player p, o;
 			using (var win = new TestWin())
 			{
 				win.Run(30, 30);
 				p = win.me;
+				o = win.other;
 			}
-			AppDomain.CurrentDomain.SetData("result", new float[] { p.motion.at.X, p.motion.at.Y, p.motion.at.Z, p.motion.uspeed.Z });
+			AppDomain.CurrentDomain.SetData("result", new float[] { p.motion.at.X, p.motion.at.Y, p.motion.at.Z, p.motion.uspeed.Z, o.motion.at.Z });
 		}
 		finally
 		{
@@ -139,9 +150,11 @@ public class GameWinTests
 	}
 
 	[Fact]
-	public void FramesWithWHeldWalkThePlayerForward()
+	public void FramesWithWHeldWalkThePlayerForwardAndAnotherGlidesWhereTheServerMovedIt()
 	{
 		var r = (float[])in_window_domain(walk);
+		// from z 8.5, some of the twenty frames that close the gap of 4
+		Assert.InRange(r[4], 9f, 12.5f);
 		// along the look (-Z) from z 8.5, 4 units a second for ten frames, on the floor; a busy
 		// machine runs fewer updates in that time
 		Assert.InRange(r[2], 0.5f, 8.3f);

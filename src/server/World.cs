@@ -720,6 +720,9 @@ namespace balls.server
                 if (p.toy == null)
                     continue;
                 p.face_step();
+                // the window's own player is moved by View.OnUpdatePlayer
+                if (p != Reality.me)
+                    p.toy.domotion(elap, "client");
                 p.toy.onupdate(elap, p == Reality.me ? vme : vbags);
             }
             vbags.upload();
