@@ -115,8 +115,8 @@ namespace balls
             tmode += 1;
             Loger.log("TOYMODE {0}", bag.toymode);
             
-            // Assumes a player exists; enemy is used just after without a null check.
             if (enemy == null) enemy = world.find_nearest_player(motion.at);
+            if (enemy == null) return;
 
             Vector3 diff = enemy.motion.at - motion.at;
 

@@ -37,9 +37,6 @@ namespace balls
 			{
 			view.OnLoad(Width, Height);
 			view.do_resize(Width, Height);
-			// -host H: the window plays on that server
-			if (View.get_host() != "")
-				Reality.connect_host_world(View.get_host(), "*");
 			}
 
 		protected override void OnResize(EventArgs e)

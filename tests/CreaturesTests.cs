@@ -279,6 +279,9 @@ public class CreaturesTests
 			players[1].whokilledme = "alice";
 			players[1].dead = true;
 			g.ondead(players[1]);
+			// sent to the hub, the dead one leaves: its death is not settled again
+			w.game = g;
+			w.player_remove(players[1]);
 		}
 		finally
 		{

@@ -202,6 +202,31 @@ public class WorldTests
 	}
 
 	[Fact]
+	public void ASpellUsesUpItsIngredientsAndIsRefusedWithoutThem()
+	{
+		on_root(root => {
+			// 5.1: a's Wand cast of the wooden sword, as usercmd's spell hands it to the world
+			var w = World.world_open_server(settings("cast", true), "cast", true);
+			var ua = new UserQue(null);
+			ua.player = w.player_findadd("a");
+			w.add_user(ua);
+			var a = ua.player;
+			a.inventory[0] = new Stack(Blockid.Oak_wood, 3);
+			string sent = new Aspell("tool_wooden_sword", "oak_wood:2", "0:long,2:long", "weapon").sendstring();
+			int bags = w.bags_list().Count;
+			ua.sendque.Clear();
+			w.action_spell(Aspell.createfrom(sent), a);
+			Assert.Equal(1, a.inventory[0].n);
+			Assert.Equal(bags + 1, w.bags_list().Count);
+			Assert.Contains(ua.sendque, pc => pc.cmd == "inventory");
+			// one wood left: refused, nothing made, nothing taken
+			w.action_spell(Aspell.createfrom(sent), a);
+			Assert.Equal(1, a.inventory[0].n);
+			Assert.Equal(bags + 1, w.bags_list().Count);
+		});
+	}
+
+	[Fact]
 	public void LocalWorldsAreFoundRenamedAndDeleted()
 	{
 		on_root(root => {

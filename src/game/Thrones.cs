@@ -311,8 +311,9 @@ namespace balls.game
         {
 
             // A disconnect counts as a death, so the scores are settled and the player leaves the
-            // alive count.
-            ondead(p);
+            // alive count; a death already settled is not settled again.
+            if (!p.dead)
+                ondead(p);
         }
         public override void ondead(Player p)
         {

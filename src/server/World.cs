@@ -1147,12 +1147,12 @@ namespace balls.server
 
         public void action_spell(Aspell spell, Player p)
         {
-            if (!p.magic_canuse(spell.cost))
+            if (!p.spell_used(spell))
             {
                 send_event(new EventBag(EventID.ScrollText, "Not enough magic"), p);
                 return;
             }
-            p.magic_used(spell.cost);
+            send_inventory_touser(p);
             if (spell.result == null || spell.result.Length == 0)
                 return;
             create_floating(p.motion.eyepnt(), p.motion.look * 2, p.motion.look * 10, spell.result, spell.nresult, null);
@@ -1252,6 +1252,12 @@ namespace balls.server
                 foreach (Bag b in bags)
                     if (b.uid == uid)
                         return b;
+            // a window also finds the players it shows (their swings)
+            if (!isserver)
+                lock (lclplayers)
+                    foreach (Player p in lclplayers)
+                        if (p.uid == uid)
+                            return p;
             return null;
         }
 

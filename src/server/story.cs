@@ -226,6 +226,7 @@ namespace balls.server
                             return;
                             }
                         slist.Add(s);
+                        need_send = true;
                         s.run_onload(world, Reality.me);
                         }
                     }

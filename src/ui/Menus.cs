@@ -2044,7 +2044,7 @@ namespace balls.ui
                 {
                     Loger.log("j is null, login failed");
                     Reality.scroll_add_silent("Login failed, oops");
-                    start_menu();
+                    login_done();
                     return;
                 }
 
@@ -2074,13 +2074,22 @@ namespace balls.ui
                 Reality.set_worlds(j.data);
                 Reality.login_token = j.token;
 
-                start_menu();
+                login_done();
             }
             catch (Exception ex)
             {
                 Util.crash(ex, "login_main");
                 throw ex;
             }
+        }
+
+        // -host H: the window plays on that server once the login ends
+        static void login_done()
+        {
+            if (View.get_host() != "")
+                Reality.connect_host_world(View.get_host(), "*");
+            else
+                start_menu();
         }
 
         public static string friends_worlds(string friendname)
