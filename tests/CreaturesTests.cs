@@ -282,6 +282,9 @@ public class CreaturesTests
 			// sent to the hub, the dead one leaves: its death is not settled again
 			w.game = g;
 			w.player_remove(players[1]);
+			// the winner, declared on the next second, leaves for the hub with his points
+			g.second_tick();
+			w.player_remove(players[0]);
 		}
 		finally
 		{

@@ -310,9 +310,10 @@ namespace balls.game
         public override void ondisconnect(Player p)
         {
 
-            // A disconnect counts as a death, so the scores are settled and the player leaves the
-            // alive count; a death already settled is not settled again.
-            if (!p.dead)
+            // While the game runs, a disconnect counts as a death, so the scores are settled and the
+            // player leaves the alive count; a death already settled is not settled again, and in
+            // the lobby or after the game's end (the winner sent to the hub) nothing is at stake.
+            if (!p.dead && state != State.Lobby && state != State.Gameover)
                 ondead(p);
         }
         public override void ondead(Player p)
