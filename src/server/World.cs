@@ -1253,12 +1253,7 @@ namespace balls.server
                     if (b.uid == uid)
                         return b;
             // a window also finds the players it shows (their swings)
-            if (!isserver)
-                lock (lclplayers)
-                    foreach (Player p in lclplayers)
-                        if (p.uid == uid)
-                            return p;
-            return null;
+            return isserver ? null : player_find(uid);
         }
 
         public Bag bag_find_anywhere(string uid)
