@@ -2744,7 +2744,7 @@ namespace balls
                             flag2 = false;
                         }
                     }
-                    else if (last_report.age().TotalSeconds > 5.0)
+                    else if (last_report.age().TotalSeconds > 5.0 && balls.server.World.world_server != null)
                     {
                         // Outside the cloud the world is served on the LAN: tell the windows there.
                         Reality.announce(balls.server.World.world_server.wset.name);

@@ -114,6 +114,8 @@ public class GameWinTests
 				var m = new Motion();
 				m.at = new Vector3(2.5f, 11, 12.5f);
 				me.world.moveuser("other", m);
+				// and the other swings (a Swing event): its arm is down again ten frames on
+				other.toy.swing();
 			}
 			base.OnUpdateFrame(e);
 			if (frames == 13)
@@ -139,7 +141,7 @@ public class GameWinTests
 				p = win.me;
 				o = win.other;
 			}
-			AppDomain.CurrentDomain.SetData("result", new float[] { p.motion.at.X, p.motion.at.Y, p.motion.at.Z, p.motion.uspeed.Z, o.motion.at.Z });
+			AppDomain.CurrentDomain.SetData("result", new float[] { p.motion.at.X, p.motion.at.Y, p.motion.at.Z, p.motion.uspeed.Z, o.motion.at.Z, o.toy.swingtime });
 		}
 		finally
 		{
@@ -150,11 +152,12 @@ public class GameWinTests
 	}
 
 	[Fact]
-	public void FramesWithWHeldWalkThePlayerForwardAndAnotherGlidesWhereTheServerMovedIt()
+	public void FramesWithWHeldWalkThePlayerForwardAndAnotherGlidesWhereTheServerMovedItAndEndsItsSwing()
 	{
 		var r = (float[])in_window_domain(walk);
 		// from z 8.5, some of the twenty frames that close the gap of 4
 		Assert.InRange(r[4], 9f, 12.5f);
+		Assert.Equal(0, r[5]);
 		// along the look (-Z) from z 8.5, 4 units a second for ten frames, on the floor; a busy
 		// machine runs fewer updates in that time
 		Assert.InRange(r[2], 0.5f, 8.3f);

@@ -713,6 +713,7 @@ namespace balls.server
                     continue;
                 b.face_step();
                 b.toy.domotion(elap, "client");
+                b.toy.tick();
                 b.toy.onupdate(elap, b.toy.istranslucent ? vlate : vbags);
             }
             foreach (Player p in players_list())
@@ -723,6 +724,7 @@ namespace balls.server
                 // the window's own player is moved by View.OnUpdatePlayer
                 if (p != Reality.me)
                     p.toy.domotion(elap, "client");
+                p.toy.tick();
                 p.toy.onupdate(elap, p == Reality.me ? vme : vbags);
             }
             vbags.upload();
