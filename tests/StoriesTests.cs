@@ -61,7 +61,7 @@ public class StoriesTests
 	}
 
 	// A player with a connection that keeps what the server sends it.
-	static UserQue user(World w, string name)
+	internal static UserQue user(World w, string name)
 	{
 		var uq = new UserQue(null);
 		uq.player = w.player_findadd(name);

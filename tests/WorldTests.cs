@@ -174,9 +174,7 @@ public class WorldTests
 		on_root(root => {
 			// 3.9/3.18: b's swings (World.swing_sword, as usercmd's Swing) lower a's health until a dies
 			var w = World.world_open_server(settings("hit", true), "hit", true);
-			var ua = new UserQue(null);
-			ua.player = w.player_findadd("a");
-			w.add_user(ua);
+			var ua = StoriesTests.user(w, "a");
 			var a = ua.player;
 			var b = w.player_findadd("b");
 			a.motion.at = new Vector3(20.5f, 70, 20.5f);
@@ -207,9 +205,7 @@ public class WorldTests
 		on_root(root => {
 			// 5.1: a's Wand cast of the wooden sword, as usercmd's spell hands it to the world
 			var w = World.world_open_server(settings("cast", true), "cast", true);
-			var ua = new UserQue(null);
-			ua.player = w.player_findadd("a");
-			w.add_user(ua);
+			var ua = StoriesTests.user(w, "a");
 			var a = ua.player;
 			a.inventory[0] = new Stack(Blockid.Oak_wood, 3);
 			string sent = new Aspell("tool_wooden_sword", "oak_wood:2", "0:long,2:long", "weapon").sendstring();
