@@ -2804,6 +2804,7 @@ namespace balls {
 			return;
 		vthing.upload ();
 		vthing.render ();
+		vthing.Dispose ();
 	}
 	public void render_late()
 	{
