@@ -284,7 +284,7 @@ namespace balls
 					continue;
 				}
 				// y2 is inclusive.
-				for (var y = entry.y1; y <= entry.y2; y++) {
+				for (int y = entry.y1; y <= entry.y2; y++) {
 					chunks.set_block (x, y + basey, z, entry.blockid);
 				}
 			}
