@@ -86,6 +86,9 @@ namespace balls
                 throw new Exception("not used");
             gused[gtex] = false;
             GL.DeleteTexture(gtex);
+            if (lasttex == gtex) lasttex = -1;
+            if (lasttex0 == gtex) lasttex0 = -1;
+            if (last3d == gtex) last3d = -1;
         }
         /// <summary>
         /// Triangle wave between 0 and max with period 2*max. Example: t=7, max=5 gives 7 % 10 = 7,
