@@ -16,7 +16,7 @@ namespace balls
             // If either file cannot be opened, the error is printed and no decoding happens.
             try {
                 infile = new FileStream(fin, FileMode.Open, FileAccess.Read);
-                outfile = new FileStream(fout, FileMode.OpenOrCreate);
+                outfile = new FileStream(fout, FileMode.Create);
             }
             catch (Exception e) {
                 errstream.WriteLine(e);
