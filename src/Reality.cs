@@ -1854,7 +1854,12 @@ namespace balls
         public static Vector3 find_block_looking_at()
         {
             // Callers treat (0,0,0) as nothing targeted.
-            return Reality.find_block_looking_at2().p1;
+            Gcube gcube = Reality.find_block_looking_at2();
+            if (gcube == null)
+            {
+                return new Vector3(0f, 0f, 0f);
+            }
+            return gcube.p1;
         }
         private static Gcube find_block_looking_at2()
         {
@@ -2426,7 +2431,7 @@ namespace balls
             Extra extra = new Extra(at.X, at.Y, at.Z, Blockid.Transporter);
             extra.sign_set_text(string.Format("move {0}", new Vector3i(vector3i.X + 1, vector3i.Y, vector3i.Z).ToString()));
             Reality.world.chunks.set_block(at, extra, false);
-            extra = new Extra(vector3i.X, at.Y, at.Z, Blockid.Transporter);
+            extra = new Extra(vector3i.X, vector3i.Y, vector3i.Z, Blockid.Transporter);
             extra.sign_set_text(string.Format("move {0}", new Vector3i(at.X + 1, at.Y, at.Z).ToString()));
             Reality.world.chunks.set_block(Reality.transporter_last, extra, false);
             Reality.transporter_last = null;
