@@ -364,6 +364,7 @@ namespace balls {
                 }
             } else if (inhand!=null 
                 && inhand.blockid == icell.blockid
+                && !(Blockdb.isitem(inhand.blockid) && icell.n > 0)
                 && !iscreative) {
                 // if same block type, dump as much as fits - creative always swaps
                 int gap = icell.gap();
@@ -434,7 +435,7 @@ namespace balls {
                 empty_carry();
             }
             if (iscreative) {
-                if (y > 10) {
+                if (y > 9) {
                     return -1;
                 }
             } else {

@@ -205,6 +205,24 @@ public class UiTests
 		Assert.Equal(new[] { "Wooden_Boots True", "Stone 1 True" }, r);
 	}
 
+	static void creative_palette()
+	{
+		Player p = in_world();
+		p.inventory[0] = new Stack(Blockid.Stone, 1);
+		// M in creative mode: the palette's eight rows stand under the inventory's first two, so
+		// the row under them, the grid's eleventh, holds nothing
+		View.ui.open_inventory();
+		View.ui.show_creative();
+		View.ui.click(287 + 30, 6 + 10 * 50 + 25, false, false);
+		AppDomain.CurrentDomain.SetData("result", p.inventory[0].blockid + " " + p.inventory[0].n);
+	}
+
+	[Fact]
+	public void ClickUnderTheCreativePaletteTakesNothing()
+	{
+		Assert.Equal("Stone 1", GameWinTests.in_window_domain(creative_palette));
+	}
+
 	static void all_spells()
 	{
 		in_world();
