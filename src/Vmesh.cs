@@ -46,7 +46,7 @@ namespace balls
 //		this could you safer but slower. just don't free any vao unless you
 //		are sure you won't need the vbo.
 
-		static Queue<Vmesh> que = null;
+		static Queue<Vmesh> que = new Queue<Vmesh>();
 		/// <summary>
 		/// Call on the GL thread. Every queued mesh is disposed with manual set, which frees its
 		/// buffers and vao. The queue is then emptied under the same lock, so a finalizer cannot
@@ -532,6 +532,7 @@ namespace balls
 			vertex_dirty = true;
 			nvertices = 0;
 			
+			listi = new List<int>();
 			listv = new List<Vector3>();
 			listn = new List<Vector3>();
 			listt = new List<Vector3>();
