@@ -499,6 +499,7 @@ namespace balls
 	public struct Vworldloc
 		{
 		public int proj,view,norm;
+		public int light;
 		public bool loaded;
 		}
 	public struct Vlightloc

@@ -39,15 +39,22 @@ namespace balls {
 				ploc.view = Glib.getlocation(program, "u_modelViewMatrix");
 				ploc.proj = Glib.getlocation(program, "u_projectionMatrix");
 				ploc.norm = Glib.getlocation(program, "u_normalMatrix");
+				ploc.light = Glib.getlocation(program, "u_lightMatrix");
 			}
 
 			//normal matrix only for lighting xbug
 			Matrix4 mm = Matrix4.Mult(model, view);
 			float[] a = new float[9];
-			// The normal matrix is the inverse transpose of the view only, not of mm, so model
-			// rotation is not applied to normals. If the view is singular, the array stays zero.
-			Matrix4 m = view;
+			float[] l = new float[9];
+			// The normal matrix is the inverse transpose of mm, so model rotation is applied to
+			// normals; the light direction is a world direction, so its matrix is that of the view
+			// only. If a matrix is singular, its array stays zero.
+			Matrix4 m = mm;
+			Matrix4 v = view;
 			try {
+				v.Invert();
+				v.Transpose();
+				Glib.glusMatrix4x4ExtractMatrix3x3f(l, v);
 				m.Invert();
 				m.Transpose();
 				Glib.glusMatrix4x4ExtractMatrix3x3f(a, m);
@@ -56,6 +63,7 @@ namespace balls {
 			GL.UniformMatrix4(ploc.proj, false, ref proj);
 			GL.UniformMatrix4(ploc.view, false, ref mm);
 			GL.UniformMatrix3(ploc.norm, 1, false, a);
+			GL.UniformMatrix3(ploc.light, 1, false, l);
 		}
 
 		public void lookat(Vector3 me, Vector3 look) {

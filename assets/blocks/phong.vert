@@ -11,6 +11,7 @@ struct LightProperties {
 uniform mat4 u_modelViewMatrix;
 uniform mat4 u_projectionMatrix;
 uniform mat3 u_normalMatrix;
+uniform mat3 u_lightMatrix;
 uniform LightProperties u_light;
 
 in vec3 a_vertex;
@@ -32,7 +33,7 @@ void main()
 	v_eye = eye.xyz;
 	v_dist = length(eye.xyz);
 	v_normal = u_normalMatrix * a_normal;
-	v_lightdir = u_normalMatrix * u_light.direction;
+	v_lightdir = u_lightMatrix * u_light.direction;
 	v_texcoord = a_texcoord;
 	// the sun part follows the time of day, the lamp part never drops below its own level
 	v_light = max(a_level * u_light.lamplevel, a_fixedlight);
