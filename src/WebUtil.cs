@@ -40,8 +40,9 @@ namespace balls
 			wrGETURL.Timeout = 10000;
 			try
 			{
-				objStream = wrGETURL.GetResponse().GetResponseStream();
-				StreamReader objReader = new StreamReader(objStream);
+				using (WebResponse objResponse = wrGETURL.GetResponse())
+				using (StreamReader objReader = new StreamReader(objStream = objResponse.GetResponseStream()))
+				{
 				string sLine = "";
 				int i = 0;
 				// Lines shorter than 2 characters are skipped. The first longer line is parsed as
@@ -59,6 +60,7 @@ namespace balls
 							return ret;
 						}
 					}
+				}
 				}
 			}
 			catch(Exception e)
