@@ -269,6 +269,7 @@ public class CreaturesTests
 		for (int s = 0; s < 15; s++)
 			g.second_tick();
 		Assert.False(players[1].get_flag(Player.Pflags.locked));
+		Assert.False(players[1].get_flag(Player.Pflags.nodig));
 		Assert.Equal("ingame", Reality.server_state);
 		Assert.NotEmpty(w.chunks.get_eblock(new Vector3i(7, 11, 7)).contents_list().FindAll(k => k != null && k.n > 0));
 		// one of two dies: the killer takes the points (the score report goes to a closed local port)

@@ -282,6 +282,8 @@ namespace balls.game
             {
                 p.set_flag(Player.Pflags.locked, false);
                 p.set_flag(Player.Pflags.notouch, false);
+                p.set_flag(Player.Pflags.noplace, false);
+                p.set_flag(Player.Pflags.nodig, false);
                 world.send_player(p, false, "unlock");
 
             }
