@@ -374,7 +374,7 @@ namespace balls
 			// If this step would reach or pass the ground, land exactly on it and stop falling.
 			if (agap + step.Y <= 0)
 			{
-				step.Y = agap;
+				step.Y = -agap;
 				motion.speed_y=0;
 			}
 			move (step);
