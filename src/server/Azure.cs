@@ -65,12 +65,16 @@ namespace balls.server
                     Directory.CreateDirectory(fname.path_only());
                 }
                 // FileMode.Create truncates any earlier file; if the download throws, the stream
-                // is left open and a partial file may remain.
+                // is closed but a partial file may remain.
                 FileStream fileStream = new FileStream(fname, FileMode.Create);
-                blob.DownloadToStream(fileStream);
-
-
-                fileStream.Close();
+                try
+                {
+                    blob.DownloadToStream(fileStream);
+                }
+                finally
+                {
+                    fileStream.Close();
+                }
                 return true;
             }
             catch (Exception ex)
