@@ -364,10 +364,11 @@ bool nocanread_yet=false;
 		counter_bytes+=line.Length;
 		
 		ProCmd tin=ProCmd.FromString(line);
-		// A null command still goes to process_in, which reads pin.cmd.
+		// A null command is logged and skipped.
 		if (tin==null)
 			{
 			log("client: Failed to decode {0}",line);
+			continue;
 			}
 		process_in(tin);
 		}
@@ -1005,7 +1006,7 @@ void process_bag(ProCmd pin)
 			{
 			log("toy is null for this bag?? {0} {1}",was.vname,was.npcname);
 			}
-		if (was.animate_death)
+		if (was.animate_death && to!=null)
 			{
 			log("Got animate death flag, so exploding player");
 			was.toy.explode();
