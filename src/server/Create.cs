@@ -45,9 +45,9 @@ namespace balls.server
                 dat.X+=dx;
                 dat.Y+=dy;
                 dat.Z+=dz;
-                if (chunks.get_blockid(at)!= Blockid.Air)
+                if (chunks.get_blockid(dat)!= Blockid.Air)
                 {
-                    chunks.set_block_force(at,Blockid.Ice,0,0);
+                    chunks.set_block_force(dat,Blockid.Ice,0,0);
                 }   
             }
             // The loop runs gheight+1 times, starting one block below the given point. With
