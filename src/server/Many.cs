@@ -151,7 +151,7 @@ namespace balls.server
                     endOfToken = input.Length - 1;
                 }
                 rest = input.Substring(endOfToken + 1);
-                return input.Substring(positionAfterSpaces + 1, endOfToken - positionAfterSpaces - 1);
+                return input.Substring(positionAfterSpaces + 1, Math.Max(0, endOfToken - positionAfterSpaces - 1));
             }
             if (input[positionAfterSpaces] == '=')
             {
