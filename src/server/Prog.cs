@@ -371,8 +371,12 @@ namespace balls.server {
                     break;
                 case Scode.Transport:
                     Area ar = story.find_area(tok.p1);
-                    // Sets the position first and then forces the move so the client is told; an
-                    // unknown area name gives a null ar.
+                    if (ar == null)
+                    {
+                        Loger.log("story: transport: could not find area of that name {0}", tok.p1);
+                        break;
+                    }
+                    // Sets the position first and then forces the move so the client is told.
                     player.motion.at = ar.start.tovec3();
                     story.world.force_player_move(player);
 
