@@ -478,6 +478,7 @@ namespace balls.server
                 if (p3 == null)
                 {
                     log("client: Failed to decode {0}", s);
+                    continue;
                 }
 
                 process_in(p3);
@@ -1000,7 +1001,7 @@ namespace balls.server
 			if (e.id == EventID.ScrollText)
             {
 				log ("Scroll text event arriving from world {0}",e.data);
-			    log (e.data);
+			    log ("{0}", e.data);
                 return;
 			}
 			if (e.id == EventID.ScrollSilent)
