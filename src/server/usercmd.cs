@@ -242,9 +242,7 @@ namespace balls.server
                 Stack were = inv[index];
                 if (were != null && were.blockid == stk.blockid)
                 {
-                    int v = (int)were.blockid;
-                    v += stk.n;
-                    were.blockid = (Blockid)v;
+                    were.n += stk.n;
                 }
                 else
                 {
@@ -996,6 +994,11 @@ namespace balls.server
             if (!World.isready())
             {
                 log("YOU CANNOT JOIN YET, IT'S NOT READY");
+                return;
+            }
+            if (closing)
+            {
+                log("Join ignored, this userlink is closing");
                 return;
             }
 
