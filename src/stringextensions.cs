@@ -60,7 +60,7 @@ namespace balls
 			n = stuff.IndexOf (',');
 			if (n > 0)
 				stuff = stuff.Substring (0,n);
-			Double.TryParse (stuff, out xf);
+			Double.TryParse (stuff, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out xf);
 			return xf;
 		}
 		/// <summary>
