@@ -300,14 +300,17 @@ namespace balls
 
 		public Extra(Extra  a)
 		{
-			// basex and basez are computed from this object's own x and z, which are still zero at
-			// this point, and create then replaces them with the arguments it is given.
-			this.basex = Chunk.mapxy(x);
-			this.basez = Chunk.mapxy(z);
-			// The source position is already chunk-relative, but subtracting the base again inside
-			// create shifts it, so only a zero base reproduces the source coordinates.
-			create(a.x, a.y, a.z, a.bid, a.h, basex, basez, a.norms, a.d, a.st);
+			// basex and basez are taken from the source block, and create then stores the
+			// arguments it is given.
+			this.basex = a.basex;
+			this.basez = a.basez;
+			// The source position is chunk-relative, so the base is added back here and create
+			// subtracts it again to reproduce the source coordinates.
+			create(a.x + a.basex, a.y, a.z + a.basez, a.bid, a.h, basex, basez, a.norms, a.d, a.st);
 			this.json = a.json;
+			this.f = a.f;
+			this.cx = a.cx;
+			this.cy = a.cy;
 		}
 		public Extra(Blockid blockid, float[] h, Vec3[] norms,  int dir, int state, bool wire_out)
 		{
