@@ -164,7 +164,7 @@ namespace balls
 		public string tojson()
 		{
 			// Rounds to at most two decimals, e.g. 1.234 gives 1.23 and 2 gives 2.
-			return string.Format ("{{\"v\":[{0:0.##},{1:0.##},{2:0.##}]}}",v[0],v[1],v[2]);
+			return string.Format (System.Globalization.CultureInfo.InvariantCulture, "{{\"v\":[{0:0.##},{1:0.##},{2:0.##}]}}",v[0],v[1],v[2]);
 		}
 		public static Vec3 fromjson(string s)
 		{
