@@ -153,13 +153,13 @@ public class BuildTests
 	public void FillReplaceAndEraseASelectedBox()
 	{
 		on_world((w, p) => {
-			// 6.1: corners (18,69,30) and (20,71,32) select the 3x3x3 box over both
+			// corners (18,69,30) and (20,71,32) select the 3x3x3 box over both
 			select(new Vector3(20, 71, 32), new Vector3(18, 69, 30));
 			Assert.Equal(new Vector3i(18, 69, 30), Reality.current_selection.start);
 			Assert.Equal(new Vector3i(21, 72, 33), Reality.current_selection.end);
 			var a = new Vector3i(18, 69, 30);
 			var b = new Vector3i(20, 71, 32);
-			// 6.2: Fill Cuboid, then a right click with stone fills the box, and only the box
+			// Fill Cuboid, then a right click with stone fills the box, and only the box
 			menu("fill_cuboid");
 			look_down(p, 40.5f, 20.5f);
 			Reality.place_block(Blockid.Stone);
@@ -233,7 +233,7 @@ public class BuildTests
 			select(new Vector3(30, 69, 30), new Vector3(31, 70, 30));
 			// in a root where no cuboid was saved yet, Load Cuboid lists none
 			Assert.Empty(load_cuboid_rows(new btale.UserInterface()));
-			// 6.4: Save Cuboid asks "Cuboid Name?", then F2 takes the shot that saves it
+			// Save Cuboid asks "Cuboid Name?", then F2 takes the shot that saves it
 			Reality.new_cuboid_cb("Hut");
 			var file = Reality.path("cuboids/hut.blk");
 			Reality.save_screenshot(new System.Drawing.Bitmap(320, 240));
@@ -243,13 +243,13 @@ public class BuildTests
 			var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file));
 			Assert.Equal(2 * 2 * 1, (int)json["chunkdisk"]["sizex"] * (int)json["chunkdisk"]["sizey"] * (int)json["chunkdisk"]["sizez"]);
 			Assert.Equal("all", (string)json["list"][0]["name"]);
-			// 6.5: Add Area names a part of it, and the file is written again with it
+			// Add Area names a part of it, and the file is written again with it
 			select(new Vector3(30, 70, 30), new Vector3(30, 70, 30));
 			Reality.new_area_cb("Door");
 			json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file));
 			Assert.Equal("door", (string)json["list"][1]["name"]);
 
-			// 6.6: in another world, Load Cuboid picks cuboids/hut.blk and the paste block puts it down
+			// in another world, Load Cuboid picks cuboids/hut.blk and the paste block puts it down
 			var ws = new WorldSettings();
 			ws.name = "c";
 			ws.isflat = true;
@@ -313,7 +313,7 @@ public class BuildTests
 			var was = Reality.erase_size;
 			var wasi = Reality.iserase;
 			try {
-				// 6.9: holding the Big Eraser, a right click empties the 9x9x9 box 12 ahead
+				// holding the Big Eraser, a right click empties the 9x9x9 box 12 ahead
 				p.inventory[p.selected] = new Stack(Blockid.Big_Eraser, 1);
 				p.sel_update();
 				Assert.True(Reality.iserase);
@@ -336,7 +336,7 @@ public class BuildTests
 	public void TwoTransporterPadsSendEachOtherNextToTheOther()
 	{
 		on_world((w, p) => {
-			// 6.10: the first pad is remembered, the second links both
+			// the first pad is remembered, the second links both
 			var a = look_down(p, 20.5f, 20.5f);
 			Assert.True(Reality.place_block(Blockid.Transporter));
 			var b = look_down(p, 30.5f, 40.5f);
@@ -349,7 +349,7 @@ public class BuildTests
 			// the PlaceBlock event that follows the upload leaves the linked pad as it is
 			w.place_block(p, pb, Blockid.Transporter, 0);
 			Assert.Equal("move " + new Vector3i(pa.X + 1, pa.Y, pa.Z), w.chunks.get_eblock(pb).sign_get_text());
-			// 7.16: stepping off the pads, then onto the first, the world's tick moves bob beside the second
+			// stepping off the pads, then onto the first, the world's tick moves bob beside the second
 			p.motion.at = new Vector3(25.5f, 69f, 25.5f);
 			var wait = DateTime.UtcNow.AddSeconds(5);
 			while (p.intransport && DateTime.UtcNow < wait)
@@ -392,7 +392,7 @@ public class BuildTests
 	public void TheCauldronSmeltsIronOreWhileFluoriteBurns()
 	{
 		on_world((w, p) => {
-			// 5.1: one fluorite burns 18 ticks; iron ore cooks in 3 x 2 of them
+			// one fluorite burns 18 ticks; iron ore cooks in 3 x 2 of them
 			var e = cauldron(w, new Stack(Blockid.Iron_ore, 1), new Stack(Blockid.Fluorite, 1));
 			tick(w, 1);
 			Assert.Equal(0, has(e, Blockid.Iron_ore));

@@ -236,7 +236,7 @@ public class CloudTests : IClassFixture<CloudStore>, IDisposable
 	[Fact]
 	public void a_shared_world_played_on_a_cloud_server_downloads_from_blob_storage_to_local()
 	{
-		// 2.15: the stand-in's get_world answers from the blob the cloud server saved, and the
+		// the stand-in's get_world answers from the blob the cloud server saved, and the
 		// window's download unzips it and names the folder after the world
 		string ownerslot = user_world("olga", "olgaworld");
 		as_server(root => {

@@ -103,7 +103,7 @@ public class StoriesTests
 	[Fact]
 	public void InATutorialWorldTheFirstQuestStartsAndWalkingCompletesIt()
 	{
-		// 8.1: the world's tick runs Player.quest_tick; Move starts on "true" and ends on "moved"
+		// the world's tick runs Player.quest_tick; Move starts on "true" and ends on "moved"
 		on_world(true, null, null, w => {
 			var uq = user(w, "alice");
 			var p = uq.player;
@@ -138,7 +138,7 @@ public class StoriesTests
 	[Fact]
 	public void PlacingABlockInTheWorldCompletesThePlaceQuest()
 	{
-		// 8.1: World.place_block tells the player's quests of the placement
+		// World.place_block tells the player's quests of the placement
 		on_world(false, null, null, w => {
 			var p = w.player_findadd("bob");
 			start_at(w, p, "Place");
@@ -153,7 +153,7 @@ public class StoriesTests
 	[Fact]
 	public void SkippingAQuestCompletesItAndStartsTheNext()
 	{
-		// 8.2: NextQuest -> force_next_quest; "pickup wand" is not met, the skip ends it anyway
+		// NextQuest -> force_next_quest; "pickup wand" is not met, the skip ends it anyway
 		on_world(false, null, null, w => {
 			var p = w.player_findadd("bob");
 			start_at(w, p, "Wand");
@@ -217,7 +217,7 @@ public class StoriesTests
 	[Fact]
 	public void TheWorldsStoryStartsAndItsCharacterAppearsAtTheOrigin()
 	{
-		// 8.3: loadstories -> startsome starts wset.story; bob is made 2,0,2 from 10,80,10
+		// loadstories -> startsome starts wset.story; bob is made 2,0,2 from 10,80,10
 		on_world(false, "demo", demo, w => {
 			Story s = null;
 			Assert.True(wait(() => (s = w.stories.find("demo")) != null && s.characters[0].bag != null && s.characters[0].bag.npcmenu.count() > 0, 5));
@@ -234,7 +234,7 @@ public class StoriesTests
 	[Fact]
 	public void AfterTheWorldIsOpenedAgainItsStoryCharacterIsInTheWorld()
 	{
-		// 8.3: stories.dat is saved with the world; on load the story finds or remakes its npcs
+		// stories.dat is saved with the world; on load the story finds or remakes its npcs
 		on_world(false, "demo", demo, w => {
 			Story s = null;
 			Assert.True(wait(() => (s = w.stories.find("demo")) != null && s.characters[0].bag != null && s.characters[0].bag.npcmenu.count() > 0, 5));
@@ -251,7 +251,7 @@ public class StoriesTests
 	[Fact]
 	public void ChoosingAnNpcOptionRunsItsFunctionInItsStory()
 	{
-		// 8.4: Menupick{action} -> world.story_action -> "sid:fn" runs in that story
+		// Menupick{action} -> world.story_action -> "sid:fn" runs in that story
 		on_world(false, "demo", demo, w => {
 			Story s = null;
 			Assert.True(wait(() => (s = w.stories.find("demo")) != null && s.characters[0].bag != null && s.characters[0].bag.npcmenu.count() > 0, 5));
@@ -265,7 +265,7 @@ public class StoriesTests
 	[Fact]
 	public void AScriptBlockRunsItsScriptFromTheBlockAndStops()
 	{
-		// 8.5: ScriptRun -> world.script_run; the sid is at_x_y_z and the origin the block
+		// ScriptRun -> world.script_run; the sid is at_x_y_z and the origin the block
 		on_world(false, null, null, w => {
 			var at = new Vector3i(5, 120, 5);
 			w.decorate(w.chunks.load_get_chunk(5, 5, "test"));
@@ -286,7 +286,7 @@ public class StoriesTests
 	[Fact]
 	public void AScriptBlockNearAPlayerRunsOnceWhenItHasText()
 	{
-		// 8.5: the chunk tick calls script_auto for script blocks; a newly placed block is empty
+		// the chunk tick calls script_auto for script blocks; a newly placed block is empty
 		on_world(false, null, null, w => {
 			var at = new Vector3i(5, 120, 5);
 			w.decorate(w.chunks.load_get_chunk(5, 5, "test"));
@@ -310,7 +310,7 @@ public class StoriesTests
 	[Fact]
 	public void TheGuideStoryGivesTheGuidePoint()
 	{
-		// 8.6: EventID.Guide{sid} -> set_guide; guide() gives that story's point, else the nearest npc
+		// EventID.Guide{sid} -> set_guide; guide() gives that story's point, else the nearest npc
 		on_world(false, "demo", demo, w => {
 			Story s = null;
 			Assert.True(wait(() => (s = w.stories.find("demo")) != null && s.characters[0].bag != null, 5));

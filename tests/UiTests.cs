@@ -305,7 +305,7 @@ public class UiTests
 	[Fact]
 	public void AScriptEditedInNotepadIsUploadedWithItsNewText()
 	{
-		// 8.5: Edit runs notepad.exe (stubs/notepad, which runs $VISUAL on the file); once it has
+		// Edit runs notepad.exe (stubs/notepad, which runs $VISUAL on the file); once it has
 		// exited, menu_idle puts the file's text in the block and sends it to the server
 		with_root(() =>
 		{

@@ -64,7 +64,7 @@ public class WorldTests
 	public void ServerWorldKeepsItsBlocksAcrossCloseAndReopen()
 	{
 		on_root(root => {
-			// 2.5: the create menu opens the world with its settings; it is written out at once
+			// the create menu opens the world with its settings; it is written out at once
 			var w = World.world_open_server(settings("t1", true), "t1", true);
 			Assert.True(World.isready());
 			Assert.Same(w, World.world_server);
@@ -80,7 +80,7 @@ public class WorldTests
 			Assert.False(World.isready());
 			Assert.True(File.Exists(Path.Combine(root, "worlds", "t1", "0", "0", "0_0.dat")));
 
-			// 1.2/2.6: opened again by name (the slot comes from the name), the block is there
+			// opened again by name (the slot comes from the name), the block is there
 			var again = World.world_open_server("t1", "", true, "", "", 0);
 			Assert.NotSame(w, again);
 			Assert.Equal(Blockid.Brick, again.chunks.get_blockid(5, 120, 5));
@@ -172,7 +172,7 @@ public class WorldTests
 	public void SwordHitsKillAPlayerOnceAndRespawnBringsItBackAtSpawn()
 	{
 		on_root(root => {
-			// 3.9/3.18: b's swings (World.swing_sword, as usercmd's Swing) lower a's health until a dies
+			// b's swings (World.swing_sword, as usercmd's Swing) lower a's health until a dies
 			var w = World.world_open_server(settings("hit", true), "hit", true);
 			var ua = StoriesTests.user(w, "a");
 			var a = ua.player;
@@ -203,7 +203,7 @@ public class WorldTests
 	public void ASpellUsesUpItsIngredientsAndIsRefusedWithoutThem()
 	{
 		on_root(root => {
-			// 5.1: a's Wand cast of the wooden sword, as usercmd's spell hands it to the world
+			// a's Wand cast of the wooden sword, as usercmd's spell hands it to the world
 			var w = World.world_open_server(settings("cast", true), "cast", true);
 			var ua = StoriesTests.user(w, "a");
 			var a = ua.player;
@@ -238,7 +238,7 @@ public class WorldTests
 			Assert.Same(wi, Reality.worlds.find(wi.uid()));
 			Assert.Equal("10.1.2.3", local("10.1.2.3").ipaddress);
 
-			// 2.9: a name that exists is refused and nothing moves
+			// a name that exists is refused and nothing moves
 			string reason;
 			Assert.False(World.rename("t1", "t2", out reason));
 			Assert.Contains("exists", reason);
@@ -274,7 +274,7 @@ public class WorldTests
 			};
 			play(Blockid.Brick);
 			var wi = local("b");
-			// 2.6: each play backs up first; .0 is the world as it was the first time
+			// each play backs up first; .0 is the world as it was the first time
 			World.auto_backup(wi);
 			play(Blockid.Stone);
 			World.auto_backup(wi);
@@ -298,7 +298,7 @@ public class WorldTests
 	{
 		on_root(root => {
 			var w = World.world_open_server(settings("r", false), "r", true);
-			// 7.16: setrealm moves a player to World.witch(n)
+			// setrealm moves a player to World.witch(n)
 			var space = World.witch(1);
 			Assert.NotSame(w, space);
 			Assert.Same(space, World.witch(1));
@@ -335,7 +335,7 @@ public class WorldTests
 	public void TheLookFindsTheBlockAndTheCellInFrontOfIt()
 	{
 		on_root(root => {
-			// 3.5/3.6: what the crosshair digs, and where a placed block goes
+			// what the crosshair digs, and where a placed block goes
 			var w = World.world_open_server(settings("look", false), "look", true);
 			ready_chunk(w, 5, 5);
 			w.set_block(new Vector3i(8, 120, 5), Blockid.Brick, 0);
@@ -357,7 +357,7 @@ public class WorldTests
 	public void AGrownSaplingBecomesATree()
 	{
 		on_root(root => {
-			// 7.7: the second tick grows plants; a sapling past GROWTREE is replaced by a tree
+			// the second tick grows plants; a sapling past GROWTREE is replaced by a tree
 			var w = World.world_open_server(settings("tree", true), "tree", true);
 			w.player_findadd("e");
 			ready_chunk(w, 6, 6);
@@ -378,7 +378,7 @@ public class WorldTests
 	public void TheLookFindsADugBlockLyingInItsHole()
 	{
 		on_root(root => {
-			// 3.2/8.1: a dug block floats in its hole until a right click on it picks it up; the
+			// a dug block floats in its hole until a right click on it picks it up; the
 			// chunk tick near a player gives the hole's floor its smooth top, flat at the cell's foot
 			var w = World.world_open_server(settings("dig", true), "dig", true);
 			var p = w.player_findadd("f");
@@ -398,7 +398,7 @@ public class WorldTests
 			Gcube g = w.find_block_looking_at2(p, false, 5);
 			Assert.Same(bag, g.bag);
 			Assert.Equal(Blockid.GrassSm, w.chunks.get_blockid(9, top - 1, -1));
-			// 8.4: an NPC stands on its feet; looking at its body finds it
+			// an NPC stands on its feet; looking at its body finds it
 			var m = new Motion();
 			m.at = new Vector3(12.5f, top + 1, 0.5f);
 			Bag npc = w.create_thing_send(m, "person", false, true, "bob");
