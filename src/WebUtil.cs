@@ -33,7 +33,6 @@ namespace balls
 		{
 			WebRequest wrGETURL;
 			wrGETURL = WebRequest.Create(sURL);
-			Stream objStream;
 			Jresponse ret = null;
 			// Logs only the part before '?', so user and token stay out of the log.
 			Loger.log ("Sending URL: {0}", sURL.Split('?')[0]);
@@ -41,7 +40,7 @@ namespace balls
 			try
 			{
 				using (WebResponse objResponse = wrGETURL.GetResponse())
-				using (StreamReader objReader = new StreamReader(objStream = objResponse.GetResponseStream()))
+				using (StreamReader objReader = new StreamReader(objResponse.GetResponseStream()))
 				{
 				string sLine = "";
 				int i = 0;
