@@ -391,10 +391,10 @@ public class Bag
             if(isplayer)
             {
                 Loger.log("BAG: sending hit to player " );
-                world.send_player( (Player)(object)this ,true,"hit");
+                world.send_player( (Player)this ,true,"hit");
                 // A starving hit does not resend the player's speed.
                 if(h != Hit.starving)
-                    world.send_player_speed((Player)(object)this);
+                    world.send_player_speed((Player)this);
             }
             else
             {
@@ -841,7 +841,7 @@ public class Bag
       {
             // This cast only works when the bag really is a Player; tick calls this method only
             // when isplayer is set.
-            Player p = (Player)(object)this;
+            Player p = (Player)this;
             string rel = string.Format(Reality.ROOTURL+"/user/face.ashx?user={0}",p.username);
             string fp = p.player_face_path();
             
@@ -938,7 +938,7 @@ public class Bag
             if(dist < 6.0f && b.timer_at > 0)
                 b.timer_at = this.age_ticks()+0.4f;
             if(b.isplayer)
-                world.send_player((Player)(object)b,true,"explosion");
+                world.send_player((Player)b,true,"explosion");
             else
                 world.send_bag(null,b,"explosion");
       }
