@@ -709,7 +709,7 @@ namespace balls.server
 
 
             //now send text events and other generic events
-            List<ProCmd> gog = new List<ProCmd>();
+            List<ProCmd> cmds = new List<ProCmd>();
 
 
             lock (userque.sendque)
@@ -718,14 +718,14 @@ namespace balls.server
                 {
                     foreach (ProCmd pc in userque.sendque)
                     {
-                        gog.Add(pc);
+                        cmds.Add(pc);
                     }
                     userque.sendque.Clear();
                 }
             }
-            if (gog.Count() > 0)
+            if (cmds.Count() > 0)
             {
-                foreach (ProCmd pc in gog)
+                foreach (ProCmd pc in cmds)
                 {
                     send(pc);
                 }
