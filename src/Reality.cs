@@ -230,28 +230,28 @@ namespace balls
                 Thread.Sleep(1000);
                 if (udpRecv != null)
                 {
-                    string text2;
-                    string text = udpRecv.read();
-                    if (text != null)
+                    string ip;
+                    string msg = udpRecv.read();
+                    if (msg != null)
                     {
-                        text2 = udpRecv.ip();
+                        ip = udpRecv.ip();
                         Loger.log("udp: Recevied message {0} from {1}", new object[]
 					{
-						text,
-						text2
+						msg,
+						ip
 					});
-                        string[] array = text.Split("|".ToCharArray());
-                        if (array.Count<string>() > 2)
+                        string[] parts = msg.Split("|".ToCharArray());
+                        if (parts.Count<string>() > 2)
                         {
-                            if (array[1] != TcpLib.Tcp.get_hostname())
+                            if (parts[1] != TcpLib.Tcp.get_hostname())
                             {
-                                Reality.server_add(string.Format("{0}:{1}", text2, array[0]), array[2]);
+                                Reality.server_add(string.Format("{0}:{1}", ip, parts[0]), parts[2]);
                             }
                             else
                             {
                                 Loger.log("Ignoring udp message from me {0}", new object[]
 							{
-								text
+								msg
 							});
                             }
                         }
@@ -276,22 +276,22 @@ namespace balls
             {
                 val = "100";
             }
-            float num = (float)((double)clib.nice_atoi(val) / 100.0);
+            float level = (float)((double)clib.nice_atoi(val) / 100.0);
             if (name == "music")
             {
-                Reality.volume_music = num;
+                Reality.volume_music = level;
             }
             if (name == "interaction")
             {
-                Reality.volume_interaction = num;
+                Reality.volume_interaction = level;
             }
             if (name == "monsters")
             {
-                Reality.volume_monsters = num;
+                Reality.volume_monsters = level;
             }
             if (name == "talk")
             {
-                Reality.volume_talk = num;
+                Reality.volume_talk = level;
             }
             Reality.ambient_music.volume = Reality.MUSIC_VOLUME * Reality.volume_music;
             Reality.sound2.volume = Reality.volume_interaction * 0.6f;
@@ -539,12 +539,12 @@ namespace balls
         {
             // The name has one-second resolution, so two shots in the same second share a file and
             // the later one overwrites it.
-            string text = Reality.path(string.Format("screen/screen_{0}.png", DateTime.UtcNow.ToString("dd-M-HH-mm-ss")));
-            if (!Directory.Exists(text.path_only()))
+            string fname = Reality.path(string.Format("screen/screen_{0}.png", DateTime.UtcNow.ToString("dd-M-HH-mm-ss")));
+            if (!Directory.Exists(fname.path_only()))
             {
-                Directory.CreateDirectory(text.path_only());
+                Directory.CreateDirectory(fname.path_only());
             }
-            bmp.Save(text, ImageFormat.Png);
+            bmp.Save(fname, ImageFormat.Png);
             // The 160x120 small.png is what save_cuboid(true) requires; that save deletes it after
             // use.
             Bitmap image = Gutil.bitmap_resize(bmp, 160, 120);
@@ -626,17 +626,17 @@ namespace balls
         }
         public static void start_tclient(int n)
         {
-            Tclient[] array = new Tclient[n];
+            Tclient[] clients = new Tclient[n];
             Testwindow testwindow = new Testwindow();
             string host = Reality.ini.get("tclient_host");
             if (string.IsNullOrEmpty(host))
                 host = "m1.buildhub.example:2000";
             for (int i = 0; i < n; i++)
             {
-                array[i] = new Tclient(i);
+                clients[i] = new Tclient(i);
                 // Every test client connects to the same hub, tclient_host in the config file.
                 // Application.Run blocks until the test window closes.
-                array[i].Start(host, "hub");
+                clients[i].Start(host, "hub");
             }
             Application.Run(testwindow);
         }
@@ -651,30 +651,30 @@ namespace balls
             // hubs_load/50 caps how many hubs from the front can be chosen. With 3 hubs and load
             // 120 the cap is 2, so the first or second hub is picked. Any load under 50 gives 0,
             // which is clamped to 1, so only the first hub is used.
-            string[] array = Reality.hubs.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-            Random random = new Random();
-            int num = array.Count<string>();
-            int num2 = Reality.hubs_load / 50;
+            string[] hublist = Reality.hubs.Split(",".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            Random rng = new Random();
+            int nhubs = hublist.Count<string>();
+            int cap = Reality.hubs_load / 50;
             Loger.log("choose_hub max={0} hubs_load={1} hubs={2}", new object[]
 		{
-			num,
-			num2,
+			nhubs,
+			cap,
 			Reality.hubs
 		});
-            if (num2 < num)
+            if (cap < nhubs)
             {
-                num = num2;
+                nhubs = cap;
             }
-            if (num == 0)
+            if (nhubs == 0)
             {
-                num = 1;
+                nhubs = 1;
             }
-            int num3 = random.Next(num);
+            int pick = rng.Next(nhubs);
             Loger.log("choose_hub returning {0}", new object[]
 		{
-			array[num3]
+			hublist[pick]
 		});
-            return array[num3];
+            return hublist[pick];
         }
 
         public static void connect_host_world(string host, string worldname)
@@ -787,11 +787,11 @@ namespace balls
         {
             // For "a,b,load=120", hubs_load becomes 120 and hubs becomes "a,b,". All text after
             // "load=" goes to atoi.
-            int num = hubsx.IndexOf("load=");
-            if (num >= 0)
+            int idx = hubsx.IndexOf("load=");
+            if (idx >= 0)
             {
-                Reality.hubs_load = clib.atoi(hubsx.Substring(num + 5));
-                hubsx = hubsx.Substring(0, num);
+                Reality.hubs_load = clib.atoi(hubsx.Substring(idx + 5));
+                hubsx = hubsx.Substring(0, idx);
             }
             Reality.hubs = hubsx;
             Loger.log("set_hubs load={0} {1}", new object[]
@@ -875,15 +875,15 @@ namespace balls
         {
             try
             {
-                int num = msg.IndexOf("]");
-                if (num > 0)
+                int idx = msg.IndexOf("]");
+                if (idx > 0)
                 {
-                    msg = msg.Substring(num + 2);
+                    msg = msg.Substring(idx + 2);
                 }
-                num = msg.IndexOf(":");
-                if (num > 0)
+                idx = msg.IndexOf(":");
+                if (idx > 0)
                 {
-                    msg = msg.Substring(num + 1);
+                    msg = msg.Substring(idx + 1);
                 }
                 return msg;
             }
@@ -972,8 +972,8 @@ namespace balls
             {
                 return;
             }
-            string text = Reality.current_cuboid.name;
-            if (text == null || text.Length == 0)
+            string fname = Reality.current_cuboid.name;
+            if (fname == null || fname.Length == 0)
             {
                 Reality.scroll.Add("FAILED: First name the cuboid");
                 return;
@@ -985,22 +985,22 @@ namespace balls
             }
             // A name containing ".blk" anywhere is kept as is. "hall" becomes cuboids/hall.blk
             // under root.
-            if (!text.Contains(".blk"))
+            if (!fname.Contains(".blk"))
             {
-                text += ".blk";
+                fname += ".blk";
             }
-            text = "cuboids/" + text;
-            text = Reality.path(text);
+            fname = "cuboids/" + fname;
+            fname = Reality.path(fname);
             Loger.log("Saving {0}", new object[]
 		{
-			text
+			fname
 		});
             if (do_screen)
             {
                 // The thumbnail is copied next to the file and then removed, so every save with a
                 // screen needs a fresh shot. The folder is made first, as save_file does.
-                text.path_only().create_path_if();
-                File.Copy(Reality.path("screen/small.png"), Utable.pngname(text), true);
+                fname.path_only().create_path_if();
+                File.Copy(Reality.path("screen/small.png"), Utable.pngname(fname), true);
                 File.Delete(Reality.path("screen/small.png"));
             }
             Cuboid cuboid = Reality.current_cuboid;
@@ -1011,7 +1011,7 @@ namespace balls
             // in-memory cuboid keeps its unrotated areas.
             Reality.current_cuboid.save_named();
             Reality.current_cuboid.rotate(Reality.photo_direction);
-            Reality.current_cuboid.save_file(text);
+            Reality.current_cuboid.save_file(fname);
             Reality.current_cuboid.restore_named();
             Reality.me.toy.sound.play("sounds/floop.wav", cuboid.cuboid.end.tovec3());
             Loger.log("SAVE_CUBOID FINISHED OK", new object[0]);
@@ -1359,16 +1359,16 @@ namespace balls
             Reality.gv1.start();
             if (Reality.inworld)
             {
-                bool flag = Reality.world.isday();
+                bool day = Reality.world.isday();
                 // In space the day sky is always used; the sky is rebuilt only when it changes.
                 if (Reality.world.inspace())
                 {
-                    flag = true;
+                    day = true;
                 }
-                if (flag != Reality.wasday)
+                if (day != Reality.wasday)
                 {
-                    Reality.wasday = flag;
-                    Reality.set_sky(flag);
+                    Reality.wasday = day;
+                    Reality.set_sky(day);
                 }
             }
             // The counters are reset so render_nmesh and render_nvec cover this frame only.
@@ -1563,54 +1563,54 @@ namespace balls
             {
                 return;
             }
-            float num = 1000f;
+            float best = 1000f;
             // Each call scans a cube from -6 to +5 on each axis: 12^3 = 1728 block lookups.
-            int num2 = (int)Reality.me.motion.at.X;
-            int num3 = (int)Reality.me.motion.at.Y;
-            int num4 = (int)Reality.me.motion.at.Z;
-            int num5 = 6;
-            int num6 = num2 - num5;
-            int num7 = num3 - num5;
-            int num8 = num4 - num5;
-            int num9 = num2 + num5;
-            int num10 = num3 + num5;
-            int num11 = num4 + num5;
+            int x = (int)Reality.me.motion.at.X;
+            int y = (int)Reality.me.motion.at.Y;
+            int z = (int)Reality.me.motion.at.Z;
+            int radius = 6;
+            int x0 = x - radius;
+            int y0 = y - radius;
+            int z0 = z - radius;
+            int x1 = x + radius;
+            int y1 = y + radius;
+            int z1 = z + radius;
             Blockid blockid = Blockid.Air;
-            num2 = num6;
-            while (num2 < num9)
+            x = x0;
+            while (x < x1)
             {
-                num3 = num7;
-                while (num3 < num10)
+                y = y0;
+                while (y < y1)
                 {
-                    num4 = num8;
-                    while (num4 < num11)
+                    z = z0;
+                    while (z < z1)
                     {
-                        Blockid blockid2 = Reality.world.chunks.get_blockid(num2, num3, num4);
-                        if (Blockdb.iswatermoving(blockid2) || Blockdb.islava(blockid2))
+                        Blockid b = Reality.world.chunks.get_blockid(x, y, z);
+                        if (Blockdb.iswatermoving(b) || Blockdb.islava(b))
                         {
-                            Vector3 vector = new Vector3((float)num2, (float)num3, (float)num4);
-                            vector -= Reality.me.motion.at;
-                            float length = vector.Length;
-                            if (num > length)
+                            Vector3 diff = new Vector3((float)x, (float)y, (float)z);
+                            diff -= Reality.me.motion.at;
+                            float length = diff.Length;
+                            if (best > length)
                             {
-                                num = length;
-                                Reality.best_ambient_pos = new Vector3((float)num2, (float)num3, (float)num4);
-                                blockid = blockid2;
+                                best = length;
+                                Reality.best_ambient_pos = new Vector3((float)x, (float)y, (float)z);
+                                blockid = b;
                             }
                         }
-                        num4++;
+                        z++;
                     }
-                    num3++;
+                    y++;
                 }
-                num2++;
+                x++;
             }
             // best_ambient_pos survives between calls. When no source is found this call, the
             // distance is measured to the last source found, or to the origin before any was
             // found.
-            Vector3 vector2 = Reality.best_ambient_pos - Reality.me.motion.at;
+            Vector3 offset = Reality.best_ambient_pos - Reality.me.motion.at;
             // The sound plays within 10 units and stops beyond 20. Between 10 and 20 nothing
             // changes, so the sound does not flicker at a single boundary.
-            if (blockid != Blockid.Air && (double)vector2.Length < 10.0)
+            if (blockid != Blockid.Air && (double)offset.Length < 10.0)
             {
                 if (Blockdb.iswater(blockid))
                 {
@@ -1622,7 +1622,7 @@ namespace balls
             }
             else
             {
-                if ((double)vector2.Length > 20.0)
+                if ((double)offset.Length > 20.0)
                 {
                     Reality.ambient_sound.stop("ambient");
                     return;
@@ -1813,23 +1813,23 @@ namespace balls
             {
                 return;
             }
-            Gcube gcube = Reality.find_block_looking_at2();
+            Gcube target = Reality.find_block_looking_at2();
             // With no player or world, the selection box stays put, blockview is not reloaded and
             // the rubber band is not updated this frame; with no block targeted the box goes to (0,0,0).
-            if (gcube == null)
+            if (target == null)
             {
                 return;
             }
-            Reality.block_lookat = gcube;
+            Reality.block_lookat = target;
             Reality.selbox.init();
             // The box is resized each frame to the target's extent p2.
-            Vshape.wirecube(Reality.selbox, new Vector3(0f, 0f, 0f), gcube.p2);
+            Vshape.wirecube(Reality.selbox, new Vector3(0f, 0f, 0f), target.p2);
             Reality.selbox.upload();
-            if (gcube.bag != null && gcube.bag.toy.isflickered)
+            if (target.bag != null && target.bag.toy.isflickered)
             {
-                gcube.p1 = new Vector3(0f, 0f, 0f);
+                target.p1 = new Vector3(0f, 0f, 0f);
             }
-            Reality.selbox.moveabs(gcube.p1);
+            Reality.selbox.moveabs(target.p1);
             if (Reality.blockview != null)
             {
                 Reality.blockview.load_if_moved();
@@ -1843,23 +1843,23 @@ namespace balls
         {
             // The rubber-band end sits 4 units ahead of the eye: eye (10,65,10) looking (1,0,0)
             // gives (14,65,10).
-            Vector3 vector = new Vector3(Reality.me.motion.eyepnt());
-            Vector3 vector2 = new Vector3(Reality.me.motion.look);
-            vector2.Normalize();
-            vector2 *= 4f;
-            vector += vector2;
-            Reality.select_end = new Vector3i(vector, true).tovec3();
+            Vector3 pnt = new Vector3(Reality.me.motion.eyepnt());
+            Vector3 ahead = new Vector3(Reality.me.motion.look);
+            ahead.Normalize();
+            ahead *= 4f;
+            pnt += ahead;
+            Reality.select_end = new Vector3i(pnt, true).tovec3();
             Reality.show_select(Reality.select_start, Reality.select_end);
         }
         public static Vector3 find_block_looking_at()
         {
             // Callers treat (0,0,0) as nothing targeted.
-            Gcube gcube = Reality.find_block_looking_at2();
-            if (gcube == null)
+            Gcube target = Reality.find_block_looking_at2();
+            if (target == null)
             {
                 return new Vector3(0f, 0f, 0f);
             }
-            return gcube.p1;
+            return target.p1;
         }
         private static Gcube find_block_looking_at2()
         {
@@ -1882,16 +1882,16 @@ namespace balls
             int y = 0;
             int z = 0;
             Vector3 look = new Vector3(Reality.me.motion.look);
-            Vector3 vector = new Vector3(Reality.me.motion.eyepnt());
+            Vector3 pnt = new Vector3(Reality.me.motion.eyepnt());
             // Samples from 0.4 to 6.7 in steps of 0.3 (22 points), flooring each to a cell.
             // Coordinates are zeroed after each miss, so no hit returns the origin.
-            for (float num = 0.4f; num < 7f; num += 0.3f)
+            for (float dist = 0.4f; dist < 7f; dist += 0.3f)
             {
-                vector = new Vector3(Reality.me.motion.eyepnt());
-                vector += look * num;
-                x = (int)Math.Floor((double)vector.X);
-                y = (int)Math.Floor((double)vector.Y);
-                z = (int)Math.Floor((double)vector.Z);
+                pnt = new Vector3(Reality.me.motion.eyepnt());
+                pnt += look * dist;
+                x = (int)Math.Floor((double)pnt.X);
+                y = (int)Math.Floor((double)pnt.Y);
+                z = (int)Math.Floor((double)pnt.Z);
                 Blockid blockid = Reality.world.chunks.get_blockid(x, y, z);
                 if (blockid != Blockid.Air)
                 {
@@ -1959,28 +1959,28 @@ namespace balls
                 return;
             }
             Reality.me.swing_hand();
-            Gcube gcube = Reality.find_block_looking_at2();
+            Gcube target = Reality.find_block_looking_at2();
             // The world's look gives a cell of (0,0,0) when it reaches nothing.
-            if (gcube == null || gcube.p1 == new Vector3(0f, 0f, 0f))
+            if (target == null || target.p1 == new Vector3(0f, 0f, 0f))
             {
                 return;
             }
             // A floating bag is picked up instead of a block when x can be picked up. The test
             // uses the block passed in, not the held item.
-            if (gcube.bag != null && Blockdb.canpickup(x))
+            if (target.bag != null && Blockdb.canpickup(x))
             {
                 Loger.log("REMOVING BAG, FROM WORLD={0}", new object[]
 			{
 				Reality.world.isserver
 			});
-                View.client.pickup(gcube.bag);
+                View.client.pickup(target.bag);
                 return;
             }
             Loger.log("NO FLOATING BLOCK SELECTED", new object[]
 		{
 			Reality.world.isserver
 		});
-            Vector3 p = gcube.p1;
+            Vector3 p = target.p1;
             Loger.log("RIGHT_CLICK COORDS {0}", new object[]
 		{
 			p
@@ -1992,16 +1992,16 @@ namespace balls
         public static void select()
         {
             Loger.log("Select ====", new object[0]);
-            Vector3 vector = Reality.find_block_looking_at();
+            Vector3 target = Reality.find_block_looking_at();
             // First click anchors start and end on the target, ignoring no target. The second
             // click closes the selection and opens the inventory and cuboid menu.
             if (!Reality.sel_donestart)
             {
-                if (vector.X == 0f && vector.Y == 0f && vector.Z == 0f)
+                if (target.X == 0f && target.Y == 0f && target.Z == 0f)
                 {
                     return;
                 }
-                Reality.select_start = vector;
+                Reality.select_start = target;
                 Reality.select_end = Reality.select_start;
                 Reality.sel_donestart = (Reality.sel_inuse = true);
             }
@@ -2012,7 +2012,7 @@ namespace balls
                 Reality.view.inventory();
                 Menus.cuboid_edit_menu();
             }
-            Reality.me.toy.sound.play("sounds/bang.wav", vector);
+            Reality.me.toy.sound.play("sounds/bang.wav", target);
             Reality.show_select(Reality.select_start, Reality.select_end);
         }
         public static void cuboid_copy()
@@ -2069,18 +2069,18 @@ namespace balls
             // Selection state is cleared first, and the corners are copied so grow_end leaves
             // select_start and select_end untouched.
             Reality.sel_finished();
-            Vector3 vector = Reality.select_start;
-            Vector3 vector2 = Reality.select_end;
-            Reality.grow_end(ref vector, ref vector2);
+            Vector3 start = Reality.select_start;
+            Vector3 end = Reality.select_end;
+            Reality.grow_end(ref start, ref end);
             if (Reality.isreplace)
             {
-                Reality.world.fill_cube(new Vector3i(vector), new Vector3i(vector2), blockid, was);
+                Reality.world.fill_cube(new Vector3i(start), new Vector3i(end), blockid, was);
             }
             else
             {
-                Reality.world.fill_cube(new Vector3i(vector), new Vector3i(vector2), blockid, Blockid.Air);
+                Reality.world.fill_cube(new Vector3i(start), new Vector3i(end), blockid, Blockid.Air);
             }
-            Reality.me.toy.sound.play("sounds/bang.wav", vector2);
+            Reality.me.toy.sound.play("sounds/bang.wav", end);
         }
 
         public static void cuboid_erase()
@@ -2210,8 +2210,8 @@ namespace balls
                 {
                     for (int k = -1; k < 2; k++)
                     {
-                        Vector3i vector3i = new Vector3i(at.X + (float)i, at.Y + (float)j, at.Z + (float)k);
-                        Reality.world.set_block(vector3i, inhand, 0);
+                        Vector3i pos = new Vector3i(at.X + (float)i, at.Y + (float)j, at.Z + (float)k);
+                        Reality.world.set_block(pos, inhand, 0);
                     }
                 }
             }
@@ -2222,19 +2222,19 @@ namespace balls
         {
             // Size 1: distance 4+1 = 5, half-width 1, so 3x3x3. Size 3: 4+3+4 = 11, half-width 3,
             // so 7x7x7. Bounds are inclusive.
-            int num = 0;
+            int gap = 0;
             if (Reality.erase_size > 1)
             {
-                num = 4;
+                gap = 4;
             }
-            int num2 = Reality.erase_size;
+            int half = Reality.erase_size;
             Motion motion = Reality.me.motion;
             Vector3 at = new Vector3(motion.eyepnt());
-            at += motion.look * (float)(4 + Reality.erase_size + num);
+            at += motion.look * (float)(4 + Reality.erase_size + gap);
             start = new Vector3i(at);
-            start.add(-num2);
+            start.add(-half);
             end = new Vector3i(at);
-            end.add(num2);
+            end.add(half);
         }
 
         public static void erase_select()
@@ -2255,19 +2255,19 @@ namespace balls
             {
                 return;
             }
-            Vector3i vector3i;
-            Vector3i vector3i2;
-            Reality.erase_setup(out vector3i, out vector3i2);
-            for (int i = vector3i.X; i <= vector3i2.X; i++)
+            Vector3i start;
+            Vector3i end;
+            Reality.erase_setup(out start, out end);
+            for (int i = start.X; i <= end.X; i++)
             {
-                for (int j = vector3i.Y; j <= vector3i2.Y; j++)
+                for (int j = start.Y; j <= end.Y; j++)
                 {
-                    for (int k = vector3i.Z; k <= vector3i2.Z; k++)
+                    for (int k = start.Z; k <= end.Z; k++)
                     {
-                        Vector3i vector3i3 = new Vector3i(i, j, k);
-                        if (Reality.world.chunks.get_blockid(vector3i3) != Blockid.Air)
+                        Vector3i pos = new Vector3i(i, j, k);
+                        if (Reality.world.chunks.get_blockid(pos) != Blockid.Air)
                         {
-                            Reality.world.set_block(vector3i3, Blockid.Air, 0);
+                            Reality.world.set_block(pos, Blockid.Air, 0);
                         }
                     }
                 }
@@ -2287,7 +2287,7 @@ namespace balls
             Vector3 v = Reality.find_block_looking_at();
             wasblock = Blockid.Air;
             Vector3 pos;
-            float num = 8f;
+            float reach = 8f;
             // Erasers skip the targeting checks below.
             if (x == Blockid.Eraser || x == Blockid.Big_Eraser)
             {
@@ -2302,7 +2302,7 @@ namespace balls
             Blockid blockid = Reality.world.chunks.get_blockid(v);
             wasblock = blockid;
             // Finds the cell next to the targeted face within 8 units; Y 0 again means none.
-            Vector3 project = Reality.world.intersect_block(Reality.me, v, new Vector3(1f, 1f, 1f), out pos, num);
+            Vector3 project = Reality.world.intersect_block(Reality.me, v, new Vector3(1f, 1f, 1f), out pos, reach);
             if ((double)project.Y == 0.0)
             {
                 return false;
@@ -2334,12 +2334,12 @@ namespace balls
             {
                 growth = 1;
                 x = Blockdb.plant(x);
-                Blockid blockid2 = Reality.world.chunks.get_blockid(project.X, project.Y - 1f, project.Z);
-                if (!Blockdb.issoil(blockid2))
+                Blockid ground = Reality.world.chunks.get_blockid(project.X, project.Y - 1f, project.Z);
+                if (!Blockdb.issoil(ground))
                 {
                     Loger.log("cannot plant it in {0}", new object[]
 				{
-					blockid2
+					ground
 				});
                     Reality.me.toy.sound.play("sounds/place_bad.wav", v);
                     return false;
@@ -2383,26 +2383,26 @@ namespace balls
                     chunk.set_block(project.X, project.Y, project.Z, x, Glib.dir(Reality.me.motion.look), growth, false);
                 }
             }
-            Blockid blockid3 = Reality.world.chunks.get_blockid(project.X, project.Y - 1f, project.Z);
-            if (Blockdb.issmooth(blockid3) && Blockdb.issimple(x))
+            Blockid below = Reality.world.chunks.get_blockid(project.X, project.Y - 1f, project.Z);
+            if (Blockdb.issmooth(below) && Blockdb.issimple(x))
             {
                 Loger.log("Placed something on smooth block so make the smooth block not smooth", new object[0]);
-                chunk.set_block(project.X, project.Y - 1f, project.Z, Blockdb.unsmooth(blockid3), 0, 0, false);
+                chunk.set_block(project.X, project.Y - 1f, project.Z, Blockdb.unsmooth(below), 0, 0, false);
             }
             Reality.me.toy.sound.play("sounds/bang.wav", project);
             // Text and script blocks open their editor and return before the PlaceBlock event
             // below.
             if (Blockdb.istext1(x))
             {
-                Vector3i vector3i = new Vector3i(project, true);
-                Extra extra = chunk.get_eblock(vector3i.X, vector3i.Y, vector3i.Z);
+                Vector3i cell = new Vector3i(project, true);
+                Extra extra = chunk.get_eblock(cell.X, cell.Y, cell.Z);
                 Menus.block_wifi(extra);
                 return true;
             }
             if (x == Blockid.Script)
             {
-                Vector3i vector3i2 = new Vector3i(project, true);
-                Extra extra2 = chunk.get_eblock(vector3i2.X, vector3i2.Y, vector3i2.Z);
+                Vector3i cell = new Vector3i(project, true);
+                Extra extra2 = chunk.get_eblock(cell.X, cell.Y, cell.Z);
                 Menus.block_script(extra2);
                 return true;
             }
@@ -2427,11 +2427,11 @@ namespace balls
         {
             // Each end's text points one block +X of the other. With ends at (10,64,5) and
             // (30,64,5), the new end points to (11,64,5) and the old end to (31,64,5).
-            Vector3i vector3i = Reality.transporter_last;
+            Vector3i last = Reality.transporter_last;
             Extra extra = new Extra(at.X, at.Y, at.Z, Blockid.Transporter);
-            extra.sign_set_text(string.Format("move {0}", new Vector3i(vector3i.X + 1, vector3i.Y, vector3i.Z).ToString()));
+            extra.sign_set_text(string.Format("move {0}", new Vector3i(last.X + 1, last.Y, last.Z).ToString()));
             Reality.world.chunks.set_block(at, extra, false);
-            extra = new Extra(vector3i.X, vector3i.Y, vector3i.Z, Blockid.Transporter);
+            extra = new Extra(last.X, last.Y, last.Z, Blockid.Transporter);
             extra.sign_set_text(string.Format("move {0}", new Vector3i(at.X + 1, at.Y, at.Z).ToString()));
             Reality.world.chunks.set_block(Reality.transporter_last, extra, false);
             Reality.transporter_last = null;
@@ -2452,56 +2452,56 @@ namespace balls
             {
                 return;
             }
-            Vector3 vector = b2.motion.at - b1.motion.at;
-            Vector3 vector2 = b1.motion.speed;
-            if (vector.Length == 0f)
+            Vector3 line = b2.motion.at - b1.motion.at;
+            Vector3 heading = b1.motion.speed;
+            if (line.Length == 0f)
             {
                 return;
             }
-            vector2.Normalize();
-            vector.Normalize();
-            float num = Vector3.Dot(vector2, vector);
+            heading.Normalize();
+            line.Normalize();
+            float angle = Vector3.Dot(heading, line);
             // If b2 lies behind b1's heading, nothing happens. The -0.001 tolerance lets
             // near-perpendicular hits through.
-            if ((double)num < -0.001)
+            if ((double)angle < -0.001)
             {
                 return;
             }
             // Guards Acos against rounding above 1.
-            if (num > 1f)
+            if (angle > 1f)
             {
                 return;
             }
-            num = (float)(Math.Acos((double)num) * 180.0 / 3.1415926535897931);
+            angle = (float)(Math.Acos((double)angle) * 180.0 / 3.1415926535897931);
             // The factor is 1 for a head-on hit, 1/3 at 60 degrees and 0 at 90, where nothing
             // changes. Just past 90 it goes slightly negative.
-            float num2 = 1f - num / 90f;
-            if (num2 == 0f)
+            float factor = 1f - angle / 90f;
+            if (factor == 0f)
             {
                 return;
             }
             // Each creature scales the push by 0.2; two creatures give 0.04.
             if (b1.iscreature)
             {
-                num2 *= 0.2f;
+                factor *= 0.2f;
             }
             if (b2.iscreature)
             {
-                num2 *= 0.2f;
+                factor *= 0.2f;
             }
             // b1 is pushed back along the line by its own speed and forward by b2's; b2 gets the
             // opposite.
-            Vector3 vector3 = Vector3.Multiply(Vector3.Multiply(-vector, b1.motion.speed.Length), num2);
-            Vector3 vector4 = Vector3.Multiply(Vector3.Multiply(vector, b1.motion.speed.Length), num2);
-            vector3 += Vector3.Multiply(Vector3.Multiply(vector, b2.motion.speed.Length), num2);
-            vector4 += Vector3.Multiply(Vector3.Multiply(-vector, b2.motion.speed.Length), num2);
+            Vector3 push1 = Vector3.Multiply(Vector3.Multiply(-line, b1.motion.speed.Length), factor);
+            Vector3 push2 = Vector3.Multiply(Vector3.Multiply(line, b1.motion.speed.Length), factor);
+            push1 += Vector3.Multiply(Vector3.Multiply(line, b2.motion.speed.Length), factor);
+            push2 += Vector3.Multiply(Vector3.Multiply(-line, b2.motion.speed.Length), factor);
             // For two boxes the push is computed but not applied.
             if (b1.isbox && b2.isbox)
             {
                 return;
             }
-            b2.motion.speed = b2.motion.speed + vector4;
-            b1.motion.speed = b1.motion.speed + vector3;
+            b2.motion.speed = b2.motion.speed + push2;
+            b1.motion.speed = b1.motion.speed + push1;
             b1.stable = false;
             b2.stable = false;
             Loger.log("Collide occurred Speeds {0} {1}", new object[]
@@ -2608,39 +2608,39 @@ namespace balls
                 // Starts a minute old so the first pass reports at once.
                 DateTime last_report = DateTime.UtcNow.Subtract(new TimeSpan(0, 1, 0));
                 Reality.server_setup();
-                DateTime utcNow = DateTime.UtcNow;
-                bool flag2 = false;
+                DateTime idle_start = DateTime.UtcNow;
+                bool idling = false;
                 // Outside cloud mode a default slot world is opened.
                 if (!Reality.iscloud)
                 {
                     balls.server.World.world_open_server("Default Slot 0", "s0", true, "", "", 0);
                 }
                 Reality.start_local_server();
-                string text = balls.server.Cloud.old_ownerslot();
+                string ownerslot = balls.server.Cloud.old_ownerslot();
                 // A world left from an earlier run is uploaded if the cloud state is userloaded.
                 // Hubs skip this.
-                if (text.Length > 0 && !Reality.ishub)
+                if (ownerslot.Length > 0 && !Reality.ishub)
                 {
-                    string text2 = Reality.get_state();
+                    string state = Reality.get_state();
                     Loger.log("server: old_ownerslot: It looks like we already have a world {0}, state is {1}", new object[]
 				{
-					text,
-					text2
+					ownerslot,
+					state
 				});
-                    if (text2 == "userloaded")
+                    if (state == "userloaded")
                     {
                         Reality.start_progress = "Uploading";
                         Reality.do_upload(2);
                         Loger.log("server: old_ownerslot: Ok we are clean and good to go now {0}", new object[]
 					{
-						text
+						ownerslot
 					});
                     }
                     else
                     {
                         Loger.log("server: old_ownerslot: was in bad state {0} so could not upload", new object[]
 					{
-						text2
+						state
 					});
                     }
                 }
@@ -2649,19 +2649,19 @@ namespace balls
 				Directory.GetCurrentDirectory(),
 				Util.basepath("cuboids")
 			});
-                string text3;
-                if (!Util.unzip_blocks(Util.commonpath("cuboids.zip"), Util.basepath("cuboids"), out text3))
+                string err;
+                if (!Util.unzip_blocks(Util.commonpath("cuboids.zip"), Util.basepath("cuboids"), out err))
                 {
                     Loger.log("Unzip cuboids failed {0}", new object[]
 				{
-					text3
+					err
 				});
                 }
-                if (!Util.unzip_blocks(Util.commonpath("models.zip"), Util.basepath("models"), out text3))
+                if (!Util.unzip_blocks(Util.commonpath("models.zip"), Util.basepath("models"), out err))
                 {
                     Loger.log("Unzip models failed {0}", new object[]
 				{
-					text3
+					err
 				});
                 }
                 Loger.log("Ishub starting, so attempting to unzip cuboids-- that worked...", new object[0]);
@@ -2690,7 +2690,7 @@ namespace balls
                                     WorldSettings worldSettings = new WorldSettings();
                                     worldSettings.name = "Hub";
                                     worldSettings.seed = "1";
-                                    balls.server.Cloud.assigned("hubuser/0", worldSettings.tojson(), false, out text3);
+                                    balls.server.Cloud.assigned("hubuser/0", worldSettings.tojson(), false, out err);
                                 }
                                 balls.server.Cloud.get_games();
                             }
@@ -2700,25 +2700,25 @@ namespace balls
                         {
                             balls.server.World.world_server.set_time(60.0);
                         }
-                        // The idle clock starts on the first empty pass; flag2 is cleared when
+                        // The idle clock starts on the first empty pass; idling is cleared when
                         // anyone is on.
                         if (balls.server.World.players_total() == 0)
                         {
-                            if (!flag2)
+                            if (!idling)
                             {
-                                utcNow = DateTime.UtcNow;
-                                flag2 = true;
+                                idle_start = DateTime.UtcNow;
+                                idling = true;
                             }
                             // While there is no user world, the idle clock is reset on every pass,
                             // so none of the idle rules below can fire.
                             if (!Reality.have_users_world)
                             {
-                                utcNow = DateTime.UtcNow;
+                                idle_start = DateTime.UtcNow;
                             }
                             // A non-game world empty for 20 s is uploaded (4 tries) and the server
                             // restarts. The continue goes back to the loop condition, where the
                             // exit takes effect.
-                            if (utcNow.age().TotalSeconds > 20.0 && !Reality.ishub && !Reality.world_isgame)
+                            if (idle_start.age().TotalSeconds > 20.0 && !Reality.ishub && !Reality.world_isgame)
                             {
                                 Loger.log("server: It's been 20 seconds, so disable logins, upload world, and become idle again", new object[0]);
                                 Reality.bounce_connections = true;
@@ -2728,13 +2728,13 @@ namespace balls
                             }
                             // Between 45 and 60 s with no users, the donotuse state is reported on
                             // every 100 ms pass.
-                            if (utcNow.age().TotalSeconds > 45.0 && !Reality.ishub && Reality.world_isgame)
+                            if (idle_start.age().TotalSeconds > 45.0 && !Reality.ishub && Reality.world_isgame)
                             {
                                 Loger.log("server: no users for 45 seconds, tell cloud not to use this host", new object[0]);
                                 Reality.server_state = "donotuse";
                                 Reality.report_state();
                             }
-                            if (utcNow.age().TotalSeconds > 60.0 && !Reality.ishub && Reality.world_isgame)
+                            if (idle_start.age().TotalSeconds > 60.0 && !Reality.ishub && Reality.world_isgame)
                             {
                                 Loger.log("server: It's been 1 minutes with no users for agame world, so lets reuse it", new object[0]);
                                 Reality.server_state = "restarting";
@@ -2746,7 +2746,7 @@ namespace balls
                         }
                         else
                         {
-                            flag2 = false;
+                            idling = false;
                         }
                     }
                     else if (last_report.age().TotalSeconds > 5.0 && balls.server.World.world_server != null)
@@ -2783,12 +2783,12 @@ namespace balls
             balls.server.World.flush();
             for (int i = 0; i < ntries; i++)
             {
-                string str;
-                if (!balls.server.Cloud.do_upload(out str))
+                string err;
+                if (!balls.server.Cloud.do_upload(out err))
                 {
                     Loger.log("Upload of world failed, better try again... {0}", new object[]
 				{
-					str
+					err
 				});
                     // The wait is 5000*i*i ms. After failed tries 1 to 4 it waits 0, 5, 20 and 45
                     // s, and it sleeps even after the last failed try.
@@ -2804,11 +2804,11 @@ namespace balls
         public static void cloud_delete(string userslot)
         {
             string username;
-            string userslot2;
+            string slot;
             // userslot splits into owner and slot. The request sends the logged-in user and token
             // with only the slot part.
-            Azure.split(userslot, out username, out userslot2);
-            string url = string.Format(Reality.ROOTURL + "/worlds/delete.ashx?owner={0}&token={1}&slot={2}", Reality.uinfo.user, Reality.login_token, userslot2);
+            Azure.split(userslot, out username, out slot);
+            string url = string.Format(Reality.ROOTURL + "/worlds/delete.ashx?owner={0}&token={1}&slot={2}", Reality.uinfo.user, Reality.login_token, slot);
             Sresponse sresponse = Menus.url_sresponse(url);
             Loger.log("Cloud deleted {0} {1}", new object[]
 		{
@@ -2820,12 +2820,12 @@ namespace balls
         public static void wlist_delete(string userslot)
         {
             string user;
-            string text;
-            Azure.split(userslot, out user, out text);
+            string slot;
+            Azure.split(userslot, out user, out slot);
             foreach (WorldEntry worldEntry in Reality.wlist.list)
             {
                 // Only the first match is removed; the break is required after Remove.
-                if (worldEntry.owner == user && worldEntry.slot == clib.atoi(text))
+                if (worldEntry.owner == user && worldEntry.slot == clib.atoi(slot))
                 {
                     Reality.wlist.list.Remove(worldEntry);
                     break;
@@ -2896,8 +2896,8 @@ namespace balls
 			});
                 return;
             }
-            HostList hostList = HostList.FromString(sresponse.data);
-            if (hostList == null)
+            HostList hlist = HostList.FromString(sresponse.data);
+            if (hlist == null)
             {
                 Loger.log("find_random: hlist is null {0}", new object[]
 			{
@@ -2915,9 +2915,9 @@ namespace balls
                     return;
                 }
                 Reality.hostlist.list.Clear();
-                if (hostList.list != null)
+                if (hlist.list != null)
                 {
-                    foreach (HostEntry hostEntry in hostList.list)
+                    foreach (HostEntry hostEntry in hlist.list)
                     {
                         Loger.log("find_random: Host {0} {1} {2} {3}", new object[]
 					{
@@ -2937,13 +2937,13 @@ namespace balls
             // Returns null when the list is empty.
             lock (Reality.hostlist)
             {
-                Random random = new Random();
-                int num = Reality.hostlist.list.Count<HostEntry>();
-                if (num == 0)
+                Random rng = new Random();
+                int nhosts = Reality.hostlist.list.Count<HostEntry>();
+                if (nhosts == 0)
                 {
                     return null;
                 }
-                int index = random.Next(num);
+                int index = rng.Next(nhosts);
                 return Reality.hostlist.list[index];
             }
         }
@@ -2975,7 +2975,7 @@ namespace balls
 		{
 			sresponse
 		});
-            bool flag = false;
+            bool create = false;
             if (sresponse == null)
             {
                 Loger.log("report_state: Got null response", new object[0]);
@@ -2994,7 +2994,7 @@ namespace balls
                 if (sresponse.info == "assigned_create")
                 {
                     sresponse.info = "assigned";
-                    flag = true;
+                    create = true;
                 }
                 if (sresponse.info == "assigned")
                 {
@@ -3002,29 +3002,29 @@ namespace balls
 				{
 					sresponse.data
 				});
-                    string str;
+                    string reason;
                     // A second assignment is refused and reported as alreadyhave.
                     if (Reality.have_users_world)
                     {
                         Loger.log("Oh no, it assigned us a world again, that's terrible!", new object[0]);
                         Loger.flush();
                         Reality.server_state = "alreadyhave";
-                        str = "ALREADY HAVE USERS WORLD";
+                        reason = "ALREADY HAVE USERS WORLD";
                         url = string.Format(Reality.ROOTURL + "/servers/set.ashx?state={0}&users={1}&map={2}&timer={3}&host={4}&pass={5}&reason={6}&region={7}&maxusers=24",
-                            new object[] { Reality.server_state, users, mapname, 30, hoststr, ini.get("cloud_password"), clib.url_encode(str), region });
+                            new object[] { Reality.server_state, users, mapname, 30, hoststr, ini.get("cloud_password"), clib.url_encode(reason), region });
                         sresponse = Menus.url_sresponse(url);
                         return;
                     }
                     Reality.start_progress = "Assigned";
-                    if (!balls.server.Cloud.assigned(sresponse.host, sresponse.data, flag, out str))
+                    if (!balls.server.Cloud.assigned(sresponse.host, sresponse.data, create, out reason))
                     {
                         Loger.log("assign: Failed to assign world for some reason {0}", new object[]
 					{
-						str
+						reason
 					});
                         Reality.server_state = "assignfailed";
                         url = string.Format(Reality.ROOTURL + "/servers/set.ashx?state={0}&users={1}&map={2}&timer={3}&host={4}&pass={5}&reason={6}&region={7}&maxusers=24",
-                            new object[] { Reality.server_state, users, mapname, 30, hoststr, ini.get("cloud_password"), clib.url_encode(str), region });
+                            new object[] { Reality.server_state, users, mapname, 30, hoststr, ini.get("cloud_password"), clib.url_encode(reason), region });
                         sresponse = Menus.url_sresponse(url);
                         return;
                     }
