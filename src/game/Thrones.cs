@@ -332,23 +332,23 @@ namespace balls.game
 
             // The penalty is 10% of the score, but at least 10. A score of 250 loses 25. A score
             // of 5 loses 10 and is clamped to 0, yet the killer still gains the full 10.
-            var lossage = (int)Math.Max((double)p.score * 0.1, 10.0);
-            p.score -= lossage;
+            var penalty = (int)Math.Max((double)p.score * 0.1, 10.0);
+            p.score -= penalty;
             if (p.score < 0)
                 p.score = 0;
-            var killp = world.player_find(p.whokilledme);
-            if (killp != null)
+            var killer = world.player_find(p.whokilledme);
+            if (killer != null)
             {
-                killp.score += lossage;
+                killer.score += penalty;
             }
             // The score change is reported even when no killer was recorded; the chat message is
             // only sent when there is one.
-            Cloud.player_score(p.username, p.whokilledme, lossage);
+            Cloud.player_score(p.username, p.whokilledme, penalty);
             //let people know
             string deadmsg = null;
             if (p.whokilledme != null)
             {
-                deadmsg = String.Format("{0} was killed by {1}, {2} points", p.username, p.whokilledme, lossage);
+                deadmsg = String.Format("{0} was killed by {1}, {2} points", p.username, p.whokilledme, penalty);
                 scroll(deadmsg);
             }
             

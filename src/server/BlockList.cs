@@ -61,11 +61,11 @@ namespace balls.server
                 for (int n = 0;n<6;n++)
                 {
                     Chunk.facedx(n,ref dx,ref dy,ref dz);
-                    Blockid idd = chunks.get_blockid(sx+dx,sy+dy,sz+dz);
+                    Blockid found = chunks.get_blockid(sx+dx,sy+dy,sz+dz);
 
-                    foreach (Blockid iddt in tofind)
+                    foreach (Blockid wanted in tofind)
                     {
-                        if (idd == iddt)
+                        if (found == wanted)
                         {
                             // A block already in the list stops this face, which also prevents
                             // endless recursion.
@@ -95,11 +95,11 @@ namespace balls.server
                     for (int n = 0;n<6;n++)
                     {
                         Chunk.facedx(n,ref dx,ref dy,ref dz);
-                        Blockid idd = chunks.get_blockid(bb.at.X+dx,bb.at.Y+dy,bb.at.Z+dz);
+                        Blockid found = chunks.get_blockid(bb.at.X+dx,bb.at.Y+dy,bb.at.Z+dz);
 
-                        foreach (Blockid iddt in tofind)
+                        foreach (Blockid wanted in tofind)
                         {
-                            if (idd == iddt)
+                            if (found == wanted)
                             {
                                 return true;
                             }

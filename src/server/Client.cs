@@ -363,14 +363,14 @@ bool nocanread_yet=false;
 		counter_in++;
 		counter_bytes+=line.Length;
 		
-		ProCmd tin=ProCmd.FromString(line);
+		ProCmd cmd=ProCmd.FromString(line);
 		// A null command is logged and skipped.
-		if (tin==null)
+		if (cmd==null)
 			{
 			log("client: Failed to decode {0}",line);
 			continue;
 			}
-		process_in(tin);
+		process_in(cmd);
 		}
 
 	

@@ -171,16 +171,16 @@ namespace balls.server
                     // The angle around the trunk is mapped to 0..100 and stored in the block's
                     // last argument. For example, x-sx=1 and z-sz=0 gives atan2 = π/2, which maps
                     // to 25.
-                    float aa = (float)Math.Atan2(x-sx,z-sz);
-                    if (aa<0) {aa += (float)(2*Math.PI);}
+                    float angle = (float)Math.Atan2(x-sx,z-sz);
+                    if (angle<0) {angle += (float)(2*Math.PI);}
 
-                    float ii = (float)(100*aa/(2*Math.PI));
+                    float percent = (float)(100*angle/(2*Math.PI));
                    
 
-                    int iii = (int)ii;
+                    int turn = (int)percent;
                     if (r<=r_leaves)
                     {
-                        chunks.set_block_ifair(at,tree_block(treetype,"leaves"),0,iii);
+                        chunks.set_block_ifair(at,tree_block(treetype,"leaves"),0,turn);
                     }
                     else
                     if (r<=r_branches)
@@ -188,7 +188,7 @@ namespace balls.server
                         // Branches are never placed on the trunk column, even above the centre.
                         if ((x!=sx || z!=sz))
                         {
-                            chunks.set_block_ifair(at,tree_block(treetype,"branch"),0,iii);
+                            chunks.set_block_ifair(at,tree_block(treetype,"branch"),0,turn);
                         }
                     }
                 }
@@ -217,8 +217,8 @@ namespace balls.server
                 for (int x = 0;x<dx && y==0;x++)
                for (int z = 0;z<dz && y==0;z++)
                {
-                int tyme = (int)ground_height_smooth(x+sx,255,z+sz);
-                if (y==0 && tyme!=0) {y=tyme;}
+                int ground = (int)ground_height_smooth(x+sx,255,z+sz);
+                if (y==0 && ground!=0) {y=ground;}
                }
            }
 

@@ -156,14 +156,14 @@ namespace balls.server
 
             string link = string.Format(Reality.ROOTURL+"/servers/getidle.ashx?user={0}&pass={1}&worlduser={2}&slot={3}&region={4}", testuser(), testpass(), testuser(), slot, region);
 
-			Sresponse rvv = Menus.url_sresponse (link);
+			Sresponse resp = Menus.url_sresponse (link);
 
-			if (rvv.result == false) {
-				log ("lookup_host failed {0} {1}", userslot, rvv.info);
+			if (resp.result == false) {
+				log ("lookup_host failed {0} {1}", userslot, resp.info);
 				return ""; 
 			}
 
-			return rvv.host;
+			return resp.host;
 			
 		}
 
@@ -448,7 +448,7 @@ namespace balls.server
 
 		public void client_loop(int tick)
 		{
-            string s9="";
+            string lastline="";
 			while (g.canread()) {
 
                 bool wouldblock;
@@ -456,9 +456,9 @@ namespace balls.server
 
                 string s;
 
-                if (g.readline(out s,"onupdate",0,out wouldblock,out s9)==false) {
+                if (g.readline(out s,"onupdate",0,out wouldblock,out lastline)==false) {
 					if (wouldblock == false) {
-                        log("client: Failed to read data {0} sk={1}", s9,socketid());
+                        log("client: Failed to read data {0} sk={1}", lastline,socketid());
 
 						if (wasopen==true) {
 							isexit = true;
@@ -495,21 +495,21 @@ namespace balls.server
 
 			send_bags ();
 
-            List<ProCmd> lque2  = new List<ProCmd>();
+            List<ProCmd> queued  = new List<ProCmd>();
 
 			lock (sendque) {
 
 				foreach (ProCmd p in sendque) {
-						lque2.Add (p);
+						queued.Add (p);
 				}
 				sendque.Clear ();
 			}
 
-			foreach (ProCmd p4 in lque2) {
-				send (p4);
+			foreach (ProCmd cmd in queued) {
+				send (cmd);
 			}
 
-			lque2.Clear ();
+			queued.Clear ();
 
 
 
@@ -674,17 +674,17 @@ namespace balls.server
             DateTime dt = DateTime.UtcNow;
             while (true)
             {
-                ProCmd p5;
+                ProCmd cmd;
                 lock (inline)
                 {
                     if (inline.Count() == 0)
                     {
                         break; //out of the loop
                     }
-                    p5 = inline[0];
+                    cmd = inline[0];
                     inline.RemoveAt(0); //remove it before we process it, because processing may end up taking a long time wasting cpu
                 }
-                process_in_mainthread(p5);
+                process_in_mainthread(cmd);
 
                 TimeSpan ts =DateTime.UtcNow.Subtract(dt); //elapsed since we started updating
             }
@@ -792,12 +792,12 @@ namespace balls.server
         void request_chunks()
         {
             int i,j;
-            int cia = 30;
+            int reach = 30;
             int centeri = 0;
             int centerj = 0;
-            for (i = centeri - cia; i < centeri + cia; i+=Con.Csize)
+            for (i = centeri - reach; i < centeri + reach; i+=Con.Csize)
             {
-                for (j = centerj - cia; j < centerj + cia; j+=Con.Csize)
+                for (j = centerj - reach; j < centerj + reach; j+=Con.Csize)
                 {
                     request_chunk(new Vector3i(i, 0, j));
                 }
