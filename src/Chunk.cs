@@ -600,7 +600,6 @@ namespace balls {
 	{
 		var todo = new List<Addblock> ();
 		var blockfaults = new List<Addblock> ();
-		var mmmdirs = new List<Addblock> ();
 		int x, z;
 		Blockid bid;
 		int y;
@@ -616,10 +615,10 @@ namespace balls {
 						var j = -1;
 						found = true;
 						for (var i = 0; i < 6; i++) {
-							var yao = bx [i];
-							var zao = bz [i];
+							var xo = bx [i];
+							var zo = bz [i];
 							var yv = by [i];
-							var v = parent.get_blockid (ax + yao, y + yv, az + zao);
+							var v = parent.get_blockid (ax + xo, y + yv, az + zo);
 							if (v != Blockid.Air) {
 								k++;
 							} else
@@ -629,10 +628,10 @@ namespace balls {
 							blockfaults.Add (new Addblock (ax, y, az, 0, 0, Blockid.Air, Blockid.Air));
 						} else if (k < 6) {
 							for (var m = 0; m < rand.Next (7); m++) {
-								var yao = bx [m];
-								var zao = bz [m];
+								var xo = bx [m];
+								var zo = bz [m];
 								var yv = by [m];
-								var v = parent.get_blockid (ax + yao, y + yv, az + zao);
+								var v = parent.get_blockid (ax + xo, y + yv, az + zo);
 								if (v == Blockid.Air)
 									j = m;
 							}
@@ -653,8 +652,8 @@ namespace balls {
 		bool do_second = false;
 		foreach (var a in todo) {
 			if (!do_second) {
-				var alf = parent.get_blockid (a.x, a.y, a.z);
-				if (alf == Blockid.Oxygen && a.blockid == Blockid.Oxygen) {
+				var current = parent.get_blockid (a.x, a.y, a.z);
+				if (current == Blockid.Oxygen && a.blockid == Blockid.Oxygen) {
 					do_second = true;
 				}
 				parent.set_block (a.x, a.y, a.z, a.blockid);
@@ -668,7 +667,6 @@ namespace balls {
 	public bool do_water (Blockid bid1, Blockid bid2, out bool stable)
 	{
 		var todo = new List<Addblock> ();
-		var mmm2 = new List<Addblock> ();
 		int x, z;
 		int cnt = 0;
 		Blockid bid;
@@ -1697,12 +1695,12 @@ namespace balls {
 	/// </summary>
 	public int block_find_ground (int xi, int yi, int zi)
 	{
-		if (yi > 255)
-			yi = 255;
+		if (yi > Con.Maxy - 1)
+			yi = Con.Maxy - 1;
 		for (int i = yi; i > 0; i--) {
 			if (Blockdb.issolid ((Blockid)(blocks [xi, i, zi]))) {
 				i++;
-				for (; i < 255; i++) {
+				for (; i < Con.Maxy - 1; i++) {
 					if (!Blockdb.issolid ((Blockid)(blocks [xi, i, zi]))) {
 						break;
 					}
@@ -1717,7 +1715,7 @@ namespace balls {
 	{
 		int xi, zi;
 		torel (x, z, out xi, out zi);
-		for (int i = 255; i > 0; i--) {
+		for (int i = Con.Maxy - 1; i > 0; i--) {
 			if (blocks [xi, i, zi] == (int)bid) {
 				return i;
 			}
@@ -1831,10 +1829,10 @@ namespace balls {
 	/// </summary>
 	void detect_fixed_fault()
 	{
-		int lzed = -9;
-		int lx = lzed;
-		int ly = lzed;
-		int lz = lzed;
+		int startpos = -9;
+		int lx = startpos;
+		int ly = startpos;
+		int lz = startpos;
 		int x, z;
 		int y;
 		for (x = 0; x < Con.Csize; x++) {
@@ -3033,13 +3031,13 @@ namespace balls {
 				x = 0;
 			if (z < 0)
 				z = 0;
-			if (x > 15)
-				x = 15;
-			if (z > 15)
-				z = 15;
-			if (x > 15)
+			if (x > Con.Csize - 1)
+				x = Con.Csize - 1;
+			if (z > Con.Csize - 1)
+				z = Con.Csize - 1;
+			if (x > Con.Csize - 1)
 				return;
-			if (z > 15)
+			if (z > Con.Csize - 1)
 				return;
 			if (deep > gnd)
 				return;
@@ -3121,7 +3119,7 @@ namespace balls {
 		int xi, zi;
 		Blockid sponge1 = Blockdb.findname ("Sponge Green");
 		Blockid sponge2 = Blockdb.findname ("Sponge Blue");
-		Blockid iarimar = Blockdb.findname ("Solid Quartz");
+		Blockid quartz = Blockdb.findname ("Solid Quartz");
 		var ground = new float[Con.Csize, Con.Csize];
 		var lands = new Biome[Con.Csize, Con.Csize];
 		int nwater = 0;
@@ -3135,9 +3133,9 @@ namespace balls {
 		}
 		var isflat = parent.world.wset.isflat;
 
-		// zen is seeded from seedx and the chunk position, so ores, shore deposits and plants come
+		// featurerand is seeded from seedx and the chunk position, so ores, shore deposits and plants come
 		// back the same when a chunk is regenerated. Gateways and caves' extras use rand and vary.
-		var zen = new Random ((int)(parent.seedx+basex+basez * 100));
+		var featurerand = new Random ((int)(parent.seedx+basex+basez * 100));
 		if (parent.world.inspace ()) {
 			generate_planets ();
 			return;
@@ -3197,23 +3195,23 @@ namespace balls {
 							set_range (xi, v + 1, g2, zi, Blockid.Ice);
 
 						set_range (xi, v - 3, v - 1, zi, Blockid.Clay);
-						if (zen.Next (30) == 1)
+						if (featurerand.Next (30) == 1)
 							set_range (xi, v, v, zi, sponge1);
-						if (zen.Next (30) == 2)
+						if (featurerand.Next (30) == 2)
 							set_range (xi, v, v, zi, sponge2);
 						set_range (xi, v - 4, v - 3, zi, Blockid.Lime);
-						if (zen.Next (300) == 1)
+						if (featurerand.Next (300) == 1)
 							set_range (xi, v - 2, v - 2, zi, Blockid.Dragon_egg);
 					}
 					if (!isflat) {
-						add_ore (xi, v - 4, zi, 0.003f, 40, Con.SeaLevel + 130, 1, 4, Blockid.Clay, zen,Blockid.Air);
-						add_ore (xi, v - 4, zi, 0.002f, 2, Con.SeaLevel + 130, 2, 4, Blockid.Fluorite, zen,Blockid.Air);
-						add_ore (xi, v - 4, zi, 0.001f, 4, 14, 3, 8, Blockid.Diamond_ore, zen,Blockid.Rock);
-						add_ore (xi, v - 4, zi, 0.002f, 2, 54, 3, 8, Blockid.Iron_ore, zen,Blockid.Rock);
-						add_ore (xi, v - 4, zi, 0.004f, 40, Con.SeaLevel + 100, 6, 12, Blockid.Copper_ore, zen,Blockid.Air);
-						add_ore (xi, v - 4, zi, 0.001f, 40, Con.SeaLevel + 100, 6, 12, Blockid.Marble, zen,Blockid.Air);
-						add_ore (xi, v - 4, zi, 0.001f, 4, 60, 6, 12, Blockid.Marble_green, zen,Blockid.Air);
-						add_ore (xi, v - 4, zi, 0.001f, 40, Con.SeaLevel + 100, 6, 20, iarimar, zen,Blockid.Air);
+						add_ore (xi, v - 4, zi, 0.003f, 40, Con.SeaLevel + 130, 1, 4, Blockid.Clay, featurerand,Blockid.Air);
+						add_ore (xi, v - 4, zi, 0.002f, 2, Con.SeaLevel + 130, 2, 4, Blockid.Fluorite, featurerand,Blockid.Air);
+						add_ore (xi, v - 4, zi, 0.001f, 4, 14, 3, 8, Blockid.Diamond_ore, featurerand,Blockid.Rock);
+						add_ore (xi, v - 4, zi, 0.002f, 2, 54, 3, 8, Blockid.Iron_ore, featurerand,Blockid.Rock);
+						add_ore (xi, v - 4, zi, 0.004f, 40, Con.SeaLevel + 100, 6, 12, Blockid.Copper_ore, featurerand,Blockid.Air);
+						add_ore (xi, v - 4, zi, 0.001f, 40, Con.SeaLevel + 100, 6, 12, Blockid.Marble, featurerand,Blockid.Air);
+						add_ore (xi, v - 4, zi, 0.001f, 4, 60, 6, 12, Blockid.Marble_green, featurerand,Blockid.Air);
+						add_ore (xi, v - 4, zi, 0.001f, 40, Con.SeaLevel + 100, 6, 20, quartz, featurerand,Blockid.Air);
 					}
 				}
 			}
@@ -3222,7 +3220,7 @@ namespace balls {
 		issmoothed = false;
 		if (isflat)
 			return;
-		var zena = new Random ((int)(parent.seedx+basex + basez * 100));
+		var caverand = new Random ((int)(parent.seedx+basex + basez * 100));
 		for (xi = 0; xi < Con.Csize; xi++) {
 			for (zi = 0; zi < Con.Csize; zi++) {
 				for (var y = ground[xi,zi]; y > 4; y--) {
@@ -3240,15 +3238,15 @@ namespace balls {
 							if (Blockdb.issolid (bid2))
 								set_block_raw (xi, (int)(y) - 3, zi, Blockid.Gateway);
 						}
-						if (y < 70 && zena.Next (40) == 1) {
+						if (y < 70 && caverand.Next (40) == 1) {
 							set_range_safe (xi, (int)(y), (int)(y), zi, Blockid.Cobweb);
 						}
 						if (y < 30) {
-							if (nlava < 3 && zena.Next (400) == 1) {
+							if (nlava < 3 && caverand.Next (400) == 1) {
 								set_range_safe (xi, (int)(y), (int)(y), zi, Blockid.Lava);
 								nlava++;
 							}
-							if (nwater > 3 && zena.Next (1200) == 2) {
+							if (nwater > 3 && caverand.Next (1200) == 2) {
 								set_range_safe (xi, (int)(y), (int)(y), zi, Blockid.Water);
 								nwater++;
 
@@ -3269,9 +3267,9 @@ namespace balls {
 				var v = (int)gel;
 				if (v < Con.SeaLevel)
 					isunderwater = true;
-				zen.Next (v);
-				zen.Next (v);
-				var r = zen.Next (190);
+				featurerand.Next (v);
+				featurerand.Next (v);
+				var r = featurerand.Next (190);
 				var bid = rel_blockid (xi, v, zi);
 				if (!isunderwater && Blockdb.issolid (bid)) {
 
@@ -3306,11 +3304,11 @@ namespace balls {
 						set_block_raw (xi, v + 1, zi, Blockid.Small_bush);
 					}
 					if (biome == Biome.Snow) {
-						if (zen.Next (2600) == 1) {
+						if (featurerand.Next (2600) == 1) {
 							set_block_raw (xi, v + 1, zi, Blockid.Blackberry);
 						}
 					}
-					if (r == 12 && zen.Next (20) == 1) {
+					if (r == 12 && featurerand.Next (20) == 1) {
 						set_block_raw (xi, v + 1, zi, Blockid.Rose);
 					}
 				}
@@ -3397,7 +3395,7 @@ namespace balls {
 		var e = specials_find (xi, bs.at.Y, zi);
 		if (e != null)
 			bs.apply (e);
-		if (fromserver && bs.bid == 85) {
+		if (fromserver && (Blockid)bs.bid == Blockid.Cauldron) {
 			Reality.extra_modified = e;
 		}
 	}
@@ -3618,7 +3616,7 @@ namespace balls {
 		int xi, zi;
 		if (!torel (x, z, out xi, out zi))
 			return;
-		if (y > 255)
+		if (y >= Con.Maxy)
 			return;
 		if (y < 0)
 			return;
@@ -3920,10 +3918,10 @@ namespace balls {
 			if (zi == 0)
 				parent.touch_block (basex + xi, y, basez + zi - 1, "setblock2 "+blockid.ToString()); //left and right
 
-			if (xi == 15)
+			if (xi == Con.Csize - 1)
 				parent.touch_block (basex + xi + 1, y, basez + zi, "setblock3 "+blockid.ToString()); //left and right
 
-			if (zi == 15)
+			if (zi == Con.Csize - 1)
 				parent.touch_block (basex + xi, y, basez + zi + 1, "setblock4 "+blockid.ToString()); //left and right
 
 			if (y / Con.Slicesz != (y + 1) / Con.Slicesz)
@@ -3981,7 +3979,7 @@ namespace balls {
 
 	public Blockid rel_blockid(int x, int y, int z)
 	{
-		if (y > 255)
+		if (y >= Con.Maxy)
 			return Blockid.Air;
 		if (y < 0)
 			return Blockid.Rock;
@@ -4204,7 +4202,7 @@ namespace balls {
 					if (!e.isnormal (x, y, z))
 						continue;
 					var nface = 0;
-					var fla = new bool[6];
+					var showface = new bool[6];
 					var flight = new DayLight[6];
 					int s1 = e.get_state (x, y + 1, z);
 					int s2 = e.get_state (x, y, z);
@@ -4219,7 +4217,7 @@ namespace balls {
 						facedx (face, ref dx, ref dy, ref dz);
 
 						if (!e.isopaque (x + dx, y + dy, z + dz,b1,b2,face,s2,s1)) {
-							fla [face] = true;
+							showface [face] = true;
 							nface++;
 							faces++;
 						}
@@ -4240,11 +4238,11 @@ namespace balls {
 					if (Blockdb.isxray (b1)) {
 						nface = 6;
 						for (int face = 0; face < 6; face++)
-							fla [face] = true;
+							showface [face] = true;
 					}
 					if (nface > 0) {
 
-						draw_block_new (h, slicedst, get_eblock (x + basex, y + basey, z + basez), x, y, z, fla, flight, e);
+						draw_block_new (h, slicedst, get_eblock (x + basex, y + basey, z + basez), x, y, z, showface, flight, e);
 						sliceme.novisible = false;
 					}
 				}
@@ -4398,9 +4396,9 @@ namespace balls {
 			pp.Z += dz * 0.5f;
 			plight [i] = flight [face];
 			for (var j = 0; j < 4; j++) {
-				var p1 = (int)Math.Floor (pp.X) - (int)basex - mat [0,j];
+				var p1 = (int)Math.Floor (pp.X) - basex - mat [0,j];
 				var p2 = (int)Math.Floor (pp.Y) - (int)e.start - mat [1,j];
-				var p3 = (int)Math.Floor (pp.Z) - (int)basez    - mat [2,j];
+				var p3 = (int)Math.Floor (pp.Z) - basez    - mat [2,j];
 				if (!e.isair (p1, p2, p3)) {
 					plight [i].sunlight *= 0.75f;
 					plight [i].fixedlight *= 0.75f;
@@ -4421,7 +4419,7 @@ namespace balls {
 		vthing.findadd (Blockdb.texture (eblock.bid));
 		for (var face = 0; face < 6; face++) {
 			if (mask [face]) {
-				var pla = new DayLight[4];
+				var corner_light = new DayLight[4];
 				set_face (face, ref p1, ref p2, ref p3, ref p4, ref norm, h, x, y, z);
 				allp [0] = p1;
 				allp [1] = p2;
@@ -4430,7 +4428,7 @@ namespace balls {
 				int dx = 0, dy = 0, dz = 0;
 				facedx (face, ref dx, ref dy, ref dz);
 
-				shade_corners (e,allp, face, dx, dy, dz, flight, pla);
+				shade_corners (e,allp, face, dx, dy, dz, flight, corner_light);
 
 				if (Blockdb.issmoothish (eblock.bid) && eblock.norms != null && eblock.norms [0] != null) {
 
@@ -4548,10 +4546,10 @@ namespace balls {
 							ty++;
 						var ty2 = ty + 0.25f;
 						var tx2 = tx + 0.25f;
-						Vshape.add_rectangle_texture (vthing, p1, p2, p3, p4, norm, pla,tx,ty,tx2,ty2);
+						Vshape.add_rectangle_texture (vthing, p1, p2, p3, p4, norm, corner_light,tx,ty,tx2,ty2);
 
 					} else
-						Vshape.add_rectangle (vthing, p1, p2, p3, p4, norm, pla);
+						Vshape.add_rectangle (vthing, p1, p2, p3, p4, norm, corner_light);
 				}
 			}
 		}
