@@ -252,18 +252,18 @@ namespace balls
 		public void add(string name, Area a, bool raw)
 		{
 			Area a2 = new Area(a.start, a.end);
-			Area fiddle = new Area(cuboid.start, cuboid.end);
-			fiddle.fix_minmax();
-			Loger.log("cuboid, adding area {0} {1} fiddle {2} cuboid_start {3} end={4} origin {5}", a2.start, a2.end, fiddle.start, cuboid.start, cuboid.end, origin);
+			Area box = new Area(cuboid.start, cuboid.end);
+			box.fix_minmax();
+			Loger.log("cuboid, adding area {0} {1} fiddle {2} cuboid_start {3} end={4} origin {5}", a2.start, a2.end, box.start, cuboid.start, cuboid.end, origin);
 			if (raw == false)
 			{
-				a2.start -= fiddle.start;
-				a2.end   -= fiddle.start;
+				a2.start -= box.start;
+				a2.end   -= box.start;
 			}
 			else
 			{
-				a2.start -= fiddle.start;
-				a2.end   -= fiddle.start;
+				a2.start -= box.start;
+				a2.end   -= box.start;
 			}
 			Loger.log("cuboid, adding area {0} {1}", a2.start, a2.end);
 			foreach(NamedArea na in list)

@@ -221,21 +221,21 @@ namespace balls {
 					lock(world.chunks.updates) {
 						ChunkList ql = world.chunks.updates;
 						List<Chunk> clist = ql.getlist();
-						// Despite its name, this list holds the chunks that need more than a light
+						// This list holds the chunks that need more than a light
 						// fix; those are preferred, and only when none exist are the light-only
 						// chunks chosen.
-						List<Chunk> justlights = new List<Chunk>();
+						List<Chunk> full_updates = new List<Chunk>();
 						foreach(Chunk ch in clist) {
 							if(!ch.justlights) {
-								justlights.Add(ch);
+								full_updates.Add(ch);
 							}
 						}
-						n = justlights.Count();
+						n = full_updates.Count();
 						
-						if(justlights.Count() == 0) {
-							justlights = clist;
+						if(full_updates.Count() == 0) {
+							full_updates = clist;
 						}
-						foreach(Chunk ch in justlights) {
+						foreach(Chunk ch in full_updates) {
 							// The chunk nearest the player is taken first.
 							if(first == null || ch.me_distance < first.me_distance) {
 								first = ch;

@@ -146,14 +146,14 @@ public class Bpart {
 	
 	public void add_wedge(float w1, float h1, float w2, float h2, float depth, Mtexture texture, Matrix4 mat) {
 		shape.addmatrix(mat);
-		shape.draw_wedge((float)w1*add_scale, (float)h1*add_scale, (float)w2*add_scale, (float)h2*add_scale, 
-			(float)depth*add_scale, texture, light);
+		shape.draw_wedge(w1*add_scale, h1*add_scale, w2*add_scale, h2*add_scale, 
+			depth*add_scale, texture, light);
 	}
 	public void add_wedge(float w1, float h1, float w2, float h2, float depth, Mtexture texture, Vector3 mov) {
 		// The move is scaled by add_scale, like the sizes.
 		shape.addmatrix(Matrix4.CreateTranslation(mov*add_scale));
-		shape.draw_wedge((float)w1*add_scale, (float)h1*add_scale, (float)w2*add_scale, (float)h2*add_scale, 
-			(float)depth*add_scale, texture, light);
+		shape.draw_wedge(w1*add_scale, h1*add_scale, w2*add_scale, h2*add_scale, 
+			depth*add_scale, texture, light);
 	}
 	public void add_box(float width, float height, float depth, Tname tn, DayLight light) {
 		add_box(width,height,depth,Tlist.get(tn),light);
@@ -161,12 +161,12 @@ public class Bpart {
 	public void add_box(float width, float height, float depth, Mtexture mtex, DayLight light) {
 		// Unlike the other shapes, the box sizes are not multiplied by add_scale.
 		shape.draw_mtexture(mtex);
-		shape.draw_box((float)width, (float)height, (float)depth, light);
+		shape.draw_box(width, height, depth, light);
 	}
 	public void add_rectangle(float width, Mtexture mtex, DayLight light, Vector3 mov) {						
 		shape.addmatrix(Matrix4.CreateTranslation(mov*add_scale));
 		shape.draw_mtexture(mtex);
-		shape.draw_rectangle((float)width, light);
+		shape.draw_rectangle(width, light);
 	}
 	public void add_hexagon(float radius, float height, Tname tn) {
 		add_hexagon(radius,height,Tlist.get(tn),new Vector3(0f,0f,0f),0f,0f);
@@ -192,7 +192,7 @@ public class Bpart {
 		mat *= Matrix4.CreateTranslation(mov * add_scale);
 		shape.addmatrix(mat);
 		shape.draw_mtexture(texture);
-		shape.draw_hexagon((float)radius*add_scale, (float)height*add_scale, light);
+		shape.draw_hexagon(radius*add_scale, height*add_scale, light);
 	}
 	
 	public void onupdate(double elap, Vthing thing) {

@@ -155,11 +155,11 @@ namespace balls
         {
             Vector3 start = eyepnt();
             Vector3 end = me.motion.eyepnt();
-            Vector3 mef = new Vector3(end - start);
+            Vector3 eye_to_eye = new Vector3(end - start);
 
 
             const float isize = 0.2F;
-            Vector3 del = new Vector3(mef);
+            Vector3 del = new Vector3(eye_to_eye);
             Vector3 ans = new Vector3(0F, 0F, 0F);
 
             del.Normalize();
@@ -167,7 +167,7 @@ namespace balls
             // Marches from the creature's eye towards the player's eye in 0.2 steps; any solid
             // block on the way blocks sight. A target closer than one step still has one step
             // sampled.
-            while (ans.Length < mef.Length) {
+            while (ans.Length < eye_to_eye.Length) {
                 ans += del;
                 Vector3 to = start + ans;
                 if (world.chunks.issolid(to)) {
@@ -183,7 +183,7 @@ namespace balls
             start.Y += 0.3F;
             start.Z -= 0.3F;
             ans = new Vector3(0F, 0F, 0F);
-            while (ans.Length < mef.Length) {
+            while (ans.Length < eye_to_eye.Length) {
                 ans += del;
                 Vector3 to = start + ans;
                 if (world.chunks.issolid(to)) {
@@ -203,22 +203,22 @@ namespace balls
             lock(world.lclplayers) {
             foreach (Player i in world.lclplayers) {
                 if (!i.dead) {
-                    Vector3 tome = i.motion.at - motion.at;
+                    Vector3 toplayer = i.motion.at - motion.at;
 
-                    if (float.IsNaN(tome.X)) {
-                        Loger.log("tome is nan, that's odd {0} {1}", i.username, tome);
+                    if (float.IsNaN(toplayer.X)) {
+                        Loger.log("tome is nan, that's odd {0} {1}", i.username, toplayer);
                         continue;
                     }
 
                     // Horizontal drive stops within one unit, so the creature does not push into
                     // the player; vertical speed is kept.
-                    if (Math.Abs(tome.Length) < 1F) {
+                    if (Math.Abs(toplayer.Length) < 1F) {
                         motion.uspeed.X = 0F;
                         motion.uspeed.Z = 0F;
                     }
 
 
-                    if (Math.Abs(tome.Length) < 10F) {
+                    if (Math.Abs(toplayer.Length) < 10F) {
                         bool cansee = monster_cansee(i);
                         if (sound != null) {
                             if (cansee != wascan) {
@@ -229,13 +229,13 @@ namespace balls
 
 
 
-                    if (Math.Abs(tome.Length) < 3.0 && bag.ishostile) {
-                        tome.Normalize();
+                    if (Math.Abs(toplayer.Length) < 3.0 && bag.ishostile) {
+                        toplayer.Normalize();
                         // The push direction gets an upward lift capped at 0.4, so a hit knocks
                         // the player up as well as away.
-                        tome.Y = (float) Math.Min(0.4F, tome.Y + 0.4F);
+                        toplayer.Y = (float) Math.Min(0.4F, toplayer.Y + 0.4F);
 
-                        if (float.IsNaN(tome.X) || float.IsNaN(tome.Z)) {
+                        if (float.IsNaN(toplayer.X) || float.IsNaN(toplayer.Z)) {
                             continue;
                         }
 
@@ -267,12 +267,12 @@ namespace balls
                             Loger.log("DOING HIT ON PLAYER {0} {1} tome={2} meat={3} at={4}",
                                       i.health,
                                       i.username,
-                                      tome,
+                                      toplayer,
                                       i.motion.at,
                                       motion.at
                                      );
 
-                            creature_hit_aperson(i, tome);
+                            creature_hit_aperson(i, toplayer);
 
                             lasthit = DateTime.UtcNow;
                             primed = false;
@@ -470,12 +470,12 @@ namespace balls
         /// </summary>
         public float look_angle()
         {
-            Vector3 mydir = motion.at - Reality.me.motion.at;
-            mydir.Normalize();
+            Vector3 from_player = motion.at - Reality.me.motion.at;
+            from_player.Normalize();
 
 
-            Vector3 tothem = Reality.me.motion.look;
-            float val = Vector3.Dot(tothem, mydir);
+            Vector3 player_look = Reality.me.motion.look;
+            float val = Vector3.Dot(player_look, from_player);
             if (val < -0.001) {
                 return 0F;
             }
@@ -486,8 +486,7 @@ namespace balls
             }
 
             val = (float)(Math.Acos(val) * 180F / Math.PI);
-            float val2 = 2F * (float)((val / 90F)) - 0.15F;
-            return val2;
+            return 2F * (val / 90F) - 0.15F;
         }
 		
 		
@@ -753,10 +752,10 @@ namespace balls
                 Vector3 move = Vector3.Multiply(motion.speed, elap);
                 if (motion.speed.Length != 0) {
                     // we don't move if it would break free of the blocks
-                    for (float zx = -0.5F; zx < 1F; zx++) {
+                    for (float ox = -0.5F; ox < 1F; ox++) {
                         for (float y = 0F; y < 2F; y += 0.8F) {
-                            for (float xx = -0.5F; xx < 1F; xx++) {
-                                if (!still_hidden(zx, y, xx, move)) {
+                            for (float oz = -0.5F; oz < 1F; oz++) {
+                                if (!still_hidden(ox, y, oz, move)) {
                                     motion.speed = new Vector3(0F, 0F, 0F);
                                 }
                             }
@@ -1006,17 +1005,17 @@ namespace balls
             // Index 0 and index 1 are the two sides; side 1 is mirrored through PI so arms and
             // legs swing in opposite phase.
             for (int i = 0; i < 2; i++) {
-                float ang9 = ang;
+                float phase = ang;
                 // Folds the 0..2PI phase into 0..PI, so the swing rises and falls instead of
                 // jumping when the phase wraps back to zero.
-                if (ang9 > (Math.PI)) {
-                    ang9 = (float) ((Math.PI * 2) - ang9);
+                if (phase > (Math.PI)) {
+                    phase = (float) ((Math.PI * 2) - phase);
                 }
                 if (i == 1) {
-                    ang9 = (float)(Math.PI - ang9);
+                    phase = (float)(Math.PI - phase);
                 }
 
-                arms[i].angle = (float) (ang9 * 0.4F + (-Math.PI - 0.7F));
+                arms[i].angle = (float) (phase * 0.4F + (-Math.PI - 0.7F));
 
                 // Arm 0 is held fixed at 0.7 PI while anything is held, overriding the walking
                 // swing.
@@ -1024,14 +1023,14 @@ namespace balls
                     arms[i].angle = ((float)Math.PI * 7 / 10);
                 }
 
-                ang9 = legangle;
-                if (ang9 > (Math.PI)) {
-                    ang9 = (float) ((Math.PI * 2) - ang9);
+                phase = legangle;
+                if (phase > (Math.PI)) {
+                    phase = (float) ((Math.PI * 2) - phase);
                 }
                 if (i == 1) {
-                    ang9 = (float)(Math.PI - ang9);
+                    phase = (float)(Math.PI - phase);
                 }
-                legs[i].angle = (float)(ang9 * 0.4F + (-Math.PI - 0.3));
+                legs[i].angle = (float)(phase * 0.4F + (-Math.PI - 0.3));
             }
 			// A swing in progress pulls arm 0 back by up to 2.6 radians, in proportion to
 			// swingtime/10.

@@ -64,18 +64,18 @@ namespace balls
 		    body.parts_add(s_bigcoil);		
 		    this.small = s_bigcoil;
 		
-		    Bpart texas = new Bpart(body,drawnlight);
+		    Bpart ray = new Bpart(body,drawnlight);
 		
-		    texas.add_wedge( s*3, 0.2f, 0.2f,0.2f,s*2,
+		    ray.add_wedge( s*3, 0.2f, 0.2f,0.2f,s*2,
 				    		 Mtexture.findadd("blocks/springray.png"),
 							 Matrix4.Identity);
 		
-		    body.parts_add(texas);
+		    body.parts_add(ray);
 		    
 		    float x = 0.0f;
 		    float z = -1.0f;
-		    texas.hinge = new  Vector3(x*s,0,z*s);
-		    texas.offset = new Vector3(s*0.5f+x*s,s*(1.1f),s*0.5f+z*s);
+		    ray.hinge = new  Vector3(x*s,0,z*s);
+		    ray.offset = new Vector3(s*0.5f+x*s,s*(1.1f),s*0.5f+z*s);
 		
 		}   
 
@@ -105,12 +105,12 @@ namespace balls
 		}
 
 		/// <summary>
-		/// Server only. Decides when to jump. jiggy is the chance a roll passes: 0 when no enemy is
+		/// Server only. Decides when to jump. chance is the probability a roll passes: 0 when no enemy is
 		/// near, 2.0 inside attack range, so any roll then passes.
 		/// </summary>
 		void do_random_target()
 		{
-			double jiggy = 0.00;
+			double chance = 0.00;
 
 			if (world.isserver)
 			{
@@ -133,9 +133,9 @@ namespace balls
 					{
 						// The distance-scaled value is computed and then overwritten by 2.0, so
 						// inside range the jump is certain.
-						jiggy = Math.Pow(attack_distance-dist,2.0);
-						jiggy /= (attack_distance*attack_distance);
-						jiggy = 2.0;
+						chance = Math.Pow(attack_distance-dist,2.0);
+						chance /= (attack_distance*attack_distance);
+						chance = 2.0;
 
 						// Moving lastdir back by 4 makes the 4 second wait below expire at once,
 						// so a near enemy triggers a jump on the next check.
@@ -182,8 +182,8 @@ namespace balls
 						
 						bag.target = null;
 						double test = Toy.rand.NextDouble();
-						Loger.log("Jump test {0} {1}",test,jiggy);
-						if (test < jiggy)
+						Loger.log("Jump test {0} {1}",test,chance);
+						if (test < chance)
 						{
 							bag.toymode = ToyMode.Fly;
 							

@@ -76,43 +76,43 @@ namespace balls
             {
             bool changed = false;
 
-            MixData barf = MixData.FromString(extra.json);
+            MixData mix = MixData.FromString(extra.json);
             List<Stack> bb = extra.contents_list();
 
             // Fuel is only taken once the previous charge has fully burnt out, one fluorite per
             // charge.
-            if (barf.burning == 0)
+            if (mix.burning == 0)
                 if (has_ingredient(Blockid.Fluorite, bb))
                     {
-                    barf.burning = 18;
+                    mix.burning = 18;
                     changed = true;
-                    barf.contents_subtract(Blockid.Fluorite);
+                    mix.contents_subtract(Blockid.Fluorite);
                     }
-            if (barf.cooking > 0 && barf.burning != 0)
+            if (mix.cooking > 0 && mix.burning != 0)
                 changed = true;
-            if (barf.burning != 0)
+            if (mix.burning != 0)
                 {
 
                 // The tick that takes burning to zero does no cooking, so a charge of 18 gives 17
                 // cooking ticks.
-                barf.burning--;
-                if (barf.burning <= 0)
+                mix.burning--;
+                if (mix.burning <= 0)
                     changed = true;
                 else
                     {
-                    if (barf.cooking > 0)
+                    if (mix.cooking > 0)
                         {
-                        barf.cooking--;
-                        if (barf.cooking <= 0)
+                        mix.cooking--;
+                        if (mix.cooking <= 0)
                             {
                             changed = true;
                             // The product is added before a new rule is looked up, within the same
                             // tick.
-                            barf.contents_add(new Stack((Blockid)barf.result, 1));
-                            Loger.log("cauldron: cooking finished - added {0}", barf.result);
+                            mix.contents_add(new Stack((Blockid)mix.result, 1));
+                            Loger.log("cauldron: cooking finished - added {0}", mix.result);
                             }
                         }
-                    if (barf.cooking <= 0)
+                    if (mix.cooking <= 0)
                         {
                         // bb was read before the fluorite and ingredient subtractions above, so
                         // the match runs against the contents as they were at the start of the
@@ -125,23 +125,23 @@ namespace balls
                             foreach (Blockid bidr in found.ingredients)
                                 {
                                 Loger.log("cauldron: Remove ingredient {0}", bidr);
-                                barf.contents_subtract(bidr);
+                                mix.contents_subtract(bidr);
                                 }
                             // Cook ticks are twice the rule time: iron ore (3) takes 6 burning
                             // ticks.
-                            barf.cooking = found.time * 2;
-                            barf.total = barf.cooking;
-                            barf.result = found.result;
+                            mix.cooking = found.time * 2;
+                            mix.total = mix.cooking;
+                            mix.result = found.result;
                             }
                         }
                     }
                 }
             // st flags the burning state to the block: 1 while fuel remains, 0 otherwise.
-            if (barf.burning > 0)
+            if (mix.burning > 0)
                 extra.st = 1;
             else
                 extra.st = 0;
-            extra.json = barf.ToString();
+            extra.json = mix.ToString();
             return changed;
             }
         }

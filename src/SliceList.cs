@@ -28,7 +28,7 @@ namespace balls
 		{
 			int n = y/Con.Slicesz;
 			// Fixed at 16 slices; heights beyond them read as empty rather than failing.
-			if(n>15){
+			if(n >= Con.Nslices){
 				return null;
 			}
 			return slices[n].extra_get (x, y - n*Con.Slicesz, z);

@@ -212,8 +212,8 @@ namespace balls {
 		}
 		public float toy_height() {
 			float gh = groundf();
-			float at = motion.at.Y - gh - yoffset;
-			return at;
+			float height = motion.at.Y - gh - yoffset;
+			return height;
 		}
 		public void ball_motion(float elap) {
 			totelap += elap;
@@ -509,14 +509,14 @@ namespace balls {
 			if (motion.adjusting) {
 				return;
 			}
-			float gg = groundf();
-			float at = motion.at.Y - gg - yoffset;
+			float ground = groundf();
+			float height = motion.at.Y - ground - yoffset;
 			// A resting toy close to the ground is left untouched, so gravity does not jitter it.
-			if (at < 0.1 && at > -0.5f && isstable()) {
+			if (height < 0.1 && height > -0.5f && isstable()) {
 				return;
 			}
-			if (at > 0) {
-				if (at > 0.01) {
+			if (height > 0) {
+				if (height > 0.01) {
 					// the world's gravity (1, or 0.1 once a player toggles it) scales every fall
 					motion.speed_y -= motion.gravity * world.gravity * elap;
 				}
@@ -529,9 +529,9 @@ namespace balls {
 				}
 				// Sinking of less than a block snaps the toy back up onto the surface; anything
 				// deeper is left alone.
-				if (at > -1f) {
-					move(new Vector3(0f, -at, 0f));
-					at = 0f;
+				if (height > -1f) {
+					move(new Vector3(0f, -height, 0f));
+					height = 0f;
 				}
 				if (motion.speed_y < -0.1) {
 					// A fast landing bounces back with motion_bounce of the speed; 0.2 at speed -5
@@ -550,8 +550,8 @@ namespace balls {
 			}
 			float add = motion.speed_y * elap;
 			// When a fall would pass the ground this step, the toy lands exactly on it instead.
-			if (at + add < 0 && at > 0 && motion.speed_y < 0) {
-				add = -at;
+			if (height + add < 0 && height > 0 && motion.speed_y < 0) {
+				add = -height;
 				motion.speed_y = 0;
 			}
 			float addy;

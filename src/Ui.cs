@@ -303,11 +303,11 @@ namespace balls {
             // the placeholder type is Dirt, and it is never sent anywhere.
             if (icell == null || icell.n == 0) {
                 // blank stack implied
-                Blockid emp = Blockid.Dirt;
+                Blockid blank_bid = Blockid.Dirt;
                 if (inhand != null) {
-                    emp = inhand.blockid;
+                    blank_bid = inhand.blockid;
                 }
-                icell = new Stack(emp, 0);
+                icell = new Stack(blank_bid, 0);
             }
 
             // Any negative index means a click outside the grid. Whatever is in hand is thrown
@@ -343,7 +343,7 @@ namespace balls {
                     Reality.me.inventory_find_space(icell.blockid, icell.n);
                 if (invslot >= 0) {
                     // move it back to inventory
-                    send_action("swap", (int)index, place, inhand, icell);
+                    send_action("swap", index, place, inhand, icell);
                     table[index] = inhand;
                     inhand = icell;
                     if (iscontainer) {
@@ -487,7 +487,7 @@ namespace balls {
             if (p == null) {
                 return 0;
             }
-            for (i = 9; i < 36; i++) {
+            for (i = 9; i < Player.MAXINVENT; i++) {
                 if (p.inventory[i] == null) {
                     return i;
                 }
@@ -814,16 +814,16 @@ namespace balls {
             int gap = 0;
             y += CELLHEIGHT + 32;
             gui.icon_add(Mtexture.findadd("blocks/border.png"), x, y - sz, sz, sz, click_fashion, 0);
-            Stack fash = p.fashion_get(0);
-            draw_anitem(fash, x + 4, y - sz + 4, null, false, true);
+            Stack worn = p.fashion_get(0);
+            draw_anitem(worn, x + 4, y - sz + 4, null, false, true);
             y += sz + gap;
             gui.icon_add(Mtexture.findadd("blocks/border.png"), x, y - sz, sz, sz, click_fashion, 1);
-            fash = p.fashion_get(1);
-            draw_anitem(fash, x + 4, y - sz + 4, null, false, true);
+            worn = p.fashion_get(1);
+            draw_anitem(worn, x + 4, y - sz + 4, null, false, true);
             y += sz + gap;
             gui.icon_add(Mtexture.findadd("blocks/border.png"), x, y - sz, sz, sz, click_fashion, 2);
-            fash = p.fashion_get(2);
-            draw_anitem(fash, x + 4, y - sz + 4, null, false, true);
+            worn = p.fashion_get(2);
+            draw_anitem(worn, x + 4, y - sz + 4, null, false, true);
         }
 
 
@@ -927,11 +927,11 @@ namespace balls {
 
             // The height computed here is replaced with 0, so the window is placed 10 pixels above
             // the bottom third.
-            int hhh = (int)(n * gap * 1.4f);
-            hhh = 0;
+            int winh = (int)(n * gap * 1.4f);
+            winh = 0;
             int buffer = 10;
-            gui.mwin = new Gwindow(width / 2 - hh.width / 2, height - hhh - 10 - height / 3,
-                hh.width, hhh, gap, buffer, hh);
+            gui.mwin = new Gwindow(width / 2 - hh.width / 2, height - winh - 10 - height / 3,
+                hh.width, winh, gap, buffer, hh);
             gui.mwin.gap = 0;
             foreach (Moption opt in npcmenu.options) {
                 gui.mwin.text_add_wrap(opt.answer, i, 45);

@@ -282,7 +282,7 @@ namespace balls {
 
 			// Time of day runs from 0 to 1 over a full turn; the minus pi/2 puts t=0 a quarter
 			// turn back. For example, t=0.25 gives a rotation of 0.
-			rad = (float)((float)t*Math.PI*2 - Math.PI/2); 
+			rad = (float)(t*Math.PI*2 - Math.PI/2); 
 			Matrix4 m;
 			
 			m = Matrix4.CreateRotationX(rad);

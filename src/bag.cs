@@ -175,7 +175,7 @@ public class Bag
       {
         if(world.blocks_count(new Vector3i(at), 7, Blockid.Gateway) < 1)
         {
-            world.set_block_far(new Vector3i(at), Blockid.Gateway , (int)0);
+            world.set_block_far(new Vector3i(at), Blockid.Gateway , 0);
             world.send_sound(at,"sounds/explosion.wav");
         }
       }
@@ -1033,10 +1033,10 @@ public class Bag
       public void burning()
       {
             // burning bag - is burning, not onfire.
-            bool og = check_onfire();
-            if(og != isonfire)
+            bool onfire = check_onfire();
+            if(onfire != isonfire)
             {
-                isonfire = og;
+                isonfire = onfire;
                 if(world.isserver)
                 {
                     world.send_bagorplayer(this,"burning");

@@ -234,7 +234,7 @@ namespace balls
 				winddir += -0.3f + rand.Next(2000) / 3000.0f;
 				// Keeps winddir within one turn; C# % keeps the sign, so the value can be
 				// negative.
-				winddir = (float) winddir % (float)(Math.PI * 2);
+				winddir = winddir % (float)(Math.PI * 2);
 				windlen = (float)rand.Next(2000) / 1000f + 0.2f;
 				wtime = DateTime.UtcNow;
 				windy = -0.02f + rand.Next (4000) / 100000f;
@@ -357,10 +357,10 @@ namespace balls
 
 		public override void domotion(float elap,string whence)
 		{
-			// Despite the name, this is the ground height below the body.
-			var age = groundf();
+			// The ground height below the body.
+			var ground = groundf();
 
-			var agap = motion.at.Y - age;
+			var gap = motion.at.Y - ground;
 			float floaty = 0.98f;
 			float dtarget = (float)(Math.PI / 2);
 			// Tips 0.03 rad per call about the x axis until it lies at 90 degrees.
@@ -372,9 +372,9 @@ namespace balls
 			var step = OpenTK.Vector3.Multiply(motion.speed , elap);
 			body.angle += spin;
 			// If this step would reach or pass the ground, land exactly on it and stop falling.
-			if (agap + step.Y <= 0)
+			if (gap + step.Y <= 0)
 			{
-				step.Y = -agap;
+				step.Y = -gap;
 				motion.speed_y=0;
 			}
 			move (step);

@@ -642,19 +642,19 @@ public void rightclick(Blockid bid, Vector3 at) {
 	if(force) lastfall = DateTime.UtcNow;
 	if(total_walk>2.0f || force) {
 		total_walk = 0.0f;
-		var inn = standing_in();
+		var inblock = standing_in();
 		var bid = standing_on();
-		var smp = Blockdb.walk_sound(bid);
-		if(bid == Blockid.Air)smp="";
-		if(Blockdb.iswater(inn)) {
-			smp = Blockdb.walk_sound(inn);
+		var sound = Blockdb.walk_sound(bid);
+		if(bid == Blockid.Air)sound="";
+		if(Blockdb.iswater(inblock)) {
+			sound = Blockdb.walk_sound(inblock);
 		}
 		else 
-		if(Blockdb.islava(inn)) {	
-			smp  =Blockdb.walk_sound(inn);
+		if(Blockdb.islava(inblock)) {	
+			sound  =Blockdb.walk_sound(inblock);
 		}
-		if(smp !="") {
-			toy.sound.play(smp,motion.at);
+		if(sound !="") {
+			toy.sound.play(sound,motion.at);
 		}
 	}
 

@@ -799,7 +799,7 @@ namespace balls
             Stack[] str = getstk();
             if (str == null)
             {
-                str = new Stack[36];
+                str = new Stack[STACKSZ];
  	
             }
 			int i = 0;
@@ -822,7 +822,7 @@ namespace balls
             Stack[] str = getstk();
             if (str == null)
             {
-                str = new Stack[36];
+                str = new Stack[STACKSZ];
 
             }
             int i = 0;
@@ -880,7 +880,7 @@ namespace balls
             Stack[] str = getstk();
             if (str == null)
             {
-                str = new Stack[36];
+                str = new Stack[STACKSZ];
             }
 
             str[0] = x;
@@ -891,7 +891,7 @@ namespace balls
             Stack[] str = getstk();
             if (str == null)
             {
-                str = new Stack[36];
+                str = new Stack[STACKSZ];
             }
 
             // idx must lie within 0..35 once the array has been padded.
