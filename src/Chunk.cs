@@ -3134,7 +3134,7 @@ namespace balls {
 		var isflat = parent.world.wset.isflat;
 
 		// featurerand is seeded from seedx and the chunk position, so ores, shore deposits and plants come
-		// back the same when a chunk is regenerated. Gateways and caves' extras use rand and vary.
+		// back the same when a chunk is regenerated. Gateways use rand and vary; caves' extras use caverand.
 		var featurerand = new Random ((int)(parent.seedx+basex+basez * 100));
 		if (parent.world.inspace ()) {
 			generate_planets ();
