@@ -47,14 +47,12 @@ namespace balls {
 			float[] a = new float[9];
 			float[] l = new float[9];
 			// The normal matrix is the inverse transpose of mm, so model rotation is applied to
-			// normals; the light direction is a world direction, so its matrix is that of the view
-			// only. If a matrix is singular, its array stays zero.
+			// normals. The light direction is a world direction, so it turns with the view only;
+			// the view is a rotation and a move (LookAt or identity), so its own 3x3 is its inverse
+			// transpose. If mm is singular, the normal array stays zero.
+			Glib.glusMatrix4x4ExtractMatrix3x3f(l, view);
 			Matrix4 m = mm;
-			Matrix4 v = view;
 			try {
-				v.Invert();
-				v.Transpose();
-				Glib.glusMatrix4x4ExtractMatrix3x3f(l, v);
 				m.Invert();
 				m.Transpose();
 				Glib.glusMatrix4x4ExtractMatrix3x3f(a, m);
