@@ -373,14 +373,23 @@ public class NetTests
 			join(alice, port, "alice");
 			join(bob, port, "bob");
 			Vector3i at = new Vector3i(3, 100, 3);
+			// A chunk takes blocks once decorated, which the server does when it first sends it;
+			// the far one has no player near to smooth its top.
+			Vector3i far = new Vector3i(300, 120, 300);
+			foreach (Vector3i v in new[] { at, far })
+			{
+				alice.netprintf("request:{0}\r\n", v.tojson());
+				Assert.True(wait_for(() => w.chunks.get_chunk(v.X, v.Z, "test") != null && w.chunks.get_chunk(v.X, v.Z, "test").decorated));
+			}
+			w.set_block(far, Blockid.Dirt, 0);
+			bob.netprintf("smoothclick:{0}\r\n", far.tojson());
+			bob.netprintf("select:{0}\r\n", new Select(at, at + new Vector3i(2, 2, 2), Blockid.Stone).sendstring());
 			EventBag place = new EventBag(EventID.PlaceBlock, at, Blockid.Stone, new OpenTK.Vector3(1, 0, 0));
 			bob.netprintf("eventbag:{0}\r\n", place);
 			while (!events_in(lines_until(bob, "eventbag:")).Exists(e => e.data == "Block Ignored - no access"))
 				;
 			Assert.Equal(Blockid.Air, w.chunks.get_blockid(at));
-			// A chunk takes blocks once decorated, which the server does when it first sends it.
-			alice.netprintf("request:{0}\r\n", at.tojson());
-			lines_until(alice, "chunk:");
+			Assert.Equal(Blockid.Dirt, w.chunks.get_blockid(far));
 			alice.netprintf("eventbag:{0}\r\n", place);
 			Blocksend bs = Blocksend.FromString(ProCmd.FromString(lines_until(bob, "block:").Last()).data);
 			Assert.Equal(3, bs.at.X);

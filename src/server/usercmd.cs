@@ -630,6 +630,11 @@ namespace balls.server
         /// </summary>
         void cmd_smoothclick(ProCmd p)
         {
+            if (!WorldAcl.can_destroy_blocks(player.acl))
+            {
+                log("cmd_smoothclick ignored because you are a readonly player");
+                return;
+            }
             Vector3i at = Vector3i.fromjson(p.data);
             world.smoothclick(at);
             Item it = player.current_action();
@@ -639,6 +644,11 @@ namespace balls.server
         }
         void cmd_select(ProCmd p)
         {
+            if (!WorldAcl.can_destroy_blocks(player.acl))
+            {
+                log("cmd_select ignored because you are a readonly player");
+                return;
+            }
             Select sel = Select.createfrom(p.data);
             log("Creating filled block on server");
             world.fill_cube(sel.start, sel.end, sel.blockid, Blockid.Air);
