@@ -329,6 +329,24 @@ public class StoriesTests
 	}
 
 	[Fact]
+	public void AHoldingRuleFiresPastAnEnterEventWithNoAreaAndAnUnmetHoldingRule()
+	{
+		// as a script's setevent lines set them; the world's second runs each story's player_tick
+		on_world(false, null, null, w => {
+			string dirt = Blockdb.name(Blockid.Dirt);
+			var s = Story.load_string("ev", "fn x\n");
+			s.world = w;
+			s.setevent("onenter", "nowhere", "main.x");
+			s.setevent("holding", Blockdb.name(Blockid.Diamond), "main.x");
+			s.setevent("holding", dirt, "main.x");
+			var p = w.player_findadd("bob");
+			p.inventory[0] = new Stack(Blockid.Dirt, 1);
+			s.player_tick(p);
+			Assert.DoesNotContain(s.events, e => e.name == dirt);
+		});
+	}
+
+	[Fact]
 	public void AnUnknownSeteventTypeThrows()
 	{
 		// A.7: setevent of a type the bag does not know throws "Bad setevent"

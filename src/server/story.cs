@@ -792,8 +792,8 @@ namespace balls.server
                     }
                 }
             Area za = find_area(name);
-            // The event is added even when the area is missing. player_tick then calls inside on a
-            // null area for onenter and onleave events.
+            // The event is added even when the area is missing; player_tick skips onenter and
+            // onleave events without an area.
             events.Add(new AnEvent(type, name, action,za ));
             if (za != null)
                 return;
@@ -818,7 +818,7 @@ namespace balls.server
                     {
                     if (a.type == "onenter" || a.type=="onleave")
                         {
-                        if (a.action == "")
+                        if (a.action == "" || a.area == null)
                             continue;
                         // this is bad - groan it happens every frame 
                         bool inside = a.area.inside(player.motion.at);
@@ -838,10 +838,8 @@ namespace balls.server
                     else if (a.type == "holding") // check what stuff the player is holding
                         {
                         Loger.log("story: player tick holding check {0} {1} ", a.name, a.action);
-                        // break, not continue: one unmet holding rule stops checks of every event
-                        // after it in this tick.
                         if (player.inventory_exists(a.name)==false)
-                            break;
+                            continue;
                         Loger.log("story: holding rule matched");
                         this.run_action(player, a.action);
                         // A met holding rule is removed so it fires once. The break is required
