@@ -22,10 +22,10 @@ namespace balls
             rules.Add(new MixRule(Blockid.Iron_ore, Blockid.Iron, 3));
             rules.Add(new MixRule(Blockid.Diamond_ore, Blockid.Diamond, 6));
             rules.Add(new MixRule(Blockid.Copper_ore, Blockid.Copper, 2));
-            rules.Add(new MixRule(Blockid.Clay, Blockid.Brick, 2));
-            rules.Add(new MixRule(Blockid.Sand, Blockid.Glass, 2));
             rules.Add(new MixRule(Blockid.Stone, Blockid.Sand, Blockid.Brick, 2));
             rules.Add(new MixRule(Blockid.Glass, Blockid.Clay, Blockid.Lime, 2 ));
+            rules.Add(new MixRule(Blockid.Clay, Blockid.Brick, 2));
+            rules.Add(new MixRule(Blockid.Sand, Blockid.Glass, 2));
             rules.Add(new MixRule(Blockid.Raw_duck, Blockid.Oranges, Blockid.DuckalOrange, 2));
             }
 

@@ -262,6 +262,13 @@ public class BuildTests
 			p2.toy = new Person(1.0f, p2.motion, false, p2);
 			Reality.world = w2;
 			Reality.me = p2;
+			// Share, then Close on its list with nothing chosen: a Load after it still loads
+			menu("share");
+			var shared = new btale.UserInterface();
+			((Utable)typeof(Ui).GetField("utable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(View.ui)).update(shared);
+			var close = shared.icons.Find(i => i.text == "Close");
+			shared.click(close.x + 5, close.y + 5, false, false);
+			Reality.current_cuboid = null;
 			var gui = new btale.UserInterface();
 			var row = load_cuboid_rows(gui).Find(i => i.text == "hut.blk");
 			gui.click(row.x + 5, row.y + 5, false, false);
@@ -429,6 +436,9 @@ public class BuildTests
 			Assert.Equal(0, has(e, Blockid.Copper));
 			Assert.Equal(0, has(e, Blockid.Iron));
 			Assert.Equal(bronze, MixData.FromString(e.json).result);
+			// a rule of two ingredients is found before the rule of one of them alone
+			Assert.Equal(Blockid.Lime, Mixing.find_rule(new List<Stack> { new Stack(Blockid.Glass, 1), new Stack(Blockid.Clay, 1) }).result);
+			Assert.Equal(Blockid.Brick, Mixing.find_rule(new List<Stack> { new Stack(Blockid.Sand, 1), new Stack(Blockid.Stone, 1) }).result);
 		});
 	}
 

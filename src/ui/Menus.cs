@@ -382,7 +382,8 @@ namespace balls.ui
         {
             string url = string.Format(Reality.ROOTURL + "/user/cmd.ashx?user={0}&token={1}&friend={2}&cmd=friend_add", Reality.uinfo.user, Reality.login_token, urlencode(whom));
             Jresponse j = url_jresponse(url);
-            Reality.scroll_add_silent(j.info);
+            if (j != null)
+                Reality.scroll_add_silent(j.info);
             return;
 
         }
@@ -397,7 +398,7 @@ namespace balls.ui
             {
                 Loger.log("url_jresponse returned null, oops");
             }
-            if (j.data == null)
+            if (j == null || j.data == null)
             {
                 return retval;
             }
@@ -560,6 +561,7 @@ namespace balls.ui
             }
             if (uform.istrue("load"))
             {
+                isshare = false;
                 cuboids_search("",0);
                 return;
             }
@@ -1277,7 +1279,7 @@ namespace balls.ui
             string rwhat = u.get_field("rename");
             WorldInfo wi = Reality.worlds.find(rwhat);
 
-            Loger.log("rename_cb ({0}) ({1}) ({2})", rwhat, wi.worldname, u.get_field("newname"));
+            Loger.log("rename_cb ({0}) ({1}) ({2})", rwhat, wi?.worldname, u.get_field("newname"));
             if (wi != null)
             {
 
