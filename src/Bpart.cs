@@ -92,8 +92,8 @@ public class Bpart {
 		shape.init();
 		lock(parts) {
 			foreach(Bpart p in parts) {
-				p.cleanup();
 				p.light = light;
+				p.cleanup();
 			}
 		}
 	}
