@@ -1005,12 +1005,9 @@ namespace balls
 			return JsonConvert.SerializeObject (this);
 		}
 
-		/// <summary>
-		/// Despite being on Blocksave, this parses into a Blocksend.
-		/// </summary>
-		static public Blocksend FromString(string s)
+		static public Blocksave FromString(string s)
 		{
-			Blocksend res = JsonConvert.DeserializeObject<Blocksend>(s);
+			Blocksave res = JsonConvert.DeserializeObject<Blocksave>(s);
 			return res;
 		}
 
