@@ -132,12 +132,17 @@ public class BuildTests
 		f.enter();
 	}
 
+	// The table that the cuboid menu's Load or Share opened.
+	static Utable cuboid_table()
+	{
+		return (Utable)typeof(Ui).GetField("utable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(View.ui);
+	}
+
 	// Esc, Cuboids, Load Cuboid: the rows of the table it opens, as the window draws it.
 	static List<Icon> load_cuboid_rows(btale.UserInterface gui)
 	{
 		menu("load");
-		var table = (Utable)typeof(Ui).GetField("utable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(View.ui);
-		table.update(gui);
+		cuboid_table().update(gui);
 		return gui.icons.FindAll(i => i.text != null && i.text.EndsWith(".blk"));
 	}
 
@@ -265,7 +270,7 @@ public class BuildTests
 			// Share, then Close on its list with nothing chosen: a Load after it still loads
 			menu("share");
 			var shared = new btale.UserInterface();
-			((Utable)typeof(Ui).GetField("utable", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(View.ui)).update(shared);
+			cuboid_table().update(shared);
 			var close = shared.icons.Find(i => i.text == "Close");
 			shared.click(close.x + 5, close.y + 5, false, false);
 			Reality.current_cuboid = null;
